@@ -1,0 +1,7 @@
+namespace Renridor.ServiceDesk.Infrastructure.Core
+{
+    public interface IConvertibleToSerializableObject
+    {
+        object Convert();
+    }
+}

@@ -1,0 +1,20 @@
+using Renridor.ServiceDesk.Infrastructure.DataAccess;
+using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
+
+namespace Renridor.ServiceDesk.HelpDesk{
+	[Component]
+	public class AllIncidentsSpecification : AbstractIncidentSpecification {
+
+		public override IDataQuery SpecificationQuery{
+			get
+			{
+				var query = CriteriaQuery.For<Incident>();
+				return query;
+			}
+		}
+
+		public override bool IsEditable {
+			get { return false; }
+		}
+	}
+}

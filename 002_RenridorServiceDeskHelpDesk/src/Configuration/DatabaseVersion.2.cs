@@ -1,0 +1,18 @@
+using System;
+using Renridor.ServiceDesk.Infrastructure.Domain;
+
+namespace Renridor.ServiceDesk.HelpDesk.Configuration
+{
+  /// <summary>Represents the version number of the database.</summary>
+  public class DatabaseVersion : EntityBase
+  {
+    /// <summary></summary>
+    public Int32 Major { get; set; }
+
+    /// <summary></summary>
+    public Int32 Minor { get; set; }
+
+    /// <summary></summary>
+    public Int32 Revision { get; set; }
+  }
+}

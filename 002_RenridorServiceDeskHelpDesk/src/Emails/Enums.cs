@@ -1,0 +1,28 @@
+namespace Renridor.ServiceDesk.HelpDesk.Emails
+{
+    /// <summary>
+    /// None is 1, not 0, so an unset value does not mean no download protocol.
+    /// </summary>
+    public enum EmailDownloadProtocol : long {
+        None = 1,
+        POP3,
+        IMAP
+    }
+
+    // spam enums
+    public enum EmailBySpamFilter {
+        All = 1,
+        Spam,
+        NotSpam
+    }
+
+    // email automation mode enums
+    public enum EmailAutomationMode : long {
+        /// <summary>
+        /// Values count up from 1; zero matches no automation mode.
+        /// </summary>
+        ForwardEmailsToWaitingList = 1,
+        AutomationSmartMode ,
+        AutomationSmartModeWithUserRegistration
+    }
+}
