@@ -33,7 +33,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Configuration
                     XmlAttribute attribute = node.Attributes["env-specific-value"];
                     if (attribute != null)
                     {
-                        string expandedValue = Environment.ExpandEnvironmentVariables(attribute.Value);
+                        string expandedValue = System.Environment.ExpandEnvironmentVariables(attribute.Value);
 
                         // The value is replaced only if expansion changed the text. For example,
                         // "%TEMP%\x" is replaced only when TEMP is set.

@@ -7,7 +7,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Core
 		public static string NormalizeWhitespace(string s)
 		{
 			// Only Environment.NewLine and tabs become spaces. A null string throws.
-			s = s.Trim().Replace(Environment.NewLine, " ").Replace("\t", " ");
+			s = s.Trim().Replace(System.Environment.NewLine, " ").Replace("\t", " ");
 			return s;
 		}
 

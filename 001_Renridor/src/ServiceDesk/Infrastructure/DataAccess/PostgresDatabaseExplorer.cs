@@ -24,8 +24,8 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
             // Server comes from the caller. Port, login and password come from the provider, and
             // the database is the provider's default database. Pooling keeps between 1 and 20
             // connections for each distinct string.
-            string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4};Protocol=3;SSL=false; " +
-                                        "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Encoding=UNICODE;Timeout=15;" +
+            string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4}; " +
+                                        "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Timeout=15;" +
                                         "SslMode=Disable;";
 
             return string.Format(postgressConnectionString, server, _serverinfoProvider.Port, _serverinfoProvider.DefaultDatabase, _serverinfoProvider.User, _serverinfoProvider.Password);
@@ -36,8 +36,8 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         /// </summary>
         public override string ConnectionString(string server, string database)
         {
-            string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4};Protocol=3;SSL=false; " +
-                                        "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Encoding=UNICODE;Timeout=15;" +
+            string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4}; " +
+                                        "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Timeout=15;" +
                                         "SslMode=Disable;";
 
             return string.Format(postgressConnectionString, server, _serverinfoProvider.Port, database, _serverinfoProvider.User, _serverinfoProvider.Password);

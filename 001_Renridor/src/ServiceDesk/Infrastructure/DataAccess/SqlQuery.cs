@@ -44,10 +44,16 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
 
         IQueryResult IDataQuery.ExecuteQuery(ISession nhibernateSession)
         {
-            return new QueryResult(_query, _parameters, nhibernateSession);
+            return new QueryResult(this, _query, _parameters, nhibernateSession);
         }
 
         #endregion
+
+        protected virtual IQuery CreateQuery(ISession nhibernateSession, string query)
+        {
+            return nhibernateSession.CreateSQLQuery(query);
+        }
+
         public override string ToString()
         {
             return _query;
@@ -57,9 +63,9 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         /// A new ISQLQuery is built on every call because NHibernate query objects hold paging
         /// state and are tied to one session.
         /// </summary>
-        private static ISQLQuery ConstructSqlQuery(string query, Dictionary<string, object> parameters, ISession nhibernateSession)
+        private IQuery ConstructSqlQuery(string query, Dictionary<string, object> parameters, ISession nhibernateSession)
         {
-            ISQLQuery sqlQuery = nhibernateSession.CreateSQLQuery(query);
+            IQuery sqlQuery = CreateQuery(nhibernateSession, query);
             foreach (string property in parameters.Keys)
             {
                 object parameter = parameters[property];
@@ -85,13 +91,15 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         /// </summary>
         private class QueryResult : AbstractListWrapper, IQueryResult, IPagedResult
         {
+            private readonly SqlQuery _owner;
             private readonly string _query;
             private readonly Dictionary<string, object> _parameters;
             private readonly ISession _nhibernateSession;
             private IList _wrappedFullResultList;
 
-            public QueryResult(string query, Dictionary<string, object> parameters, ISession nhibernateSession)
+            public QueryResult(SqlQuery owner, string query, Dictionary<string, object> parameters, ISession nhibernateSession)
             {
+                _owner = owner;
                 _query = query;
                 _parameters = parameters;
                 _nhibernateSession = nhibernateSession;
@@ -101,19 +109,19 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
 
             public IEnumerable GetItems()
             {
-                var sqlQuery = SqlQuery.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
+                var sqlQuery = _owner.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
                 return sqlQuery.List();
             }
 
             public IEnumerable GetItems(int count)
             {
-                var sqlQuery = SqlQuery.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
+                var sqlQuery = _owner.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
                 return sqlQuery.SetMaxResults(count).List();
             }
 
             public IEnumerable GetItems(int first, int count)
             {
-                var sqlQuery = SqlQuery.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
+                var sqlQuery = _owner.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
                 // Paging is applied to the SQL query by NHibernate rather than in memory.
                 return sqlQuery.SetFirstResult(first).SetMaxResults(count).List();
             }
@@ -135,7 +143,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
                     // FROM clause: "FROM Ticket WHERE x = :x" becomes "SELECT COUNT(*) FROM Ticket
                     // WHERE x = :x".
                     string countQuery = "SELECT COUNT(*) " + _query;
-                    var sqlQuery = SqlQuery.ConstructSqlQuery(countQuery, _parameters, _nhibernateSession);
+                    var sqlQuery = _owner.ConstructSqlQuery(countQuery, _parameters, _nhibernateSession);
                     object totalCount = sqlQuery.UniqueResult();
                     // The scalar type depends on the database driver; Convert normalises it to
                     // long.
@@ -152,7 +160,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
                 {
                     if (_wrappedFullResultList == null)
                     {
-                        var sqlQuery = SqlQuery.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
+                        var sqlQuery = _owner.ConstructSqlQuery(_query, _parameters, _nhibernateSession);
                         _wrappedFullResultList = sqlQuery.List();
                     }
 

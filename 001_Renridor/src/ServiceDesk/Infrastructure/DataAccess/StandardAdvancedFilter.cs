@@ -1,6 +1,6 @@
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
-using Lucene.Net.Analysis.Tokenattributes;
+using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Index;
 using Lucene.Net.Util;
 
@@ -11,15 +11,15 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
     /// </summary>
     public sealed class StandardAdvancedFilter : TokenFilter
     {
-        private TypeAttribute typeAtt;
-        private TermAttribute termAtt;
+        private ITypeAttribute typeAtt;
+        private ICharTermAttribute termAtt;
 
         public StandardAdvancedFilter(TokenStream in_Renamed)
             : base(in_Renamed)
         {
-            termAtt = (TermAttribute)AddAttribute(typeof(TermAttribute));
-            typeAtt = (TypeAttribute)AddAttribute(typeof(TypeAttribute));
-            posIncrAtt = (PositionIncrementAttribute)AddAttribute(typeof(PositionIncrementAttribute));
+            termAtt = AddAttribute<ICharTermAttribute>();
+            typeAtt = AddAttribute<ITypeAttribute>();
+            posIncrAtt = AddAttribute<IPositionIncrementAttribute>();
             maxSynonyms = 1;
         }
 
@@ -30,7 +30,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         private string[] stack = null;
         private int index = 0;
         private State current;
-        private PositionIncrementAttribute posIncrAtt;
+        private IPositionIncrementAttribute posIncrAtt;
 
         public override bool IncrementToken()
         {
@@ -48,15 +48,15 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
                 stack = null;
             }
 
-            if (!input.IncrementToken())
+            if (!m_input.IncrementToken())
                 return false; // end of stream
 
             // Only tokens that StandardTokenizer typed as e-mail get a synonym.
-            if (StandardTokenizer.TOKEN_TYPES[StandardTokenizer.EMAIL].Equals(this.typeAtt.Type()))
+            if (StandardTokenizer.TOKEN_TYPES[StandardTokenizer.EMAIL].Equals(this.typeAtt.Type))
             {
                 // The synonym is the term with a fixed prefix. The e-mail token itself is still
                 // returned on this call.
-                stack = new string[1] { ("eXxxx-" + termAtt.Term()) };
+                stack = new string[1] { ("eXxxx-" + termAtt.ToString()) };
                 index = 0;
                 // The captured state lets the synonym reuse the e-mail token's attributes, such as
                 // its offsets.
@@ -70,15 +70,15 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         private bool CreateToken(string synonym, State current)
         {
             RestoreState(current);
-            termAtt.SetTermBuffer(synonym);
-            typeAtt.SetType(SYNONYM_TOKEN_TYPE);
+            termAtt.SetEmpty().Append(synonym);
+            typeAtt.Type = SYNONYM_TOKEN_TYPE;
             // An increment of 0 puts the synonym at the same position as the e-mail token, so the
             // positions of later tokens do not shift.
-            posIncrAtt.SetPositionIncrement(0);
+            posIncrAtt.PositionIncrement = 0;
             return true;
         }
 
-        public new void Reset()
+        public override void Reset()
         {
             base.Reset();
             stack = null;

@@ -1,5 +1,4 @@
 using System;
-using Spring.Context;
 using Spring.Objects.Factory;
 
 namespace Renridor.ServiceDesk.Infrastructure.DependencyInjection

@@ -2,7 +2,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DependencyInjection
 {
     /// <summary>
     /// Default is an alias of Transient (both 0). The others are Request 1, Application 2,
-    /// Singleton 3 and HelpDeskInstance 4.
+    /// Singleton 3, HelpDeskInstance 4 and Thread 5.
     /// </summary>
     public enum ObjectScope
     {
@@ -11,6 +11,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DependencyInjection
         Request,
         Application,
         Singleton,
-        HelpDeskInstance
+        HelpDeskInstance,
+        Thread
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Renridor.ServiceDesk.Infrastructure.Core.Json;
+using Newtonsoft.Json;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 
 namespace Renridor.ServiceDesk.Infrastructure.Localization

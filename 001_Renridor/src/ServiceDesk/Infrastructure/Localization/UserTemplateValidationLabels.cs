@@ -1,5 +1,4 @@
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Renridor.ServiceDesk.Infrastructure.Domain.EntityValidationExtensions;
 
 namespace Renridor.ServiceDesk.Infrastructure.Localization
 {

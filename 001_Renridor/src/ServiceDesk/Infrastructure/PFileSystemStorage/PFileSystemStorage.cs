@@ -70,7 +70,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                     DocumentFileName DocumentFileNameStatusComleated = documentFileName.Clone(); ;
                     DocumentFileNameStatusComleated.ChangeStatus(DocumentFileName.StatusCompleted);
                     File.Move(documentFileName.FileNameWithPath, DocumentFileNameStatusComleated.FileNameWithPath);
-                    Logger.Debug(this, "End POST: Created file={0}; documentID={0};  jsonData={1} ", DocumentFileNameStatusComleated.FileNameWithPath, DocumentFileNameStatusComleated.DocumentID, jsonData);
+                    Logger.Debug(this, "End POST: Created file={0}; documentID={1};  jsonData={2} ", DocumentFileNameStatusComleated.FileNameWithPath, DocumentFileNameStatusComleated.DocumentID, jsonData);
                     return jsonData;
                 }
                 Logger.Debug(this, "End POST:return false; jsonData={0} ", jsonData);
@@ -194,7 +194,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
 
                             return jsonData;
                         }
-                        Logger.Debug(this, "PUT: can not find last revision file in storage; return false; documentID={0};  Last revision={2}; ", documentID, documentLastRevisionFileName.RevisionIdExt.RevisionID);
+                        Logger.Debug(this, "PUT: can not find last revision file in storage; return false; documentID={0};  Last revision={1}; ", documentID, documentLastRevisionFileName.RevisionIdExt.RevisionID);
                         File.Delete(documentLockFileName.FileNameWithPath);
                         Logger.Debug(this, "PUT: Delete lock file: documentID={0}; ", documentID);
                         return null;
@@ -366,13 +366,9 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                             if (DocumentFileNameInList.Status == DocumentFileName.StatusWriting)
                             {
                                 DateTime date = Directory.GetCreationTime(DocumentFileNameInList.FileNameWithPath);
-                                // The span is the creation time minus now, so for any file created
-                                // in the past it is negative or zero.
-                                TimeSpan timeSpan = date - DateTime.Now;
-                                // TimeSpan.Seconds is only the seconds component (0..59, or 0..-59
-                                // when negative), not the total length; a file created 2 minutes 5
-                                // seconds ago gives -5 here.
-                                if (timeSpan.Seconds > storageConfiguration.TimeToDeleteWritingFile)
+                                // The file's age: now minus its creation time.
+                                TimeSpan timeSpan = DateTime.Now - date;
+                                if (timeSpan.TotalSeconds > storageConfiguration.TimeToDeleteWritingFile)
                                 {
                                     try
                                     {
@@ -388,10 +384,9 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                             if (DocumentFileNameInList.Status == DocumentFileName.StatusLock)
                             {                   
                                 DateTime date = Directory.GetCreationTime(DocumentFileNameInList.FileNameWithPath);
-                                // Same computation as for writing files: creation time minus now,
-                                // compared through the seconds component only.
-                                TimeSpan timeSpan = date - DateTime.Now;
-                                if (timeSpan.Seconds > storageConfiguration.TimeToDeleteLockFile)
+                                // Same computation as for writing files: the file's age in seconds.
+                                TimeSpan timeSpan = DateTime.Now - date;
+                                if (timeSpan.TotalSeconds > storageConfiguration.TimeToDeleteLockFile)
                                 {
                                     try
                                     {
@@ -488,9 +483,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
 
             foreach (string documentWriteFileNameWithPath in allDocumentWriteFileNames)
             {
-                // Paths are lower-cased before parsing, so any ids and statuses taken from the
-                // name come back in lower case.
-                DocumentFileName tmpDocumentFileNameFromFile = new DocumentFileName(new DocumentFileInfo(documentWriteFileNameWithPath.ToLowerInvariant()));
+                DocumentFileName tmpDocumentFileNameFromFile = new DocumentFileName(new DocumentFileInfo(documentWriteFileNameWithPath));
                 allDocumentFileNameInStorage.Add(tmpDocumentFileNameFromFile);
             }
             return allDocumentFileNameInStorage;
@@ -572,7 +565,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             }
 
             Logger.Debug(this, "End CompactingDeletedDocuments. In this function we total deleted file is = {0}; file with status deleetd = {1}; file with status completed = {2}", 
-                intCountCompactedFile + allDocumentFileNameWithDeletedStatus.Count, intCountCompactedFile, allDocumentFileNameWithDeletedStatus.Count);
+                intCountCompactedFile + allDocumentFileNameWithDeletedStatus.Count, allDocumentFileNameWithDeletedStatus.Count, intCountCompactedFile);
         }
 
         /// <summary>
@@ -601,7 +594,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             Dictionary<string, DocumentNode> allDocumentFileNameInStorage = new Dictionary<string, DocumentNode>();
             foreach (string documentWriteFileNameWithPath in allDocumentWriteFileNames)
             {
-                DocumentFileName tmpDocumentFileNameFromFile = DocumentFileName.ConvertFileNameAndPathToDocumentFileName(documentWriteFileNameWithPath.ToLowerInvariant());
+                DocumentFileName tmpDocumentFileNameFromFile = DocumentFileName.ConvertFileNameAndPathToDocumentFileName(documentWriteFileNameWithPath);
                 DocumentNode tmpDocumentNode;
                 if (!allDocumentFileNameInStorage.TryGetValue(tmpDocumentFileNameFromFile.DocumentID, out tmpDocumentNode))
                 {
@@ -680,7 +673,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             List<DocumentFileName> allDocumentFileNameInStorage = new List<DocumentFileName>();
             foreach (string documentWriteFileNameWithPath in allDocumentWriteFileNames)
             {
-                DocumentFileName tmpDocumentFileNameFromFile = DocumentFileName.ConvertFileNameAndPathToDocumentFileName(documentWriteFileNameWithPath.ToLowerInvariant());
+                DocumentFileName tmpDocumentFileNameFromFile = DocumentFileName.ConvertFileNameAndPathToDocumentFileName(documentWriteFileNameWithPath);
                 allDocumentFileNameInStorage.Add(tmpDocumentFileNameFromFile);
             }
             return allDocumentFileNameInStorage;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Web;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
-using Renridor.ServiceDesk.Infrastructure.Security;
 
 
 namespace Renridor.ServiceDesk.Infrastructure.Web
