@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using NHibernate.Criterion;
 using Renridor.ServiceDesk.HelpDesk.Search;
 using Renridor.ServiceDesk.Infrastructure.Core;
@@ -128,15 +128,15 @@ namespace Renridor.ServiceDesk.HelpDesk {
 				// The analyzer splits on whitespace and '@', so an address matches by its parts,
 				// and AND requires every part.
 				Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				MultiFieldQueryParser parser = new MultiFieldQueryParser(new[] { "Data.Email" }, analyzer);
-				parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+				MultiFieldQueryParser parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "Data.Email" }, analyzer);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(parser.Parse(ProcessLuceneQuerySyntax(email))));
 			}
 			string queryString = parameters.Get("textsearch");
 			if (!string.IsNullOrEmpty(queryString)) {
 				Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				MultiFieldQueryParser parser = new MultiFieldQueryParser(new[] { "ID", "Name", "Data.Name", "Data.Division", "Data.WebSiteUrl", "Data.MainPhone", "Data.OtherPhone", "Data.Fax", "Data.Email", "Data.Street", "Data.City", "Data.StateProvince", "Data.PostalCode", "Data.Note" }, analyzer);
-				parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+				MultiFieldQueryParser parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Data.Name", "Data.Division", "Data.WebSiteUrl", "Data.MainPhone", "Data.OtherPhone", "Data.Fax", "Data.Email", "Data.Street", "Data.City", "Data.StateProvince", "Data.PostalCode", "Data.Note" }, analyzer);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(parser.Parse(ProcessLuceneQuerySyntax(queryString))));
 			}
 			// Newest-modified first; maxresults therefore keeps the most recently changed units.
@@ -153,7 +153,7 @@ namespace Renridor.ServiceDesk.HelpDesk {
 
 		public virtual IList GetAll(NameValueCollection parameters) {
 			var query = CriteriaQuery.For<BusinessUnit>();
-			var businessUnitType = BusinessUnitTypeLabels.GetByName(parameters.Get((BusinessUnitRequestParameters.BusinessUnitType.ToString())));
+			var businessUnitType = BusinessUnitTypeLabels.GetByName(parameters.Get(("BusinessUnitType")));
 			if (businessUnitType.HasValue) {
 				query.AddAnd(Restrictions.Eq("BusinessUnitType", businessUnitType.Value));
 			}

@@ -1,7 +1,6 @@
-using System;
+using System;using System.Collections.Generic;
 using System.Collections;
 
-using Iesi.Collections.Generic;
 
 using NHibernate.Search.Attributes;
 
@@ -12,7 +11,6 @@ using Renridor.ServiceDesk.Infrastructure.Environment;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Renridor.ServiceDesk.HelpDesk.Teams;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {
@@ -240,10 +238,10 @@ namespace Renridor.ServiceDesk.HelpDesk
         #endregion
 
         private BusinessUnit _parentBusinessUnit;
-        private ISet<User> _members = new HashedSet<User>();
-        private ISet<Role> _roles = new HashedSet<Role>();
+        private ISet<User> _members = new HashSet<User>();
+        private ISet<Role> _roles = new HashSet<Role>();
 
-        private ISet<Category> _categories = new HashedSet<Category>();
+        private ISet<Category> _categories = new HashSet<Category>();
 
         /// <summary>
         /// Built anew on each read. Passes when there is no parent or the parent has the same

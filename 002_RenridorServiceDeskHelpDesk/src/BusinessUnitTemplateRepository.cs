@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
@@ -179,11 +179,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // The e-mail search uses its own analyzer and the AND operator, so every term of
                 // the value must appear in the Email field.
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[]{ "Email" },
                     analyzer);
 
-                queryParser.SetDefaultOperator( QueryParser.AND_OPERATOR );
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 // The raw input is passed through ProcessLuceneQuerySyntax before parsing, so
                 // parser syntax in user text is handled first.
                 Lucene.Net.Search.Query queryLuc = queryParser.Parse( ProcessLuceneQuerySyntax( email ) );
@@ -196,7 +196,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
                 // Each term must match in at least one of these fields; with AND as default,
                 // "london fax" needs both terms somewhere in the template.
-                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[]{
                         "ID",
                         "Name",
@@ -215,7 +215,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     },
                     analyzer);
 
-                queryParser.SetDefaultOperator( QueryParser.AND_OPERATOR );
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Lucene.Net.Search.Query queryLuc = queryParser.Parse( ProcessLuceneQuerySyntax( textSearch ) );
                 query.Criteria.Add( new LuceneQueryExpression( queryLuc ) );
             }

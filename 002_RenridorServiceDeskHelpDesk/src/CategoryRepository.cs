@@ -7,7 +7,7 @@ namespace Renridor.ServiceDesk.HelpDesk
     using Renridor.ServiceDesk.Infrastructure.DataAccess;
     using Renridor.ServiceDesk.Infrastructure.Domain;
     using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
-    using Lucene.Net.QueryParsers;
+    using Lucene.Net.QueryParsers.Classic;
     using NHibernate.Search;
     using NHibernate.Criterion;
 
@@ -61,7 +61,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (tag != null && tag.Trim() != string.Empty)
             {
                 var context = IoC.Container.Resolve<IdentityContext>();
-                AddTagToQuery(query, context.AuthenticatedUser.ID, (int)DomainEntityType.Category, tag);
+                AddTagToQuery(query, context.AuthenticatedUser.ID, (int)EntityType.Category, tag);
             }
 
             var textSearch = parameters.Get("textsearch");
@@ -71,8 +71,8 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // Search terms are matched against both ID and Name. With AND as the default
                 // operator, every term must match; for example, "printer 42" matches only entries
                 // that hold both terms.
-                var parser = new MultiFieldQueryParser(new string[] { "ID", "Name" }, analyzer);
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name" }, analyzer);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textSearch));
                 query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }

@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using Renridor.ServiceDesk.HelpDesk.Search;
@@ -84,7 +84,7 @@ namespace Renridor.ServiceDesk.HelpDesk
       {
         // Tag lookup is per authenticated user and needs a signed-in identity.
         IdentityContext identityContext = IoC.Container.Resolve<IdentityContext>();
-        AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)EntityIndex.ClosureClassifcation, tag);
+        AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)EntityType.ClosureClassification, tag);
       }
 
       // full-text reserch
@@ -94,9 +94,9 @@ namespace Renridor.ServiceDesk.HelpDesk
         // create analyzer and query parser
         Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
         // Free text is searched only in ID and Name.
-        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(new string[] { "ID", "Name" }, analyzer);
+        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name" }, analyzer);
         // With AND as the default, every term must appear.
-        queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+        queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
         // parse query
         Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(queryString));

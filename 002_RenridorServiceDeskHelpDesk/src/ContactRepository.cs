@@ -267,8 +267,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!String.IsNullOrEmpty(email))
             {
                 Lucene.Net.Analysis.Analyzer analyzer = new Renridor.ServiceDesk.Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                Lucene.Net.QueryParsers.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.MultiFieldQueryParser(new[] { "Data.Email" }, analyzer);
-                queryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "Data.Email" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(email));
                 query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
             }
@@ -277,7 +277,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!String.IsNullOrEmpty(textSearch))
             {
                 Lucene.Net.Analysis.Analyzer analyzer = new Renridor.ServiceDesk.Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                Lucene.Net.QueryParsers.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.MultiFieldQueryParser(
+                Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[] { 
                                 "ID",
                                 "Username",
@@ -299,7 +299,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                                 "Data.TelephoneFax",
                                 "Data.Title"}
                 , analyzer);
-                queryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
                 query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
             }

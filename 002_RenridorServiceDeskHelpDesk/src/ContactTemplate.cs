@@ -5,7 +5,6 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Component = Renridor.ServiceDesk.Infrastructure.DependencyInjection.ComponentAttribute;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {
@@ -109,7 +108,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             // Resolved from the container at check time because the constructors take no
             // repository.
             ContactTemplateRepository templateRepository = IoC.Container.Resolve<ContactTemplateRepository>();
-            IList<UserTemplateBase> templates = templateRepository.GetAll();
+            IList<UserTemplateBase> templates = new List<UserTemplateBase>(templateRepository.GetAll());
 
             // With more than one stored contact template, deletion is allowed; with exactly one,
             // it is refused only if that one is this template and is marked deleted.

@@ -8,7 +8,7 @@ using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
-using QueryParsers = Lucene.Net.QueryParsers;
+using QueryParsers = Lucene.Net.QueryParsers.Classic;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {
@@ -47,7 +47,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 			{
 				var identityContext = IoC.Container.Resolve<IdentityContext>();
 				// Tags are matched per authenticated user and under the incident entity type.
-				AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (int)TypeOfEntityUsingTag.Incident, tagsSelected);
+				AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (int)EntityType.Incident, tagsSelected);
 			}
 
 			var contactTemplateRepo = IoC.Container.Resolve<ContactTemplateRepository>();
@@ -64,9 +64,9 @@ namespace Renridor.ServiceDesk.HelpDesk
 			if (!string.IsNullOrEmpty(email))
 			{
 				var analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				var parser = new QueryParsers.MultiFieldQueryParser(new[] { "Data.Email" }, analyzer);
+				var parser = new QueryParsers.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "Data.Email" }, analyzer);
 				// AND as the default operator means every word of the input must match.
-				parser.SetDefaultOperator(QueryParsers.QueryParser.AND_OPERATOR);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(email));
 				query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
 			}
@@ -74,7 +74,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 			if (!string.IsNullOrEmpty(textSearch))
 			{
 				var analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				var parser = new QueryParsers.MultiFieldQueryParser(new[] { "ID", "Name", "Username",
+				var parser = new QueryParsers.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Username",
 				                                                            "Data.FirstName", "Data.LastName", "Data.Description", 
 				                                                            "Data.TelephoneNumber", "Data.Office", "Data.Email", 
 				                                                            "Data.WebPage", "Data.Street", "Data.PoBox", "Data.City", 
@@ -82,7 +82,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 				                                                            "Data.TelephoneHome", "Data.TelephonePage", 
 				                                                            "Data.TelephoneMobile", "Data.TelephoneFax", 
 				                                                            "Data.Title", "Data.Note" }, analyzer);
-				parser.SetDefaultOperator(QueryParsers.QueryParser.AND_OPERATOR);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textSearch));
 				query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
 			}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Resources;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 
 namespace Renridor.ServiceDesk.HelpDesk

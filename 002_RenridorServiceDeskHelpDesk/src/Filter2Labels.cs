@@ -1,5 +1,4 @@
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
-using Renridor.ServiceDesk.Infrastructure.ApplicationStructure;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 

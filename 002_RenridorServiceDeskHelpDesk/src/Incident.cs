@@ -303,7 +303,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             var conversationHistory = IncidentConversationHistory.CreateFrom(this);
             if (conversationHistory != null)
             {
-                Data.Conversation = Json.JsonConvert.SerializeObject(conversationHistory);
+                Data.Conversation = Newtonsoft.Json.JsonConvert.SerializeObject(conversationHistory);
             }
             newHistoryEntry.Data.Conversation = Data.Conversation;
         }
@@ -458,7 +458,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 bool result = false;
 
                 var accounts = repository.GetAccountByMember(Data.Contact.ID);
-                foreach (var account in accounts)
+                foreach (BusinessUnit account in accounts)
                 {
                     if (account.BusinessUnitType == BusinessUnitType.Account && account.ID == Data.Account.ID)
                     {
@@ -485,7 +485,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 bool result = false;
 
                 var accounts = repository.GetByMember(Data.User.ID);
-                foreach (var account in accounts)
+                foreach (BusinessUnit account in accounts)
                 {
                     if (account.BusinessUnitType == BusinessUnitType.Team && account.ID == Data.Team.ID)
                     {

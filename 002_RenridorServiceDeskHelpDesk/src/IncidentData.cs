@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.Core;
@@ -24,8 +23,8 @@ namespace Renridor.ServiceDesk.HelpDesk
 	    private IncidentUrgency _urgency = IncidentUrgency.Low;
 	    private IncidentImpact _impact = IncidentImpact.Low;
         private Priority _priority = Priority.Planning;
-        private Iesi.Collections.Generic.ISet<Attachment> _attachments = new HashedSet<Attachment>();
-        private Iesi.Collections.Generic.ISet<Category> _categories = new HashedSet<Category>();
+        private ISet<Attachment> _attachments = new HashSet<Attachment>();
+        private ISet<Category> _categories = new HashSet<Category>();
 
 		public IncidentData()
 		{
@@ -129,7 +128,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             set { _note = value == null ? null : value.Trim(); }
         }
 
-        public virtual Iesi.Collections.Generic.ISet<Attachment> Attachments
+        public virtual ISet<Attachment> Attachments
 		{
             get { return _attachments; }
             protected set { _attachments = value; }
@@ -165,7 +164,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
         }
 
-        public virtual Iesi.Collections.Generic.ISet<Category> Categories
+        public virtual ISet<Category> Categories
         {
             get { return _categories; }
             set { _categories = value; }
@@ -350,7 +349,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         {
             json = System.Text.RegularExpressions.Regex.Replace(json, "<script.*?>.*?<\\/script>", string.Empty,
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            return Json.JsonConvert.DeserializeObject<IncidentConversationHistory>(json);
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<IncidentConversationHistory>(json);
         }
     }
 }

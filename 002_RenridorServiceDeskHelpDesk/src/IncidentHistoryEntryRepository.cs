@@ -9,7 +9,7 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.HelpDesk.Search;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using NHibernate.Criterion;
 
 #endregion Usings
@@ -308,10 +308,10 @@ namespace Renridor.ServiceDesk.HelpDesk
                 if ( !string.IsNullOrEmpty( textSearch ) )
                 {
                     Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                    var parser = new MultiFieldQueryParser(new[] { "ID", "Data.Title", "Data.Conversation", "Data.Note" }, analyzer);
+                    var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Conversation", "Data.Note" }, analyzer);
                     // AND operator: "printer offline" matches only entries containing both terms,
                     // each in any of the four fields.
-                    parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                    parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                     // The text first passes through ProcessLuceneQuerySyntax; Parse throws
                     // ParseException on input it cannot parse.
                     var query = parser.Parse( this.ProcessLuceneQuerySyntax( textSearch ) );

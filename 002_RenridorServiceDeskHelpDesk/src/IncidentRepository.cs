@@ -3,16 +3,14 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
-using Iesi.Collections.Generic;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
 using Renridor.ServiceDesk.HelpDesk.Search;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
-using Renridor.ServiceDesk.Infrastructure.DataAccess.Operators;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
@@ -165,7 +163,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             // authenticated user fails here.
             if(tag != null && tag.Trim() != string.Empty)
             {
-                AddTagToQuery(query, _identityContext.AuthenticatedUser.ID, (long)TagScope.Incident, tag);
+                AddTagToQuery(query, _identityContext.AuthenticatedUser.ID, (long)EntityType.Incident, tag);
             }
             AddArrayParameterToQuery(query, parameters, IncidentsQueryVariables.Status.ToString(), "Data.Status");
             AddArrayParameterToQuery(query, parameters, IncidentsQueryVariables.Priority.ToString(), "Data.Priority");
@@ -261,11 +259,11 @@ namespace Renridor.ServiceDesk.HelpDesk
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
 
-                var queryParser = new MultiFieldQueryParser(new[] { "ID", "Data.Title", "Data.Conversation", "Data.Note" }, analyzer);
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Conversation", "Data.Note" }, analyzer);
                 // AND as the default operator means every whitespace-separated term must match in
                 // at least one of the four fields, so "printer jam" needs both words rather than
                 // either.
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 
                 // The raw text goes through ProcessLuceneQuerySyntax before parsing; a string
                 // Lucene cannot parse throws here and is not caught, unlike the date parameters

@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using Renridor.ServiceDesk.HelpDesk.Search;
@@ -77,7 +77,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         // Tags are looked up per authenticated user, so this needs a signed-in identity in the
         // container.
         IdentityContext identityContext = IoC.Container.Resolve<IdentityContext>();
-        AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)EntityIndex.IncidentTemplate, tag);
+        AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)EntityType.IncidentTemplate, tag);
       }
 
       //filter by status from list of ids
@@ -104,9 +104,9 @@ namespace Renridor.ServiceDesk.HelpDesk
         // create analyzer and query parser
         Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
         // Free text is matched against ID, Name, Title, Description and Resolution.
-        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(new string[] { "ID", "Name", "Data.Title", "Data.Description", "Data.Resolution" }, analyzer);
+        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name", "Data.Title", "Data.Description", "Data.Resolution" }, analyzer);
         // With AND as the default, every term must match: "printer jam" needs both words.
-        queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+        queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
         // parse query
         Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(queryString));

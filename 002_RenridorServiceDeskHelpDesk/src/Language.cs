@@ -7,12 +7,9 @@ namespace Renridor.ServiceDesk.HelpDesk
     using Renridor.ServiceDesk.Infrastructure.Core;
     using Renridor.ServiceDesk.Infrastructure.DataAccess;
     using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
-    using Renridor.ServiceDesk.Infrastructure.Diagnostics;
     using Renridor.ServiceDesk.Infrastructure.Domain;
     using Renridor.ServiceDesk.Infrastructure.Environment;
     using Renridor.ServiceDesk.Infrastructure.Localization;
-    using Renridor.ServiceDesk.Infrastructure.Security;
-    using Renridor.ServiceDesk.Infrastructure.Caching;
     using System.Collections.Generic;
     using NHibernate.Search.Attributes;
 
@@ -54,7 +51,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             ExecutionPolicy.AssertNotRunningInProductionEnvironment();
         }
 
-        [Field(Index.UN_TOKENIZED)]
+        [Field(Index.UnTokenized)]
         [DocumentId]
         public override long ID
         {
@@ -62,7 +59,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             protected set { base.ID = value; }
         }
 
-        [Field(Index.TOKENIZED)]
+        [Field(Index.Tokenized)]
         public virtual string Name { get; set; }
 
         public virtual LanguageType LanguageType

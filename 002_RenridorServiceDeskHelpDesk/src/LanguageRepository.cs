@@ -74,8 +74,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!String.IsNullOrEmpty(textSearch))
             {
                 Lucene.Net.Analysis.Analyzer analyzer = new Renridor.ServiceDesk.Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                Lucene.Net.QueryParsers.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.MultiFieldQueryParser(new[] { "ID", "Name" }, analyzer);
-                queryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser queryParser = new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
                 query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
             }

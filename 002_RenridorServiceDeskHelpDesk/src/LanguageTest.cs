@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Iesi.Collections.Generic;
 using NUnit.Framework;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 
@@ -34,8 +33,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
             // Compared as strings, so two labels sharing a GUID count as duplicates whatever their
             // default text.
-            Iesi.Collections.Generic.ISet<string> isetstrLabelGuids = new HashedSet<string>();
-            Iesi.Collections.Generic.ISet<string> isetstrLabelsWithDuplicateGuids = new HashedSet<string>();
+            ISet<string> isetstrLabelGuids = new HashSet<string>();
+            ISet<string> isetstrLabelsWithDuplicateGuids = new HashSet<string>();
             foreach (UniqueLabel label in labels)
             {
                 if (isetstrLabelGuids.Contains(label.Guid.ToString()))

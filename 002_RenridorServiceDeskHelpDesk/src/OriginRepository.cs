@@ -106,17 +106,17 @@ namespace Renridor.ServiceDesk.HelpDesk
 			if (!string.IsNullOrEmpty(textsearch))
 			{
 				WhitespaceAndAtSymbolAnalyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				Lucene.Net.QueryParsers.MultiFieldQueryParser multiFieldQueryParser
-					= new Lucene.Net.QueryParsers.MultiFieldQueryParser
+				Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser multiFieldQueryParser
+					= new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser
 						  (
-							  new[]
+							  Lucene.Net.Util.LuceneVersion.LUCENE_48, new[]
 									{
 										"ID",
 										"Name",
 									}, analyzer);
 				// With AND as the default, every term must match, so "printer office" finds only
 				// origins matching both words.
-				multiFieldQueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.MultiFieldQueryParser.AND_OPERATOR);
+				multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				Lucene.Net.Search.Query search = multiFieldQueryParser.
 					Parse(ProcessLuceneQuerySyntax(textsearch));
 				fullTextQuery.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(search));

@@ -10,6 +10,7 @@ namespace Renridor.ServiceDesk.HelpDesk
     using Renridor.ServiceDesk.Infrastructure.Environment;
     using Renridor.ServiceDesk.Infrastructure.Net;
     using Renridor.ServiceDesk.Infrastructure.Domain;
+    using Renridor.ServiceDesk.Infrastructure.Localization;
     using Renridor.ServiceDesk.Infrastructure.Web;
     using System.Collections.Specialized;
     using log4net;
@@ -43,14 +44,14 @@ namespace Renridor.ServiceDesk.HelpDesk
         }
 
         [DocumentId]
-        [Field(Index.UN_TOKENIZED)]
+        [Field(Index.UnTokenized)]
         public override long ID
         {
             get { return base.ID; }
             protected set { base.ID = value; }
         }
 
-        [Field(Index.TOKENIZED)]
+        [Field(Index.Tokenized)]
         public virtual String Name
         {
             get { return _name; }
@@ -262,7 +263,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             Authorization.AuthorizationService authService = IoC.Container.Resolve<Authorization.AuthorizationService>();
 
             // Authorization is checked as a GET on the given URI, relative to the application URL.
-            if (!authService.IsAuthorized(uri, urlProvider.GetApplicationUrl(), HttpMethod.GET)) {
+            if (!authService.IsAuthorized(uri, urlProvider.GetApplicationUrl(), HttpMethod.Get)) {
                 return false;
             }
 
@@ -331,9 +332,9 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // Terms are split on whitespace and the at sign. With the AND operator, every term
                 // must match in either the ID or the Name field.
                 Lucene.Net.Analysis.Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                Lucene.Net.QueryParsers.MultiFieldQueryParser multiFieldQueryParser =
-                    new Lucene.Net.QueryParsers.MultiFieldQueryParser(new string[] { "ID", "Name" }, analyzer);
-                multiFieldQueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser multiFieldQueryParser =
+                    new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name" }, analyzer);
+                multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 // Lucene query syntax in the search text is honoured. Text that cannot be parsed
                 // throws from Parse.
                 Lucene.Net.Search.Query luceneQuery = multiFieldQueryParser.Parse(textsearch);
@@ -402,7 +403,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
         public virtual DateTime ModifiedOn { get; set; }
 
         [DocumentId]
-        [Field(Index.UN_TOKENIZED)]
+        [Field(Index.UnTokenized)]
         public override long ID
         {
             get { return base.ID; }
@@ -411,7 +412,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
 
         public bool Deleted { get; set; }
 
-        [Field(Index.TOKENIZED)]
+        [Field(Index.Tokenized)]
         public virtual string Name
         {
             get { return _name; }

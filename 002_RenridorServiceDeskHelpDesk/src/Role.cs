@@ -1,7 +1,6 @@
-using System;
+using System;using System.Collections.Generic;
 using System.Collections;
 using System.Text.RegularExpressions;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
@@ -25,12 +24,12 @@ namespace Renridor.ServiceDesk.HelpDesk
         /// The sets start empty and not null, so the add and clear methods work before any data is
         /// loaded.
         /// </summary>
-        private ISet<Permission> _permissions = new HashedSet<Permission>();
-        private ISet<BusinessUnit> _businessUnits = new HashedSet<BusinessUnit>();
-        private ISet<IncidentTemplate> _incidentTemplates = new HashedSet<IncidentTemplate>();
-        private ISet<WorkOrderTemplate> _workOrderTemplates = new HashedSet<WorkOrderTemplate>();
-        private ISet<UserTemplate> _userTemplates = new HashedSet<UserTemplate>();
-        private ISet<BusinessUnitTemplate> _businessUnitTemplates = new HashedSet<BusinessUnitTemplate>();
+        private ISet<Permission> _permissions = new HashSet<Permission>();
+        private ISet<BusinessUnit> _businessUnits = new HashSet<BusinessUnit>();
+        private ISet<IncidentTemplate> _incidentTemplates = new HashSet<IncidentTemplate>();
+        private ISet<WorkOrderTemplate> _workOrderTemplates = new HashSet<WorkOrderTemplate>();
+        private ISet<UserTemplate> _userTemplates = new HashSet<UserTemplate>();
+        private ISet<BusinessUnitTemplate> _businessUnitTemplates = new HashSet<BusinessUnitTemplate>();
 
         private string _name;
         private string _description;

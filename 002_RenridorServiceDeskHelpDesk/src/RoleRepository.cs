@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using NHibernate.Criterion;
 using NHibernate.Search;
 using Renridor.ServiceDesk.HelpDesk.Search;
@@ -95,8 +95,8 @@ namespace Renridor.ServiceDesk.HelpDesk
 				Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
 				// The search text is matched against ID, Name and Description, and every term has
 				// to match because AND is the default operator.
-				var parser = new MultiFieldQueryParser(new[] { "ID", "Name", "Description" }, analyzer);
-				parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+				var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Description" }, analyzer);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				var xquery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
 				query.Criteria.Add(new LuceneQueryExpression(xquery));
 			}

@@ -1,5 +1,4 @@
 using System;
-using Renridor.ServiceDesk.Infrastructure.DataAccess.Mapping;
 using System.Data.SqlClient;
 
 namespace Renridor.ServiceDesk.HelpDesk

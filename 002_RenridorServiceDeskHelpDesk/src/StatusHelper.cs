@@ -15,7 +15,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 case Status.New:
                     return true;
 
-                case Status.InProgress:
+                case Status.Inprogress:
                     return true;
 
                 case Status.Waiting:

@@ -23,7 +23,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 case Status.New:
                     return New;
                     
-                case Status.InProgress:
+                case Status.Inprogress:
                     return InProgress;
 
                 case Status.Waiting:

@@ -186,10 +186,10 @@ namespace Renridor.ServiceDesk.HelpDesk
         {
             // The first licence decides the answer: an inactive first licence returns false and a
             // trial returns true, so later licences are never looked at.
-            foreach (var license in IoC.Container.Resolve<LicenseRepository>().GetAllOrDefault())
+            foreach (License license in IoC.Container.Resolve<LicenseRepository>().GetAllOrDefault())
             {
                 //validate license first
-                if (license.Validate() != LicenseState.Active)
+                if (license.Validate() != LicenseValidationResult.LicenseOK)
                 {
                     return false;
                 }
@@ -476,7 +476,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 //check if there are deleted users with same name
                 var nameValues = new NameValueCollection();
                 nameValues["UserName"] = _username;
-                foreach (var user in _userRepository.FindDeletedUsers(nameValues))
+                foreach (User user in _userRepository.FindDeletedUsers(nameValues))
                 {
                     // FindDeletedUsers may return near matches, so only an exact, case-sensitive
                     // name match rejects the username.

@@ -1,9 +1,7 @@
-using System;
-using Iesi.Collections.Generic;
+using System;using System.Collections.Generic;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Renridor.ServiceDesk.Infrastructure.Exceptions;
 using Renridor.ServiceDesk.HelpDesk.Search;
 
 using NHibernate.Search.Attributes;
@@ -16,8 +14,8 @@ namespace Renridor.ServiceDesk.HelpDesk
     [Indexed]
     public class UserData
     {
-    	private ISet<BusinessUnit> _businessUnits = new HashedSet<BusinessUnit>();
-        private ISet<Category> _categories = new HashedSet<Category>();
+    	private ISet<BusinessUnit> _businessUnits = new HashSet<BusinessUnit>();
+        private ISet<Category> _categories = new HashSet<Category>();
         
         public virtual string Data { get; set; }
         

@@ -1,5 +1,6 @@
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
+using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 
 namespace Renridor.ServiceDesk.HelpDesk {
 	public class UserNotificationLabels : LanguageLabelsContainer {
@@ -14,9 +15,9 @@ namespace Renridor.ServiceDesk.HelpDesk {
 			switch (userToNotify) {
 				case UserToNotify.Contact:
 					return Contact;
-				case UserToNotify.CurrentUser:
+				case UserToNotify.CurrentAssignee:
 					return CurrentUser;
-				case UserToNotify.OldUser:
+				case UserToNotify.OldAssignee:
 					return OldUser;
 				case UserToNotify.AllBusinessUnitMembers:
 					return AllBusinessUnitMembers;

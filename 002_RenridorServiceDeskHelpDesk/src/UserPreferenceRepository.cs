@@ -6,7 +6,6 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.HelpDesk.Authorization;
-using Iesi.Collections.Generic;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {

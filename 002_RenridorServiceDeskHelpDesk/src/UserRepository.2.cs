@@ -6,14 +6,13 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.HelpDesk.Authorization;
 using System.Collections.Specialized;
 using Renridor.ServiceDesk.Infrastructure.Core;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Analysis;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
 using System.Globalization;
 using Renridor.ServiceDesk.HelpDesk.Search;
-using Iesi.Collections.Generic;
 namespace Renridor.ServiceDesk.HelpDesk
 {
     /// <summary>
@@ -379,11 +378,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                 Analyzer emailSearchAnalizer = new WhitespaceAndAtSymbolAnalyzer();
                 MultiFieldQueryParser parser;
 
-                parser = new MultiFieldQueryParser(
+                parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[] { "Data.Email" }, emailSearchAnalizer);
                 // AND as the default means every term must match; the address must contain all
                 // parts.
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query emailLuceneQuery = parser.Parse(ProcessLuceneQuerySyntax(emailsearch));
                 query.Criteria.Add(new LuceneQueryExpression(emailLuceneQuery));
             }
@@ -399,7 +398,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
                 // A single text search matches across all these fields, and with the AND operator
                 // each word must appear in at least one of them.
-                parser = new MultiFieldQueryParser(new[] { 
+                parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { 
                     "ID", 
                     "Username",
                     "Data.FirstName", 
@@ -422,7 +421,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     "Data.Note"
                 }, searchAnalizer);
 
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
                 query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }

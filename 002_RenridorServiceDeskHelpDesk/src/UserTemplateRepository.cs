@@ -6,19 +6,14 @@ using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Renridor.ServiceDesk.Infrastructure.Exceptions;
-using Renridor.ServiceDesk.Infrastructure.Extensions;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Renridor.ServiceDesk.Infrastructure.Models;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
 using NHibernate.Search.Attributes;
-using NHibernate.Search.Bridge;
-using Renridor.ServiceDesk.Infrastructure.Utils;
 using Renridor.ServiceDesk.HelpDesk.Search;
 
 
@@ -96,8 +91,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             {
                 var analyzer = new WhitespaceAndAtSymbolAnalyzer();
                
-                var queryParser = new MultiFieldQueryParser(new[] {"Data.Email"}, analyzer);
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] {"Data.Email"}, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query query = queryParser.Parse(ProcessLuceneQuerySyntax(luceneEmailQuery)); 
                 
                 luceneQuery.Criteria.Add(
@@ -112,11 +107,11 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!string.IsNullOrEmpty(luceneQueryText))
             {
                 var analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                var queryParser = new MultiFieldQueryParser(new[] {"ID", "Name", "Username", "Data.FirstName", "Data.LastName", 
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] {"ID", "Name", "Username", "Data.FirstName", "Data.LastName", 
                 "Data.Description", "Data.TelephoneNumber", "Data.Office", "Data.Email", "Data.WebPage", "Data.Street", "Data.PoBox", "Data.City",
                 "Data.StateProvince", "Data.ZipPostalCode", "Data.TelephoneHome", "Data.TelephonePage", "Data.TelephoneMobile", "Data.TelephoneFax", "Data.Title",
                 "Data.Note"}, analyzer);
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query query = queryParser.Parse(ProcessLuceneQuerySyntax(luceneQueryText)); // Construct query
 
                 luceneQuery.Criteria.Add(

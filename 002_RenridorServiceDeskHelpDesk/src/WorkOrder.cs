@@ -7,7 +7,6 @@ using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 using NHibernate.Search.Attributes;
-using Renridor.ServiceDesk.Infrastructure.Utils;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {
@@ -426,7 +425,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                                                        {
                                                            if (Data.User != null && Data.Team != null)
                                                            {
-                                                               if (!Data.User.IsUserInTeams(Data.Team.ID))
+                                                               if (!Data.User.IsUserInTeams(new[] { Data.Team.ID }))
                                                                {
                                                                    return
                                                                        new ConstraintViolation(

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Renridor.ServiceDesk.HelpDesk.Rules.Actions;
 using Renridor.ServiceDesk.HelpDesk;
 
 namespace Renridor.ServiceDesk.HelpDesk
@@ -34,8 +32,8 @@ namespace Renridor.ServiceDesk.HelpDesk
         private readonly IDateTimeProvider _dateTimeProvider = IoC.Container.Resolve<IDateTimeProvider>();
         private readonly IdentityContext _identityContext = IoC.Container.Resolve<IdentityContext>();
 
-        private ISet<Attachment> _attachments = new HashedSet<Attachment>();
-        private ISet<Category> _categories = new HashedSet<Category>();
+        private ISet<Attachment> _attachments = new HashSet<Attachment>();
+        private ISet<Category> _categories = new HashSet<Category>();
 
         public WorkOrderData()
         {

@@ -7,7 +7,7 @@ using System.Linq;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
@@ -246,7 +246,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!String.IsNullOrEmpty(textSearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser parser = new MultiFieldQueryParser(
+                MultiFieldQueryParser parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[] {
                         "ID",
                         "Data.Title",
@@ -256,7 +256,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     analyzer);
                 // AND makes every term required; with the parser default of OR, adding words would
                 // widen the result instead of narrowing it.
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 // The raw text is rewritten by ProcessLuceneQuerySyntax before parsing; a parse
                 // failure propagates to the caller.
                 Query q = parser.Parse(ProcessLuceneQuerySyntax(textSearch));

@@ -3,13 +3,12 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Globalization;
 
-using Iesi.Collections.Generic;
 
 using NHibernate.Criterion;
 using NHibernate.Search;
 
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using System.Collections.Generic;
 using Renridor.ServiceDesk.Infrastructure.Environment;
@@ -161,7 +160,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
             criteria.AddAnd(Restrictions.In("Data.Team", teamFilters.ToArray()));
             criteria.AddAnd(Restrictions.Eq("Deleted", false));
-            criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+            criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);
 
             return DataRepository.Find(criteria);
         }
@@ -172,7 +171,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
             criteria.AddAnd(Restrictions.Eq("Data.User", user));
             criteria.AddAnd(Restrictions.Eq("Deleted", false));
-            criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+            criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);
 
             return DataRepository.Find(criteria);
         }
@@ -183,7 +182,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
             criteria.AddAnd(Restrictions.Eq("Data.Contact", user));
             criteria.AddAnd(Restrictions.Eq("Deleted", false));
-            criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+            criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);
             
             return DataRepository.Find(criteria);
         }
@@ -202,7 +201,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
                 criteria.AddAnd(searchCriterion);
                 criteria.AddAnd(Restrictions.Eq("Deleted", false));
-                criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+                criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);
 
                 return DataRepository.Find(criteria);
             }
@@ -224,7 +223,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
                 criteria.AddAnd(searchCriterion);
                 criteria.AddAnd(Restrictions.Eq("Deleted", false));
-                criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+                criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);
 
                 return DataRepository.Find(criteria);
             }
@@ -289,7 +288,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
 
             criteria.AddAnd(Restrictions.Eq("Deleted", false));    // added to ensure we don't pull Deleted incidents in search, while adding disjunction.
-            criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);                   // added to have most recent incidents first.
+            criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);                   // added to have most recent incidents first.
 
             return DataRepository.Find(criteria);
         }
@@ -326,7 +325,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 case WorkOrderStatusFilter.Inactive:
                     statusFilterCriterion = Restrictions.In("Data.Status", statusRepository.GetByStatusCategories(StatusCategory.Closed, StatusCategory.NotAccountable));
                     break;
-                case WorkOrderStatusFilter.AllReasons:
+                case WorkOrderStatusFilter.All:
                 default:
                     break;
             }
@@ -344,7 +343,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
 
             criteria.AddAnd(Restrictions.Eq("Deleted", false));    // added to ensure we don't pull Deleted incidents in search, while adding disjunction.
-            criteria.AddOrderBy("ModifiedOn", OrderDirection.Descending);                   // added to have most recent incidents first.
+            criteria.AddOrderBy("ModifiedOn", OrderDirection.Desc);                   // added to have most recent incidents first.
 
             return DataRepository.Find(criteria);
         }
@@ -546,8 +545,8 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // operator, every term must match somewhere in those fields. Query syntax is
                 // handled by ProcessLuceneQuerySyntax before parsing.
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(new string[] { "ID", "Data.Title", "Data.Description", "Data.Note" }, analyzer);
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Data.Title", "Data.Description", "Data.Note" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Lucene.Net.Search.Query lquery = queryParser.Parse(ProcessLuceneQuerySyntax(searchParameter));
 

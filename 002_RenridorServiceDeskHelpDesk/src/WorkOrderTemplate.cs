@@ -6,7 +6,6 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Renridor.ServiceDesk.Infrastructure.Utils;
 
 namespace Renridor.ServiceDesk.HelpDesk
 {

@@ -7,15 +7,13 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Environment;
-using Renridor.ServiceDesk.Infrastructure.Extensions;
 using Renridor.ServiceDesk.Infrastructure.Localization;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
 using NHibernate.Search.Attributes;
-using Renridor.ServiceDesk.Infrastructure.Utils;
 using Renridor.ServiceDesk.HelpDesk.Search;
 
 namespace Renridor.ServiceDesk.HelpDesk
@@ -69,7 +67,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (tag != null && tag.Trim() != string.Empty)
             {
                 IdentityContext identity = IoC.Container.Resolve<IdentityContext>();
-                AddTagToQuery(luceneQuery, identity.AuthenticatedUser.ID, (int)EntityType.WorkOrderTemplate, tag);
+                AddTagToQuery(luceneQuery, identity.AuthenticatedUser.ID, (int)EntityType.WorkorderTemplate, tag);
             }
             #endregion
 
@@ -140,8 +138,8 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // Searches ID, Name and title, and requires every term to match (AND operator). A
                 // query that fails to parse makes Parse throw.
                 var analyzer = new WhitespaceAndAtSymbolAnalyzer();  
-                var queryParser = new MultiFieldQueryParser(new[] { "ID", "Name", "Data.Title" }, analyzer);
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Data.Title" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query query = queryParser.Parse(ProcessLuceneQuerySyntax(luceneQueryText)); // Construct query
 
                 luceneQuery.Criteria.Add(

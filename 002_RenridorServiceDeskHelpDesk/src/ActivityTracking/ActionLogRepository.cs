@@ -31,7 +31,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ActivityTracking
             CriteriaQuery query = CriteriaQuery.For(typeof(ActionLog));
             NHibernate.Criterion.ICriterion userCriteria = NHibernate.Criterion.Restrictions.Eq("User", user);
             query.AddAnd(userCriteria);
-            query.AddOrderBy("CreatedOn", OrderDirection.Descending);
+            query.AddOrderBy("CreatedOn", OrderDirection.Desc);
             return DataRepository.Find(query);
         }
 
@@ -46,10 +46,10 @@ namespace Renridor.ServiceDesk.HelpDesk.ActivityTracking
             if (!string.IsNullOrEmpty(textSearch))
             {
                 Lucene.Net.Analysis.Analyzer analyzer = new Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                Lucene.Net.QueryParsers.MultiFieldQueryParser multiFieldQueryParser = 
-                    new Lucene.Net.QueryParsers.MultiFieldQueryParser(
+                Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser multiFieldQueryParser = 
+                    new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new[] { "ID", "Url", "IP", "ReferrerUrl", "HttpMethod", "RelativeUrl", "HttpStatus" }, analyzer);
-                multiFieldQueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Lucene.Net.Search.Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
                 query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(multiFieldQueryParserLucene));

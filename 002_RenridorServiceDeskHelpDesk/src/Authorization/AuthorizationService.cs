@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.ServiceModel.Web;
-using System.Security.Cryptography.Xml;
 
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 
-using Renridor.ServiceDesk.Infrastructure.DataAccess.Finder;
 using System.Net;
 using System.Text.RegularExpressions;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Iesi.Collections.Generic;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
@@ -30,7 +29,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
             _licenseCryptographicSignatureVerifier = licenseCryptographicSignatureVerifier;
             _licenseKeyFormatProvider = licenseKeyFormatProvider;
 
-            _namedUsers = new HashedSet<User>();
+            _namedUsers = new HashSet<User>();
             _licenseKey = string.Empty;
 
             var dateTimeProvider = IoC.Container.Resolve<IDateTimeProvider>();

@@ -4,15 +4,15 @@ using Renridor.ServiceDesk.Infrastructure.Domain;
 namespace Renridor.ServiceDesk.HelpDesk.Configuration
 {
   /// <summary>Represents the version number of the database.</summary>
-  public class DatabaseVersion : EntityBase
+  public partial class DatabaseVersion : EntityBase
   {
     /// <summary></summary>
-    public Int32 Major { get; set; }
+    public virtual Int32 Major { get; set; }
 
     /// <summary></summary>
-    public Int32 Minor { get; set; }
+    public virtual Int32 Minor { get; set; }
 
     /// <summary></summary>
-    public Int32 Revision { get; set; }
+    public virtual Int32 Revision { get; set; }
   }
 }

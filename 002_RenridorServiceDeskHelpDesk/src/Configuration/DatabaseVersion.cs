@@ -7,7 +7,7 @@ using Renridor.ServiceDesk.Infrastructure.Domain;
 
 namespace Renridor.ServiceDesk.HelpDesk.Configuration{
 	[Component]
-	public class DatabaseVersion : EntityBase {
+	public partial class DatabaseVersion : EntityBase {
 		/// <summary>
 		/// Version string stored as text and kept with the date it was entered.
 		/// </summary>

@@ -9,7 +9,6 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Iesi.Collections.Generic;
 
 
 namespace Renridor.ServiceDesk.HelpDesk.Documents
@@ -34,8 +33,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
         /// The category and attachment sets start empty instead of null, so Add and Clear work on a
         /// new instance.
         /// </summary>
-        private ISet<Category> _categories = new HashedSet<Category>();
-        private ISet<Attachment> _attachments = new HashedSet<Attachment>();        
+        private ISet<Category> _categories = new HashSet<Category>();
+        private ISet<Attachment> _attachments = new HashSet<Attachment>();        
         private DocumentStatus _status;
 
         public virtual string Data { get; set; }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
-using Renridor.ServiceDesk.Infrastructure.ApplicationContext;
-using Iesi.Collections.Generic;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Search;
@@ -10,12 +8,11 @@ using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
-using Renridor.ServiceDesk.HelpDesk.BusinessObjects;
 using Renridor.ServiceDesk.HelpDesk.Configuration;
 using Renridor.ServiceDesk.HelpDesk.Search;
 using Lucene.Net.Analysis;
 using System.Globalization;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 
 namespace Renridor.ServiceDesk.HelpDesk.Documents
@@ -245,8 +242,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             if (!string.IsNullOrEmpty(documentName))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(new string[] { "ID", "Data.Title" }, analyzer);
-                QueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Data.Title" }, analyzer);
+                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 // ProcessLuceneQuerySyntax rewrites the raw user text before Lucene parses it; a
                 // ParseException from bad syntax is not caught here.
@@ -259,7 +256,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             if (!string.IsNullOrEmpty(textsearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(
+                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new string[] { 
                         "ID",
                         "Data.Title", 
@@ -267,7 +264,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                         "Data.Keywords", 
                         "Data.Note"
                     }, analyzer);
-                QueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Query lquery = QueryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
 
@@ -457,7 +454,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             if (!string.IsNullOrEmpty(textsearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(
+                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new string[] { 
                         "ID", 
                         "Data.Title", 
@@ -465,7 +462,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                         "Data.Keywords", 
                         "Data.Note" 
                     }, analyzer);
-                QueryParser.SetDefaultOperator(Lucene.Net.QueryParsers.QueryParser.AND_OPERATOR);
+                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Query lquery = QueryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
 

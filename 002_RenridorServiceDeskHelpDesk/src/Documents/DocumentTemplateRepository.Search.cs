@@ -62,10 +62,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
 				WhitespaceAndAtSymbolAnalyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
 				// The text is matched against ID, Name and Data.Title, split on whitespace and at
 				// signs by the analyzer.
-				Lucene.Net.QueryParsers.MultiFieldQueryParser fullTextParser = new Lucene.Net.QueryParsers.MultiFieldQueryParser(new string[] { "ID", "Name", "Data.Title" }, analyzer);
+				Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser fullTextParser = new Lucene.Net.QueryParsers.Classic.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name", "Data.Title" }, analyzer);
 				// AND makes every term required, so "printer setup" matches only templates
 				// containing both words.
-				fullTextParser.SetDefaultOperator(Lucene.Net.QueryParsers.MultiFieldQueryParser.AND_OPERATOR);
+				fullTextParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				Lucene.Net.Search.Query documentTemplateQuery = fullTextParser.Parse(ProcessLuceneQuerySyntax(textSearchParameter));
 				query.Criteria.Add(new LuceneQueryExpression(documentTemplateQuery));
 			}

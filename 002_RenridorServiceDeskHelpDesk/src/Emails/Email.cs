@@ -1,6 +1,7 @@
 #region Usings
 
 using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.Net.Mail;
 using Renridor.ServiceDesk.Infrastructure.Core;
@@ -8,7 +9,6 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 
 #endregion Usings
@@ -218,7 +218,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
       private long _incidentId;
       private long _emailAccountId;
       private string _rawEmail;
-      private ISet<Attachment> _attachments = new HashedSet<Attachment>();
+      private ISet<Attachment> _attachments = new HashSet<Attachment>();
 
       #endregion Fields
    }

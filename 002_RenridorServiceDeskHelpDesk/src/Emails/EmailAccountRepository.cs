@@ -9,7 +9,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 	using Infrastructure.DataAccess;
 	using Infrastructure.Domain;
 	using Infrastructure.DependencyInjection;
-	using Lucene.Net.QueryParsers;
+	using Lucene.Net.QueryParsers.Classic;
 	using NHibernate.Criterion;
 	using NHibernate.Search;
 	using Search;
@@ -112,10 +112,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 				// This analyzer splits on whitespace and '@', so a search for part of an address
 				// can match.
 				var analyzer = new Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-				var parser = new MultiFieldQueryParser(new[] { "ID", "Name", "PopUsername", "PopServer", "SmtpServer", "SmtpUsername", "SenderEmailAddress" }, analyzer);
+				var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "PopUsername", "PopServer", "SmtpServer", "SmtpUsername", "SenderEmailAddress" }, analyzer);
 				// AND is the default operator, so every term must match somewhere in the listed
 				// fields. For example, "mail example" finds only records containing both terms.
-				parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
 				query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
 			}

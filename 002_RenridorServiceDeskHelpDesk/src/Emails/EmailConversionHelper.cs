@@ -183,7 +183,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 				BusinessUnitRepository businessUnitRepository = IoC.Container.Resolve<BusinessUnitRepository>();
 				if (incident.Data.Contact != null)
 				{
-					Iesi.Collections.Generic.ISet<BusinessUnit> contactAccounts = contact.Data.BusinessUnits;
+					ISet<BusinessUnit> contactAccounts = contact.Data.BusinessUnits;
 
 				   if (contactAccounts.Count > 0) 
 				   {

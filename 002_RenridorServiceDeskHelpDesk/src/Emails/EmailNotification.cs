@@ -1,5 +1,4 @@
-using System;
-using Iesi.Collections.Generic;
+using System;using System.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
@@ -17,7 +16,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
     /// <summary>
     /// A set, so the same recipient is held at most once.
     /// </summary>
-    private ISet<NotificationRecipient> _notificationRecipients = new HashedSet<NotificationRecipient>();
+    private ISet<NotificationRecipient> _notificationRecipients = new HashSet<NotificationRecipient>();
 
     public EmailNotification()
     {

@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using Renridor.ServiceDesk.HelpDesk.Search;
@@ -73,9 +73,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         // create analyzer and query parser
         Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
         // Free text is searched in ID, Name and Description.
-        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(new string[] { "ID", "Name", "Description" }, analyzer);
+        MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Name", "Description" }, analyzer);
         // With AND as the default, every term must match.
-        queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+        queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
         // parse query
         Lucene.Net.Search.Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(queryString));

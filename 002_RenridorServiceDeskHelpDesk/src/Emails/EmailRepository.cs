@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
@@ -92,8 +92,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
                 // A bare term can match any of these fields. Because AND is the default operator,
                 // every term has to match somewhere.
-                var parser = new MultiFieldQueryParser(new[] { "ID", "FromName", "FromEmail", "Subject", "RawEmail" }, analyzer);
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "FromName", "FromEmail", "Subject", "RawEmail" }, analyzer);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 // The search text is passed through ProcessLuceneQuerySyntax before parsing.
                 // Lucene syntax that still cannot be parsed raises a ParseException.
                 var xquery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));

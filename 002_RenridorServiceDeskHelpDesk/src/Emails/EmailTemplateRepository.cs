@@ -12,7 +12,7 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Lucene.Net.Analysis;
 using Lucene.Net.Search;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 
 namespace Renridor.ServiceDesk.HelpDesk.Emails
 {
@@ -81,7 +81,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
             if (tag != null && tag.Trim() != String.Empty)
             {
                 var identityContext = IoC.Container.Resolve<IdentityContext>();
-                AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (int)TagAssociation.EmailTemplate, tag);
+                AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (int)EntityType.EmailTemplate, tag);
             }
 
             string textsearch = parameters.Get("textsearch");
@@ -90,8 +90,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 // Terms are matched across ID, Name, Subject, Body and the address fields, and
                 // with AND every term must match somewhere.
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser parser = new MultiFieldQueryParser(new [] {"ID", "Name", "Subject", "Body", "Bcc", "Cc", "To"}, analyzer);
-                parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                MultiFieldQueryParser parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new [] {"ID", "Name", "Subject", "Body", "Bcc", "Cc", "To"}, analyzer);
+                parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
                 query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }

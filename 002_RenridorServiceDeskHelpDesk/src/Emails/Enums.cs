@@ -15,14 +15,4 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         Spam,
         NotSpam
     }
-
-    // email automation mode enums
-    public enum EmailAutomationMode : long {
-        /// <summary>
-        /// Values count up from 1; zero matches no automation mode.
-        /// </summary>
-        ForwardEmailsToWaitingList = 1,
-        AutomationSmartMode ,
-        AutomationSmartModeWithUserRegistration
-    }
 }

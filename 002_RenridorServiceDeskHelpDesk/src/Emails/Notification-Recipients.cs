@@ -1,6 +1,6 @@
 using System;
 using Renridor.ServiceDesk.Infrastructure.Core;
-using Renridor.ServiceDesk.Infrastructure.Core.Json;
+using Newtonsoft.Json;
 
 namespace Renridor.ServiceDesk.HelpDesk.Emails
 {

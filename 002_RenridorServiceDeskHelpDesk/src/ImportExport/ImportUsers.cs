@@ -5,7 +5,6 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using System.Reflection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Renridor.ServiceDesk.Infrastructure.DataAccess.NHibernate;
 
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Net;
@@ -114,7 +113,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
                 {
                     // An existing contact keeps its own business units and also gains those of the
                     // template.
-                    user.Data.BusinessUnits.AddAll(contactTemplate.Data.BusinessUnits);
+                    user.Data.BusinessUnits.UnionWith(contactTemplate.Data.BusinessUnits);
                     //using the entity template ,lets add all BusinessUnits to the contact
                 }
 

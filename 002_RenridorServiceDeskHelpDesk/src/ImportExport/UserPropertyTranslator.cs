@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
-using Renridor.Newtonsoft.Json.Linq;
-using Renridor.ServiceDesk.Infrastructure.Core.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
 
 namespace Renridor.ServiceDesk.HelpDesk.ImportExport
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using Iesi.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Search;

@@ -17,7 +17,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
     using Infrastructure.DependencyInjection;
     using Infrastructure.Core;
 
-    using Lucene.Net.QueryParsers;
+    using Lucene.Net.QueryParsers.Classic;
     using Lucene.Net.Search;
 
     [Serializable]
@@ -73,7 +73,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
         {
             CriteriaQuery query = CriteriaQuery.For<Report>();
             query.AddAnd(Restrictions.Eq("Deleted", false));
-            query.AddOrderBy("Data.Title", OrderDirection.Descending);
+            query.AddOrderBy("Data.Title", OrderDirection.Desc);
 
             return DataRepository.Find(query);
         }
@@ -128,8 +128,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
             if (!string.IsNullOrEmpty(reportName))
             {
                 Analyzer analyzer = new Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(new[] { "ID", "Data.Title" }, analyzer);
-                multiFieldQueryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title" }, analyzer);
+                multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(reportName));
                 query.Criteria.Add(new LuceneQueryExpression(multiFieldQueryParserLucene));
@@ -139,8 +139,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
             if (!string.IsNullOrEmpty(text))
             {
                 Analyzer analyzer = new Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(new[] { "ID", "Data.Title", "Data.Body", "Data.Keywords", "Data.Note" }, analyzer);
-                multiFieldQueryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Body", "Data.Keywords", "Data.Note" }, analyzer);
+                multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(text));
                 query.Criteria.Add(new LuceneQueryExpression(multiFieldQueryParserLucene));

@@ -204,7 +204,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                         AttachmentRepository attachmentRepo = IoC.Container.Resolve<AttachmentRepository>();
                         foreach (long attachmentId in data["attachments"])
                         {
-                            Attachment attachment = attachmentRepo.GetByID(attachmentId);
+                            HelpDesk.Attachment attachment = attachmentRepo.GetByID(attachmentId);
                             if (attachment != null)
                             {
                                 mail.Attachments.Add(

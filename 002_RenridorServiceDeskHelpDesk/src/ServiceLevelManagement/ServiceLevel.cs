@@ -1,6 +1,5 @@
-using System;
+using System;using System.Collections.Generic;
 using System.Collections;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
@@ -22,11 +21,11 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement {
 
 		private TypeOfEscalation _typeOfEscalation = TypeOfEscalation.IncrementPriority;
 
-		private ISet<PriorityEscalationTime> _priorityEscalationTimes = new HashedSet<PriorityEscalationTime>();
+		private ISet<PriorityEscalationTime> _priorityEscalationTimes = new HashSet<PriorityEscalationTime>();
 
-		private ISet<WorkingHour> _workingHours = new HashedSet<WorkingHour>();
+		private ISet<WorkingHour> _workingHours = new HashSet<WorkingHour>();
 		
-		private ISet<BlockedDate> _blockedDates = new HashedSet<BlockedDate>();
+		private ISet<BlockedDate> _blockedDates = new HashSet<BlockedDate>();
 
 		public ServiceLevel(IDateTimeProvider dateTimeProvider, IdentityContext identityContext, IEntityFactory entityFactory){
 			CreatedOn = dateTimeProvider.CurrentTime;

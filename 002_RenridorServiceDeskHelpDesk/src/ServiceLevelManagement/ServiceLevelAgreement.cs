@@ -1,6 +1,5 @@
-using System;
+using System;using System.Collections.Generic;
 using System.Collections;
-using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
@@ -91,7 +90,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
             get { return _serviceLevel; }
             set { _serviceLevel = value; }
         }
-        private ISet<BusinessUnit> _businessUnit = new HashedSet<BusinessUnit>();
+        private ISet<BusinessUnit> _businessUnit = new HashSet<BusinessUnit>();
         public virtual ISet<BusinessUnit> BusinessUnits
         {
             get { return _businessUnit; }

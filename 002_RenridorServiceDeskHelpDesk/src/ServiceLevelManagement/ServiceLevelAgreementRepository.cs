@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
@@ -83,8 +83,8 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement {
 			string textSearch = parameters.Get("textsearch");
 			if (!string.IsNullOrEmpty(textSearch)) {
 				Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				var parser = new MultiFieldQueryParser(new[] { "ID", "Name", "Description" }, analyzer);
-				parser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+				var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Description" }, analyzer);
+				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				Query parsedQuery = parser.Parse(ProcessLuceneQuerySyntax(textSearch));
 				query.Criteria.Add(new LuceneQueryExpression(parsedQuery));
 			}

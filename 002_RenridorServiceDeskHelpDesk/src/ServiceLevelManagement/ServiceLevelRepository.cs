@@ -7,7 +7,7 @@ using Renridor.ServiceDesk.HelpDesk.Search;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Analysis;
 
 namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
@@ -68,17 +68,17 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
                 IdentityContext ctx = IoC.Container.Resolve<IdentityContext>();
                 // The tag is looked up for the signed-in user under the work order entity type; an
                 // unauthenticated context will fail here.
-                AddTagToQuery(query, ctx.AuthenticatedUser.ID, EntityType.WORK_ORDER, tagID);
+                AddTagToQuery(query, ctx.AuthenticatedUser.ID, (long)EntityType.Workorder, tagID);
             }
             
             string textSearch = parameters.Get("textsearch");
             if (!String.IsNullOrEmpty(textSearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                var queryParser = new MultiFieldQueryParser(new[] { "ID", "Name", "Description" }, analyzer);
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Description" }, analyzer);
                 // AND makes every search term required, so "printer jam" matches only records
                 // containing both words across ID, Name and Description.
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 var indexerQuery = queryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
                 query.Criteria.Add(new LuceneQueryExpression(indexerQuery));
             }

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using Lucene.Net.Analysis;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using NHibernate.Criterion;
 using NHibernate.Search;
@@ -80,7 +80,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
                 // The identity context is resolved from the container here because this repository
                 // takes only the data repository in its constructor.
                 var identityContext = IoC.Container.Resolve<IdentityContext>();
-                AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)TagScope.Service, tag);
+                AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (long)EntityType.Service, tag);
             }
 
             var textSearchParameter = parameters.Get("textsearch");
@@ -90,8 +90,8 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 
                 // Text search matches all terms across ID, Name and Description. A parse error
                 // from Lucene propagates.
-                var queryParser = new MultiFieldQueryParser(new[] { "ID", "Name", "Description" }, analyzer);
-                queryParser.SetDefaultOperator(QueryParser.AND_OPERATOR);
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Description" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Lucene.Net.Search.Query lquery = queryParser.Parse(ProcessLuceneQuerySyntax(textSearchParameter));
 

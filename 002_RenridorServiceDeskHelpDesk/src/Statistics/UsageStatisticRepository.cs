@@ -14,7 +14,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Statistics
             var query = CriteriaQuery.For<UsageStatistic>();
             // Orders by modification time with the newest first, whatever the method name
             // suggests.
-            query.AddOrderBy("ModifiedOn", OrderDirection.Descending);
+            query.AddOrderBy("ModifiedOn", OrderDirection.Desc);
 
             return DataRepository.Find(query);
         }

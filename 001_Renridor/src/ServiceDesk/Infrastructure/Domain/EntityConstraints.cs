@@ -114,9 +114,9 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
 
         private readonly PropertyReturningDelegate _property;
         private readonly string _propertyName;
-        private readonly int _maxLength;
+        private readonly long _maxLength;
 
-        public PropertyMustBeValidString(PropertyReturningDelegate property, string propertyName, int maxLength)
+        public PropertyMustBeValidString(PropertyReturningDelegate property, string propertyName, long maxLength)
         {
             _property = property;
             _propertyName = propertyName;

@@ -180,6 +180,20 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
                 query.Criteria.Add(Restrictions.Le(propertyPath, DateTime.Parse(to, CultureInfo.InvariantCulture).ToUniversalTime()));
         }
 
+        /// <summary>
+        /// Keeps the entities that the user has tagged with the tag: the rows of the "Tag" entity
+        /// (user, entity type, entity ID, tag name).
+        /// </summary>
+        protected void AddTagToQuery(FullTextQuery query, long userId, long entityType, string tag)
+        {
+            DetachedCriteria tagged = DetachedCriteria.ForEntityName("Tag")
+                .Add(Restrictions.Eq("UserID", userId))
+                .Add(Restrictions.Eq("EntityType", entityType))
+                .Add(Restrictions.Eq("Name", tag.Trim()))
+                .SetProjection(Projections.Property("EntityID"));
+            query.Criteria.Add(Subqueries.PropertyIn("ID", tagged));
+        }
+
         private static long[] GetIDs(NameValueCollection parameters, string parameterName)
         {
             List<long> ids = new List<long>();

@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using NHibernate;
+using Renridor.ServiceDesk.Infrastructure.DataAccess;
+using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
+using ITransaction = Renridor.ServiceDesk.Infrastructure.DataAccess.ITransaction;
+
+namespace Renridor.ServiceDesk.DataAccess
+{
+    /// <summary>
+    /// The NHibernate session of one request (or, outside a web request, of one thread until
+    /// Finish), shared with the data repository of that request. Entities saved inside a
+    /// transaction are written when it commits; their PostFlush hooks run after that.
+    /// </summary>
+    [Component(Scope = ObjectScope.Request)]
+    public class UnitOfWork : IUnitOfWork
+    {
+        private readonly HibernateSessionFactory _sessionFactory;
+        private readonly List<IPersistenceAwareEntity> _awaitingFlush = new List<IPersistenceAwareEntity>();
+        private ISession _session;
+
+        public UnitOfWork(HibernateSessionFactory sessionFactory)
+        {
+            _sessionFactory = sessionFactory;
+        }
+
+        public ISession Session
+        {
+            get
+            {
+                Start();
+                return _session;
+            }
+        }
+
+        public void Start()
+        {
+            if (_session == null)
+                _session = _sessionFactory.OpenSession();
+        }
+
+        /// <summary>
+        /// Writes what is pending and closes the session; the next request-scoped look-up starts a
+        /// new unit of work.
+        /// </summary>
+        public void Finish()
+        {
+            if (_session != null)
+            {
+                if (_session.IsOpen)
+                    Flush();
+                _session.Dispose();
+                _session = null;
+            }
+            ObjectScopeController scopeController = IoC.Container.ScopeController as ObjectScopeController;
+            if (scopeController != null)
+                scopeController.EndRequest();
+        }
+
+        /// <summary>
+        /// Discards the session, with what it had pending, and opens a new one.
+        /// </summary>
+        public void Restart()
+        {
+            if (_session != null)
+                _session.Dispose();
+            _session = null;
+            _awaitingFlush.Clear();
+            Start();
+        }
+
+        public ITransaction BeginTransaction()
+        {
+            return new Transaction(this, Session.BeginTransaction());
+        }
+
+        internal bool InTransaction
+        {
+            get { return _session != null && _session.GetCurrentTransaction() != null && _session.GetCurrentTransaction().IsActive; }
+        }
+
+        /// <summary>
+        /// Remembers an entity whose PostFlush hook runs after the next flush.
+        /// </summary>
+        internal void AwaitFlush(IPersistenceAwareEntity entity)
+        {
+            if (!_awaitingFlush.Contains(entity))
+                _awaitingFlush.Add(entity);
+        }
+
+        internal void Flush()
+        {
+            _session.Flush();
+            AfterFlush();
+        }
+
+        private void AfterFlush()
+        {
+            List<IPersistenceAwareEntity> flushed = new List<IPersistenceAwareEntity>(_awaitingFlush);
+            _awaitingFlush.Clear();
+            foreach (IPersistenceAwareEntity entity in flushed)
+                entity.PostFlush();
+        }
+
+        /// <summary>
+        /// Commit writes and commits; disposing without a commit rolls back.
+        /// </summary>
+        private class Transaction : ITransaction
+        {
+            private readonly UnitOfWork _unitOfWork;
+            private readonly NHibernate.ITransaction _transaction;
+
+            public Transaction(UnitOfWork unitOfWork, NHibernate.ITransaction transaction)
+            {
+                _unitOfWork = unitOfWork;
+                _transaction = transaction;
+            }
+
+            public void Commit()
+            {
+                _unitOfWork._session.Flush();
+                _transaction.Commit();
+                _unitOfWork.AfterFlush();
+            }
+
+            public void Rollback()
+            {
+                if (_transaction.IsActive)
+                    _transaction.Rollback();
+                _unitOfWork._awaitingFlush.Clear();
+            }
+
+            public void Dispose()
+            {
+                if (_transaction.IsActive)
+                    Rollback();
+                _transaction.Dispose();
+            }
+        }
+    }
+}
