@@ -501,7 +501,6 @@ namespace Renridor.ServiceDesk.HelpDesk {
             IList<Type> labelTypes = new List<Type>();
 
             List<string> assemblies = new List<string> {
-                                                           "WebUserInterface",
                                                            "Renridor.ServiceDesk.Infrastructure",
                                                            "Renridor.ServiceDesk.HelpDesk"
                                                        };

@@ -11,17 +11,6 @@ using Spring.Objects;
 
 namespace Renridor.ServiceDesk.Tests.Infrastructure
 {
-    [Component(Scope = ObjectScope.Singleton)]
-    public class TestPostgresServer : IPostgresServerInfoProvider
-    {
-        public bool PostgresServerEnabled { get { return true; } }
-        public string Server { get { return "127.0.0.1"; } }
-        public int Port { get { return 5432; } }
-        public string User { get { return "desk"; } }
-        public string Password { get { return "secret"; } }
-        public string DefaultDatabase { get { return "postgres"; } }
-    }
-
     public abstract class Vehicle
     {
     }
@@ -116,11 +105,25 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
         {
             var explorer = IoC.Container.Resolve<PostgresDatabaseExplorer>();
 
-            var connection = new NpgsqlConnectionStringBuilder(explorer.ConnectionString("127.0.0.1", "helpdesk"));
+            // The server settings come from the test configuration's "postgresServer" section.
+            var connection = new NpgsqlConnectionStringBuilder(explorer.ConnectionString(explorer.EnumerateServers()[0], "helpdesk"));
             Assert.AreEqual("127.0.0.1", connection.Host);
             Assert.AreEqual("helpdesk", connection.Database);
-            Assert.AreEqual("desk", connection.Username);
+            Assert.AreEqual("desk_reader", connection.Username);
             Assert.AreSame(explorer, IoC.Container.Resolve<PostgresDatabaseExplorer>());
+        }
+
+        [Test]
+        public void ResolvesHelpDeskClassesThroughTheirServicesAndInterfaces()
+        {
+            var container = new IoCContainer(typeof (Logger).Assembly, typeof (HelpDesk.User).Assembly);
+            IoC.Container = container;
+
+            container.ValidateObjectDefinitions();
+            Assert.IsInstanceOf<HelpDesk.RegularUser>(container.Resolve<HelpDesk.User>());
+            Assert.IsInstanceOf<HelpDesk.ServiceLevelManagement.ServiceLevelRepository>(
+                container.Resolve<INamedEntityRepository<HelpDesk.ServiceLevelManagement.ServiceLevel>>());
+            Assert.AreSame(container.Resolve<IDataRepository>(), container.Resolve<IDataRepository>());
         }
 
         [Test]

@@ -445,7 +445,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			string partMsg = msg.Body.Trim();
 			if(!partMsg.StartsWith("<"))
 			{
-				partMsg = HtmlTagConverter.HtmlEncode(msg.Body);
+				partMsg = System.Web.HttpUtility.HtmlEncode(msg.Body);
 			} else {
 				partMsg = CleanUpHtml(partMsg);
 			}

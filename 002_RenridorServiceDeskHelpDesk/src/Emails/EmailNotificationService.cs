@@ -62,7 +62,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
             OptionsService options = IoC.Container.Resolve<OptionsService>();
             if (
                 (options.EnableRegisterContactNotification &&
-                (notificationType.GetValueOrDefault() == SendUserNotificationType.RegisteredFromContact && notificationType.HasValue))
+                (notificationType.GetValueOrDefault() == SendUserNotificationType.Created && notificationType.HasValue))
                 || (options.EnableNewUserRegisteredEmailNotification &&
                     (notificationType.GetValueOrDefault() == SendUserNotificationType.Registered && notificationType.HasValue))
                 )
@@ -78,7 +78,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                         IoC.Container.Resolve<EmailTemplateRepository>();
 
                     EmailTemplate emailTemplate = null;
-                    if (notificationType.GetValueOrDefault() == SendUserNotificationType.RegisteredFromContact
+                    if (notificationType.GetValueOrDefault() == SendUserNotificationType.Created
                         && notificationType.HasValue)
                         emailTemplate = emailTemplateRepository.GetByID(_optionsService.CreateUserEmailTemplate);
                     else
@@ -115,7 +115,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
                             //schedule the email to be send again later on
                             SchedulerService schedulerService = IoC.Container.Resolve<SchedulerService>();
-                            schedulerService.ScheduleSendEmail(mailMessage, emailAccount);
+                            schedulerService.ScheduleSendEmail(mailMessage, emailAccount, new long[0]);
                         }
                     }
                 }
@@ -288,7 +288,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                     Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: " + ex.Message, mailMessage.Subject, mailMessage.To, mailMessage.From);
                     //We need to store this email and retry it later on... 
                     SchedulerService schedulerService = IoC.Container.Resolve<SchedulerService>();
-                    schedulerService.ScheduleSendEmail(mailMessage, emailAccount);
+                    schedulerService.ScheduleSendEmail(mailMessage, emailAccount, new long[0]);
                 }
             }
             return true;

@@ -4,7 +4,7 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;
-using PolarAntiSpam.SpamFilter.Knowledge;
+using RenridorAntiSpam.SpamFilter.Knowledge;
 
 namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
 {

@@ -243,6 +243,11 @@ namespace Renridor.ServiceDesk.Infrastructure.DependencyInjection
                     if (definition.Value.ParentName == null && type.IsAssignableFrom(candidateType) && _namesByType[candidateType] == definition.Key)
                         candidates.Add(definition.Key);
                 }
+                // An implementation of a more derived interface (a GMT-correcting clock asked for
+                // as a plain UTC clock) gives way to one that implements the type itself.
+                List<string> direct = candidates.FindAll(candidate => !_definitions[candidate].ObjectType.GetInterfaces().Any(i => i != type && type.IsAssignableFrom(i)));
+                if (direct.Count > 0)
+                    candidates = direct;
                 if (candidates.Count > 1)
                     throw new ArgumentException("More than one registered object serves " + type + ": " + string.Join(", ", candidates.ToArray()) + ".");
                 if (candidates.Count == 0)
