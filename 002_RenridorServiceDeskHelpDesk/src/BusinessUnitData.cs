@@ -169,14 +169,22 @@ namespace Renridor.ServiceDesk.HelpDesk
             protected set { _categories = value; }
         }
 
+        /// <summary>
+        /// The user's side of the membership is the one stored, so both sides are kept in step.
+        /// </summary>
         public virtual void AddMember(User user)
         {
             _members.Add(user);
+            user.Data.AddBusinessUnit(_owner);
         }
 
+        /// <summary>
+        /// The role's side of the link is the one stored, so both sides are kept in step.
+        /// </summary>
         public virtual void AddRole(Role role)
         {
             _roles.Add(role);
+            role.AddBusinessUnit(_owner);
         }
 
         public virtual void AddCategory(Category category)

@@ -31,6 +31,10 @@ namespace Renridor.ServiceDesk.HelpDesk
 
                 Assert.Fail(ex.ToString());
             }
+            finally
+            {
+                currentDomain.AssemblyResolve -= Resolve3rdPartyAssemblyHandler;
+            }
             // Compared as strings, so two labels sharing a GUID count as duplicates whatever their
             // default text.
             ISet<string> isetstrLabelGuids = new HashSet<string>();

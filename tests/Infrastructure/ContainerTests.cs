@@ -116,13 +116,13 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
         [Test]
         public void ResolvesHelpDeskClassesThroughTheirServicesAndInterfaces()
         {
-            var container = new IoCContainer(typeof (Logger).Assembly, typeof (HelpDesk.User).Assembly);
+            var container = new IoCContainer(typeof (Logger).Assembly, typeof (ServiceDesk.HelpDesk.User).Assembly);
             IoC.Container = container;
 
             container.ValidateObjectDefinitions();
-            Assert.IsInstanceOf<HelpDesk.RegularUser>(container.Resolve<HelpDesk.User>());
-            Assert.IsInstanceOf<HelpDesk.ServiceLevelManagement.ServiceLevelRepository>(
-                container.Resolve<INamedEntityRepository<HelpDesk.ServiceLevelManagement.ServiceLevel>>());
+            Assert.IsInstanceOf<ServiceDesk.HelpDesk.RegularUser>(container.Resolve<ServiceDesk.HelpDesk.User>());
+            Assert.IsInstanceOf<ServiceDesk.HelpDesk.ServiceLevelManagement.ServiceLevelRepository>(
+                container.Resolve<INamedEntityRepository<ServiceDesk.HelpDesk.ServiceLevelManagement.ServiceLevel>>());
             Assert.AreSame(container.Resolve<IDataRepository>(), container.Resolve<IDataRepository>());
         }
 

@@ -264,7 +264,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 						}
 						foreach (BusinessUnit businessUnit in contact.Data.BusinessUnits)
 						{
-							businessUnitRepository.GetByID(businessUnit.ID).Data.Members.Add(contact);
+							businessUnitRepository.GetByID(businessUnit.ID).Data.AddMember(contact);
 						}
 
 						incident.Data.Account = businessUnitRepository.GetByID(incidentTemplate.Data.Account.ID);
@@ -419,7 +419,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
                 foreach (BusinessUnit businessUnit in contactUser.Data.BusinessUnits)
 				{
-					IoC.Container.Resolve<BusinessUnitRepository>().GetByID(businessUnit.ID).Data.Members.Add(contactUser);
+					IoC.Container.Resolve<BusinessUnitRepository>().GetByID(businessUnit.ID).Data.AddMember(contactUser);
 				}
 			}
 

@@ -184,7 +184,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
 				for (int i = 1; i < split.Length; i++)
 				{
 					IType t = meta.GetPropertyType(currentPropertyName);
-					if (t.IsAssociationType && i != split.Length - 1)
+					if (t.IsAssociationType)
 					{
 						doubleCriteria = doubleCriteria.CreateCriteria(currentPropertyName);
 						currentPropertyName = split[i];
@@ -200,11 +200,8 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
 					{
 						currentPropertyName += '.' + split[i];
 					}
-					if (i == split.Length - 1 && meta.GetPropertyType(currentPropertyName).ReturnedClass == typeof(string))
-					{
-						isStringOrder = true;
-					}
 				}
+				isStringOrder = currentPropertyName != meta.IdentifierPropertyName && meta.GetPropertyType(currentPropertyName).ReturnedClass == typeof(string);
 
 				ISessionImplementor sessionImplementor = _nhibernateSession.GetSessionImplementation();
 

@@ -1,0 +1,99 @@
+using System.Collections;
+using System.Linq;
+using NHibernate.Criterion;
+using NUnit.Framework;
+using Renridor.ServiceDesk.HelpDesk;
+using Renridor.ServiceDesk.Infrastructure.DataAccess;
+
+namespace Renridor.ServiceDesk.Tests.HelpDesk
+{
+    [TestFixture]
+    public class PersistenceTests : DatabaseTest
+    {
+        private Category NewCategory(string name)
+        {
+            Category category = Container.CreateEntity<Category>();
+            category.Name = name;
+            return Save(category);
+        }
+
+        [Test]
+        public void AddGetUpdateAndGetManyByID()
+        {
+            Category first = NewCategory(Unique("Printers"));
+            Category second = NewCategory(Unique("Screens"));
+            Assert.Greater(first.ID, 0);
+
+            UnitOfWork.Restart();
+            Category loaded = (Category) Data.GetByID(typeof (Category), first.ID);
+            Assert.AreEqual(first.Name, loaded.Name);
+            loaded.Name = loaded.Name + " and scanners";
+            Save(loaded);
+
+            UnitOfWork.Restart();
+            Assert.AreEqual(first.Name + " and scanners", ((Category) Data.GetByID(typeof (Category), first.ID)).Name);
+            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID },
+                Data.GetManyByID(typeof (Category), new[] { first.ID, second.ID }).Cast<Category>().Select(c => c.ID).ToArray());
+        }
+
+        [Test]
+        public void SoftDeleteFreesUniqueValuesAndFiltersLookups()
+        {
+            ContactUser contact = NewContact(NewUnit(BusinessUnitType.Account, "Account"));
+            string username = contact.Username;
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                Data.Delete(contact);
+                transaction.Commit();
+            }
+
+            UnitOfWork.Restart();
+            Assert.IsNull(Data.GetNotDeletedByID(typeof (ContactUser), contact.ID));
+            ContactUser deleted = (ContactUser) Data.GetDeletedByID(typeof (ContactUser), contact.ID);
+            Assert.AreEqual("[" + contact.ID + "]" + username, deleted.Username);
+            Assert.AreEqual("[" + contact.ID + "]" + username + "@example.org", deleted.Data.Email);
+            Assert.IsTrue(Data.GetDeletedAll(typeof (ContactUser)).Cast<ContactUser>().Any(c => c.ID == contact.ID));
+            Assert.IsFalse(Data.GetAll(typeof (ContactUser)).Cast<ContactUser>().Any(c => c.ID == contact.ID));
+        }
+
+        [Test]
+        public void EntityWithoutDeletionFilterIsRemoved()
+        {
+            Attachment attachment = Container.CreateEntity<Attachment>();
+            attachment.Name = "log.txt";
+            attachment.Data = new byte[] { 1, 2, 3 };
+            Save(attachment);
+
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                Data.Delete(attachment);
+                transaction.Commit();
+            }
+
+            UnitOfWork.Restart();
+            Assert.IsNull(Data.GetByID(typeof (Attachment), attachment.ID));
+        }
+
+        [Test]
+        public void TransactionWithoutCommitRollsBack()
+        {
+            string name = Unique("Never stored");
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                Category category = Container.CreateEntity<Category>();
+                category.Name = name;
+                Data.Add(category);
+            }
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                Category category = Container.CreateEntity<Category>();
+                category.Name = name;
+                Data.Add(category);
+                transaction.Rollback();
+            }
+
+            UnitOfWork.Restart();
+            Assert.AreEqual(0, Data.Find(CriteriaQuery.For<Category>().AddAnd(Restrictions.Eq("Name", name))).Count);
+        }
+    }
+}
