@@ -1,6 +1,6 @@
 // Stand-in for the session side of NHibernate.Search (not served by any registry): a full-text
 // session that indexes entities, and the criterion that restricts a criteria query to the
-// entities a Lucene query finds.
+// entities a Lucene query finds in their indexes (FullTextIndex.cs).
 using System;
 using System.Collections.Generic;
 using NHibernate.Criterion;
@@ -27,14 +27,6 @@ namespace NHibernate.Search
             return new FullTextSession(session);
         }
 
-        /// <summary>
-        /// The IDs of the entities of the type that the query finds in the type's index.
-        /// </summary>
-        internal static IList<long> FindIds(System.Type entityType, LuceneQuery query)
-        {
-            return new List<long>();
-        }
-
         private class FullTextSession : IFullTextSession
         {
             private readonly ISession _session;
@@ -52,6 +44,7 @@ namespace NHibernate.Search
 
             public void Index(object entity)
             {
+                FullTextIndex.Index(entity, _session.GetIdentifier(entity));
             }
         }
     }
@@ -91,7 +84,13 @@ namespace NHibernate.Search
         private AbstractCriterion IdRestriction(ICriteria criteria, ICriteriaQuery criteriaQuery)
         {
             System.Type entityType = criteriaQuery.Factory.GetEntityPersister(criteriaQuery.GetEntityName(criteria)).MappedClass;
-            IList<long> ids = Search.FindIds(entityType, _query);
+            List<System.Type> types = new List<System.Type>();
+            foreach (Metadata.IClassMetadata metadata in criteriaQuery.Factory.GetAllClassMetadata().Values)
+            {
+                if (metadata.MappedClass != null && entityType.IsAssignableFrom(metadata.MappedClass))
+                    types.Add(metadata.MappedClass);
+            }
+            IList<long> ids = FullTextIndex.FindIds(types, _query);
             if (ids.Count == 0)
                 return (AbstractCriterion) Expression.Sql("1=0");
 

@@ -1,6 +1,9 @@
 using System;
 using System.Configuration;
+using System.IO;
 using log4net.Config;
+using NHibernate.Event;
+using NHibernate.Search;
 using NHibernate.Tool.hbm2ddl;
 using Renridor.ServiceDesk.DataAccess;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
@@ -41,7 +44,18 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
             configuration.SetProperty(NHibernate.Cfg.Environment.Dialect, typeof (PostgreSqlDialect).AssemblyQualifiedName);
             configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionString, connectionString);
             configuration.SetProperty(NHibernate.Cfg.Environment.Hbm2ddlKeyWords, "auto-quote");
+            // Entities are loaded eagerly; joining only the nearest associations keeps the queries
+            // within PostgreSQL's limits, the rest come by their own selects.
+            configuration.SetProperty(NHibernate.Cfg.Environment.MaxFetchDepth, "1");
             configuration.AddAssembly(typeof (HelpDeskStartup).Assembly);
+            // Full-text indexes: one folder per indexed entity class under <data folder>/lucene,
+            // written with the analyzer the repositories parse their queries with.
+            configuration.SetProperty("hibernate.search.default.indexBase", Path.Combine(instanceInfo.DataFolder, "lucene"));
+            configuration.SetProperty("hibernate.search.analyzer", typeof (WhitespaceAndAtSymbolAnalyzer).AssemblyQualifiedName);
+            FullTextIndexEventListener indexListener = new FullTextIndexEventListener();
+            configuration.AppendListeners(ListenerType.PostInsert, new IPostInsertEventListener[] { indexListener });
+            configuration.AppendListeners(ListenerType.PostUpdate, new IPostUpdateEventListener[] { indexListener });
+            configuration.AppendListeners(ListenerType.PostDelete, new IPostDeleteEventListener[] { indexListener });
             new SchemaUpdate(configuration).Execute(false, true);
             container.Resolve<HibernateSessionFactory>().SessionFactory = configuration.BuildSessionFactory();
 

@@ -446,11 +446,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Search
         /// </summary>
         public FullTextSearchIndexerProgress RequiresIndexing(IGatherInstanceInfo gatherInstanceInfo, string entityName)
         {
-            // Plain string concatenation: DataFolder must already end with a path separator. For a
-            // data folder of C:\Data\ and the kind Incident, this gives C:\Data\lucene\Incident,
-            // and the file is C:\Data\lucene\Incident\progress.
-            var vdir = gatherInstanceInfo.DataFolder + "lucene\\" + entityName;
-            var file = vdir + "\\" + "progress";
+            // For a data folder of /data and the kind Incident, this gives /data/lucene/Incident, and
+            // the file is /data/lucene/Incident/progress.
+            var vdir = Path.Combine(gatherInstanceInfo.DataFolder, "lucene", entityName);
+            var file = Path.Combine(vdir, "progress");
 
             var directory = new DirectoryInfo(vdir);
             if (!directory.Exists)
