@@ -8,6 +8,7 @@ using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
+using Renridor.ServiceDesk.Infrastructure.Web;
 
 namespace Renridor.ServiceDesk.Tests.HelpDesk
 {
@@ -17,6 +18,22 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
     /// </summary>
     public abstract class DatabaseTest
     {
+        /// <summary>
+        /// The help desk's address, which its web front end (the caller) hands in.
+        /// </summary>
+        public class CallerUrlProvider : IApplicationUrlProvider
+        {
+            public string GetApplicationUrl()
+            {
+                return "http://127.0.0.1/desk/";
+            }
+
+            public string GetResetPasswordUrl(string guid)
+            {
+                return GetApplicationUrl() + "reset?guid=" + guid;
+            }
+        }
+
         private static IoCContainer _container;
 
         protected IoCContainer Container
@@ -38,8 +55,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         public void StartUnitOfWork()
         {
             if (_container == null)
+            {
                 _container = HelpDeskStartup.Start(ConfigurationManager.ConnectionStrings["helpdesk"].ConnectionString,
                                                    Path.Combine(Path.GetTempPath(), "helpdesk-tests"));
+                _container.RegisterObject("Web.ApplicationUrlProvider", typeof (CallerUrlProvider), ObjectScope.Application, null);
+            }
             IoC.Container = _container;
             UnitOfWork.Restart();
             _container.Resolve<IdentityContext>().AuthenticatedUser = _container.Resolve<UserRepository>().GetBaseUserByID(2);

@@ -21,7 +21,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
     /// held by the HelpDeskUrl setter, are shared by the whole application.
     /// </summary>
     [Component(Scope = ObjectScope.Application)]
-    public class OptionsService : OptionsServiceBase, IValidatable
+    public class OptionsService : OptionsServiceBase, IValidatable, IOptionsInfo
     {
         #region Variables Declarations
 

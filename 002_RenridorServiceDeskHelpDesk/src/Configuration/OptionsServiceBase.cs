@@ -85,13 +85,16 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
 		protected void SetOption(Guid optionToSet, object optionValue) {
 			if(optionValue is bool) {
 				GetOption(optionToSet).Value = optionValue.ToString().ToLower();
+				_dataRepository.Add(GetOption(optionToSet));
 				return;
 			}
 			if(optionValue == null) { 
 				GetOption(optionToSet).Value = string.Empty;
+				_dataRepository.Add(GetOption(optionToSet));
 				return;
 			}
 			GetOption(optionToSet).Value = optionValue.ToString();
+			_dataRepository.Add(GetOption(optionToSet));
 		}
 
 		/// <summary>

@@ -16,16 +16,18 @@ namespace Renridor.ServiceDesk.DataAccess
     [Component(Scope = ObjectScope.Request)]
     public class DataRepositorySession : IDataRepository
     {
-        private readonly UnitOfWork _unitOfWork;
-
-        public DataRepositorySession(UnitOfWork unitOfWork)
+        /// <summary>
+        /// The unit of work of the current request, also when a longer-lived object holds this
+        /// repository.
+        /// </summary>
+        private UnitOfWork CurrentUnitOfWork
         {
-            _unitOfWork = unitOfWork;
+            get { return (UnitOfWork) IoC.Container.Resolve(typeof (UnitOfWork)); }
         }
 
         public ISession Session
         {
-            get { return _unitOfWork.Session; }
+            get { return CurrentUnitOfWork.Session; }
         }
 
         public IFullTextSession HibernateSession
@@ -92,9 +94,9 @@ namespace Renridor.ServiceDesk.DataAccess
             Session.SaveOrUpdate(entity);
 
             if (persistenceAware != null)
-                _unitOfWork.AwaitFlush(persistenceAware);
-            if (!_unitOfWork.InTransaction)
-                _unitOfWork.Flush();
+                CurrentUnitOfWork.AwaitFlush(persistenceAware);
+            if (!CurrentUnitOfWork.InTransaction)
+                CurrentUnitOfWork.Flush();
             return entity.ID;
         }
 
@@ -119,8 +121,8 @@ namespace Renridor.ServiceDesk.DataAccess
                     instrumentable.MarkDeleted();
             }
 
-            if (!_unitOfWork.InTransaction)
-                _unitOfWork.Flush();
+            if (!CurrentUnitOfWork.InTransaction)
+                CurrentUnitOfWork.Flush();
         }
 
         /// <summary>
