@@ -15,7 +15,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
     /// </summary>
     [Indexed]
     [Component]
-    public class Service : EntityBase, INamedEntity, IInitializable, IUseDeletionFilter
+    public class Service : EntityBase, INamedEntity, IUseDeletionFilter
     {
         private User _serviceManager;
         private string _name;

@@ -12,7 +12,7 @@ using Index=NHibernate.Search.Attributes.Index;
 namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement {
 	[Indexed]
 	[Component]
-	public class ServiceLevel : EntityBase, INamedEntity, IInitializable, IPersistenceAwareEntity, IUseDeletionFilter {
+	public class ServiceLevel : EntityBase, INamedEntity, IPersistenceAwareEntity, IUseDeletionFilter {
 		private string _description;
 
 		private string _name;
@@ -172,7 +172,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement {
 
 		public override ValidationResult ValidateForCheckin()
 		{
-			Name = Name.Trim();
+			Name = Name != null ? Name.Trim() : null;
 			var result = base.ValidateForCheckin();
 			return result;
 		}
