@@ -241,7 +241,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         /// </summary>
         public override void ExecuteScript(string script, IDbConnection connection)
         {
-            script = script.Replace("GO", "");
+            script = System.Text.RegularExpressions.Regex.Replace(script, @"^\s*GO\s*$", "", System.Text.RegularExpressions.RegexOptions.Multiline);
 
             using (SqlCommand cmd = new SqlCommand(script, (SqlConnection) connection))
             {
