@@ -109,7 +109,7 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
             var connection = new NpgsqlConnectionStringBuilder(explorer.ConnectionString(explorer.EnumerateServers()[0], "helpdesk"));
             Assert.AreEqual("127.0.0.1", connection.Host);
             Assert.AreEqual("helpdesk", connection.Database);
-            Assert.AreEqual("desk_reader", connection.Username);
+            Assert.AreEqual("helpdesk", connection.Username);
             Assert.AreSame(explorer, IoC.Container.Resolve<PostgresDatabaseExplorer>());
         }
 
