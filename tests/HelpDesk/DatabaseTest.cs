@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data.Common;
 using System.IO;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
@@ -56,8 +57,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         {
             if (_container == null)
             {
-                _container = HelpDeskStartup.Start(ConfigurationManager.ConnectionStrings["helpdesk"].ConnectionString,
-                                                   Path.Combine(Path.GetTempPath(), "helpdesk-tests"));
+                string connectionString = ConfigurationManager.ConnectionStrings["helpdesk"].ConnectionString;
+                string database = (string) new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
+                _container = HelpDeskStartup.Start(connectionString, Path.Combine(Path.GetTempPath(), "helpdesk-data-" + database));
                 _container.RegisterObject("Web.ApplicationUrlProvider", typeof (CallerUrlProvider), ObjectScope.Application, null);
             }
             IoC.Container = _container;

@@ -91,9 +91,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                 endTimes[wh.DayOfTheWeek - 1] = wh.EndTime;
             }
 
-            // The last history entry gives the start of the window, and the incident is expected
-            // to have at least one entry; with none, the index is -1 and this throws.
-            var sd = incident.HistoryEntries[incident.HistoryEntries.Count - 1].CreatedOn;
+            // The first (oldest) history entry gives the start of the window, and the incident is
+            // expected to have at least one entry; with none, this throws.
+            var sd = incident.HistoryEntries[0].CreatedOn;
             var ed = _dateTimeProvider.CurrentTime;
 
             // get the possible block in service ranges and invert them, then and the whole lot.
@@ -123,16 +123,16 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
 
             var ls = new ArrayList();
 
-            // Entries are walked from the last to the first. Entry i is paired with entry i-1 and
-            // runs up to it, and entry 0 runs up to now, so each accountable status adds the span
-            // until the next change.
+            // Entries are kept oldest first. Entry i is paired with entry i+1 and runs up to it,
+            // and the last entry runs up to now, so each accountable status adds the span until
+            // the next change.
             for (int i = incident.HistoryEntries.Count - 1; i >= 0; i--)
             {
                 if (StatusHelper.IsAccountable(incident.HistoryEntries[i].Data.Status))
                 {
-                    if (i != 0)
+                    if (i != incident.HistoryEntries.Count - 1)
                     {
-                        ls.Add(new TimeInterval(incident.HistoryEntries[i].ModifiedOn, incident.HistoryEntries[i - 1].ModifiedOn));
+                        ls.Add(new TimeInterval(incident.HistoryEntries[i].ModifiedOn, incident.HistoryEntries[i + 1].ModifiedOn));
                     }
                     else
                     {

@@ -29,16 +29,17 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 
         /// <summary>
         /// The working time from start to end: on each day, from that weekday's start time to its
-        /// end time (the time of day counts). The lists have one entry per weekday, indexed by
-        /// DayOfWeek (Sunday first); a null entry is a day off.
+        /// end time (the time of day counts). The lists have one entry per weekday, Monday first
+        /// (a working hour's DayOfTheWeek 1 to 7, less one); a null entry is a day off.
         /// </summary>
         public TimeIntervalSet(DateTime start, DateTime end, ArrayList startTimesPerWeekday, ArrayList endTimesPerWeekday)
         {
             ArrayList intervals = new ArrayList();
             for (DateTime day = start.Date; day <= end; day = day.AddDays(1))
             {
-                object dayStart = startTimesPerWeekday[(int) day.DayOfWeek];
-                object dayEnd = endTimesPerWeekday[(int) day.DayOfWeek];
+                int weekday = ((int) day.DayOfWeek + 6) % 7;
+                object dayStart = startTimesPerWeekday[weekday];
+                object dayEnd = endTimesPerWeekday[weekday];
                 if (dayStart == null || dayEnd == null)
                     continue;
 

@@ -23,16 +23,16 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 		public static void Add(string key, KeyType keyType, object value)
 		{
 			string keyString = GetFullKey(key, keyType);
-			object obj = HttpContext.Current.Cache.Get(keyString);
+			object obj = HttpRuntime.Cache.Get(keyString);
 			if (obj != null)
 			{
 				// An existing entry is removed first because Cache.Add does not overwrite an entry
 				// that is already present.
-				HttpContext.Current.Cache.Remove(keyString);
+				HttpRuntime.Cache.Remove(keyString);
 			}
 			// A 12-hour sliding expiration with no absolute expiry means an entry read at least
 			// every 12 hours never expires.
-			HttpContext.Current.Cache.Add(keyString, value, null, System.Web.Caching.Cache.NoAbsoluteExpiration,
+			HttpRuntime.Cache.Add(keyString, value, null, System.Web.Caching.Cache.NoAbsoluteExpiration,
 			                              TimeSpan.FromHours(12), System.Web.Caching.CacheItemPriority.High, null);
 
 			Logger.Debug(typeof(CacheHelper), "Added new cache; keyType: [{0}], key: [{1}]", keyType.ToString(), key);
@@ -42,12 +42,12 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 		{
 			// Returns null both for a missing key and for an entry evicted by expiry or memory
 			// pressure.
-			return HttpContext.Current.Cache.Get(GetFullKey(key, keyType));
+			return HttpRuntime.Cache.Get(GetFullKey(key, keyType));
 		}
 
 		public static void Delete(string key, KeyType keyType)
 		{
-			HttpContext.Current.Cache.Remove(GetFullKey(key, keyType));
+			HttpRuntime.Cache.Remove(GetFullKey(key, keyType));
 		}
 
 		public static void Deletes(KeyType keyType)
@@ -57,7 +57,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 			string applicationKey = GetApplicationKey();
 	    	int applicationKeyLenth = applicationKey.Length;
 			int keyTypeLenth = keyType.ToString().Length;
-			IDictionaryEnumerator ide = HttpContext.Current.Cache.GetEnumerator();
+			IDictionaryEnumerator ide = HttpRuntime.Cache.GetEnumerator();
 			if (ide != null)
 			{
 				while (ide.MoveNext())
@@ -69,11 +69,11 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 						// compared starting at appKey length + 1, skipping the dash; e.g. an app
 						// key of 36 characters puts "URI" at offset 37. The comparison ignores
 						// case.
-						if (String.Compare(keyType.ToString(), 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
+						if (key.StartsWith(applicationKey) && String.Compare(keyType.ToString(), 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
 						{
 							// Removing items while enumerating the ASP.NET cache is tolerated,
 							// because its enumerator walks a snapshot.
-							HttpContext.Current.Cache.Remove(key);
+							HttpRuntime.Cache.Remove(key);
 						}
 					}
 				}
@@ -87,7 +87,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 
 		    string applicationKey = GetApplicationKey();
 		    int applicationKeyLenth = applicationKey.Length;
-		    IDictionaryEnumerator ide = HttpContext.Current.Cache.GetEnumerator();
+		    IDictionaryEnumerator ide = HttpRuntime.Cache.GetEnumerator();
 		    if (ide != null)
 		    {
 		        while (ide.MoveNext())
@@ -95,14 +95,14 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 		            var key = ide.Key as string;
 		            if (key != null)
 		            {
-		                // Only entries whose key carries a known KeyType prefix are removed; other
-		                // entries in the shared cache stay.
+		                // Only this application's entries whose key carries a known KeyType are
+		                // removed; other entries in the shared cache stay.
 		                foreach (string cacheTypeName in Enum.GetNames(typeof (KeyType)))
 		                {
 		                    int keyTypeLenth = cacheTypeName.ToString().Length;
-		                    if (String.Compare(cacheTypeName.ToString(), 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
+		                    if (key.StartsWith(applicationKey) && String.Compare(cacheTypeName.ToString(), 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
 		                    {
-		                        HttpContext.Current.Cache.Remove(key);
+		                        HttpRuntime.Cache.Remove(key);
 		                    }
 		                }
 		            }
