@@ -81,7 +81,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             {
                 try
                 {
-                    return Assembly.LoadFrom(@"..\lib\UrlRewritingNet.UrlRewriter.dll");
+                    return Assembly.LoadFrom(Path.Combine("..", "lib", "UrlRewritingNet.UrlRewriter.dll"));
                 }
                 catch (FileNotFoundException ex)
                 {
@@ -93,7 +93,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             {
                 try
                 {
-                    return Assembly.LoadFrom(@"..\lib\RssToolkit.dll");
+                    return Assembly.LoadFrom(Path.Combine("..", "lib", "RssToolkit.dll"));
                 }
                 catch (FileNotFoundException ex)
                 {
