@@ -299,7 +299,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             // e-mail for reuse by others.
             Username = DeleatableHelper.Rename(Username, this);
 
-            Data.Email = DeleatableHelper.Rename(Data.Email, this);
+            if (Data.Email != null)
+                Data.Email = DeleatableHelper.Rename(Data.Email, this);
 
         }
 
