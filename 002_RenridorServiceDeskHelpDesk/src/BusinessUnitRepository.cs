@@ -170,7 +170,7 @@ namespace Renridor.ServiceDesk.HelpDesk {
 		}
 
 		public virtual IList GetByParent(long id) {
-			return DataRepository.Find(new HqlQuery(@"FROM BusinessUnit bu WHERE bu.Parent.ID = :id AND bu.Deleted = false", "id", id));
+			return DataRepository.Find(new HqlQuery(@"FROM BusinessUnit bu WHERE bu.Data.ParentBusinessUnit.ID = :id AND bu.Deleted = false", "id", id));
 		}
 
 		public virtual IList GetByMember(long id) {
