@@ -418,7 +418,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     "Data.TelephoneMobile",
                     "Data.TelephoneFax",
                     "Data.Title", 
-                    "Data.Note"
+                    "Data.Notes"
                 }, searchAnalizer);
 
                 parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
