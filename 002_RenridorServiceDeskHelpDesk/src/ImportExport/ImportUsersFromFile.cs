@@ -49,11 +49,11 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
                             SetUserProperties(user, csv);
 
                             ValidationResult validationResult = user.ValidateForCheckin();
-                            // A failed validation only adds a message; the user is still added and
-                            // committed below.
+                            // A failed validation adds a message and the record is not stored.
                             if (!validationResult.IsValid)
                             {
                                 result.Add("Validation failed for user " + user.Name);
+                                continue;
                             }
 
                             dataRepository.Add(user);
