@@ -222,9 +222,15 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
                             try
                             {
                                 
-                                User user = GetUser(de.Guid, userTemplateBase);
+                                // Mono implements neither DirectoryEntry.Guid nor PropertiesLoaded:
+                                // the entry's UUID (RFC 4530, an operational attribute that is read
+                                // only on request) stands for the Guid, and the names to load for
+                                // the names loaded.
+                                de.RefreshCache();
+                                de.RefreshCache(new[] { "entryUUID" });
+                                User user = GetUser(new Guid((string)de.Properties["entryUUID"].Value), userTemplateBase);
                                 
-                                foreach (string propertyName in searcherResults.PropertiesLoaded)
+                                foreach (string propertyName in _directorySearcher.PropertiesToLoad)
                                 {//traversal propertyName
 
                                     string method = _translation.Method(propertyName);
