@@ -176,6 +176,8 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
                         using (var import = new ImportUsersFromActiveDirectory(schema.Path, schema.Username, schema.Password, schema.Filter, new UserPropertyTranslator(schema.Translation))) {
                             import.Import(schema.UserTemplateBase);
                         }
+                        schema.SynchronisedOn = _dateTimeProvider.CurrentTime;
+                        IoC.Container.Resolve<IDataRepository>().Add(schema);
                     }
                     catch (Exception ex) {
                         // Failures are logged per schema so one broken schema does not stop the
