@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.DirectoryServices;
+using NUnit.Framework;
+using Renridor.ServiceDesk.HelpDesk;
+using Renridor.ServiceDesk.HelpDesk.ImportExport;
+using Renridor.ServiceDesk.Infrastructure.Environment;
+
+namespace Renridor.ServiceDesk.Tests.HelpDesk
+{
+    /// <summary>
+    /// Users synchronised from the LDAP directory of the test configuration's "directoryServer"
+    /// section (the OpenLDAP server that .ci/directory-server sets up, with the users ada, bruno and
+    /// chiara), read through System.DirectoryServices.
+    /// </summary>
+    [TestFixture]
+    public class DirectoryImportTests : DatabaseTest
+    {
+        private static NameValueCollection Settings
+        {
+            get { return (NameValueCollection) ConfigurationManager.GetSection("directoryServer"); }
+        }
+
+        private static string PeoplePath
+        {
+            get { return "LDAP://" + Settings["Server"] + ":" + Settings["Port"] + "/" + Settings["BaseDN"]; }
+        }
+
+        private static string Translation(string userNameMethod)
+        {
+            return "{\"Translations\":[{\"From\":\"uid\",\"Method\":\"" + userNameMethod + "\",\"To\":\"Username\"}," +
+                   "{\"From\":\"mail\",\"Method\":\"\",\"To\":\"Email\"},{\"From\":\"givenName\",\"Method\":\"\",\"To\":\"FirstName\"}," +
+                   "{\"From\":\"sn\",\"Method\":\"\",\"To\":\"LastName\"}],\"Version\":1}";
+        }
+
+        /// <summary>
+        /// A new person in the directory, with a unique uid and mail.
+        /// </summary>
+        private static string AddPerson(string givenName, string surname)
+        {
+            string uid = Unique("dir").Replace(" ", "");
+            using (DirectoryEntry people = new DirectoryEntry(PeoplePath, Settings["User"], Settings["Password"]))
+            using (DirectoryEntry person = people.Children.Add("uid=" + uid, "inetOrgPerson"))
+            {
+                person.Properties["objectClass"].Value = "inetOrgPerson";
+                person.Properties["uid"].Value = uid;
+                person.Properties["cn"].Value = givenName + " " + surname;
+                person.Properties["givenName"].Value = givenName;
+                person.Properties["sn"].Value = surname;
+                person.Properties["mail"].Value = uid + "@helpdesk.test";
+                person.CommitChanges();
+            }
+            return uid;
+        }
+
+        private static void Rename(string uid, string surname)
+        {
+            string path = "LDAP://" + Settings["Server"] + ":" + Settings["Port"] + "/uid=" + uid + "," + Settings["BaseDN"];
+            using (DirectoryEntry person = new DirectoryEntry(path, Settings["User"], Settings["Password"]))
+            {
+                person.Properties["sn"].Value = surname;
+                person.CommitChanges();
+            }
+        }
+
+        private ImportUsersFromActiveDirectorySchema NewSchema(string filter, UserTemplateBase template)
+        {
+            ImportUsersFromActiveDirectorySchema schema = Container.CreateEntity<ImportUsersFromActiveDirectorySchema>();
+            schema.Name = Unique("Directory");
+            schema.Path = PeoplePath;
+            schema.Username = Settings["User"];
+            schema.Password = Settings["Password"];
+            schema.Filter = filter;
+            schema.Translation = Translation("");
+            schema.UserTemplateBase = template;
+            schema.Enabled = true;
+            schema.SynchronisedOn = Now.AddHours(-2);
+            return schema;
+        }
+
+        private UserTemplate NewUserTemplate()
+        {
+            UserTemplate template = Container.CreateEntity<UserTemplate>();
+            template.Name = Unique("Directory template");
+            return Save(template);
+        }
+
+        private DateTime Now
+        {
+            get { return Container.Resolve<IDateTimeProvider>().CurrentTime; }
+        }
+
+        private void Synchronise()
+        {
+            Container.Resolve<ImportExportService>().Synchronise();
+            UnitOfWork.Restart();
+        }
+
+        private ImportUsersFromActiveDirectorySchema Reload(ImportUsersFromActiveDirectorySchema schema)
+        {
+            return Container.Resolve<ImportUsersFromActiveDirectorySchemaRepository>().GetByID(schema.ID);
+        }
+
+        /// <summary>
+        /// Later runs skip the schemas of finished tests.
+        /// </summary>
+        private void Disable(params ImportUsersFromActiveDirectorySchema[] schemas)
+        {
+            foreach (ImportUsersFromActiveDirectorySchema schema in schemas)
+            {
+                ImportUsersFromActiveDirectorySchema stored = Reload(schema);
+                stored.Enabled = false;
+                Save(stored);
+            }
+        }
+
+        private User UserNamed(string username)
+        {
+            return Container.Resolve<UserRepository>().GetByUsername(username);
+        }
+
+        [Test]
+        public void SynchronisesUsersFromTheDirectoryAndUpdatesThemOnTheNextRun()
+        {
+            string uid = AddPerson("Dana", "Before");
+            ImportUsersFromActiveDirectorySchema schema = Save(NewSchema("(uid=" + uid + ")", NewUserTemplate()));
+
+            Synchronise();
+            User user = UserNamed(uid);
+            Assert.IsInstanceOf<RegularUser>(user);
+            Assert.AreEqual(uid + "@helpdesk.test", user.Data.Email);
+            Assert.AreEqual("Dana", user.Data.FirstName);
+            Assert.AreEqual("Before", user.Data.LastName);
+
+            Rename(uid, "After");
+            ImportUsersFromActiveDirectorySchema stored = Reload(schema);
+            stored.SynchronisedOn = Now.AddHours(-2);
+            Save(stored);
+            Synchronise();
+            User again = UserNamed(uid);
+            Assert.AreEqual(user.ID, again.ID);
+            Assert.AreEqual("After", again.Data.LastName);
+            Disable(schema);
+        }
+
+        [Test]
+        public void TranslationMethodPrefixesTheUserNameAndAContactTemplateMakesContacts()
+        {
+            string prefix = Unique("CORP").Replace(" ", "");
+            ContactTemplate template = Container.CreateEntity<ContactTemplate>();
+            template.Name = Unique("Directory template");
+            Save(template);
+
+            using (ImportUsersFromActiveDirectory import = new ImportUsersFromActiveDirectory(PeoplePath, Settings["User"], Settings["Password"], "(uid=ada)", new UserPropertyTranslator(Translation(prefix))))
+            {
+                import.Import(template);
+            }
+            UnitOfWork.Restart();
+            User ada = UserNamed(prefix + "\\ada");
+            Assert.IsInstanceOf<ContactUser>(ada);
+            Assert.AreEqual("Lindqvist", ada.Data.LastName);
+        }
+
+        [Test]
+        public void SynchroniseSkipsDisabledRecentAndRefusedSchemasAndStampsTheOthers()
+        {
+            string skipped = AddPerson("Skip", "Ped"), synchronised = AddPerson("Syn", "Chronised");
+            UserTemplate template = NewUserTemplate();
+            ImportUsersFromActiveDirectorySchema refused = NewSchema("(uid=" + synchronised + ")", template);
+            refused.Password = "wrong";
+            ImportUsersFromActiveDirectorySchema disabled = NewSchema("(uid=" + skipped + ")", template);
+            disabled.Enabled = false;
+            ImportUsersFromActiveDirectorySchema recent = NewSchema("(uid=" + skipped + ")", template);
+            recent.SynchronisedOn = Now.AddMinutes(-30);
+            ImportUsersFromActiveDirectorySchema good = NewSchema("(uid=" + synchronised + ")", template);
+            Save(refused);
+            Save(disabled);
+            Save(recent);
+            Save(good);
+            DateTime before = Now;
+
+            Synchronise();
+            Assert.IsNull(UserNamed(skipped));
+            Assert.AreEqual("Chronised", UserNamed(synchronised).Data.LastName);
+            Assert.Less(Reload(refused).SynchronisedOn, before);
+            Assert.GreaterOrEqual(Reload(good).SynchronisedOn, before);
+            Disable(refused, recent, good);
+        }
+    }
+}
