@@ -35,9 +35,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         /// <summary>
-        /// A new person in the directory, with a unique uid and mail.
+        /// A new person in the directory, with a unique uid and mail and any more mail addresses.
         /// </summary>
-        private static string AddPerson(string givenName, string surname)
+        private static string AddPerson(string givenName, string surname, params string[] moreMail)
         {
             string uid = Unique("dir").Replace(" ", "");
             using (DirectoryEntry people = new DirectoryEntry(PeoplePath, Settings["User"], Settings["Password"]))
@@ -49,6 +49,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 person.Properties["givenName"].Value = givenName;
                 person.Properties["sn"].Value = surname;
                 person.Properties["mail"].Value = uid + "@helpdesk.test";
+                foreach (string mail in moreMail)
+                    person.Properties["mail"].Add(mail);
                 person.CommitChanges();
             }
             return uid;
@@ -163,9 +165,10 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
-        public void SynchroniseSkipsDisabledRecentAndRefusedSchemasAndStampsTheOthers()
+        public void SynchroniseSkipsDisabledRecentAndRefusedSchemasAndEntriesThatFail()
         {
             string skipped = AddPerson("Skip", "Ped"), synchronised = AddPerson("Syn", "Chronised");
+            string twoMails = AddPerson("Two", "Mails", Unique("other").Replace(" ", "") + "@helpdesk.test");
             UserTemplate template = NewUserTemplate();
             ImportUsersFromActiveDirectorySchema refused = NewSchema("(uid=" + synchronised + ")", template);
             refused.Password = "wrong";
@@ -173,7 +176,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             disabled.Enabled = false;
             ImportUsersFromActiveDirectorySchema recent = NewSchema("(uid=" + skipped + ")", template);
             recent.SynchronisedOn = Now.AddMinutes(-30);
-            ImportUsersFromActiveDirectorySchema good = NewSchema("(uid=" + synchronised + ")", template);
+            ImportUsersFromActiveDirectorySchema good = NewSchema("(|(uid=" + twoMails + ")(uid=" + synchronised + "))", template);
             Save(refused);
             Save(disabled);
             Save(recent);
@@ -182,6 +185,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             Synchronise();
             Assert.IsNull(UserNamed(skipped));
+            Assert.IsNull(UserNamed(twoMails));
             Assert.AreEqual("Chronised", UserNamed(synchronised).Data.LastName);
             Assert.Less(Reload(refused).SynchronisedOn, before);
             Assert.GreaterOrEqual(Reload(good).SynchronisedOn, before);
