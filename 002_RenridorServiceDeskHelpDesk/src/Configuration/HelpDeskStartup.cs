@@ -73,7 +73,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
         private static void WriteExpectedRows(IoCContainer container)
         {
             IDataRepository dataRepository = container.Resolve<IDataRepository>();
-            if (dataRepository.GetByID(typeof (DatabaseVersion), 1) != null)
+            if (dataRepository.GetAll(typeof (DatabaseVersion)).Count > 0)
                 return;
 
             using (ITransaction transaction = container.Resolve<IUnitOfWork>().BeginTransaction())
