@@ -75,7 +75,7 @@ namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
         {
             String mailText = ParseEmailStructureToText(email);
             IoC.Container.Resolve<SpamFilterKnowledgeRepository>();
-            ISpamFilter sf = global::SpamFilter.Filter.SpamFilterEnumerator.GetBestSpamFilter();
+            ISpamFilter sf = global::RenridorAntiSpam.SpamFilter.Filter.SpamFilterEnumerator.GetBestSpamFilter();
             sf.Knowledge = IoC.Container.Resolve<SpamFilterKnowledgeRepository>();
             using (ITransaction transaction = IoC.Container.Resolve<IUnitOfWork>().BeginTransaction())
             {
@@ -137,7 +137,7 @@ namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
         {
             string emailText = ParseEmailStructureToText(email);
             IKnowledge k = IoC.Container.Resolve<SpamFilterKnowledgeRepository>();
-            ISpamFilter sf = global::SpamFilter.Filter.SpamFilterEnumerator.GetBestSpamFilter();
+            ISpamFilter sf = global::RenridorAntiSpam.SpamFilter.Filter.SpamFilterEnumerator.GetBestSpamFilter();
             sf.Knowledge = k;
             bool ret = sf.IsTextSpam(emailText);
             SpamFilterStatisticsRepository sfsr = IoC.Container.Resolve<SpamFilterStatisticsRepository>();

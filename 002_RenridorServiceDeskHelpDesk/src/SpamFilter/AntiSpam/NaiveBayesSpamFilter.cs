@@ -4,7 +4,7 @@ using System.Text;
 using RenridorAntiSpam.SpamFilter;
 using RenridorAntiSpam.SpamFilter.Knowledge;
 
-namespace SpamFilter.Filter
+namespace RenridorAntiSpam.SpamFilter.Filter
 {
     /// <summary>
     /// Naive-Bayes word filter. A text is split into lower-case words (letters, digits and

@@ -1,6 +1,6 @@
 using RenridorAntiSpam.SpamFilter;
 
-namespace SpamFilter.Filter
+namespace RenridorAntiSpam.SpamFilter.Filter
 {
     /// <summary>
     /// Hands out the spam filter to use.
