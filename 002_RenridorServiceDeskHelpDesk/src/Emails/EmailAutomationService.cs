@@ -52,6 +52,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 							while ((email = emailReader.Read()) != null)
 							{
 								email.EmailAccountID = emailAccount.ID;
+								email.Spam = SpamFilter.SpamFilterHelper.CheckEmail(email);
 
 								// Only non-spam mail on a smart-mode account is converted into a
 								// ticket. Everything else is stored, so a user can attach it to a
@@ -106,6 +107,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 							while ((email = emailReader.FindNewEmail()) != null)
 							{
 								email.EmailAccountID = emailAccount.ID;
+								email.Spam = SpamFilter.SpamFilterHelper.CheckEmail(email);
 
 								if (email.Spam == 0 &&
 								    (emailAccount.AutomationMode == EmailAutomationMode.AutomationSmartMode || 
