@@ -94,6 +94,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents {
 		#endregion
 
 		private void Initialize() {
+			if (_documentStatuses.Count > 0) return;
 			_draft = new DocumentStatus(1, new LiteralLabel("Draft"));
 			_approved = new DocumentStatus(2, new LiteralLabel("Approved"));
 			_unapproved = new DocumentStatus(3, new LiteralLabel("Unapproved"));
