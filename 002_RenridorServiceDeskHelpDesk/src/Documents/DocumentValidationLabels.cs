@@ -22,10 +22,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             Label("Document must be assigned to a namespace.").WithGuid("{775DF46A-5E2E-4A22-992D-A30E90BA9075}");
 
         /// <summary>
-        /// The {1} placeholder is filled by the caller with the offending title text.
+        /// The {0} placeholder is filled by the caller with the offending title text.
         /// </summary>
         public static readonly ILabel RestrictedTitleCharacters =
-           Label("Title contains invalid characters such as single quotation marks. [{1}]").WithGuid("{4E8FB3B2-C105-45BF-8702-4D706995323F}");
+           Label("Title contains invalid characters such as single quotation marks. [{0}]").WithGuid("{4E8FB3B2-C105-45BF-8702-4D706995323F}");
 
         public static readonly ILabel DocumentNameMustBeUnique =
            Label("Document name must be unique for the namespace it resides in.").WithGuid("{89C3EAC6-CB6B-4D56-8FE9-4E4ABD26A5C1}");
