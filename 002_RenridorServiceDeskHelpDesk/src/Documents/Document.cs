@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NHibernate;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Core;
@@ -199,7 +200,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents {
 				}
 			}
 			else {
-				var document = repository.FindNamespaceByID(ID);
+				var document = repository.GetAllNamespaces().Cast<Document>().FirstOrDefault(d => d.Name == Name && d.ID != ID);
 				if (document != null && document.ID != ID) {
 					return new ConstraintViolation(DocumentValidationLabels.DocumentNameMustBeUnique);
 				}
