@@ -230,7 +230,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                 query.Criteria.SetResultTransformer(CriteriaSpecification.DistinctRootEntity);
                 try
                 {
-                    query.Criteria.Add(Restrictions.Eq("he.HistoryEntryCreatedBy.ID", long.Parse(modifiedby)));
+                    query.Criteria.Add(Restrictions.Eq("he.ModifiedBy.ID", long.Parse(modifiedby)));
                 }
                 catch { }
             }
@@ -302,7 +302,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
 
             query.AddAnd(
                 Restrictions.And(
-                    Restrictions.Eq("Data.Parent.ID", parent.ID),
+                    Restrictions.Eq("Data.Parent", parent),
                     Restrictions.Eq("Data.Title", documentName)));
             query.AddAnd(Restrictions.Eq("Deleted", false));
 
