@@ -128,7 +128,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
 
             long number;
             object typedValue = long.TryParse(value.Trim(), out number) ? (object) number : value.Trim();
-            query.Criteria.Add(Restrictions.Eq(propertyPath, typedValue));
+            query.Criteria.Add(Restrictions.Eq(Projections.Property(propertyPath), typedValue));
         }
 
         /// <summary>
