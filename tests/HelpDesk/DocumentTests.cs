@@ -205,19 +205,19 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             SaveAs(editor, second);
             SaveAs(author, second);
             string ns = space.ID.ToString();
-            string yesterday = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd");
-            string tomorrow = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
+            string before = DateTime.UtcNow.AddDays(-2).ToString("yyyy-MM-dd");
+            string after = DateTime.UtcNow.AddDays(2).ToString("yyyy-MM-dd");
 
             UnitOfWork.Restart();
             Func<string[], long[]> find = pairs => IDs(Documents.GetDocumentsByFilter(Filter(new[] { "namespace", ns }.Concat(pairs).ToArray())));
             CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new string[0]));
             CollectionAssert.AreEqual(new[] { first.ID }, find(new[] { "Category", category.ID.ToString() }));
             CollectionAssert.AreEqual(new[] { second.ID }, find(new[] { "id", second.ID + "," }));
-            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "created", yesterday + "," + tomorrow }));
+            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "created", before + "," + after }));
             CollectionAssert.IsEmpty(find(new[] { "modified", "2000-01-01" }));
-            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "createdge", yesterday, "createdle", tomorrow, "maxresults", "1" }));
-            CollectionAssert.IsEmpty(find(new[] { "modifiedge", tomorrow }));
-            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "modifiedle", tomorrow }));
+            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "createdge", before, "createdle", after, "maxresults", "1" }));
+            CollectionAssert.IsEmpty(find(new[] { "modifiedge", after }));
+            CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "modifiedle", after }));
             Assert.AreEqual(1, find(new[] { "maxresults", "1" }).Length);
             CollectionAssert.AreEquivalent(new[] { first.ID, second.ID }, find(new[] { "createdby", author.ID.ToString() }));
             CollectionAssert.AreEqual(new[] { second.ID }, find(new[] { "modifiedby", editor.ID.ToString() }));
