@@ -59,7 +59,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
                 // Consecutive spaces produce empty words, which match everything.
                 foreach (var part in text.Split(' '))
                 {
-                    // Matches a word anywhere in the title ignoring case, or anywhere in the data
+                    // Matches a word anywhere in the title ignoring case, or anywhere in the body
                     // with case-sensitive Like.
                     ICriterion crit = Restrictions.InsensitiveLike("Data.Title", part, MatchMode.Anywhere);
                     crit = Restrictions.Or(crit, Restrictions.Like("Data.Data", part, MatchMode.Anywhere));
