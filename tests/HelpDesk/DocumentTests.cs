@@ -93,9 +93,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual(2, stored.HistoryEntries.Single().CreatedBy.ID);
             Assert.AreEqual(article.ID, Documents.FindByNamespaceAndDocument(space.ID, article.ID).ID);
             CollectionAssert.AreEqual(new[] { article.ID }, IDs(Documents.FindByParent(space.ID)));
-            CollectionAssert.Contains(IDs(Documents.GetAllNamespaces()), space.ID);
-            CollectionAssert.DoesNotContain(IDs(Documents.GetAllNamespaces()), article.ID);
-            CollectionAssert.Contains(IDs(Documents.FindByName(space.Name)), space.ID);
+            CollectionAssert.AreEqual(new[] { space.ID }, IDs(Documents.FindByName(space.Name)));
         }
 
         [Test]
@@ -239,9 +237,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Document gone = Save(NewDocument(Unique("Gone"), null));
             SoftDelete(gone);
 
+            Save(NewDocument("Article", live));
             long[] listed = IDs(Documents.GetFilteredNamespaces(new NameValueCollection()));
             CollectionAssert.Contains(listed, live.ID);
             CollectionAssert.DoesNotContain(listed, gone.ID);
+            CollectionAssert.AreEquivalent(listed, IDs(Documents.GetAllNamespaces()));
             CollectionAssert.Contains(IDs(Documents.GetAllDeletedNamespaces()), gone.ID);
             Assert.AreEqual(gone.ID, Documents.FindDeletedNamespaceByID(gone.ID).ID);
             Assert.IsNull(Documents.FindNamespaceByID(gone.ID));
