@@ -62,7 +62,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
                     // Matches a word anywhere in the title ignoring case, or anywhere in the body
                     // with case-sensitive Like.
                     ICriterion crit = Restrictions.InsensitiveLike("Data.Title", part, MatchMode.Anywhere);
-                    crit = Restrictions.Or(crit, Restrictions.Like("Data.Body", part, MatchMode.Anywhere));
+                    crit = Restrictions.Or(crit, Restrictions.Like("Data.Data", part, MatchMode.Anywhere));
 
                     query.AddAnd(crit);
                 }
