@@ -1,5 +1,6 @@
 using System;
 using NHibernate.Search.Attributes;
+using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
@@ -11,7 +12,7 @@ namespace Renridor.ServiceDesk.HelpDesk
   /// <summary></summary>
   [Component]
   [Indexed]
-  public class ClosureClassification : EntityBase, INamedEntity, IUseDeletionFilter
+  public class ClosureClassification : EntityBase, INamedEntity, IUseDeletionFilter, IInitializable
   {
     private string _name;
 

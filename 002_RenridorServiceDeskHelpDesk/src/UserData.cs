@@ -1,4 +1,5 @@
-using System;using System.Collections.Generic;
+using System;
+using System.Collections.Generic;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 using Renridor.ServiceDesk.Infrastructure.Localization;

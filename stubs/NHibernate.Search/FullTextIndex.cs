@@ -11,6 +11,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Codecs;
+using Lucene.Net.Codecs.Lucene41;
+using Lucene.Net.Codecs.Lucene46;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
@@ -40,6 +43,7 @@ namespace NHibernate.Search
 
         public static void Configure(string indexBase, string analyzerType, IEnumerable<System.Type> indexedTypes)
         {
+            Codec.SetCodecFactory(new DefaultCodecFactory { CustomCodecTypes = new[] { typeof (LargeBlockCodec) } });
             _indexBase = indexBase;
             if (!string.IsNullOrEmpty(analyzerType))
                 _analyzer = (Analyzer) Activator.CreateInstance(System.Type.GetType(analyzerType, true));
@@ -131,7 +135,7 @@ namespace NHibernate.Search
             lock (WriteLock)
             {
                 using (LuceneDirectory directory = FSDirectory.Open(FolderOf(type)))
-                using (IndexWriter writer = new IndexWriter(directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _analyzer)))
+                using (IndexWriter writer = new IndexWriter(directory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _analyzer) { Codec = new LargeBlockCodec() }))
                 {
                     change(writer);
                     writer.Commit();
@@ -179,6 +183,22 @@ namespace NHibernate.Search
                     }
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// The standard codec with larger term blocks: under Mono, Lucene.Net 4.8 cannot read back the
+    /// terms of a segment written in the default small blocks once a field holds some hundreds of
+    /// terms.
+    /// </summary>
+    [CodecName("HelpDeskLucene46")]
+    public class LargeBlockCodec : Lucene46Codec
+    {
+        private readonly PostingsFormat _postingsFormat = new Lucene41PostingsFormat(200, 400);
+
+        public override PostingsFormat GetPostingsFormatForField(string field)
+        {
+            return _postingsFormat;
         }
     }
 

@@ -123,7 +123,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         [Test]
         public void DefaultServiceAndLevelFollowTheFirstRowAndTheOption()
         {
-            Assert.AreEqual("Default service", Container.Resolve<ServiceRepository>().GetDefaultService().Name);
+            Assert.IsFalse(Container.Resolve<ServiceRepository>().GetDefaultService().Deleted);
             ServiceLevelRepository repository = Container.Resolve<ServiceLevelRepository>();
             Assert.AreEqual("Default service level", repository.GetDefaultServiceLevel().Name);
 

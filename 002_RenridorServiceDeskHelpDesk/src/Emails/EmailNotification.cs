@@ -1,5 +1,7 @@
-using System;using System.Collections.Generic;
+using System;
+using System.Collections.Generic;
 using NHibernate.Search.Attributes;
+using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 using Renridor.ServiceDesk.Infrastructure.Domain;
@@ -10,7 +12,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
   /// <summary></summary>
   [Indexed]
   [Component]
-  public class EmailNotification : EntityBase, INamedEntity, IUseDeletionFilter
+  public class EmailNotification : EntityBase, INamedEntity, IUseDeletionFilter, IInitializable
   {
     private string _name = String.Empty;
     /// <summary>
