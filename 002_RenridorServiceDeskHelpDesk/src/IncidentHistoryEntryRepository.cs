@@ -299,7 +299,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // Categories is a collection, so it goes through the disjoint helper instead of an
                 // equality match.
                 AddDisjointedArrayParameterToQuery( filteredQuery, parameters, IncidentsQueryVariables.Category.ToString() , "Data.Categories" );
-                AddArrayParameterToQuery( filteredQuery, parameters, IncidentsQueryVariables.CreatedBy.ToString(), "HistoryEntryCreatedBy.ID" );
+                AddArrayParameterToQuery( filteredQuery, parameters, IncidentsQueryVariables.CreatedBy.ToString(), "CreatedBy.ID" );
                 AddArrayParameterToQuery( filteredQuery, parameters, IncidentsQueryVariables.Service.ToString() , "Data.Service.ID" );
 
                 string textSearch = parameters.Get ( IncidentsQueryVariables.TextSearch.ToString() );
