@@ -41,6 +41,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
             configuration.SetProperty(NHibernate.Cfg.Environment.Dialect, typeof (PostgreSqlDialect).AssemblyQualifiedName);
             configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionString, connectionString);
             configuration.SetProperty(NHibernate.Cfg.Environment.Hbm2ddlKeyWords, "auto-quote");
+            configuration.SetProperty(NHibernate.Cfg.Environment.MaxFetchDepth, "2");
             configuration.AddAssembly(typeof (HelpDeskStartup).Assembly);
             new SchemaUpdate(configuration).Execute(false, true);
             container.Resolve<HibernateSessionFactory>().SessionFactory = configuration.BuildSessionFactory();

@@ -43,7 +43,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Mappings
 
         public new bool Equals(object x, object y)
         {
-            return ReferenceEquals(x, y) || (x != null && y != null && Equals(ToColumn(x), ToColumn(y)));
+            return ReferenceEquals(x, y) || (x != null && y != null && object.Equals(ToColumn(x), ToColumn(y)));
         }
 
         public int GetHashCode(object x)
