@@ -74,14 +74,14 @@ namespace Renridor.ServiceDesk.HelpDesk
 			if (!string.IsNullOrEmpty(textSearch))
 			{
 				var analyzer = new WhitespaceAndAtSymbolAnalyzer();
-				var parser = new QueryParsers.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Username",
+				var parser = new QueryParsers.MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "UserName",
 				                                                            "Data.FirstName", "Data.LastName", "Data.Description", 
 				                                                            "Data.TelephoneNumber", "Data.Office", "Data.Email", 
 				                                                            "Data.WebPage", "Data.Street", "Data.PoBox", "Data.City", 
 				                                                            "Data.StateProvince", "Data.ZipPostalCode",
 				                                                            "Data.TelephoneHome", "Data.TelephonePage", 
 				                                                            "Data.TelephoneMobile", "Data.TelephoneFax", 
-				                                                            "Data.Title", "Data.Note" }, analyzer);
+				                                                            "Data.Title", "Data.Notes" }, analyzer);
 				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 				var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textSearch));
 				query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));

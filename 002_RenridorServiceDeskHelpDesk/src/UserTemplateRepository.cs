@@ -107,10 +107,10 @@ namespace Renridor.ServiceDesk.HelpDesk
             if (!string.IsNullOrEmpty(luceneQueryText))
             {
                 var analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] {"ID", "Name", "Username", "Data.FirstName", "Data.LastName", 
+                var queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] {"ID", "Name", "UserName", "Data.FirstName", "Data.LastName", 
                 "Data.Description", "Data.TelephoneNumber", "Data.Office", "Data.Email", "Data.WebPage", "Data.Street", "Data.PoBox", "Data.City",
                 "Data.StateProvince", "Data.ZipPostalCode", "Data.TelephoneHome", "Data.TelephonePage", "Data.TelephoneMobile", "Data.TelephoneFax", "Data.Title",
-                "Data.Note"}, analyzer);
+                "Data.Notes"}, analyzer);
                 queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 Query query = queryParser.Parse(ProcessLuceneQuerySyntax(luceneQueryText)); // Construct query
 

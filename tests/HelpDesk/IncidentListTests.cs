@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
-using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 
@@ -86,7 +85,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Category category = NewNamed<Category>("Category");
             ClosureClassification closure = NewNamed<ClosureClassification>("Closure");
             Origin origin = NewNamed<Origin>("Origin");
-            Service service = NewNamed<Service>("Service");
 
             Incident a = NewIncidentOfTeam("A", team);
             a.Data.Priority = Priority.High;
@@ -94,12 +92,12 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             a.Data.AddCategory(category);
             a.Data.ClosureClassification = closure;
             a.Data.Origin = origin;
-            a.Data.Service = service;
             a.CreatedBy = agent;
             Save(a);
             Incident b = NewIncidentOfTeam("B", team);
             b.Data.Status = Status.Inprogress;
             b.Data.Priority = Priority.Low;
+            b.Data.Service = null;
             Save(b);
 
             Func<object[], long[]> list = keys => IDs(Incidents.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
@@ -114,7 +112,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "closureclassification", closure.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "origin", origin.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "createdby", agent.ID }));
-            CollectionAssert.AreEqual(Sorted(a), list(new object[] { "service", service.ID }));
+            CollectionAssert.AreEqual(Sorted(a), list(new object[] { "service", a.Data.Service.ID }));
         }
 
         [Test]
