@@ -398,7 +398,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 					}
 
 					EmailAccountRepository emailAccountRepository = IoC.Container.Resolve<EmailAccountRepository>();
-					foreach (EmailAccount account in emailAccountRepository.GetByPopUsername(ImapUsername))
+					foreach (EmailAccount account in IoC.Container.Resolve<IDataRepository>().Find(new HqlQuery("FROM EmailAccount ea WHERE ea.ImapUsername=:imapUsername AND ea.Deleted = false", "imapUsername", ImapUsername)))
 					{
 						if (account.ID != this.ID)
 							return new ConstraintViolation(EmailValidationLabels.EmailAccountMustHaveUniqueImapUsername);
@@ -441,7 +441,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 					}
 
 					EmailAccountRepository emailAccountRepository = IoC.Container.Resolve<EmailAccountRepository>();
-					foreach (EmailAccount account in emailAccountRepository.GetByPopUsername(SmtpUsername))
+					foreach (EmailAccount account in IoC.Container.Resolve<IDataRepository>().Find(new HqlQuery("FROM EmailAccount ea WHERE ea.SmtpUsername=:smtpUsername AND ea.Deleted = false", "smtpUsername", SmtpUsername)))
 					{
 						if (account.ID != this.ID)
 							return new ConstraintViolation(EmailValidationLabels.EmailAccountMustHaveUniqueSmtpUsername);

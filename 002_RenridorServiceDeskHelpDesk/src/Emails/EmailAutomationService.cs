@@ -29,7 +29,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		{
 			bool emailReaded = false;
 			// Reading across all accounts shares one minute; after that each reader loop stops,
-			// and later POP3 accounts also stop early.
+			// and later accounts wait for the next run.
 			DateTime readingFinishesAt = DateTime.Now.AddMinutes(1);
 
 			EmailAccountRepository emailRepository = IoC.Container.Resolve<EmailAccountRepository>();
@@ -160,17 +160,15 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 								// budget ran out.
 								emailReader.Delete(emailAccount.DeleteEmailsAfter);
 							}
-
-
-							//if still over the end time then return
-							if (DateTime.Now > readingFinishesAt)
-							{
-								Logger.Warn(this, "Aborting reading emails, time reserved for reading emails has expired.");
-								// This break leaves the account loop, so any remaining accounts
-								// wait for the next run.
-								break;
-							}
 						}
+					}
+					//if still over the end time then return
+					if (DateTime.Now > readingFinishesAt)
+					{
+						Logger.Warn(this, "Aborting reading emails, time reserved for reading emails has expired.");
+						// This break leaves the account loop, so any remaining accounts
+						// wait for the next run.
+						break;
 					}
 				}
 				catch (Exception exp)

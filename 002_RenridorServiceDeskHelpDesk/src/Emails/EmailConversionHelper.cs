@@ -126,7 +126,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 				if (incident != null)
 				{
-					if ((Status.Closed == incident.Data.Status) || incident.Deleted)
+					if (Status.Closed == incident.Data.Status)
 					{
 						Logger.Debug(typeof(EmailConversionHelper),
 							"Closed existing incident cannot be reopened. Incident with ID [{0}]",
@@ -445,7 +445,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			string partMsg = msg.Body.Trim();
 			if(!partMsg.StartsWith("<"))
 			{
-				partMsg = System.Web.HttpUtility.HtmlEncode(msg.Body);
+				partMsg = System.Net.WebUtility.HtmlEncode(msg.Body);
 			} else {
 				partMsg = CleanUpHtml(partMsg);
 			}
@@ -475,7 +475,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 			foreach(MailMessageEx child in msg.Children)
 			{
-				partMsg += ExtractDescription(child, partMsg);
+				partMsg = ExtractDescription(child, partMsg);
 			}
 			if(text != string.Empty)
 				return text += "<div style=\"padding-left: 40\"><div style=\"border-left: 1px solid gray; padding-left: 10;\"><div>" + partMsg + "</div></div></div>";
@@ -587,14 +587,14 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		{
 			int idPos = subject.LastIndexOf("[ID:");
 			string incidentID = string.Empty;
-			if (0 < idPos)
+			if (0 <= idPos)
 			{
 				incidentID = subject.Substring(idPos + 5);
 				int endIDPos = incidentID.LastIndexOf("]");
 				if (0 < endIDPos)
 				{
 					incidentID = incidentID.Remove(endIDPos, incidentID.Length - endIDPos);
-					incidentID.Trim();
+					incidentID = incidentID.Trim();
 				}
 			}
 

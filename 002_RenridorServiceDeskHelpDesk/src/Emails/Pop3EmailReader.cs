@@ -125,10 +125,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         {
             if (_pop != null)
             {
-                // RSET runs before QUIT, and in POP3 RSET cancels every DELE marked in this
-                // session, so no deletions take effect when disposing.
+                // No RSET before QUIT: it would cancel every DELE marked in this session.
                 _pop.Noop();
-                _pop.Rset();
                 _pop.Quit();
 
                 _pop.Dispose();
