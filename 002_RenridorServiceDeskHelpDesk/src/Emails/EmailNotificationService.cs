@@ -111,7 +111,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                         }
                         catch (Exception ex)
                         {
-                            Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: " + ex.Message, mailMessage.Subject, mailMessage.To, mailMessage.From);
+                            Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: {3}", mailMessage.Subject, mailMessage.To, mailMessage.From, ex.Message);
 
                             //schedule the email to be send again later on
                             SchedulerService schedulerService = IoC.Container.Resolve<SchedulerService>();
@@ -203,7 +203,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                     }
                     catch (Exception ex)
                     {
-                        Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: " + ex.Message, mailMessage.Subject, mailMessage.To, mailMessage.From);
+                        Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: {3}", mailMessage.Subject, mailMessage.To, mailMessage.From, ex.Message);
                         List<long> attachments = new List<long>();
                         foreach (Attachment attachment in incident.Data.Attachments)
                             attachments.Add(attachment.ID);
@@ -285,7 +285,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: " + ex.Message, mailMessage.Subject, mailMessage.To, mailMessage.From);
+                    Logger.Error(this, "Exception while trying to send email: Subject [{0}] To [{1}] To [{2}]  - Exception: {3}", mailMessage.Subject, mailMessage.To, mailMessage.From, ex.Message);
                     //We need to store this email and retry it later on... 
                     SchedulerService schedulerService = IoC.Container.Resolve<SchedulerService>();
                     schedulerService.ScheduleSendEmail(mailMessage, emailAccount, new long[0]);
@@ -413,11 +413,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 {
                     AddUsersBasedOnNotificationRules(UserToNotify.Contact, incident, users);
                 }
-                else if (priorityEscalationRecipients.CurrentAssignee)
+                if (priorityEscalationRecipients.CurrentAssignee)
                 {
                     AddUsersBasedOnNotificationRules(UserToNotify.CurrentAssignee, incident, users);
                 }
-                else if (priorityEscalationRecipients.CurrentTeamMembers)
+                if (priorityEscalationRecipients.CurrentTeamMembers)
                 {
                     AddUsersBasedOnNotificationRules(UserToNotify.AllBusinessUnitMembers, incident, users);
                 }
@@ -881,7 +881,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // Remove Space
-                result = System.Text.RegularExpressions.Regex.Replace(result, " ", " ",
+                result = System.Text.RegularExpressions.Regex.Replace(result, "&nbsp;", " ",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // Remove spezial chars and replace them by the original symbols

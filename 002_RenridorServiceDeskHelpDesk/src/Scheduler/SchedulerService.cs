@@ -45,6 +45,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                 new JProperty("body", mail.Body),
                 new JProperty("to", mail.To.ToString()),
                 new JProperty("from", mail.From.ToString()),
+                new JProperty("cc", mail.CC.ToString()),
                 new JProperty("bcc", mail.Bcc.ToString()),
                 new JProperty("attachments", new JArray(attachments)));
             
@@ -194,6 +195,12 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                         mail.Subject = (string) data["subject"];
                         mail.Body = (string) data["body"];
                         mail.BodyEncoding = Encoding.UTF8;
+
+                        string cc = (string) data["cc"];
+                        if (cc != null && cc.Trim() != string.Empty)
+                        {
+                            mail.CC.Add(cc);
+                        }
 
                         string bcc = (string) data["bcc"];
                         if (bcc != null && bcc.Trim() != string.Empty)
