@@ -227,9 +227,10 @@ Content-Type: text/plain; charset=utf-8
 
             Assert.IsNull(IncidentTitled(subject).Data.Contact);
             Assert.IsNull(Container.Resolve<ContactRepository>().GetByEmail(stranger, false));
+            Incident incident = IncidentTitled(subject + " too");
             ContactUser contact = Container.Resolve<ContactRepository>().GetByEmail(newcomer, false);
             Assert.AreEqual(newcomer, contact.Username);
-            Assert.AreEqual(contact.ID, IncidentTitled(subject + " too").Data.Contact.ID);
+            Assert.AreEqual(contact.ID, incident.Data.Contact.ID);
             Assert.AreEqual(account.IncidentTemplate.Data.Account.ID, contact.Data.BusinessUnits.Single().ID);
         }
 

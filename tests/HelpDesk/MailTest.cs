@@ -11,6 +11,7 @@ using MailKit.Search;
 using MimeKit;
 using Renridor.ServiceDesk.HelpDesk;
 using Renridor.ServiceDesk.HelpDesk.Emails;
+using Renridor.ServiceDesk.HelpDesk.SpamFilter;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using NUnit.Framework;
@@ -48,6 +49,21 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         protected static string NewMailbox(string name)
         {
             return Unique(name).Replace(" ", "").ToLowerInvariant() + "@" + Settings["Domain"];
+        }
+
+        /// <summary>
+        /// Mail automation checks every read mail for spam, and a mail of unknown words is spam
+        /// while the learned spam outnumbers the ham; these tests read ham.
+        /// </summary>
+        [SetUp]
+        public void LeanTowardsHam()
+        {
+            SpamFilterStatistics statistics = Container.Resolve<SpamFilterStatisticsRepository>().GetEntity();
+            if (statistics.TotalSpam >= statistics.TotalHam)
+            {
+                statistics.TotalHam = statistics.TotalSpam + 1;
+                Save(statistics);
+            }
         }
 
         [TearDown]
@@ -111,9 +127,18 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return account;
         }
 
-        /// <summary>Puts a raw message into a folder of the mailbox (IMAP APPEND), creating the folder.</summary>
+        private static DateTime _lastFolderCreated;
+
+        /// <summary>
+        /// Puts a raw message into a folder of the mailbox (IMAP APPEND), creating the folder. Folders
+        /// are created in different seconds, so their UIDVALIDITY (a time) differs: the help desk
+        /// keys an IMAP mail it has read by UIDVALIDITY and UID alone.
+        /// </summary>
         protected static void Put(string mailbox, string folder, string message)
         {
+            while (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond == _lastFolderCreated.Ticks / TimeSpan.TicksPerSecond)
+                Thread.Sleep(100);
+            _lastFolderCreated = DateTime.UtcNow;
             using (ImapClient client = Connect(mailbox))
             {
                 IMailFolder target = client.Inbox;
