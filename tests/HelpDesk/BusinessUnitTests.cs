@@ -48,16 +48,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return permission;
         }
 
-        private static string[] Errors(BusinessUnit unit)
-        {
-            return unit.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
-        }
-
-        private static long[] IDs(IEnumerable units)
-        {
-            return units.Cast<IEntity>().Select(u => u.ID).ToArray();
-        }
-
         private long[] Filtered(BusinessUnitType type, string key, object value)
         {
             return IDs(Units.GetByFilter(type, new NameValueCollection { { key, value.ToString() } }));

@@ -1,4 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.Linq;
 using System.Configuration;
 using System.Data.Common;
 using System.IO;
@@ -76,6 +80,61 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         protected static string Unique(string name)
         {
             return name + " " + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        protected static NameValueCollection Filter(params object[] keysAndValues)
+        {
+            NameValueCollection parameters = new NameValueCollection();
+            for (int i = 0; i < keysAndValues.Length; i += 2)
+                parameters.Add((string) keysAndValues[i], Convert.ToString(keysAndValues[i + 1], CultureInfo.InvariantCulture));
+            return parameters;
+        }
+
+        protected static long[] IDs(IEnumerable entities)
+        {
+            return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
+        }
+
+        protected static long[] Sorted(params IEntity[] entities)
+        {
+            return entities.Select(e => e.ID).OrderBy(id => id).ToArray();
+        }
+
+        protected static string[] Errors(IValidatable entity)
+        {
+            return entity.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
+        }
+
+        protected static string Message(ILabel label, params object[] args)
+        {
+            return new ConstraintViolation(label, args).ToString();
+        }
+
+        protected void SoftDelete(IEntity entity)
+        {
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                Data.Delete(entity);
+                transaction.Commit();
+            }
+        }
+
+        protected RegularUser NewAgent()
+        {
+            RegularUser agent = Container.CreateEntity<RegularUser>();
+            agent.Username = Unique("agent").Replace(" ", "");
+            agent.Data.Email = agent.Username + "@example.org";
+            return Save(agent);
+        }
+
+        /// <summary>
+        /// A tag the user gave an entity; nothing in the libraries writes tags.
+        /// </summary>
+        protected void Tag(long userId, EntityType type, long entityId, string tag)
+        {
+            Data.Session.CreateSQLQuery("INSERT INTO tags (id, userid, entitytype, entityid, name) VALUES (nextval('tags_seq'), :user, :type, :entity, :tag)")
+                .SetParameter("user", userId).SetParameter("type", (long) type).SetParameter("entity", entityId).SetParameter("tag", tag)
+                .ExecuteUpdate();
         }
 
         protected T Save<T>(T entity) where T : IEntity

@@ -29,14 +29,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return document;
         }
 
-        private RegularUser NewAgent()
-        {
-            RegularUser agent = Container.CreateEntity<RegularUser>();
-            agent.Username = Unique("agent").Replace(" ", "");
-            agent.Data.Email = agent.Username + "@example.org";
-            return Save(agent);
-        }
-
         private void SaveAs(User user, IEntity entity)
         {
             Container.Resolve<IdentityContext>().AuthenticatedUser = user;
@@ -50,29 +42,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 Data.Delete(entity);
                 transaction.Commit();
             }
-        }
-
-        private static NameValueCollection Filter(params string[] pairs)
-        {
-            NameValueCollection parameters = new NameValueCollection();
-            for (int i = 0; i < pairs.Length; i += 2)
-                parameters.Add(pairs[i], pairs[i + 1]);
-            return parameters;
-        }
-
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
-        }
-
-        private static string[] Errors(IValidatable entity)
-        {
-            return entity.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
-        }
-
-        private static string Message(ILabel label, params object[] args)
-        {
-            return new ConstraintViolation(label, args).ToString();
         }
 
         [Test]

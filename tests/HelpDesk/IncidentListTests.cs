@@ -27,22 +27,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             get { return Container.Resolve<IncidentHistoryEntryRepository>(); }
         }
 
-        private static NameValueCollection Filter(params object[] keysAndValues)
-        {
-            NameValueCollection parameters = new NameValueCollection();
-            for (int i = 0; i < keysAndValues.Length; i += 2)
-                parameters.Add((string) keysAndValues[i], Convert.ToString(keysAndValues[i + 1], CultureInfo.InvariantCulture));
-            return parameters;
-        }
-
         private static long[] IDs(IEnumerable entities)
         {
             return entities.Cast<IEntity>().Select(e => e.ID).OrderBy(id => id).ToArray();
-        }
-
-        private static long[] Sorted(params IEntity[] entities)
-        {
-            return entities.Select(e => e.ID).OrderBy(id => id).ToArray();
         }
 
         private static string Day(DateTime time)

@@ -20,13 +20,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return entity;
         }
 
-        private void Tag(long userId, EntityType type, long entityId, string tag)
-        {
-            Data.Session.CreateSQLQuery("INSERT INTO tags (id, userid, entitytype, entityid, name) VALUES (nextval('tags_seq'), :user, :type, :entity, :tag)")
-                .SetParameter("user", userId).SetParameter("type", (long) type).SetParameter("entity", entityId).SetParameter("tag", tag)
-                .ExecuteUpdate();
-        }
-
         private void SoftDelete(IEntity entity)
         {
             using (ITransaction transaction = UnitOfWork.BeginTransaction())
@@ -34,29 +27,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 Data.Delete(entity);
                 transaction.Commit();
             }
-        }
-
-        private static NameValueCollection Filter(params string[] pairs)
-        {
-            NameValueCollection parameters = new NameValueCollection();
-            for (int i = 0; i < pairs.Length; i += 2)
-                parameters.Add(pairs[i], pairs[i + 1]);
-            return parameters;
-        }
-
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
-        }
-
-        private static string[] Errors(IValidatable entity)
-        {
-            return entity.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
-        }
-
-        private static string Message(ILabel label, params object[] args)
-        {
-            return new ConstraintViolation(label, args).ToString();
         }
 
         [Test]

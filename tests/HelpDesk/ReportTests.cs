@@ -26,14 +26,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return report;
         }
 
-        private RegularUser NewAgent()
-        {
-            RegularUser agent = Container.CreateEntity<RegularUser>();
-            agent.Username = Unique("agent").Replace(" ", "");
-            agent.Data.Email = agent.Username + "@example.org";
-            return Save(agent);
-        }
-
         private void LogIn(User user)
         {
             Container.Resolve<IdentityContext>().AuthenticatedUser = user;
@@ -46,19 +38,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 Data.Delete(entity);
                 transaction.Commit();
             }
-        }
-
-        private static NameValueCollection Filter(params string[] pairs)
-        {
-            NameValueCollection parameters = new NameValueCollection();
-            for (int i = 0; i < pairs.Length; i += 2)
-                parameters.Add(pairs[i], pairs[i + 1]);
-            return parameters;
-        }
-
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
         }
 
         [Test]

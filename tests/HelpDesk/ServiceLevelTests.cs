@@ -37,11 +37,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return sla;
         }
 
-        private static string[] Errors(EntityBase entity)
-        {
-            return entity.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
-        }
-
         [Test]
         public void ServiceLevelKeepsItsWorkingHoursBlockedDatesAndEscalationTimes()
         {

@@ -32,11 +32,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return (RegularUser) user;
         }
 
-        private static string[] Errors(User user)
-        {
-            return user.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
-        }
-
         private void Delete(User user)
         {
             using (ITransaction transaction = UnitOfWork.BeginTransaction())
@@ -44,11 +39,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 Data.Delete(user);
                 transaction.Commit();
             }
-        }
-
-        private static long[] IDs(IEnumerable users)
-        {
-            return users.Cast<User>().Select(u => u.ID).ToArray();
         }
 
         [Test]

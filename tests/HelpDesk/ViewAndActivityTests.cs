@@ -20,14 +20,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             get { return Container.Resolve<UserRepository>().GetBaseUserByID(2); }
         }
 
-        private RegularUser NewAgent()
-        {
-            RegularUser agent = Container.CreateEntity<RegularUser>();
-            agent.Username = Unique("agent").Replace(" ", "");
-            agent.Data.Email = agent.Username + "@example.org";
-            return Save(agent);
-        }
-
         private PredefinedView NewView(User owner, string value, ViewVisibility visibility)
         {
             Container.Resolve<IdentityContext>().AuthenticatedUser = owner;
@@ -36,24 +28,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             view.Value = value;
             view.Visibility = visibility;
             return view;
-        }
-
-        private static NameValueCollection Filter(params string[] pairs)
-        {
-            NameValueCollection parameters = new NameValueCollection();
-            for (int i = 0; i < pairs.Length; i += 2)
-                parameters.Add(pairs[i], pairs[i + 1]);
-            return parameters;
-        }
-
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
-        }
-
-        private static string[] Errors(IValidatable entity)
-        {
-            return entity.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray();
         }
 
         [Test]
