@@ -95,6 +95,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return entities.Cast<IEntity>().Select(e => e.ID).ToArray();
         }
 
+        protected static long[] SortedIDs(IEnumerable entities)
+        {
+            return entities.Cast<IEntity>().Select(e => e.ID).OrderBy(id => id).ToArray();
+        }
+
         protected static long[] Sorted(params IEntity[] entities)
         {
             return entities.Select(e => e.ID).OrderBy(id => id).ToArray();

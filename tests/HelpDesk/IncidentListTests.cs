@@ -27,11 +27,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             get { return Container.Resolve<IncidentHistoryEntryRepository>(); }
         }
 
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).OrderBy(id => id).ToArray();
-        }
-
         private static string Day(DateTime time)
         {
             return time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -61,7 +56,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             IQueryResult result = Incidents.GetByFilter(Filter("team", open.Data.Team.ID, "status", (long) Status.New));
 
-            CollectionAssert.AreEqual(new[] { open.ID }, IDs(result));
+            CollectionAssert.AreEqual(new[] { open.ID }, SortedIDs(result));
         }
 
         [Test]
@@ -87,7 +82,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             b.Data.Service = null;
             Save(b);
 
-            Func<object[], long[]> list = keys => IDs(Incidents.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(Incidents.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
             CollectionAssert.AreEqual(Sorted(b), list(new object[] { "status", "2,6" }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "priority", (long) Priority.High }));
@@ -115,7 +110,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             b.ModifiedOn = now.AddDays(-20);
             Save(b);
 
-            Func<object[], long[]> list = keys => IDs(Incidents.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(Incidents.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "DataTimeRange", "Last7Days" }));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[] { "DataTimeRange", "AllTime" }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "created", "2020-03-01" }));
@@ -151,8 +146,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 transaction.Commit();
             }
 
-            CollectionAssert.AreEqual(Sorted(tagged), IDs(Incidents.GetByFilter(Filter("team", team.ID, "tag", " " + tag))));
-            CollectionAssert.AreEqual(Sorted(tagged, other), IDs(Incidents.GetByFilter(Filter("team", team.ID, "tag", "  "))));
+            CollectionAssert.AreEqual(Sorted(tagged), SortedIDs(Incidents.GetByFilter(Filter("team", team.ID, "tag", " " + tag))));
+            CollectionAssert.AreEqual(Sorted(tagged, other), SortedIDs(Incidents.GetByFilter(Filter("team", team.ID, "tag", "  "))));
         }
 
         [Test]
@@ -179,19 +174,19 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             long[] teams = { team.ID, otherTeam.ID };
             long[] accounts = { account.ID };
 
-            CollectionAssert.AreEqual(Sorted(shown, hidden), IDs(Incidents.GetByFilter(ofTeam)));
-            CollectionAssert.AreEqual(Sorted(shown), IDs(Incidents.GetVisibleByFilter(ofTeam)));
-            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), IDs(Incidents.GetDeletedByFilter(ofTeam)));
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(Incidents.GetDeletedVisibleByFilter(ofTeam)));
+            CollectionAssert.AreEqual(Sorted(shown, hidden), SortedIDs(Incidents.GetByFilter(ofTeam)));
+            CollectionAssert.AreEqual(Sorted(shown), SortedIDs(Incidents.GetVisibleByFilter(ofTeam)));
+            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.GetDeletedByFilter(ofTeam)));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(Incidents.GetDeletedVisibleByFilter(ofTeam)));
 
-            CollectionAssert.AreEqual(Sorted(shown, hidden, ofOtherTeam), IDs(Incidents.GetByTeamsByFilter(teams, none)));
-            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), IDs(Incidents.GetDeletedByTeamsByFilter(teams, none)));
+            CollectionAssert.AreEqual(Sorted(shown, hidden, ofOtherTeam), SortedIDs(Incidents.GetByTeamsByFilter(teams, none)));
+            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.GetDeletedByTeamsByFilter(teams, none)));
 
-            CollectionAssert.AreEqual(Sorted(shown, hidden), IDs(Incidents.GetIncidentsByAccountByFilter(accounts, none)));
-            CollectionAssert.AreEqual(Sorted(shown), IDs(Incidents.GetVisibleIncidentsByAccountByFilter(accounts, none)));
-            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), IDs(Incidents.GetDeletedByAccountsByFilter(accounts, none)));
-            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), IDs(Incidents.FindDeletedIncidentsByAccounts(accounts, none)));
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(Incidents.FindDeletedVisibleIncidentsByAccounts(accounts, none)));
+            CollectionAssert.AreEqual(Sorted(shown, hidden), SortedIDs(Incidents.GetIncidentsByAccountByFilter(accounts, none)));
+            CollectionAssert.AreEqual(Sorted(shown), SortedIDs(Incidents.GetVisibleIncidentsByAccountByFilter(accounts, none)));
+            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.GetDeletedByAccountsByFilter(accounts, none)));
+            CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.FindDeletedIncidentsByAccounts(accounts, none)));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(Incidents.FindDeletedVisibleIncidentsByAccounts(accounts, none)));
         }
 
         [Test]
@@ -216,7 +211,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(incident);
             IncidentHistoryEntry first = incident.HistoryEntries[0], second = incident.HistoryEntries[1];
 
-            Func<object[], long[]> list = keys => IDs(History.GetByFilter(Filter(new object[] { "Incident.ID", incident.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(History.GetByFilter(Filter(new object[] { "Incident.ID", incident.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(second), list(new object[] { "status", (long) Status.Inprogress }));
             CollectionAssert.AreEqual(Sorted(first, second), list(new object[] { "priority", (long) Priority.Medium }));
             CollectionAssert.AreEqual(Sorted(first, second), list(new object[] { "priority", "1,3" }));
@@ -247,14 +242,14 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             long[] goneEntries = Sorted(gone.HistoryEntries.ToArray());
 
             Assert.IsEmpty(History.GetByFilter(Filter("Incident.ID", gone.ID)));
-            CollectionAssert.AreEqual(goneEntries, IDs(History.GetDeletedByFilter(Filter("Incident.ID", gone.ID))));
-            CollectionAssert.AreEqual(goneEntries, IDs(History.GetDeletedById(gone.ID)));
-            CollectionAssert.AreEqual(goneEntries, IDs(History.GetDeletedByTeamByFilter(teams, new NameValueCollection())));
-            CollectionAssert.AreEqual(goneEntries, IDs(History.GetDeletedByIdByTeam(gone.ID, teams)));
-            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), IDs(History.GetByTeamByFilter(teams, new NameValueCollection())));
-            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), IDs(History.GetByIncidentIdByTeam(live.ID, teams)));
+            CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedByFilter(Filter("Incident.ID", gone.ID))));
+            CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedById(gone.ID)));
+            CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedByTeamByFilter(teams, new NameValueCollection())));
+            CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedByIdByTeam(gone.ID, teams)));
+            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByTeamByFilter(teams, new NameValueCollection())));
+            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByIncidentIdByTeam(live.ID, teams)));
             Assert.IsEmpty(History.GetByIncidentIdByTeam(live.ID, otherTeams));
-            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), IDs(History.GetByIdByTeam(live.HistoryEntries[0].ID, teams)));
+            CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByIdByTeam(live.HistoryEntries[0].ID, teams)));
         }
     }
 }

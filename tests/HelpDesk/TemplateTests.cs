@@ -19,11 +19,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
     public class TemplateTests : DatabaseTest
     {
 
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).OrderBy(id => id).ToArray();
-        }
-
         private Category NewCategory()
         {
             Category category = Container.CreateEntity<Category>();
@@ -71,9 +66,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual("Graz", stored.Data.City);
             Assert.IsFalse(stored.Data.AssignableTeam);
             Assert.AreEqual(parent.ID, stored.Data.ParentBusinessUnit.ID);
-            CollectionAssert.AreEqual(new[] { member.ID }, IDs(stored.Data.Members));
-            CollectionAssert.AreEqual(new[] { role.ID }, IDs(stored.Data.Roles));
-            CollectionAssert.AreEqual(new[] { category.ID }, IDs(stored.Data.Categories));
+            CollectionAssert.AreEqual(new[] { member.ID }, SortedIDs(stored.Data.Members));
+            CollectionAssert.AreEqual(new[] { role.ID }, SortedIDs(stored.Data.Roles));
+            CollectionAssert.AreEqual(new[] { category.ID }, SortedIDs(stored.Data.Categories));
         }
 
         [Test]
@@ -90,7 +85,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual(userTemplate.UserName, user.Username);
             Assert.AreEqual("Ann", user.Data.FirstName);
             Assert.AreEqual(userTemplate.Data.Email, user.Data.Email);
-            CollectionAssert.AreEqual(new[] { team.ID }, IDs(user.Data.BusinessUnits));
+            CollectionAssert.AreEqual(new[] { team.ID }, SortedIDs(user.Data.BusinessUnits));
             Assert.AreEqual(contactTemplate.UserName, contact.Username);
             Assert.AreNotEqual(Password.Empty, contact.Password);
             Assert.IsTrue(user.ValidateForCheckin().IsValid);
@@ -145,7 +140,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(deleted);
             IncidentTemplateRepository templates = Container.Resolve<IncidentTemplateRepository>();
 
-            Func<object[], long[]> list = keys => IDs(templates.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(templates.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "status", (long) Status.Waiting }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "priority", (long) Priority.Critical }));
@@ -153,7 +148,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "account", incident.Data.Account.ID, "service", incident.Data.Service.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "category", category.ID }));
             CollectionAssert.AreEqual(new[] { a.ID }, templates.GetByFilter(Filter("team", team.ID, "maxresults", 1)).Cast<IEntity>().Select(t => t.ID).ToArray());
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(templates.GetDeletedByFilter(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(templates.GetDeletedByFilter(Filter("team", team.ID))));
         }
 
         [Test]
@@ -185,7 +180,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(deleted);
             WorkOrderTemplateRepository templates = Container.Resolve<WorkOrderTemplateRepository>();
 
-            Func<object[], long[]> list = keys => IDs(templates.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(templates.GetByFilter(Filter(new object[] { "team", team.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "status", statuses.ToBeApproved.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "priority", (long) Priority.Medium }));
@@ -194,7 +189,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "category", category.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "incident", incident.ID }));
             CollectionAssert.AreEqual(new[] { a.ID }, templates.GetByFilter(Filter("team", team.ID, "maxresults", 1)).Cast<IEntity>().Select(t => t.ID).ToArray());
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(templates.GetDeletedByFilter(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(templates.GetDeletedByFilter(Filter("team", team.ID))));
             Assert.AreEqual("Invalid value for parameter incident!",
                 Assert.Throws<Exception>(() => templates.GetByFilter(Filter("incident", "first"))).Message);
         }
@@ -227,20 +222,20 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(deleted);
             BusinessUnitTemplateRepository templates = Container.Resolve<BusinessUnitTemplateRepository>();
 
-            long[] teamTemplates = IDs(templates.GetAllByType(BusinessUnitType.Team));
+            long[] teamTemplates = SortedIDs(templates.GetAllByType(BusinessUnitType.Team));
             CollectionAssert.IsSubsetOf(Sorted(a, b), teamTemplates);
             CollectionAssert.DoesNotContain(teamTemplates, account.ID);
             CollectionAssert.DoesNotContain(teamTemplates, deleted.ID);
-            CollectionAssert.IsSubsetOf(Sorted(a, b, account), IDs(templates.GetAllNotDeleted()));
+            CollectionAssert.IsSubsetOf(Sorted(a, b, account), SortedIDs(templates.GetAllNotDeleted()));
 
-            Func<object[], long[]> list = keys => IDs(templates.GetFiltered(BusinessUnitType.Team, Filter(new object[] { "member", member.ID }.Concat(keys).ToArray())));
+            Func<object[], long[]> list = keys => SortedIDs(templates.GetFiltered(BusinessUnitType.Team, Filter(new object[] { "member", member.ID }.Concat(keys).ToArray())));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "role", role.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "category", category.ID }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "maxresults", 1 }));
-            CollectionAssert.AreEqual(Sorted(account), IDs(templates.GetFiltered(BusinessUnitType.Account, Filter("member", member.ID))));
+            CollectionAssert.AreEqual(Sorted(account), SortedIDs(templates.GetFiltered(BusinessUnitType.Account, Filter("member", member.ID))));
             Assert.IsEmpty(templates.GetDeletedAndFiltered(BusinessUnitType.Team, Filter("member", member.ID)));
-            CollectionAssert.Contains(IDs(templates.GetDeletedAndFiltered(BusinessUnitType.Team, new NameValueCollection())), deleted.ID);
+            CollectionAssert.Contains(SortedIDs(templates.GetDeletedAndFiltered(BusinessUnitType.Team, new NameValueCollection())), deleted.ID);
             Assert.AreEqual("Invalid value for parameter member !",
                 Assert.Throws<Exception>(() => templates.GetFiltered(BusinessUnitType.Team, Filter("member", "me"))).Message);
         }
@@ -261,16 +256,16 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             UserTemplateRepository userTemplates = Container.Resolve<UserTemplateRepository>();
             ContactTemplateRepository contactTemplates = Container.Resolve<ContactTemplateRepository>();
 
-            CollectionAssert.Contains(IDs(userTemplates.GetAllNotDeletedTemplates()), agents.ID);
-            CollectionAssert.DoesNotContain(IDs(userTemplates.GetAllNotDeletedTemplates()), customers.ID);
-            CollectionAssert.Contains(IDs(userTemplates.GetAllDeletedTemplates()), deletedAgents.ID);
-            CollectionAssert.Contains(IDs(contactTemplates.GetAllNotDeletedTemplates()), customers.ID);
-            CollectionAssert.AreEqual(Sorted(agents), IDs(userTemplates.GetFiltered(Filter("team", team.ID))));
-            CollectionAssert.AreEqual(Sorted(agents), IDs(userTemplates.GetFiltered(Filter("team", team.ID, "category", category.ID))));
+            CollectionAssert.Contains(SortedIDs(userTemplates.GetAllNotDeletedTemplates()), agents.ID);
+            CollectionAssert.DoesNotContain(SortedIDs(userTemplates.GetAllNotDeletedTemplates()), customers.ID);
+            CollectionAssert.Contains(SortedIDs(userTemplates.GetAllDeletedTemplates()), deletedAgents.ID);
+            CollectionAssert.Contains(SortedIDs(contactTemplates.GetAllNotDeletedTemplates()), customers.ID);
+            CollectionAssert.AreEqual(Sorted(agents), SortedIDs(userTemplates.GetFiltered(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(agents), SortedIDs(userTemplates.GetFiltered(Filter("team", team.ID, "category", category.ID))));
             Assert.IsEmpty(userTemplates.GetFiltered(Filter("account", team.ID)));
-            CollectionAssert.AreEqual(Sorted(customers), IDs(contactTemplates.GetFiltered(Filter("account", account.ID))));
+            CollectionAssert.AreEqual(Sorted(customers), SortedIDs(contactTemplates.GetFiltered(Filter("account", account.ID))));
             UnitOfWork.Restart();
-            CollectionAssert.AreEqual(new[] { team.ID }, IDs(userTemplates.GetByID(agents.ID).Data.BusinessUnits));
+            CollectionAssert.AreEqual(new[] { team.ID }, SortedIDs(userTemplates.GetByID(agents.ID).Data.BusinessUnits));
             Assert.IsEmpty(Container.Resolve<BusinessUnitRepository>().GetByID(team.ID).Data.Members);
             Assert.AreEqual("Invalid value for parameter account, \"x\" !",
                 Assert.Throws<Exception>(() => contactTemplates.GetFiltered(Filter("account", "x"))).Message);
@@ -288,10 +283,10 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(deleted);
             DocumentTemplateRepository templates = Container.Resolve<DocumentTemplateRepository>();
 
-            CollectionAssert.Contains(IDs(templates.GetByFilter(new NameValueCollection())), kept.ID);
-            CollectionAssert.DoesNotContain(IDs(templates.GetByFilter(new NameValueCollection())), deleted.ID);
+            CollectionAssert.Contains(SortedIDs(templates.GetByFilter(new NameValueCollection())), kept.ID);
+            CollectionAssert.DoesNotContain(SortedIDs(templates.GetByFilter(new NameValueCollection())), deleted.ID);
             Assert.AreEqual(1, templates.GetByFilter(Filter("maxresults", 1)).Count);
-            CollectionAssert.Contains(IDs(templates.GetDeletedByFilter(new NameValueCollection())), deleted.ID);
+            CollectionAssert.Contains(SortedIDs(templates.GetDeletedByFilter(new NameValueCollection())), deleted.ID);
         }
     }
 }

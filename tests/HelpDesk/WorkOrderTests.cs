@@ -32,11 +32,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             get { return Container.Resolve<WorkOrderStatusRepository>(); }
         }
 
-        private static long[] IDs(IEnumerable entities)
-        {
-            return entities.Cast<IEntity>().Select(e => e.ID).OrderBy(id => id).ToArray();
-        }
-
         private WorkOrder NewWorkOrder(string title, BusinessUnit team)
         {
             WorkOrder workOrder = Container.CreateEntity<WorkOrder>();
@@ -182,7 +177,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(b);
             string tenDaysAgo = now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-            Func<object[], long[]> list = keys => IDs(WorkOrders.FindWorkOrdersByTeams(new[] { team.ID }, Filter(keys)));
+            Func<object[], long[]> list = keys => SortedIDs(WorkOrders.FindWorkOrdersByTeams(new[] { team.ID }, Filter(keys)));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "status", Statuses.Open.ID }));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[] { "status", 99 }));
@@ -230,29 +225,29 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Delete(deleted);
             long otherTeam = NewUnit(BusinessUnitType.Team, "Other").ID;
 
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(WorkOrders.FindDeletedWorkOrdersByTeams(new[] { team.ID }, new NameValueCollection())));
-            CollectionAssert.AreEqual(Sorted(deleted), IDs(WorkOrders.GetDeletedWorkOrders(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(WorkOrders.FindDeletedWorkOrdersByTeams(new[] { team.ID }, new NameValueCollection())));
+            CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(WorkOrders.GetDeletedWorkOrders(Filter("team", team.ID))));
             CollectionAssert.AreEqual(new[] { critical.ID, fresh.ID, open.ID },
                 WorkOrders.FindByFilterSortedByModifiedOn(Filter("team", team.ID)).Cast<WorkOrder>().Select(w => w.ID).ToArray());
-            CollectionAssert.AreEqual(Sorted(open, fresh, critical), IDs(WorkOrders.FindByTeam(agent)));
-            CollectionAssert.AreEqual(Sorted(open), IDs(WorkOrders.FindByAssigneeUser(agent)));
-            CollectionAssert.AreEqual(Sorted(open), IDs(WorkOrders.FindByServiceUser(incident.Data.Contact)));
-            CollectionAssert.AreEqual(Sorted(open), IDs(WorkOrders.FindWorkOrdersByIncident(incident)));
+            CollectionAssert.AreEqual(Sorted(open, fresh, critical), SortedIDs(WorkOrders.FindByTeam(agent)));
+            CollectionAssert.AreEqual(Sorted(open), SortedIDs(WorkOrders.FindByAssigneeUser(agent)));
+            CollectionAssert.AreEqual(Sorted(open), SortedIDs(WorkOrders.FindByServiceUser(incident.Data.Contact)));
+            CollectionAssert.AreEqual(Sorted(open), SortedIDs(WorkOrders.FindWorkOrdersByIncident(incident)));
             Assert.IsNull(WorkOrders.FindWorkOrdersByIncident(NewIncident("Unsaved")));
 
-            long[] active = IDs(WorkOrders.FindAllActiveWorkOrders());
-            long[] escalatable = IDs(WorkOrders.FindAllEscalatableWorkOrders());
+            long[] active = SortedIDs(WorkOrders.FindAllActiveWorkOrders());
+            long[] escalatable = SortedIDs(WorkOrders.FindAllEscalatableWorkOrders());
             CollectionAssert.IsSubsetOf(Sorted(fresh, critical), active);
             CollectionAssert.DoesNotContain(active, open.ID);
             CollectionAssert.Contains(escalatable, fresh.ID);
             CollectionAssert.DoesNotContain(escalatable, critical.ID);
 
-            CollectionAssert.AreEqual(Sorted(open, fresh, critical), IDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(" " + title.ToUpper(), WorkOrderTemporalFilter.AllTime)));
-            CollectionAssert.AreEqual(Sorted(fresh, critical), IDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Today)));
-            CollectionAssert.Contains(IDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(fresh.ID.ToString(), WorkOrderTemporalFilter.Last2Days)), fresh.ID);
-            CollectionAssert.AreEqual(Sorted(fresh, critical), IDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Last7Days, WorkOrderStatusFilter.Active)));
-            CollectionAssert.AreEqual(Sorted(open), IDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Last30Days, WorkOrderStatusFilter.Inactive)));
-            CollectionAssert.AreEqual(Sorted(open, fresh, critical), IDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.AllTime, WorkOrderStatusFilter.All)));
+            CollectionAssert.AreEqual(Sorted(open, fresh, critical), SortedIDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(" " + title.ToUpper(), WorkOrderTemporalFilter.AllTime)));
+            CollectionAssert.AreEqual(Sorted(fresh, critical), SortedIDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Today)));
+            CollectionAssert.Contains(SortedIDs(WorkOrders.FindMyWorkOrdersByPartialStringAndTime(fresh.ID.ToString(), WorkOrderTemporalFilter.Last2Days)), fresh.ID);
+            CollectionAssert.AreEqual(Sorted(fresh, critical), SortedIDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Last7Days, WorkOrderStatusFilter.Active)));
+            CollectionAssert.AreEqual(Sorted(open), SortedIDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.Last30Days, WorkOrderStatusFilter.Inactive)));
+            CollectionAssert.AreEqual(Sorted(open, fresh, critical), SortedIDs(WorkOrders.FindWorkOrdersByPartialStringAndTime(title, WorkOrderTemporalFilter.AllTime, WorkOrderStatusFilter.All)));
 
             Assert.AreEqual(deleted.ID, WorkOrders.FindLatestWorkOrders().ID);
             Assert.AreEqual(open.ID, WorkOrders.GetNotDeletedByIDAndTeamID(open.ID, team.ID).ID);
@@ -275,19 +270,19 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             long[] teams = { team.ID };
             long otherTeam = NewUnit(BusinessUnitType.Team, "Other").ID;
 
-            CollectionAssert.AreEqual(Sorted(first, second), IDs(History.GetForWorkOrder(live.ID)));
-            CollectionAssert.AreEqual(Sorted(first, second), IDs(History.GetByFilter(Filter("team", team.ID))));
-            CollectionAssert.AreEqual(Sorted(second), IDs(History.GetByFilter(Filter("team", team.ID, "status", Statuses.Ready.ID))));
-            CollectionAssert.AreEqual(Sorted(second), IDs(History.GetByFilter(Filter("team", team.ID, "priority", (long) Priority.Low))));
-            CollectionAssert.AreEqual(Sorted(first, second), IDs(History.GetByFilter(Filter("team", team.ID, "attachedtoincident", 0, "createdby", 2))));
-            CollectionAssert.AreEqual(Sorted(second), IDs(History.GetByFilter(Filter("team", team.ID, "maxresults", 1))));
-            CollectionAssert.AreEqual(Sorted(deleted.HistoryEntries[0]), IDs(History.GetDeletedByFilter(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(first, second), SortedIDs(History.GetForWorkOrder(live.ID)));
+            CollectionAssert.AreEqual(Sorted(first, second), SortedIDs(History.GetByFilter(Filter("team", team.ID))));
+            CollectionAssert.AreEqual(Sorted(second), SortedIDs(History.GetByFilter(Filter("team", team.ID, "status", Statuses.Ready.ID))));
+            CollectionAssert.AreEqual(Sorted(second), SortedIDs(History.GetByFilter(Filter("team", team.ID, "priority", (long) Priority.Low))));
+            CollectionAssert.AreEqual(Sorted(first, second), SortedIDs(History.GetByFilter(Filter("team", team.ID, "attachedtoincident", 0, "createdby", 2))));
+            CollectionAssert.AreEqual(Sorted(second), SortedIDs(History.GetByFilter(Filter("team", team.ID, "maxresults", 1))));
+            CollectionAssert.AreEqual(Sorted(deleted.HistoryEntries[0]), SortedIDs(History.GetDeletedByFilter(Filter("team", team.ID))));
 
             Assert.AreEqual(second.ID, History.GetByIdAndTeam(second.ID, teams).ID);
             Assert.IsNull(History.GetByIdAndTeam(second.ID, new[] { otherTeam }));
-            CollectionAssert.AreEqual(Sorted(first, second), IDs(History.GetAllByTeamForNotDeletedWorkOrders(teams)));
-            CollectionAssert.AreEqual(Sorted(deleted.HistoryEntries[0]), IDs(History.GetAllByTeamForDeletedWorkOrders(teams)));
-            CollectionAssert.Contains(IDs(History.GetAllForNotDeletedWorkOrders()), first.ID);
+            CollectionAssert.AreEqual(Sorted(first, second), SortedIDs(History.GetAllByTeamForNotDeletedWorkOrders(teams)));
+            CollectionAssert.AreEqual(Sorted(deleted.HistoryEntries[0]), SortedIDs(History.GetAllByTeamForDeletedWorkOrders(teams)));
+            CollectionAssert.Contains(SortedIDs(History.GetAllForNotDeletedWorkOrders()), first.ID);
             Assert.AreEqual(first.ID, History.GetByIDAndTeamIDForNotDeletedWorkOrder(first.ID, team.ID).ID);
             Assert.IsNull(History.GetByIDAndTeamIDForNotDeletedWorkOrder(first.ID, otherTeam));
             Assert.AreEqual(deleted.HistoryEntries[0].ID, History.GetByIDAndTeamIDForDeletedWorkOrders(deleted.HistoryEntries[0].ID, team.ID).ID);

@@ -91,12 +91,12 @@ namespace Renridor.ServiceDesk.DataAccess
             if (persistenceAware != null)
                 persistenceAware.AboutToBePersisted();
 
-            Session.SaveOrUpdate(entity);
+            UnitOfWork unitOfWork = CurrentUnitOfWork;
+            unitOfWork.Session.SaveOrUpdate(entity);
 
             if (persistenceAware != null)
-                CurrentUnitOfWork.AwaitFlush(persistenceAware);
-            if (!CurrentUnitOfWork.InTransaction)
-                CurrentUnitOfWork.Flush();
+                unitOfWork.AwaitFlush(persistenceAware);
+            unitOfWork.FlushOutsideTransaction();
             return entity.ID;
         }
 
@@ -121,8 +121,7 @@ namespace Renridor.ServiceDesk.DataAccess
                     instrumentable.MarkDeleted();
             }
 
-            if (!CurrentUnitOfWork.InTransaction)
-                CurrentUnitOfWork.Flush();
+            CurrentUnitOfWork.FlushOutsideTransaction();
         }
 
         /// <summary>

@@ -73,9 +73,14 @@ namespace Renridor.ServiceDesk.DataAccess
             return new Transaction(this, Session.BeginTransaction());
         }
 
-        internal bool InTransaction
+        /// <summary>
+        /// Writes what is pending at once, unless an open transaction writes it when it commits.
+        /// </summary>
+        internal void FlushOutsideTransaction()
         {
-            get { return _session != null && _session.GetCurrentTransaction() != null && _session.GetCurrentTransaction().IsActive; }
+            NHibernate.ITransaction transaction = Session.GetCurrentTransaction();
+            if (transaction == null || !transaction.IsActive)
+                Flush();
         }
 
         /// <summary>

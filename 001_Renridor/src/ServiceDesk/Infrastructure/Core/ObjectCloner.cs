@@ -41,18 +41,10 @@ namespace Renridor.ServiceDesk.Infrastructure.Core
                 copy.Add(item);
 
             Type type = targetCollection.GetType();
+            MethodInfo add = Array.Find(type.GetMethods(), method => method.Name == "Add" && method.GetParameters().Length == 1);
             type.GetMethod("Clear", Type.EmptyTypes).Invoke(targetCollection, null);
             foreach (object item in copy)
-            {
-                foreach (MethodInfo method in type.GetMethods())
-                {
-                    if (method.Name == "Add" && method.GetParameters().Length == 1)
-                    {
-                        method.Invoke(targetCollection, new[] { item });
-                        break;
-                    }
-                }
-            }
+                add.Invoke(targetCollection, new[] { item });
         }
     }
 }
