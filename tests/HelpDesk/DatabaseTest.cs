@@ -82,6 +82,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return name + " " + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
+        protected static string Day(DateTime time)
+        {
+            return time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
         protected static NameValueCollection Filter(params object[] keysAndValues)
         {
             NameValueCollection parameters = new NameValueCollection();

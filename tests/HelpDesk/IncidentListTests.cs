@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
-using System.Globalization;
 using System.Linq;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
@@ -25,11 +24,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         private IncidentHistoryEntryRepository History
         {
             get { return Container.Resolve<IncidentHistoryEntryRepository>(); }
-        }
-
-        private static string Day(DateTime time)
-        {
-            return time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         private Incident NewIncidentOfTeam(string title, BusinessUnit team)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
-using System.Globalization;
 using System.Linq;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
@@ -175,7 +174,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             WorkOrder b = NewWorkOrder("B", team);
             b.ModifiedOn = now.AddDays(-20);
             Save(b);
-            string tenDaysAgo = now.AddDays(-10).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            string tenDaysAgo = Day(now.AddDays(-10));
 
             Func<object[], long[]> list = keys => SortedIDs(WorkOrders.FindWorkOrdersByTeams(new[] { team.ID }, Filter(keys)));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
