@@ -40,9 +40,10 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         private static string AddPerson(string givenName, string surname, params string[] moreMail)
         {
             string uid = Unique("dir").Replace(" ", "");
-            using (DirectoryEntry people = new DirectoryEntry(PeoplePath, Settings["User"], Settings["Password"]))
-            using (DirectoryEntry person = people.Children.Add("uid=" + uid, "inetOrgPerson"))
+            DirectoryEntry people = new DirectoryEntry(PeoplePath, Settings["User"], Settings["Password"]);
+            try
             {
+                DirectoryEntry person = people.Children.Add("uid=" + uid, "inetOrgPerson");
                 person.Properties["objectClass"].Value = "inetOrgPerson";
                 person.Properties["uid"].Value = uid;
                 person.Properties["cn"].Value = givenName + " " + surname;
@@ -53,16 +54,41 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                     person.Properties["mail"].Add(mail);
                 person.CommitChanges();
             }
+            finally
+            {
+                Disconnect(people);
+            }
             return uid;
         }
 
         private static void Rename(string uid, string surname)
         {
             string path = "LDAP://" + Settings["Server"] + ":" + Settings["Port"] + "/uid=" + uid + "," + Settings["BaseDN"];
-            using (DirectoryEntry person = new DirectoryEntry(path, Settings["User"], Settings["Password"]))
+            DirectoryEntry person = new DirectoryEntry(path, Settings["User"], Settings["Password"]);
+            try
             {
                 person.Properties["sn"].Value = surname;
                 person.CommitChanges();
+            }
+            finally
+            {
+                Disconnect(person);
+            }
+        }
+
+        /// <summary>
+        /// Disposes the entry, which disconnects its connection (an entry added under it shares that
+        /// connection). Mono's LDAP client can throw a NullReferenceException there when its reader
+        /// thread stops at the same moment, a race inside the library; the changes are committed by then.
+        /// </summary>
+        private static void Disconnect(DirectoryEntry entry)
+        {
+            try
+            {
+                entry.Dispose();
+            }
+            catch (NullReferenceException)
+            {
             }
         }
 
