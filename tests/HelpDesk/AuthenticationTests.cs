@@ -113,10 +113,10 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(role);
             Save(team);
             Save(user);
-            IdentityContext identity = Container.Resolve<IdentityContext>();
-            identity.AuthenticatedUser = user;
+            RegularUser other = NewUser("secret_12");
+            SignIn(user);
 
-            AuthorizationService authorization = new AuthorizationService(identity, Container);
+            AuthorizationService authorization = Container.Resolve<AuthorizationService>();
 
             const string prefix = "http://127.0.0.1/desk/";
             Assert.IsTrue(authorization.IsAuthorized("api/incidents/12;13", prefix, HttpMethod.Get));
@@ -124,6 +124,19 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.IsTrue(authorization.IsAuthorized("api/users/" + user.ID, prefix, HttpMethod.Put));
             Assert.IsFalse(authorization.IsAuthorized("api/users/" + (user.ID + 1), prefix, HttpMethod.Get));
             Assert.IsFalse(authorization.IsAuthorized("api/reports/1", prefix, HttpMethod.Get));
+
+            // The next request on this thread is the other user's, whose units grant nothing.
+            UnitOfWork.Finish();
+            SignIn(other);
+            Assert.IsFalse(Container.Resolve<AuthorizationService>().IsAuthorized("api/incidents/12", prefix, HttpMethod.Get));
+        }
+
+        private void SignIn(RegularUser user)
+        {
+            AuthenticationEvidence evidence;
+            string token;
+            Assert.AreEqual(AuthenticationResult.SuccessfullyAuthenticated, Service.Authenticate(user.Username, new Password("secret_12"), out evidence, out token));
+            Container.Resolve<IdentityContext>().AuthenticatedUser = evidence.AuthenticatedUser;
         }
 
         [Test]

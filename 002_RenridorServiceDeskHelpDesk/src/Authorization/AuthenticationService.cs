@@ -6,7 +6,7 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 namespace Renridor.ServiceDesk.HelpDesk.Authorization
 {
     [Component]
-    internal class AuthenticationService
+    public class AuthenticationService
     {
         private readonly UserRepository _userRepository;
         private readonly AuthenticationEvidenceRepository _authenticationEvidenceRepository;

@@ -16,10 +16,10 @@ using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 namespace Renridor.ServiceDesk.HelpDesk.Authorization
 {
     /// <summary>
-    /// One instance per thread, so permissions are computed once for the user signed in when it is
-    /// first resolved.
+    /// One instance per request, as the IdentityContext it reads, so permissions are computed once
+    /// for the user signed in to that request.
     /// </summary>
-    [Component(Scope = ObjectScope.Thread)]
+    [Component(Scope = ObjectScope.Request)]
     public class AuthorizationService
     {
         private readonly Dictionary<string, Permission> _currentPermissions;
