@@ -32,10 +32,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Role role = Container.CreateEntity<Role>();
             role.Name = Unique("Role");
             foreach (Permission permission in permissions)
-            {
-                permission.Role = role;
                 role.AddPermission(permission);
-            }
             return Save(role);
         }
 

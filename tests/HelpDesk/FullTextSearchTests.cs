@@ -36,6 +36,18 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void WholeEmailAddressesAndHyphenatedWordsAreFound()
+        {
+            string word = Word();
+            Incident incident = Save(NewIncident("Printer " + word + "-jammed"));
+            User contact = incident.Data.Contact;
+
+            CollectionAssert.AreEqual(new[] { incident.ID }, IDs(Container.Resolve<IncidentRepository>().GetByFilter(TextSearch(word + "-jammed"))));
+            CollectionAssert.AreEqual(new[] { contact.ID },
+                IDs(Container.Resolve<ContactRepository>().GetContactsByFilter(new NameValueCollection { { "email", contact.Data.Email } })));
+        }
+
+        [Test]
         public void ListSearchMatchesNameAndIDAndLeavesOutDeletedEntities()
         {
             string word = Word();

@@ -75,8 +75,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
-        public void TransactionWithoutCommitRollsBack()
+        public void NothingOfARolledBackTransactionIsWrittenLater()
         {
+            Category loaded = NewCategory(Unique("Loaded before"));
             string name = Unique("Never stored");
             using (ITransaction transaction = UnitOfWork.BeginTransaction())
             {
@@ -89,11 +90,17 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                 Category category = Container.CreateEntity<Category>();
                 category.Name = name;
                 Data.Add(category);
+                loaded.Name = name;
                 transaction.Rollback();
             }
+            NewCategory(Unique("Stored later"));
+            string renamed = Unique("Renamed after the rollback");
+            loaded.Name = renamed;
+            Save(loaded);
 
             UnitOfWork.Restart();
             Assert.AreEqual(0, Data.Find(CriteriaQuery.For<Category>().AddAnd(Restrictions.Eq("Name", name))).Count);
+            Assert.AreEqual(renamed, ((Category) Data.GetByID(typeof (Category), loaded.ID)).Name);
         }
     }
 }

@@ -59,6 +59,16 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void NameAndTextSearchFindReportsByTitleAndData()
+        {
+            string title = Unique("Toner"), data = Unique("Cartridges");
+            Report report = Save(NewReport(title, "<td>" + data + "</td>"));
+
+            CollectionAssert.AreEqual(new[] { report.ID }, IDs(Reports.GetReportsByFilter(Filter("name", title))));
+            CollectionAssert.AreEqual(new[] { report.ID }, IDs(Reports.GetReportsByFilter(Filter("textsearch", data))));
+        }
+
+        [Test]
         public void TitleIsUniqueAmongLiveReportsAndDeletedOnesStayDeleted()
         {
             Report report = Save(NewReport(Unique("Monthly load"), "1"));

@@ -9,8 +9,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
     using Renridor.ServiceDesk.Infrastructure.Environment;
     using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
     using Renridor.ServiceDesk.Infrastructure.Localization;
+    using NHibernate.Search.Attributes;
 
     [Component]
+    [Indexed]
     public class Report : EntityBase, INamedEntity, IInitializable, IPersistenceAwareEntity, IUseDeletionFilter 
     {
         private readonly IDateTimeProvider _dateTimeProvider;
@@ -48,6 +50,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
 
         public virtual User ModifiedBy { get; set; }
         public virtual bool Deleted { get; set; }
+        [IndexedEmbedded]
         public virtual ReportData Data
         {
             get { return _data; }

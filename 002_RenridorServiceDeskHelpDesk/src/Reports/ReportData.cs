@@ -1,5 +1,6 @@
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
+using NHibernate.Search.Attributes;
 namespace Renridor.ServiceDesk.HelpDesk.Reports
 {
 	/// <summary>
@@ -7,12 +8,14 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
 	/// webpage that displays it to user.
 	/// <remarks>Actually it can hold any data, and not just reports!</remarks>
 	/// </summary>
+	[Indexed]
 	public class ReportData
 	{
 		private string _title;
 		private string _data;
 		#region Properties
 		#region Data
+		[Field(Index.Tokenized)]
 		public virtual string Data
 		{
 			get { return _data; }
@@ -20,6 +23,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
 		}
 		#endregion
 		#region Title
+		[Field(Index.Tokenized)]
 		public virtual string Title
 		{
 			get { return _title; }

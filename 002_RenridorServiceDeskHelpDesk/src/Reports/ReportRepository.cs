@@ -139,7 +139,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
             if (!string.IsNullOrEmpty(text))
             {
                 Analyzer analyzer = new Infrastructure.DataAccess.WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Body", "Data.Keywords", "Data.Note" }, analyzer);
+                MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Data", "Data.Keywords", "Data.Note" }, analyzer);
                 multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(text));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using NHibernate;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
@@ -107,17 +108,26 @@ namespace Renridor.ServiceDesk.DataAccess
         }
 
         /// <summary>
-        /// Commit writes and commits; disposing without a commit rolls back.
+        /// Commit writes and commits; disposing without a commit rolls back. A rollback also drops
+        /// from the session what the transaction added and reloads what was loaded before it, so
+        /// nothing of it is written by a later flush.
         /// </summary>
         private class Transaction : ITransaction
         {
             private readonly UnitOfWork _unitOfWork;
             private readonly NHibernate.ITransaction _transaction;
+            private readonly List<object> _loadedBefore;
 
             public Transaction(UnitOfWork unitOfWork, NHibernate.ITransaction transaction)
             {
                 _unitOfWork = unitOfWork;
                 _transaction = transaction;
+                _loadedBefore = new List<object>(Entities());
+            }
+
+            private IEnumerable<object> Entities()
+            {
+                return _unitOfWork._session.GetSessionImplementation().PersistenceContext.EntityEntries.Keys.Cast<object>();
             }
 
             public void Commit()
@@ -132,6 +142,11 @@ namespace Renridor.ServiceDesk.DataAccess
                 if (_transaction.IsActive)
                     _transaction.Rollback();
                 _unitOfWork._awaitingFlush.Clear();
+                ((NHibernate.Event.IEventSource) _unitOfWork._session.GetSessionImplementation()).ActionQueue.Clear();
+                foreach (object entity in Entities().Except(_loadedBefore).ToList())
+                    _unitOfWork._session.Evict(entity);
+                foreach (object entity in _loadedBefore)
+                    _unitOfWork._session.Refresh(entity);
             }
 
             public void Dispose()

@@ -105,14 +105,15 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
 
         /// <summary>
         /// Adds "*" to each plain word of the user's text, so a word also finds the words it
-        /// starts; quoted phrases, operators and words with query syntax are left as written.
+        /// starts; quoted phrases, operators, words with query syntax and words the analyzer splits
+        /// (at "@" or "-", as e-mail addresses) are left as written.
         /// </summary>
         protected string ProcessLuceneQuerySyntax(string text)
         {
             return Regex.Replace(text, "(?<=^|\\s)(\"[^\"]*\"|[^\\s\"]+)", delegate(Match match)
                 {
                     string word = match.Value;
-                    bool isPlainWord = Regex.IsMatch(word, "^[\\p{L}\\p{N}_.@-]+$") && word != "AND" && word != "OR" && word != "NOT";
+                    bool isPlainWord = Regex.IsMatch(word, "^[\\p{L}\\p{N}_.]+$") && word != "AND" && word != "OR" && word != "NOT";
                     return isPlainWord ? word + "*" : word;
                 });
         }
