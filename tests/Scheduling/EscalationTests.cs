@@ -18,9 +18,9 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
     {
         /// <summary>
         /// An incident opened the given hours ago, under a new service level that works round the
-        /// clock every day and escalates Planning after the given working hours.
+        /// clock every day and escalates Planning, Low and so on after the given working hours each.
         /// </summary>
-        private Incident OpenIncident(double hoursAgo, short escalateAfterHours, params DateTime[] blockedDates)
+        private Incident OpenIncident(double hoursAgo, short[] escalateAfterHours, params DateTime[] blockedDates)
         {
             ServiceLevel level = Container.CreateEntity<ServiceLevel>();
             level.Name = Unique("Round the clock");
@@ -40,11 +40,14 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
                 blocked.ServiceLevel = level;
                 level.AddBlockedDate(blocked);
             }
-            PriorityEscalationTime planning = Container.CreateEntity<PriorityEscalationTime>();
-            planning.Priority = Priority.Planning;
-            planning.Hours = escalateAfterHours;
-            planning.ServiceLevel = level;
-            level.AddPriorityEscalationTime(planning);
+            for (int i = 0; i < escalateAfterHours.Length; i++)
+            {
+                PriorityEscalationTime time = Container.CreateEntity<PriorityEscalationTime>();
+                time.Priority = Priority.Planning + i;
+                time.Hours = escalateAfterHours[i];
+                time.ServiceLevel = level;
+                level.AddPriorityEscalationTime(time);
+            }
             Save(level);
 
             Incident incident = NewIncident("Server down");
@@ -73,24 +76,35 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
         [Test]
         public void PriorityRisesAfterTheWorkingTimeButNotOverBlockedDates()
         {
-            Incident due = OpenIncident(60, 40);
+            Incident due = OpenIncident(60, new short[] { 40 });
             Assert.IsTrue(Escalate(due));
             Assert.AreEqual(Priority.Low, due.Data.Priority);
 
-            Incident blocked = OpenIncident(60, 40, DateTime.UtcNow.Date.AddDays(-1));
+            Incident blocked = OpenIncident(60, new short[] { 40 }, DateTime.UtcNow.Date.AddDays(-1));
             Assert.IsFalse(Escalate(blocked));
             Assert.AreEqual(Priority.Planning, blocked.Data.Priority);
         }
 
         [Test]
+        public void ARunWithNoMoreTimePassedLeavesThePriorityWhereTheLastRunPutIt()
+        {
+            Incident incident = OpenIncident(5, new short[] { 2, 2, 3, 5 });
+            Assert.IsTrue(Escalate(incident));
+            Assert.AreEqual(Priority.Medium, incident.Data.Priority);
+
+            Assert.IsFalse(Escalate(incident));
+            Assert.AreEqual(Priority.Medium, incident.Data.Priority);
+        }
+
+        [Test]
         public void EscalationNeverLowersAndSkipsStatusesThatDoNotCount()
         {
-            Incident urgent = OpenIncident(60, 40);
+            Incident urgent = OpenIncident(60, new short[] { 40 });
             urgent.Data.Priority = Priority.Critical;
             Assert.IsFalse(Escalate(urgent));
             Assert.AreEqual(Priority.Critical, urgent.Data.Priority);
 
-            Incident waiting = OpenIncident(60, 40);
+            Incident waiting = OpenIncident(60, new short[] { 40 });
             waiting.HistoryEntries[0].Data.Status = Status.Waiting;
             waiting.Data.Status = Status.Waiting;
             Assert.IsFalse(Escalate(waiting));
@@ -100,7 +114,7 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
         [Test]
         public void ForcedSchedulerRunEscalatesAndPolicyOffSkipsTheRun()
         {
-            Incident incident = OpenIncident(60, 40);
+            Incident incident = OpenIncident(60, new short[] { 40 });
             OptionsService options = Container.Resolve<OptionsService>();
             options.SchedulerEnabled = false;
             try

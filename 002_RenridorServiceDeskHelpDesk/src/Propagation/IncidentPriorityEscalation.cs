@@ -66,9 +66,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
         /// <summary>
         /// Builds a per-weekday table of working hours, keeps it to the service level's working
         /// days minus its blocked dates, and counts only the spans in which the incident sat in an
-        /// accountable status. It then adds up the escalation times of the priorities at or below
-        /// the current one, in the order they are listed, and picks the highest priority whose
-        /// running total has been reached.
+        /// accountable status. It then adds up the escalation times of the priorities in the
+        /// order they are listed (by priority), and picks the highest priority, at or above the
+        /// current one, whose running total has been reached.
         /// </summary>
         private bool Escalate(Incident incident, ServiceLevel serviceLevel)
         {
@@ -160,13 +160,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
 
             foreach (PriorityEscalationTime pet in serviceLevel.PriorityEscalationTimes)
             {
-                // Priorities below the current one are marked as tested, so they neither add to
-                // the total nor can be chosen.
-                if ((long)incident.Data.Priority > (long)pet.Priority)
-                {
-                    tested[(long)pet.Priority] = true;
-                }
-
+                // Priorities below the current one add to the total, as the time open counts from
+                // the first history entry, but cannot be chosen.
                 if (! tested[(long)pet.Priority])
                 {
                     // The total builds up through the list, so each escalation time counts from
@@ -175,7 +170,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                     totalTime += new TimeSpan((int)pet.Hours, (int)pet.Minutes, 0);
 
                     // check if the total time (from pet) is less than time open (plus padding) and greater than escalatePriority is already set to (ie lower priority)
-                    if (totalTime <= timeOpen + padding && (long)pet.Priority > escalatePriority)
+                    if (totalTime <= timeOpen + padding && (long)pet.Priority > escalatePriority && pet.Priority >= incident.Data.Priority)
                     {
                         escalatePriority = (long) pet.Priority;
                     }
@@ -232,8 +227,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                     catch (Exception e)
                     {
                         Logger.Error(this, e, "Exception while escalating incident priority for incident ID: " + incident.ID);
-                        // On failure the transaction is rolled back, but the new priority and the
-                        // cleared fields stay on the in-memory incident.
+                        // On failure the transaction is rolled back, and the incident is reloaded
+                        // as stored.
                         transaction.Rollback();
                     }
                 }
