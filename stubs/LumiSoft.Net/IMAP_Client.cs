@@ -13,19 +13,23 @@ namespace LumiSoft.Net.IMAP.Client
     /// <summary>One message returned by IMAP_Client.FetchMessages.</summary>
     public class IMAP_FetchItem
     {
-        public IMAP_FetchItem(long uid, byte[] messageData)
+        public IMAP_FetchItem(long uid, byte[] messageData, DateTime internalDate)
         {
             UID = uid;
             MessageData = messageData;
+            InternalDate = internalDate;
         }
 
         public long UID { get; private set; }
+
+        /// <summary>When the server received the message (local time); only with the InternalDate flag.</summary>
+        public DateTime InternalDate { get; private set; }
 
         /// <summary>The raw message, or null when it was not asked for.</summary>
         public byte[] MessageData { get; private set; }
     }
 
-    /// <summary>An IMAP session: connect, log in, list and select folders, fetch messages.</summary>
+    /// <summary>An IMAP session: connect, log in, list and select folders, fetch and delete messages.</summary>
     public class IMAP_Client : TCP_Client
     {
         private readonly ImapClient _client;
@@ -83,8 +87,8 @@ namespace LumiSoft.Net.IMAP.Client
         /// <summary>
         /// Fetches the messages of the set from the selected folder, taking the set as UIDs when
         /// uidFetch is true, else as message numbers; numbers or UIDs with no message are left out.
-        /// The UID is always filled; MessageData only with the Message flag, and then the message is
-        /// marked \Seen only when setSeenFlag is true.
+        /// The UID is always filled; InternalDate only with its flag; MessageData only with the
+        /// Message flag, and then the message is marked \Seen only when setSeenFlag is true.
         /// </summary>
         public IMAP_FetchItem[] FetchMessages(IMAP_SequenceSet sequenceSet, IMAP_FetchItem_Flags fetchFlags, bool setSeenFlag, bool uidFetch)
         {
@@ -93,7 +97,9 @@ namespace LumiSoft.Net.IMAP.Client
                 throw new ArgumentNullException("sequenceSet");
             }
             IMailFolder folder = SelectedFolder;
-            FetchRequest request = new FetchRequest(MessageSummaryItems.UniqueId);
+            FetchRequest request = new FetchRequest((fetchFlags & IMAP_FetchItem_Flags.InternalDate) != 0
+                ? MessageSummaryItems.UniqueId | MessageSummaryItems.InternalDate
+                : MessageSummaryItems.UniqueId);
             List<IMessageSummary> summaries = new List<IMessageSummary>();
 
             if (uidFetch)
@@ -150,9 +156,28 @@ namespace LumiSoft.Net.IMAP.Client
                         folder.Store(summary.UniqueId, new StoreFlagsRequest(StoreAction.Add, MessageFlags.Seen) { Silent = true });
                     }
                 }
-                items.Add(new IMAP_FetchItem(summary.UniqueId.Id, data));
+                DateTime internalDate = summary.InternalDate.HasValue ? summary.InternalDate.Value.LocalDateTime : DateTime.MinValue;
+                items.Add(new IMAP_FetchItem(summary.UniqueId.Id, data, internalDate));
             }
             return items.ToArray();
+        }
+
+        /// <summary>
+        /// Marks the messages of the set in the selected folder \Deleted and expunges the folder,
+        /// taking the set as UIDs when uidDeleteMessages is true, else as message numbers.
+        /// </summary>
+        public void DeleteMessages(IMAP_SequenceSet sequenceSet, bool uidDeleteMessages)
+        {
+            List<UniqueId> uids = new List<UniqueId>();
+            foreach (IMAP_FetchItem item in FetchMessages(sequenceSet, IMAP_FetchItem_Flags.UID, false, uidDeleteMessages))
+            {
+                uids.Add(ToUniqueId(item.UID));
+            }
+            if (uids.Count > 0)
+            {
+                SelectedFolder.AddFlags(uids, MessageFlags.Deleted, true);
+                SelectedFolder.Expunge();
+            }
         }
 
         private IMailFolder SelectedFolder

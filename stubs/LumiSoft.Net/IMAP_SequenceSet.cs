@@ -13,7 +13,10 @@ namespace LumiSoft.Net.IMAP
         UID = 1,
 
         /// <summary>The whole raw message.</summary>
-        Message = 2
+        Message = 2,
+
+        /// <summary>The date the server received the message (INTERNALDATE).</summary>
+        InternalDate = 4
     }
 
     /// <summary>

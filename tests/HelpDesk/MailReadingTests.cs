@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using NHibernate.Criterion;
@@ -187,6 +188,28 @@ Content-Type: text/plain; charset=utf-8
 
             Assert.AreEqual(1, Count(mailbox));
             Assert.AreEqual(1, EmailsWithSubject(subject).Length);
+        }
+
+        [Test]
+        public void ImapDeletesEachMailReadOrThoseReceivedMoreThanTheAccountsDaysAgo()
+        {
+            string atOnce = NewMailbox("imap"), later = NewMailbox("imap");
+            EmailAccount deleteAtOnce = NewReadingAccount(3, atOnce, EmailAutomationMode.ForwardEmailsToWaitingList);
+            deleteAtOnce.DeleteEmails = true;
+            deleteAtOnce.DeleteEmailsAfter = 0;
+            Save(deleteAtOnce);
+            EmailAccount deleteLater = NewReadingAccount(3, later, EmailAutomationMode.ForwardEmailsToWaitingList);
+            deleteLater.DeleteEmails = true;
+            deleteLater.DeleteEmailsAfter = 3;
+            Save(deleteLater);
+            Put(atOnce, "INBOX", Mail(Plain, "someone@example.org", Unique("Read")));
+            Put(later, "INBOX", Mail(Plain, "someone@example.org", Unique("Old")), DateTimeOffset.Now.AddDays(-5));
+            Put(later, "INBOX", Mail(Plain, "someone@example.org", Unique("Recent")));
+
+            CheckMail();
+
+            Assert.AreEqual(0, Count(atOnce));
+            Assert.AreEqual(1, Count(later));
         }
 
         [Test]

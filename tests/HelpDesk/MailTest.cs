@@ -11,7 +11,6 @@ using MailKit.Search;
 using MimeKit;
 using Renridor.ServiceDesk.HelpDesk;
 using Renridor.ServiceDesk.HelpDesk.Emails;
-using Renridor.ServiceDesk.HelpDesk.SpamFilter;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using NUnit.Framework;
@@ -49,21 +48,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         protected static string NewMailbox(string name)
         {
             return Unique(name).Replace(" ", "").ToLowerInvariant() + "@" + Settings["Domain"];
-        }
-
-        /// <summary>
-        /// Mail automation checks every read mail for spam, and a mail of unknown words is spam
-        /// while the learned spam outnumbers the ham; these tests read ham.
-        /// </summary>
-        [SetUp]
-        public void LeanTowardsHam()
-        {
-            SpamFilterStatistics statistics = Container.Resolve<SpamFilterStatisticsRepository>().GetEntity();
-            if (statistics.TotalSpam >= statistics.TotalHam)
-            {
-                statistics.TotalHam = statistics.TotalSpam + 1;
-                Save(statistics);
-            }
         }
 
         [TearDown]
@@ -134,7 +118,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         /// are created in different seconds, so their UIDVALIDITY (a time) differs: the help desk
         /// keys an IMAP mail it has read by UIDVALIDITY and UID alone.
         /// </summary>
-        protected static void Put(string mailbox, string folder, string message)
+        protected static void Put(string mailbox, string folder, string message, DateTimeOffset? received = null)
         {
             while (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond == _lastFolderCreated.Ticks / TimeSpan.TicksPerSecond)
                 Thread.Sleep(100);
@@ -147,7 +131,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
                     IMailFolder root = client.GetFolder(client.PersonalNamespaces[0]);
                     target = root.Create(folder, true);
                 }
-                target.Append(MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(message.Replace("\n", "\r\n")))));
+                target.Append(MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(message.Replace("\n", "\r\n")))),
+                              MessageFlags.None, received ?? DateTimeOffset.Now);
             }
         }
 

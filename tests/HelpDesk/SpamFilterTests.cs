@@ -167,6 +167,24 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void HamTaughtWordsStayHamHoweverManyMailsWereChecked()
+        {
+            string ham = Word("printer") + " " + Word("toner") + " " + Word("empty");
+            for (int i = 0; i < 3; i++)
+            {
+                SpamFilterHelper.TeachSpamFilter(Mail(Word("casino") + " " + Word("jackpot"), 100));
+                SpamFilterHelper.TeachSpamFilter(Mail(ham, 0));
+            }
+
+            // As after a thousand more mails were checked and counted as ham.
+            SpamFilterStatistics statistics = Container.Resolve<SpamFilterStatisticsRepository>().GetEntity();
+            statistics.TotalHam += 1000;
+            Save(statistics);
+
+            Assert.AreEqual(0, SpamFilterHelper.CheckEmail(Mail(ham, 0)));
+        }
+
+        [Test]
         public void TeachingCountsAWordInOneLowerCaseRecordWhileCheckingOnlyCountsTheMail()
         {
             string word = Word("Lottery");

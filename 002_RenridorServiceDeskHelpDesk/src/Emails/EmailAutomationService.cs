@@ -88,6 +88,12 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 									Logger.Debug(this, "Skipped converting email to incident with Email Account [{0}] as it dos not meet criteria: not-spam [{1}] and automation mode not valid [{2}]", emailAccount.Name, email.Spam, emailAccount.AutomationMode);
 								}
+								// As for POP3 accounts below: with DeleteEmailsAfter 0, each
+								// message is deleted right after it is handled.
+								if (emailAccount.DeleteEmails && emailAccount.DeleteEmailsAfter == 0)
+								{
+									emailReader.Delete();
+								}
 								// The time check runs after each message is handled, so at least
 								// one message per account is processed even when time is short.
 								if (DateTime.Now > readingFinishesAt)
@@ -95,6 +101,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 									Logger.Warn(this, "Aborting reading emails, time reserved for reading emails has expired.");
 									break;
 								}
+							}
+							if (emailAccount.DeleteEmails && emailAccount.DeleteEmailsAfter != 0)
+							{
+								emailReader.Delete(emailAccount.DeleteEmailsAfter);
 							}
 						}
 					}

@@ -33,6 +33,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
     private Queue<string> _folders;
     private Queue<string> _uids;
     private string _folder;
+    private string[] _chosenFolders;
+    private string _uid;
 
     #endregion
 
@@ -67,6 +69,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
           }
         }
       }
+      _chosenFolders = _folders.ToArray();
     }
 
     #endregion
@@ -128,17 +131,50 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         // next UID rather than ending the read.
         if(email != null)
         {
+          _uid = uid;
           return email;
         }
       }
     }
 
+    /// <summary>
+    /// Removes the message last returned by Read from its folder.
+    /// </summary>
     public void Delete()
     {
+      IMAP_SequenceSet seq = new IMAP_SequenceSet();
+      seq.Parse(_uid);
+      Logger.Info(this, "Start deleting the IMAP message with uid:[{0}] from folder:[{1}]", _uid, _folder);
+      _imap.DeleteMessages(seq, true);
     }
 
+    /// <summary>
+    /// Removes every message of the chosen folders that the server received over days days ago,
+    /// whether or not it was imported; the day count starts at midnight of the day received.
+    /// </summary>
     public void Delete(int days)
     {
+      foreach (string folder in _chosenFolders)
+      {
+        _imap.SelectFolder(folder);
+        IMAP_SequenceSet seq = new IMAP_SequenceSet();
+        seq.Parse("1:*");
+        List<string> uids = new List<string>();
+        foreach (IMAP_FetchItem item in _imap.FetchMessages(seq, IMAP_FetchItem_Flags.UID | IMAP_FetchItem_Flags.InternalDate, false, false))
+        {
+          if (item.InternalDate.Date.AddDays(days) < _dateTimeProvider.CurrentTime)
+          {
+            uids.Add(item.UID.ToString());
+          }
+        }
+        if (uids.Count > 0)
+        {
+          Logger.Info(this, "Start deleting [{0}] IMAP messages from folder:[{1}] in restriction Delete(int days=[{2}])", uids.Count, folder, days);
+          IMAP_SequenceSet old = new IMAP_SequenceSet();
+          old.Parse(string.Join(",", uids.ToArray()));
+          _imap.DeleteMessages(old, true);
+        }
+      }
     }
 
     #region IDisposable Members

@@ -10,17 +10,21 @@ namespace RenridorAntiSpam.SpamFilter.Filter
     /// Naive-Bayes word filter. A text is split into lower-case words (letters, digits and
     /// underscores); each distinct word of a learned text adds one to that word's ham or spam
     /// count. A text is spam when its spam probability is above <see cref="SpamThreshold"/>.
+    /// The learned messages are counted under a key no word can have, as the knowledge's message
+    /// counts also count the messages checked.
     /// </summary>
     public class NaiveBayesSpamFilter : ISpamFilter
     {
         /// <summary>
-        /// Spam probability above which a text is spam; exactly 0.5 (e.g. nothing learned) is ham.
+        /// Spam probability above which a text is spam; exactly 0.5 (e.g. no word learned) is ham.
         /// </summary>
         public const double SpamThreshold = 0.5;
 
         // Shorter words carry no meaning; longer ones are mostly encoded data.
         private const int MinWordLength = 2;
         private const int MaxWordLength = 64;
+
+        private const string LearnedMessagesKey = "#learned messages";
 
         private IKnowledge _knowledge;
 
@@ -53,7 +57,9 @@ namespace RenridorAntiSpam.SpamFilter.Filter
                 knowledge.IncreaseHamCount();
             }
 
-            foreach (string word in Tokenize(text))
+            List<string> words = Tokenize(text);
+            words.Add(LearnedMessagesKey);
+            foreach (string word in words)
             {
                 WordInfo wordInfo = knowledge.GetWordInfo(word) ?? new WordInfo();
                 if (isSpam)
@@ -81,17 +87,19 @@ namespace RenridorAntiSpam.SpamFilter.Filter
         }
 
         /// <summary>
-        /// Naive-Bayes spam probability of the text. Prior: (spam + 1) / (ham + 1) from the
-        /// message counts. Each known word adds P(word|spam) / P(word|ham), where P(word|class) =
-        /// (count + 1) / (messages + 2). Words never learned are left out. Summed as logarithms.
+        /// Naive-Bayes spam probability of the text, both classes taken as equally likely, so a
+        /// text of words never learned is ham. Each known word adds P(word|spam) / P(word|ham),
+        /// where P(word|class) = (count + 1) / (learned messages + 2). Words never learned are
+        /// left out. Summed as logarithms.
         /// </summary>
         private double GetSpamProbability(string text)
         {
             IKnowledge knowledge = GetKnowledge();
-            long spamMessages = Math.Max(0L, knowledge.OccurencesSpam);
-            long hamMessages = Math.Max(0L, knowledge.OccurencesHam);
+            WordInfo learned = knowledge.GetWordInfo(LearnedMessagesKey) ?? new WordInfo();
+            long spamMessages = Math.Max(0L, learned.OccurencesSpam);
+            long hamMessages = Math.Max(0L, learned.OccurencesHam);
 
-            double logOdds = Math.Log((spamMessages + 1.0) / (hamMessages + 1.0));
+            double logOdds = 0;
 
             foreach (string word in Tokenize(text))
             {
