@@ -116,6 +116,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual(Container.Resolve<LanguageRepository>().GetEnglish().ID,
                             ((Language) Container.GetObjectByName(UniqueLabel.CurrentLanguageLabelLoaderName)).ID);
             Assert.AreEqual(Required.DefaultValue, Required.ToString());
+            Assert.AreEqual("{\"Required\":\"" + Required.DefaultValue + "\",\"TooLong\":\"" + TooLong.DefaultValue + "\"}",
+                            LanguageLabelsContainer.GetJsonText(typeof (CallerLabels)));
         }
 
         [Test]

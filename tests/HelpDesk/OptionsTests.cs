@@ -1,8 +1,10 @@
+using System;
 using System.Linq;
 using log4net.Core;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
 using Renridor.ServiceDesk.HelpDesk.Configuration;
+using Renridor.ServiceDesk.HelpDesk.Documents;
 using Renridor.ServiceDesk.Infrastructure.Domain;
 
 namespace Renridor.ServiceDesk.Tests.HelpDesk
@@ -32,6 +34,28 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual(message, ((IOptionsInfo) options).WelcomeMessage);
             UnitOfWork.Restart();
             Assert.AreEqual(message, new OptionsService(Data).WelcomeMessage);
+        }
+
+        [Test]
+        public void SettingAnOptionNeverStoredStoresIt()
+        {
+            Guid guid = new OptionGuids().EnableResetPasswordEmailNotification;
+            foreach (Option stored in Data.GetAll(typeof (Option)).Cast<Option>().Where(o => o.Guid == guid).ToList())
+                SoftDelete(stored);
+
+            new OptionsService(Data).EnableResetPasswordEmailNotification = false;
+
+            UnitOfWork.Restart();
+            Assert.IsFalse(new OptionsService(Data).EnableResetPasswordEmailNotification);
+        }
+
+        [Test]
+        public void FreshInstallHasTheDefaultKnowledgeBaseNamespace()
+        {
+            OptionsService options = Container.Resolve<OptionsService>();
+            Assert.AreEqual("Knowledge base", Container.Resolve<DocumentRepository>().GetByID(options.DefaultNamespace).Data.Title);
+            CollectionAssert.DoesNotContain(options.ValidateForCheckin().Errors.Select(e => e.ToString()).ToArray(),
+                                            SettingsValidationLabels.ProvidedNamespaceDoesNotExist.ToString());
         }
     }
 }

@@ -6,6 +6,7 @@ using NHibernate.Event;
 using NHibernate.Search;
 using NHibernate.Tool.hbm2ddl;
 using Renridor.ServiceDesk.DataAccess;
+using Renridor.ServiceDesk.HelpDesk.Documents;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.Core;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
@@ -68,7 +69,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
         /// On a new database, writes the rows that the code finds by ID or by name: the system
         /// user (1), the administrator (2, with a random password to be reset) and the anonymous
         /// user, the English language, the notification rules 1-10, the default service and
-        /// service level, a user and a contact template, and database version 1.
+        /// service level, a user and a contact template, the default knowledge-base namespace
+        /// (document 1), and database version 1.
         /// </summary>
         private static void WriteExpectedRows(IoCContainer container)
         {
@@ -112,6 +114,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
                 ContactTemplate contactTemplate = container.CreateEntity<ContactTemplate>();
                 contactTemplate.Name = "Default contact template";
                 dataRepository.Add(contactTemplate);
+
+                Document knowledgeBase = container.CreateEntity<Document>();
+                knowledgeBase.Data.Title = "Knowledge base";
+                knowledgeBase.Data.DocumentType = DocumentType.Namespace;
+                dataRepository.Add(knowledgeBase);
 
                 DatabaseVersion version = container.CreateEntity<DatabaseVersion>();
                 version.VersionNumber = "1";

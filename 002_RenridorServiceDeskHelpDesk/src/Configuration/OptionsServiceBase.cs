@@ -79,10 +79,14 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
 		}
 
 		/// <summary>
-		/// Booleans are stored lower-case ("true"/"false") to match CreateOption. The option must
-		/// already exist, because GetOption returns null for unknown keys.
+		/// Booleans are stored lower-case ("true"/"false") to match CreateOption. An option never
+		/// stored (GetOption returns null for unknown keys) is created with the value.
 		/// </summary>
 		protected void SetOption(Guid optionToSet, object optionValue) {
+			if (GetOption(optionToSet) == null) {
+				CreateOption(optionToSet, optionValue);
+				return;
+			}
 			if(optionValue is bool) {
 				GetOption(optionToSet).Value = optionValue.ToString().ToLower();
 				_dataRepository.Add(GetOption(optionToSet));

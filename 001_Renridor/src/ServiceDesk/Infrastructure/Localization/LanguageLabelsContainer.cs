@@ -12,6 +12,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
         {
             public Type Type;
             public string SSLabels = string.Empty;
+            public long LanguageID;
 
             public SSLabelsItem(string inssLabels, Type intype)
             {
@@ -21,15 +22,18 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
         }
 
         /// <summary>
-        /// Shared by every container subclass and keyed by Type; lookup is a linear scan.
+        /// Shared by every container subclass and keyed by Type and the ID of the current language
+        /// (0 for none); lookup is a linear scan.
         /// </summary>
         public static List<SSLabelsItem> SSLabelsItems = new List<SSLabelsItem>();
 
         public static string GetJsonText(Type type)
         {
+            IEntity language = UniqueLabel.CurrentLabelLoader() as IEntity;
+            long languageID = language != null ? language.ID : 0;
             foreach (var item in SSLabelsItems)
             {
-                if (item.Type == type)
+                if (item.Type == type && item.LanguageID == languageID)
                 {
                     string returnvalue = item.SSLabels;
                     // The list is trimmed only on a cache hit, so misses keep growing it until the
@@ -61,7 +65,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
             // leaving "}".
             jsonResourceText = jsonResourceText.Remove(jsonResourceText.Length - 1);
             jsonResourceText += "}";
-            SSLabelsItems.Add(new SSLabelsItem(jsonResourceText, type));
+            SSLabelsItems.Add(new SSLabelsItem(jsonResourceText, type) { LanguageID = languageID });
             return jsonResourceText;
         }
 

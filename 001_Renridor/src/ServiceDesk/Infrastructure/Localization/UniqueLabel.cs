@@ -36,17 +36,22 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
             return this;
         }
 
-        public override string ToString()
+        /// <summary>
+        /// The label loader of the current language, or null when none is registered.
+        /// </summary>
+        public static ILabelLoader CurrentLabelLoader()
         {
             IIoCContainer container = IoC.Container;
-            if (container != null && Array.IndexOf(container.GetNamesOfAllRegisteredObjects(), CurrentLanguageLabelLoaderName) >= 0)
-            {
-                ILabelLoader loader = container.GetObjectByName(CurrentLanguageLabelLoaderName) as ILabelLoader;
-                string text = loader != null ? loader.Load(_guid.ToString()) : null;
-                if (text != null)
-                    return text;
-            }
-            return _defaultValue;
+            if (container == null || Array.IndexOf(container.GetNamesOfAllRegisteredObjects(), CurrentLanguageLabelLoaderName) < 0)
+                return null;
+            return container.GetObjectByName(CurrentLanguageLabelLoaderName) as ILabelLoader;
+        }
+
+        public override string ToString()
+        {
+            ILabelLoader loader = CurrentLabelLoader();
+            string text = loader != null ? loader.Load(_guid.ToString()) : null;
+            return text ?? _defaultValue;
         }
     }
 }
