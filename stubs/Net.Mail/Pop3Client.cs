@@ -158,12 +158,6 @@ namespace Net.Mail
             Session.NoOp();
         }
 
-        /// <summary>Sends RSET, which unmarks every message marked by DELE in this session.</summary>
-        public void Rset()
-        {
-            Session.Reset();
-        }
-
         /// <summary>Sends QUIT and closes the connection.</summary>
         public void Quit()
         {

@@ -49,14 +49,11 @@ namespace Spring.Objects.Factory.Support
         public ChildObjectDefinition(string parentName, string typeName, ConstructorArgumentValues arguments, MutablePropertyValues properties)
         {
             ParentName = parentName;
-            ObjectTypeName = typeName;
             ConstructorArgumentValues = arguments ?? new ConstructorArgumentValues();
             PropertyValues = properties ?? new MutablePropertyValues();
         }
 
         public string ParentName { get; private set; }
-
-        public string ObjectTypeName { get; private set; }
 
         public Type ObjectType { get; private set; }
 

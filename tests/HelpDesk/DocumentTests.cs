@@ -69,7 +69,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         public void DocumentStatusesAreFixedObjectsStoredByID()
         {
             DocumentStatusRepository statuses = Container.Resolve<DocumentStatusRepository>();
-            Assert.AreSame(statuses.Draft, statuses.Draft);
             Assert.AreSame(statuses.Draft, statuses.GetByID(1));
             Assert.AreEqual(4, statuses.GetAll().Count);
             CollectionAssert.AreEquivalent(new[] { statuses.Approved, statuses.Withdrawn }, statuses.GetManyByID(new long[] { 2, 4 }));
