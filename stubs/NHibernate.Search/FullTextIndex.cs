@@ -1,7 +1,8 @@
 // Stand-in for the indexing side of NHibernate.Search (not served by any registry): builds Lucene.Net
 // documents from the mapping attributes, keeps one index folder per indexed entity class under the
 // configured index base, writes entities on insert and update (and their [ContainedIn] owners), removes
-// them on delete, and finds the IDs that a Lucene query matches.
+// them on delete, and finds the IDs that a Lucene query matches. Index work done inside a transaction is
+// applied when the transaction commits and dropped when it rolls back.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ using Lucene.Net.Search;
 using LuceneVersion = Lucene.Net.Util.LuceneVersion;
 using NHibernate.Event;
 using NHibernate.Search.Attributes;
+using NHibernate.Transaction;
 using LuceneDirectory = Lucene.Net.Store.Directory;
 using FSDirectory = Lucene.Net.Store.FSDirectory;
 
@@ -59,7 +61,7 @@ namespace NHibernate.Search
         /// <summary>
         /// Writes the entity's document, replacing the one with its ID.
         /// </summary>
-        public static void Index(object entity, object id)
+        public static void Index(ISession session, object entity, object id)
         {
             System.Type type = NHibernateUtil.GetClass(entity);
             if (_indexBase == null || !IsIndexed(type))
@@ -68,13 +70,13 @@ namespace NHibernate.Search
             Document document = new Document();
             document.Add(new StringField(IdField, id.ToString(), Field.Store.YES));
             AddFields(document, entity, string.Empty, new HashSet<System.Type> { type });
-            Write(type, writer => writer.UpdateDocument(new Term(IdField, id.ToString()), document));
+            Write(session, type, writer => writer.UpdateDocument(new Term(IdField, id.ToString()), document));
         }
 
-        public static void Remove(System.Type type, object id)
+        public static void Remove(ISession session, System.Type type, object id)
         {
             if (_indexBase != null && IsIndexed(type))
-                Write(type, writer => writer.DeleteDocuments(new Term(IdField, id.ToString())));
+                Write(session, type, writer => writer.DeleteDocuments(new Term(IdField, id.ToString())));
         }
 
         /// <summary>
@@ -93,7 +95,7 @@ namespace NHibernate.Search
                 foreach (object owner in owners ?? new[] { value })
                 {
                     if (owner != null && IsIndexed(NHibernateUtil.GetClass(owner)) && session.Contains(owner))
-                        Index(owner, session.GetIdentifier(owner));
+                        Index(session, owner, session.GetIdentifier(owner));
                 }
             }
         }
@@ -130,6 +132,18 @@ namespace NHibernate.Search
             return Path.Combine(_indexBase, type.Name);
         }
 
+        /// <summary>
+        /// Applies the change at once outside a transaction; inside one, when it commits.
+        /// </summary>
+        private static void Write(ISession session, System.Type type, Action<IndexWriter> change)
+        {
+            ITransaction transaction = session.GetCurrentTransaction();
+            if (transaction != null && transaction.IsActive)
+                transaction.RegisterSynchronization(new WorkOnCommit(() => Write(type, change)));
+            else
+                Write(type, change);
+        }
+
         private static void Write(System.Type type, Action<IndexWriter> change)
         {
             lock (WriteLock)
@@ -140,6 +154,40 @@ namespace NHibernate.Search
                     change(writer);
                     writer.Commit();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Index work of a transaction: done after a commit, dropped after a rollback.
+        /// </summary>
+        private class WorkOnCommit : ITransactionCompletionSynchronization
+        {
+            private readonly System.Action _work;
+
+            public WorkOnCommit(System.Action work)
+            {
+                _work = work;
+            }
+
+            public void ExecuteBeforeTransactionCompletion()
+            {
+            }
+
+            public Task ExecuteBeforeTransactionCompletionAsync(CancellationToken cancellationToken)
+            {
+                return Task.CompletedTask;
+            }
+
+            public void ExecuteAfterTransactionCompletion(bool success)
+            {
+                if (success)
+                    _work();
+            }
+
+            public Task ExecuteAfterTransactionCompletionAsync(bool success, CancellationToken cancellationToken)
+            {
+                ExecuteAfterTransactionCompletion(success);
+                return Task.CompletedTask;
             }
         }
 
@@ -221,19 +269,19 @@ namespace NHibernate.Search
 
         public void OnPostInsert(PostInsertEvent @event)
         {
-            FullTextIndex.Index(@event.Entity, @event.Id);
+            FullTextIndex.Index(@event.Session, @event.Entity, @event.Id);
             FullTextIndex.IndexOwners(@event.Session, @event.Entity);
         }
 
         public void OnPostUpdate(PostUpdateEvent @event)
         {
-            FullTextIndex.Index(@event.Entity, @event.Id);
+            FullTextIndex.Index(@event.Session, @event.Entity, @event.Id);
             FullTextIndex.IndexOwners(@event.Session, @event.Entity);
         }
 
         public void OnPostDelete(PostDeleteEvent @event)
         {
-            FullTextIndex.Remove(@event.Persister.MappedClass, @event.Id);
+            FullTextIndex.Remove(@event.Session, @event.Persister.MappedClass, @event.Id);
             FullTextIndex.IndexOwners(@event.Session, @event.Entity);
         }
 

@@ -44,7 +44,7 @@ namespace NHibernate.Search
 
             public void Index(object entity)
             {
-                FullTextIndex.Index(entity, _session.GetIdentifier(entity));
+                FullTextIndex.Index(_session, entity, _session.GetIdentifier(entity));
             }
         }
     }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Collections.Specialized;
 using System.Linq;
 using NHibernate.Criterion;
 using NUnit.Framework;
@@ -101,6 +103,36 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             UnitOfWork.Restart();
             Assert.AreEqual(0, Data.Find(CriteriaQuery.For<Category>().AddAnd(Restrictions.Eq("Name", name))).Count);
             Assert.AreEqual(renamed, ((Category) Data.GetByID(typeof (Category), loaded.ID)).Name);
+        }
+
+        [Test]
+        public void ARolledBackRenameStaysOutOfTheTextIndex()
+        {
+            string word = "zq" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            Category category = NewCategory("Kilo " + word);
+            CategoryRepository categories = Container.Resolve<CategoryRepository>();
+            using (UnitOfWork.BeginTransaction())
+            {
+                category.Name = "Lima " + word;
+                Assert.AreEqual(1, categories.GetByFilter(new NameValueCollection { { "textsearch", word } }).Count);
+            }
+
+            Assert.AreEqual(category.ID, IDs(categories.GetByFilter(new NameValueCollection { { "textsearch", "kilo " + word } })).Single());
+            Assert.AreEqual(0, categories.GetByFilter(new NameValueCollection { { "textsearch", "lima " + word } }).Count);
+        }
+
+        [Test]
+        public void AnEntityAddedInARolledBackTransactionIsAddedAgainLater()
+        {
+            Category category = Container.CreateEntity<Category>();
+            category.Name = Unique("Refused");
+            using (UnitOfWork.BeginTransaction())
+                Data.Add(category);
+            category.Name = Unique("Corrected");
+            Save(category);
+
+            UnitOfWork.Restart();
+            Assert.AreEqual(category.Name, ((Category) Data.GetByID(typeof (Category), category.ID)).Name);
         }
     }
 }

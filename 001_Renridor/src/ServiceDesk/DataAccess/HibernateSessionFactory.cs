@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Metadata;
+using NHibernate.Type;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
 
 namespace Renridor.ServiceDesk.DataAccess
@@ -7,7 +9,8 @@ namespace Renridor.ServiceDesk.DataAccess
     /// <summary>
     /// Opens the sessions of the units of work on the session factory that the start-up code
     /// built. The entities a session loads are created by the container, so they get their
-    /// collaborators and are initialised before NHibernate fills them in.
+    /// collaborators and are initialised before NHibernate fills them in. The session also notes the
+    /// entities it saves for the first time, so that a rollback can unsave them.
     /// </summary>
     [Component(Scope = ObjectScope.Application)]
     public class HibernateSessionFactory
@@ -19,9 +22,10 @@ namespace Renridor.ServiceDesk.DataAccess
             return SessionFactory.WithOptions().Interceptor(new ContainerInterceptor()).OpenSession();
         }
 
-        private class ContainerInterceptor : EmptyInterceptor
+        internal class ContainerInterceptor : EmptyInterceptor
         {
             private ISession _session;
+            internal readonly List<object> Saved = new List<object>();
 
             public override void SetSession(ISession session)
             {
@@ -34,6 +38,12 @@ namespace Renridor.ServiceDesk.DataAccess
                 object entity = IoC.Container.Resolve(metadata.MappedClass);
                 metadata.SetIdentifier(entity, id);
                 return entity;
+            }
+
+            public override bool OnSave(object entity, object id, object[] state, string[] propertyNames, IType[] types)
+            {
+                Saved.Add(entity);
+                return false;
             }
         }
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using NHibernate;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
+using Renridor.ServiceDesk.Infrastructure.Domain;
 using ITransaction = Renridor.ServiceDesk.Infrastructure.DataAccess.ITransaction;
 
 namespace Renridor.ServiceDesk.DataAccess
@@ -110,19 +111,23 @@ namespace Renridor.ServiceDesk.DataAccess
         /// <summary>
         /// Commit writes and commits; disposing without a commit rolls back. A rollback also drops
         /// from the session what the transaction added and reloads what was loaded before it, so
-        /// nothing of it is written by a later flush.
+        /// nothing of it is written by a later flush; the entities it saved for the first time are
+        /// new again.
         /// </summary>
         private class Transaction : ITransaction
         {
             private readonly UnitOfWork _unitOfWork;
             private readonly NHibernate.ITransaction _transaction;
             private readonly List<object> _loadedBefore;
+            private readonly List<object> _saved;
 
             public Transaction(UnitOfWork unitOfWork, NHibernate.ITransaction transaction)
             {
                 _unitOfWork = unitOfWork;
                 _transaction = transaction;
                 _loadedBefore = new List<object>(Entities());
+                _saved = ((HibernateSessionFactory.ContainerInterceptor) unitOfWork._session.GetSessionImplementation().Interceptor).Saved;
+                _saved.Clear();
             }
 
             private IEnumerable<object> Entities()
@@ -147,6 +152,8 @@ namespace Renridor.ServiceDesk.DataAccess
                     _unitOfWork._session.Evict(entity);
                 foreach (object entity in _loadedBefore)
                     _unitOfWork._session.Refresh(entity);
+                foreach (IInstrumentableEntity entity in _saved.OfType<IInstrumentableEntity>())
+                    entity.SetID(0);
             }
 
             public void Dispose()
