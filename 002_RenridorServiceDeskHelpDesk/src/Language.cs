@@ -11,6 +11,7 @@ namespace Renridor.ServiceDesk.HelpDesk
     using Renridor.ServiceDesk.Infrastructure.Environment;
     using Renridor.ServiceDesk.Infrastructure.Localization;
     using System.Collections.Generic;
+    using System.Linq;
     using NHibernate.Search.Attributes;
 
     /// <summary>
@@ -140,7 +141,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public IList<StoredLanguageLabel> GetLabels()
         {
             StoredLanguageLabelRepository storedLanguageLabelRepository = IoC.Container.Resolve<StoredLanguageLabelRepository>();
-            return storedLanguageLabelRepository.GetLabels(this) as IList<StoredLanguageLabel>;
+            return storedLanguageLabelRepository.GetLabels(this).Cast<StoredLanguageLabel>().ToList();
         }
 
         private void _InitializeEntityConstrains()

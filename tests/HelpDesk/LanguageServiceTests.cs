@@ -121,6 +121,13 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void ALanguageListsItsStoredLabels()
+        {
+            Language german = ImportAllowingMissingLabels(File(Unique("Deutsch"), IdOf(Required), German));
+            CollectionAssert.AreEqual(new[] { German }, german.GetLabels().Select(l => l.Value).ToArray());
+        }
+
+        [Test]
         public void CatalogueListsTheLabelContainersOfBothLibraries()
         {
             IList<LanguageService.LanguageContainerInfo> containers = LanguageService.GetAllLanguageContainerInfos();

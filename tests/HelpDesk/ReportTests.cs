@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.Linq;
@@ -87,6 +88,13 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void TitleMustNotHoldFileNameCharacters()
+        {
+            CollectionAssert.AreEqual(new[] { Message(ReportValidationLabels.RestrictedTitleCharacters, "/") },
+                                      Errors(NewReport(Unique("Sales/North"), "1")));
+        }
+
+        [Test]
         public void SavesAddHistoryEntriesUnlessHistoryIsSwitchedOff()
         {
             RegularUser editor = NewAgent();
@@ -134,6 +142,22 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.IsEmpty(IDs(Reports.GetReportsByFilter(Filter("lastmodifiedby", editor.ID.ToString()))));
             CollectionAssert.AreEqual(new[] { deleted.ID }, IDs(Reports.GetDeletedReportsByFilter(Filter("createdby", by))));
             CollectionAssert.Contains(IDs(Reports.GetAllNamespaces()), kept.ID);
+        }
+
+        [Test]
+        public void AnEditedReportShowsItsEditTimeAndListsFirst()
+        {
+            RegularUser author = NewAgent();
+            LogIn(author);
+            Report edited = Save(NewReport(Unique("Queue length"), "a"));
+            Report newer = Save(NewReport(Unique("Open tickets"), "b"));
+            DateTime created = edited.ModifiedOn;
+            edited.Data.Data = "c";
+            Save(edited);
+
+            Assert.Greater(edited.ModifiedOn, created);
+            UnitOfWork.Restart();
+            CollectionAssert.AreEqual(new[] { edited.ID, newer.ID }, IDs(Reports.GetReportsByFilter(Filter("createdby", author.ID.ToString()))));
         }
     }
 }

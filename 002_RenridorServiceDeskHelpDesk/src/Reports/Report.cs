@@ -199,12 +199,14 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
 
                 CreatedBy = _historyEntries[0].HistoryEntryCreatedBy;
                 ModifiedBy = _identityContext.AuthenticatedUser;
+                ModifiedOn = historyEntry.ModifiedOn;
             }
         }
 
         private void InitializeEntityConstraints()
         {
             EntityConstraints.Add(new EntityConstraint(ReportURIMustBeUnique));
+            EntityConstraints.Add(new EntityConstraint(RestrictedTitleCharacters));
             EntityConstraints.Add(new EntityConstraint(delegate
             {
                 return Deleted
