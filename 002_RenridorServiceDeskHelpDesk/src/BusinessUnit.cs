@@ -214,9 +214,8 @@ namespace Renridor.ServiceDesk.HelpDesk
         /// <returns></returns>
         public override ValidationResult ValidateForCheckin()
         {
-            // Throws when Name is null, because Trim is called before any validation runs, so the
-            // name constraint never gets to report it.
-            Name = Name.Trim();
+            // A missing name is left for the name constraint to report.
+            Name = Name == null ? null : Name.Trim();
 
             ValidationResult result = base.ValidateForCheckin();
             return result;

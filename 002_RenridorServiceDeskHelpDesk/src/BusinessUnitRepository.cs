@@ -64,8 +64,8 @@ namespace Renridor.ServiceDesk.HelpDesk {
 			}
 
 			query.Criteria.Add(Restrictions.Eq("BusinessUnitType", businessUnitType));
-			// The member filter narrows to units containing that user. If none match, no ID
-			// restriction is added, so the filter silently returns all units of the type.
+			// The member filter narrows to units containing that user; if none match, it finds
+			// none.
 			if (parameters["member"] != null) {
 				long memberID;
 				try {
@@ -90,12 +90,10 @@ namespace Renridor.ServiceDesk.HelpDesk {
 						ids.Add(item.ID);
 					}
 				}
-				if (ids.Count != 0) {
-					query.Criteria.Add(Restrictions.In("ID", ids));
-				}
+				query.Criteria.Add(Restrictions.In("ID", ids));
 			}
-			// Same as member: an unmatched role adds no restriction. When both filters apply, the
-			// two ID lists are combined with AND.
+			// Same as member: an unmatched role finds none. When both filters apply, the two ID
+			// lists are combined with AND.
 			if (parameters["role"] != null) {
 				long RoleId;
 				try {
@@ -115,9 +113,7 @@ namespace Renridor.ServiceDesk.HelpDesk {
 						}
 					}
 				}
-				if (ids.Count != 0) {
-					query.Criteria.Add(Restrictions.In("ID", ids));
-				}
+				query.Criteria.Add(Restrictions.In("ID", ids));
 			}
 			AddParameterToQuery(query, parameters, "countryregion", "Data.CountryRegion.ID");
 			AddParameterToQuery(query, parameters, "language", "Data.Language.ID");

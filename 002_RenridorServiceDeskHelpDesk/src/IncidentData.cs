@@ -291,17 +291,13 @@ namespace Renridor.ServiceDesk.HelpDesk
                 bool noResolution = string.IsNullOrEmpty(incidentHistoryEntry.Data.Resolution) || string.IsNullOrEmpty(incidentHistoryEntry.Data.Resolution.Trim());
                 if (!noResolution)
                 {
-                    incidentResolution = incidentHistoryEntry.Data.Resolution.
-                        Replace("<script>", string.Empty).
-                        Replace("</script>", string.Empty);
+                    incidentResolution = Emails.EmailConversionHelper.CleanUpHtml(incidentHistoryEntry.Data.Resolution);
                 }
 
                 bool noDescription = string.IsNullOrEmpty(incidentHistoryEntry.Data.Description) || string.IsNullOrEmpty(incidentHistoryEntry.Data.Description.Trim());
                 if (!noDescription)
                 {
-                    incidentDescription = incidentHistoryEntry.Data.Description.
-                        Replace("<script>", string.Empty).
-                        Replace("</script>", string.Empty);
+                    incidentDescription = Emails.EmailConversionHelper.CleanUpHtml(incidentHistoryEntry.Data.Description);
                 }
 
                 var containsAttchaments = 0 != incidentHistoryEntry.Data.Attachments.Count;
@@ -348,7 +344,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public static IncidentConversationHistory CreateFrom(string json)
         {
             json = System.Text.RegularExpressions.Regex.Replace(json, "<script.*?>.*?<\\/script>", string.Empty,
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
             return Newtonsoft.Json.JsonConvert.DeserializeObject<IncidentConversationHistory>(json);
         }
     }

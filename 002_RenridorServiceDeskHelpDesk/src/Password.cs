@@ -132,7 +132,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         {
             ValidationResult retVal = new ValidationResult();
 
-            if (!IsPasswordTextKnown || PasswordText == "password")
+            if (!IsPasswordTextKnown)
                 return retVal;
             
             if (_passwordText == string.Empty)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.DependencyInjection;
@@ -100,7 +101,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         
         private ConstraintViolation MustNotDeleteLastUserTemplate()
         {
-            if (IsDeleted == false)
+            if (Deleted == false)
             {
                 return ConstraintViolation.NotViolated;
             }
@@ -110,15 +111,10 @@ namespace Renridor.ServiceDesk.HelpDesk
             UserTemplateRepository templateRepository = IoC.Container.Resolve<UserTemplateRepository>();
             IList<UserTemplateBase> templates = new List<UserTemplateBase>(templateRepository.GetAll());
 
-            // With more than one stored template, deletion is allowed; with exactly one, it is
-            // refused only if that one is this template and is marked deleted.
-            if (templates.Count == 1)
+            // Deletion is refused when no other live template would remain.
+            if (!templates.Any(t => t.ID != ID && !t.Deleted))
             {
-                UserTemplate remainingTemplate = (UserTemplate)templates[0];
-                if (remainingTemplate.ID == ID && remainingTemplate.IsDeleted)
-                {
-                    return new ConstraintViolation(UserTemplateValidationLabels.CannotDeleteLastUserTemplate);
-                }
+                return new ConstraintViolation(UserTemplateValidationLabels.CannotDeleteLastUserTemplate);
             }
 
             return ConstraintViolation.NotViolated;

@@ -33,7 +33,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             Assert.AreEqual(AuthenticationResult.SuccessfullyAuthenticated, Service.Authenticate(user.Username, new Password("secret_12"), out evidence, out sessionToken));
             Assert.AreEqual(user.ID, evidence.AuthenticatedUser.ID);
-            Assert.AreEqual(evidence.ID.ToString(), sessionToken);
             Assert.AreEqual(AuthenticationResult.InvalidUsernameOrPassword, Service.Authenticate(user.Username, new Password("secret_13"), out evidence, out sessionToken));
             Assert.AreEqual(AuthenticationResult.InvalidUsernameOrPassword, Service.Authenticate(Unique("nobody"), new Password("secret_12"), out evidence, out sessionToken));
 
@@ -51,6 +50,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Service.Authenticate(user.Username, new Password("secret_12"), out evidence, out sessionToken);
             evidence.ExpirationTime = DateTime.UtcNow.AddMinutes(1);
             Save(evidence);
+            AuthenticationEvidence guessed;
+            Assert.AreEqual(AuthenticationWithExistingTokenResult.InvalidAuthenticationToken, Service.Authenticate(evidence.ID.ToString(), out guessed));
 
             UnitOfWork.Restart();
             Assert.AreEqual(AuthenticationWithExistingTokenResult.SuccessfullyAuthenticated, Service.Authenticate(sessionToken, out evidence));
@@ -124,6 +125,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.IsTrue(authorization.IsAuthorized("api/users/" + user.ID, prefix, HttpMethod.Put));
             Assert.IsFalse(authorization.IsAuthorized("api/users/" + (user.ID + 1), prefix, HttpMethod.Get));
             Assert.IsFalse(authorization.IsAuthorized("api/reports/1", prefix, HttpMethod.Get));
+            Assert.IsFalse(authorization.IsAuthorized("api/incidents/;", prefix, HttpMethod.Get));
 
             // The next request on this thread is the other user's, whose units grant nothing.
             UnitOfWork.Finish();

@@ -93,6 +93,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.Contains(errors, string.Format(BusinessUnitValidationLabels.CityIsNotValid.ToString(), 255));
             CollectionAssert.Contains(errors, BusinessUnitValidationLabels.EmailIsNotValid.ToString());
             Assert.IsTrue(existing.ValidateForCheckin().IsValid);
+            CollectionAssert.Contains(Errors(Container.CreateEntity<BusinessUnit>()), string.Format(CommonValidationLabels.PropertyMustBeSpecified.ToString(), "Name"));
 
             BusinessUnit child = NewUnit(BusinessUnitType.Account, "Child");
             child.Data.SetParentBusinessUnit(existing);
@@ -169,6 +170,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(new[] { team.ID }, Filtered(BusinessUnitType.Team, "member", agent.ID));
             CollectionAssert.AreEqual(new[] { account.ID }, Filtered(BusinessUnitType.Account, "member", contact.ID));
             CollectionAssert.AreEqual(new[] { team.ID }, Filtered(BusinessUnitType.Team, "role", role.ID));
+            CollectionAssert.IsEmpty(Filtered(BusinessUnitType.Team, "member", NewAgent().ID));
+            CollectionAssert.IsEmpty(Filtered(BusinessUnitType.Account, "role", role.ID));
             CollectionAssert.AreEqual(new[] { team.ID }, Filtered(BusinessUnitType.Team, "countryregion", country.ID));
             CollectionAssert.AreEqual(new[] { team.ID }, Filtered(BusinessUnitType.Team, "parentbusinessunit", parent.ID));
             CollectionAssert.Contains(Filtered(BusinessUnitType.Team, "language", team.Data.Language.ID), team.ID);

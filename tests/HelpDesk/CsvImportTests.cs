@@ -113,7 +113,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         {
             string name = NewName();
             ContactTemplate template = NewTemplate();
-            CollectionAssert.IsEmpty(Import(template, "E-mail,Family name\r\n" + name + "@example.org," + name + "\r\n"));
+            Assert.AreEqual(1, Import(template, "E-mail,Family name\r\n" + name + "@example.org," + name + "\r\n").Count);
             Assert.IsNull(Container.Resolve<ContactRepository>().GetByEmail(name + "@example.org", true));
 
             Assert.Throws<FormatException>(() => Import(template, "Login,,Family name\r\n" + name + ",x,y\r\n"));

@@ -194,6 +194,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             SoftDelete(Documents.GetByID(second.ID));
             CollectionAssert.AreEqual(new[] { second.ID }, IDs(Documents.GetDeletedDocumentsByFilter(space.ID, new NameValueCollection())));
+            CollectionAssert.IsEmpty(IDs(Documents.GetDeletedDocumentsByFilter(0, new NameValueCollection())));
             CollectionAssert.AreEqual(new[] { second.ID }, IDs(Documents.GetDeletedDocumentsByFilter(Filter("namespace", ns))));
             CollectionAssert.AreEqual(new[] { first.ID }, IDs(Documents.GetDocumentsByFilter(Filter("namespace", ns))));
         }

@@ -34,7 +34,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             incident = Container.Resolve<IncidentRepository>().GetByID(incident.ID);
 
             incident.Data.Status = Status.Inprogress;
-            incident.Data.Description = "The queue holds 300 mails.";
+            incident.Data.Description = "The queue holds <b onclick=\"expand()\">300</b> mails.<Script>expand()</Script>";
             Save(incident);
 
             Assert.IsTrue(incident.StatusHasChanged);
@@ -46,7 +46,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.AreEqual(Status.New, stored.HistoryEntries[0].Data.Status);
             Assert.AreEqual(Status.Inprogress, stored.HistoryEntries[1].Data.Status);
             IncidentConversationHistory conversation = IncidentConversationHistory.CreateFrom(stored.Data.Conversation);
-            Assert.AreEqual("The queue holds 300 mails.", conversation.Items.Single().Description);
+            Assert.AreEqual("The queue holds <b>300</b> mails.", conversation.Items.Single().Description);
         }
 
         [Test]

@@ -30,7 +30,7 @@ Content-Type: multipart/related; boundary=""in""
 --in
 Content-Type: text/html; charset=utf-8
 
-<html><body><p>The printer jams.</p><img src=""cid:shot1""></body></html>
+<html><body><p onclick=""expand()"">The printer jams.</p><img src=""cid:shot1""></body></html>
 --in
 Content-Type: image/png
 Content-ID: <shot1>
@@ -98,6 +98,7 @@ Content-Type: text/plain; charset=utf-8
             Assert.AreEqual(IncidentInternalOrigin.EmailAutomation, incident.Data.InternalOrigin);
             Assert.AreEqual("log.txt", incident.Data.Attachments.Single().Name);
             StringAssert.Contains("The printer jams.", incident.Data.Description);
+            StringAssert.DoesNotContain("expand()", incident.Data.Description);
             string image = incident.Data.Description.Split('"').Single(s => s.StartsWith(EmailConversionHelper.EmbeddedAttachmentUrlSchema))
                                    .Substring(EmailConversionHelper.EmbeddedAttachmentUrlSchema.Length);
             string folder = Path.Combine(Container.Resolve<IGatherInstanceInfo>().DataFolder, EmailConversionHelper.EmailResourceDirectoryName);
@@ -125,6 +126,25 @@ Content-Type: text/plain; charset=utf-8
             Assert.AreEqual(incident.ID, email.IncidentID);
             Assert.AreEqual(account.ID, email.EmailAccountID);
             StringAssert.IsMatch("^[0-9]+ 1$", email.MessageID);
+        }
+
+        [Test]
+        public void MailFromAContactWithoutAccountsOpensAnIncidentWhenTheTemplateNamesNoAccount()
+        {
+            string mailbox = NewMailbox("noaccount");
+            EmailAccount account = NewReadingAccount(2, mailbox, EmailAutomationMode.AutomationSmartMode);
+            account.IncidentTemplate.Data.Account = null;
+            Save(account.IncidentTemplate);
+            ContactUser contact = Container.CreateEntity<ContactUser>();
+            contact.Username = Unique("contact").Replace(" ", "");
+            contact.Data.Email = contact.Username + "@example.org";
+            Save(contact);
+            string subject = Unique("Keyboard");
+            Put(mailbox, "INBOX", Mail(Plain, contact.Data.Email, subject));
+
+            CheckMail();
+
+            Assert.AreEqual(contact.ID, IncidentTitled(subject).Data.Contact.ID);
         }
 
         [Test]

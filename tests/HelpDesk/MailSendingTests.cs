@@ -10,6 +10,7 @@ using Renridor.ServiceDesk.HelpDesk.Emails;
 using Renridor.ServiceDesk.HelpDesk.Scheduler;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
+using Renridor.ServiceDesk.Infrastructure.Localization;
 
 namespace Renridor.ServiceDesk.Tests.HelpDesk
 {
@@ -134,6 +135,9 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             EmailTemplate created = NewTemplate("$Title$ is $Status$", "$Description$|$Priority$|$Team$|$Contact$|$HelpDeskUrl$");
             created.To = NewMailbox("watcher");
             Save(created);
+            EmailTemplate twin = Container.CreateEntity<EmailTemplate>();
+            twin.Name = created.Name;
+            CollectionAssert.Contains(Errors(twin), string.Format(CommonValidationLabels.PropertyAlreadyExist.ToString(), "Email Notification name"));
             BusinessUnit team = NotifyingTeam(NewSendingAccount(NewMailbox("desk"), Port("Smtp")), created, created, null,
                                               UserToNotify.Contact, UserToNotify.AllBusinessUnitMembers);
             RegularUser member = MailUser<RegularUser>(NewMailbox("member"), true);

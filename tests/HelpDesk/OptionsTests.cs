@@ -47,6 +47,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             UnitOfWork.Restart();
             Assert.IsFalse(new OptionsService(Data).EnableResetPasswordEmailNotification);
+
+            Guid welcome = new OptionGuids().WelcomeMessage;
+            foreach (Option stored in Data.GetAll(typeof (Option)).Cast<Option>().Where(o => o.Guid == welcome).ToList())
+                SoftDelete(stored);
+            StringAssert.DoesNotContain("password", new OptionsService(Data).WelcomeMessage);
         }
 
         [Test]

@@ -9,6 +9,7 @@ using Renridor.ServiceDesk.HelpDesk.Documents;
 using Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement;
 using Renridor.ServiceDesk.Infrastructure.DataAccess;
 using Renridor.ServiceDesk.Infrastructure.Domain;
+using Renridor.ServiceDesk.Infrastructure.Localization;
 
 namespace Renridor.ServiceDesk.Tests.HelpDesk
 {
@@ -269,6 +270,15 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.IsEmpty(Container.Resolve<BusinessUnitRepository>().GetByID(team.ID).Data.Members);
             Assert.AreEqual("Invalid value for parameter account, \"x\" !",
                 Assert.Throws<Exception>(() => contactTemplates.GetFiltered(Filter("account", "x"))).Message);
+
+            using (ITransaction transaction = UnitOfWork.BeginTransaction())
+            {
+                foreach (ContactTemplate other in contactTemplates.GetAll().Where(t => t.ID != customers.ID))
+                    Data.Delete(other);
+                customers.Deleted = true;
+                CollectionAssert.Contains(Errors(customers), UserTemplateValidationLabels.CannotDeleteLastUserTemplate.ToString());
+                transaction.Rollback();
+            }
         }
 
         [Test]

@@ -23,6 +23,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization {
         User _authenticatedUser;
         bool _expendsConcurentLicense;
         DateTime _licenceAccountabilityTime;
+        string _token;
 
         internal AuthenticationEvidence(IDateTimeProvider dateTimeProvider,
                                         AuthenticationLicensingPolicy authenticationLicensingPolicy) {
@@ -34,6 +35,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization {
             // The licence deadline runs on its own twenty-minute clock, far shorter than the
             // evidence lifetime.
             _licenceAccountabilityTime = _dateTimeProvider.CurrentTime + _licenceAccountabilityPeriod;
+            // The session token is random, so one session's token cannot be guessed from another's.
+            var tokenBytes = new byte[32];
+            using (var random = System.Security.Cryptography.RandomNumberGenerator.Create())
+                random.GetBytes(tokenBytes);
+            _token = BitConverter.ToString(tokenBytes).Replace("-", string.Empty);
         }
 
         /// <summary>
@@ -58,6 +64,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization {
         }
 
         public virtual bool IsTokenAuthenticated { get; set; }
+
+        public virtual string Token {
+            get { return _token; }
+            set { _token = value; }
+        }
 
         /// <summary>
         /// Strictly earlier, so the evidence still counts as live at the exact expiration instant.

@@ -78,6 +78,12 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
             return DataRepository.Find(query);
         }
 
+        public virtual AuthenticationEvidence GetByToken(string token)
+        {
+            return (AuthenticationEvidence)DataRepository.FindUniqueResult(
+                        new HqlQuery("FROM AuthenticationEvidence ae WHERE ae.Token = :token", "token", token));
+        }
+
         public virtual long GetActiveLicensedAuthenticationEvidenceCount()
         {
             // The cast assumes the count query returns a long; an Int32 result would make the

@@ -104,9 +104,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
 		}
 		public virtual AuthenticationWithExistingTokenResult Authenticate(string authenticationToken, out AuthenticationEvidence authenticationEvidence)
 		{
-			// Int64.Parse throws on null or non-numeric input; nothing here catches it.
-			long retrievedAuthenticationToken = Int64.Parse(authenticationToken);
-			authenticationEvidence = _authenticationEvidenceRepository.GetByID(retrievedAuthenticationToken);
+			authenticationEvidence = _authenticationEvidenceRepository.GetByToken(authenticationToken);
 
 			if (authenticationEvidence == null || !authenticationEvidence.IsValid)
 			{
@@ -141,9 +139,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
 			authenticationEvidence = new AuthenticationEvidence(_dateTimeProvider, _authenticationLicensingPolicy);
 			authenticationEvidence.AuthenticatedUser = authenticatedUser;
 			_authenticationEvidenceRepository.Add(authenticationEvidence);
-			// The token handed back is the ID assigned to the evidence when it is added, and is
-			// the value parsed back by the existing-token overload.
-			authenticationToken = authenticationEvidence.ID.ToString();
+			// The token handed back is the evidence's random token, which the existing-token
+			// overload looks up.
+			authenticationToken = authenticationEvidence.Token;
 		}
 	}
 }

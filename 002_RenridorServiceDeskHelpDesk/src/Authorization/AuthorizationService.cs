@@ -196,6 +196,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
             //"http://127.0.0.1/CustomerPortal/api/ticket/34?accountID=345&creator=345435"
 
             string[] uris = ExpandUri(uri);
+            if (uris.Length == 0)
+                return false;
             foreach (string uriName in uris)
             {
                 bool allowed = false;

@@ -473,7 +473,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
             get
             {
                 IApplicationUrlProvider urlProvider = IoC.Container.Resolve<IApplicationUrlProvider>();
-                const string demoMessage = @"Login as: <a href=""{0}/login?username=admin&password=password"">Administrator</a>, <!--<a href=""{0}/login?username=manager&password=password"">Manager</a>, --><a href=""{0}/login?username=hardwaresupport&password=password"">Hardware Support</a>, <a href=""{0}/login?username=softwaresupport&password=password"">Software Support</a>, <a href=""{0}/login?username=contact&password=password"">Contact</a>, <a href=""{0}/login?username=anonymous"">Anonymous</a>";
+                const string demoMessage = @"Login as: <a href=""{0}/login?username=admin"">Administrator</a>, <!--<a href=""{0}/login?username=manager"">Manager</a>, --><a href=""{0}/login?username=hardwaresupport"">Hardware Support</a>, <a href=""{0}/login?username=softwaresupport"">Software Support</a>, <a href=""{0}/login?username=contact"">Contact</a>, <a href=""{0}/login?username=anonymous"">Anonymous</a>";
                 // string.Format fills every {0} in the template with the same trimmed URL.
                 string message = string.Format(demoMessage, urlProvider.GetApplicationUrl().TrimEnd('/'));
 

@@ -78,10 +78,14 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
         public IEnumerable GetDeletedDocumentsByFilter(long namespaceID, NameValueCollection parameters)
         {
             // Here the namespace filter is applied directly and not through the "namespace"
-            // parameter. ns.ID throws when the namespace does not exist or is deleted.
+            // parameter. A namespace that does not exist or is deleted holds no documents here.
             FullTextQuery query = ConstructFilteredQuery(parameters);
 
             Document ns = FindNamespaceByID(namespaceID);
+            if (ns == null)
+            {
+                return new ArrayList();
+            }
 
             query.Criteria.Add(Restrictions.Eq("Deleted", true));
             // Deleted articles are matched only under a live namespace; articles inside a deleted

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Iesi.Collections.Generic;
 using NHibernate.Search.Attributes;
 using Renridor.ServiceDesk.Infrastructure.Config;
@@ -336,8 +337,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             }
             else
             {
-                // A namespace is looked up by its own ID, not by its title.
-                Document d = dr.FindNamespaceByID(ID);
+                // Another namespace with the same title is a duplicate.
+                Document d = dr.GetAllNamespaces().Cast<Document>().FirstOrDefault(n => n.Name == Data.Title && n.ID != ID);
                 if (d != null && d.ID != ID)
                     return new ConstraintViolation(DocumentValidationLabels.DocumentNameMustBeUnique);
             }

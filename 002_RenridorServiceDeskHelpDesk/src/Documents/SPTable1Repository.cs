@@ -73,9 +73,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
         public IEnumerable GetDeletedDocumentsByFilter(string namespaceName, NameValueCollection parameters)
         {
             FullTextQuery query = ConstructFilteredQuery(parameters);
-            // A null folder from an unknown name makes spTable1.ID throw here, unlike the live
-            // overload, which passes the name through the filter.
+            // An unknown folder name holds no documents here.
             var spTable1 = FindNamespaceByName(namespaceName);
+            if (spTable1 == null)
+                return new ArrayList();
             query.Criteria.Add(Restrictions.Eq("Deleted", true));
             query.Criteria.Add(Restrictions.Eq("Parent.ID", spTable1.ID));
             return DataRepository.FindDeleted(query);

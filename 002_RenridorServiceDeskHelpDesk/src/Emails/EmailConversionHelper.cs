@@ -238,7 +238,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 						   incident.Data.Account = foundAccount;
 					   }
 				   }
-				   else
+				   else if (incidentTemplate.Data.Account != null)
 				   {
 					   //Contact does not have accounts associated that can be displayed in Account dropdownlist, we add contact account template to contact and it will appear in Account dropdownlist.
 					   
@@ -482,16 +482,26 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			return text += partMsg;
 		}
 
-		private static string CleanUpHtml(string body)
+		internal static string CleanUpHtml(string body)
 		{
 			HtmlDocument htmlDocument = new HtmlDocument();
 			htmlDocument.LoadHtml(body);
-			HtmlNodeCollection nodes = htmlDocument.DocumentNode.SelectNodes("//script");
+			HtmlNodeCollection nodes = htmlDocument.DocumentNode.SelectNodes("//script|//iframe|//object|//embed");
 			if(nodes != null)
 			{
 				foreach(HtmlNode node in nodes)
 				{
 					if(node.ParentNode != null) node.ParentNode.RemoveChild(node);
+				}
+			}
+			// Event handlers and script addresses are active content as well.
+			foreach(HtmlNode node in htmlDocument.DocumentNode.Descendants())
+			{
+				foreach(HtmlAttribute attribute in new List<HtmlAttribute>(node.Attributes))
+				{
+					string address = System.Text.RegularExpressions.Regex.Replace(HtmlEntity.DeEntitize(attribute.Value ?? string.Empty), "\\s", string.Empty);
+					if(attribute.Name.StartsWith("on", StringComparison.OrdinalIgnoreCase) || address.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))
+						attribute.Remove();
 				}
 			}
 			nodes = htmlDocument.DocumentNode.SelectNodes("//body");

@@ -212,7 +212,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
                     }
                 }
-                return true;
+                return users.Count != 0;
             }
 
             return false;
@@ -291,7 +291,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                     schedulerService.ScheduleSendEmail(mailMessage, emailAccount, new long[0]);
                 }
             }
-            return true;
+            return emailTemplate != null;
         }
 
         private void AddUsersBasedOnNotificationRules(UserToNotify? userToNotify, Incident incident, ArrayList recipients)

@@ -154,8 +154,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
         private void InitializeEntityConstraints()
         {
-            // The name rule is defined by PropertyNameMustBeValid; the other limits follow below.
+            // The name rule is defined by PropertyNameMustBeValid, and the name must be unique; the
+            // other limits follow below.
             EntityConstraints.Add(new PropertyNameMustBeValid(() => Name));
+            EntityConstraints.Add(new EntityConstraint(EmailTemplateMustBeUnique));
 
             // Subject and the three address fields are each capped at 255 characters, checked
             // after trimming.

@@ -178,22 +178,18 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
 
             try
             {
-                // The searcher keeps its SearchRoot after this entry is disposed here.
-                using (DirectoryEntry entry = new DirectoryEntry(path, username, password))
+                // The entry stays open as the searcher's SearchRoot until Dispose.
+                DirectoryEntry entry = new DirectoryEntry(path, username, password);
+                _directorySearcher.SearchRoot = entry;
+                _directorySearcher.Filter = filter;
+                // Only property names come back in the results, so values are read later
+                // through GetDirectoryEntry.
+                _directorySearcher.PropertyNamesOnly = true;
+                _directorySearcher.CacheResults = true;
+                //loading keys of translators into _directorySearcher
+                foreach (string key in translation.Keys)
                 {
-
-                    _directorySearcher.SearchRoot = entry;
-                    _directorySearcher.Filter = filter;
-                    // Only property names come back in the results, so values are read later
-                    // through GetDirectoryEntry.
-                    _directorySearcher.PropertyNamesOnly = true;
-                    _directorySearcher.CacheResults = true;
-                    //loading keys of translators into _directorySearcher
-                    foreach (string key in translation.Keys)
-                    {
-                        _directorySearcher.PropertiesToLoad.Add(key);
-                    }
-
+                    _directorySearcher.PropertiesToLoad.Add(key);
                 }
             }
             catch (Exception ex)
@@ -279,6 +275,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
 
         public void Dispose()
         {
+            _directorySearcher.SearchRoot.Dispose();
             _directorySearcher.Dispose();
         }
     }

@@ -62,9 +62,10 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
                         }
                         catch (Exception exception)
                         {
-                            // Exceptions are logged but not added to the returned list, so the
-                            // caller sees only validation messages.
+                            // The record is rolled back and its failure is returned with the validation
+                            // messages.
                             Logger.Error(this,exception, "Exception while trying to import user from CVS File using stream [{0}]",_stream);
+                            result.Add("Import failed: " + exception.Message);
                             transaction.Rollback();
                         }
                     }
@@ -73,7 +74,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
             }
 
 
-            // An empty list means no record failed validation, not that every record was stored.
+            // An empty list means no record failed.
             return result;
         }
 
