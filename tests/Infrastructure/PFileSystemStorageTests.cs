@@ -65,6 +65,17 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
         }
 
         [Test]
+        public void AnIdWithAWildcardMatchesNoOtherDocument()
+        {
+            _storage.Post("{\"Title\":\"A\"}");
+            _storage.Post("{\"Title\":\"B\"}");
+
+            Assert.IsNull(_storage.Get("*"));
+            Assert.IsTrue(_storage.Delete("*"));
+            Assert.AreEqual(2, _storage.Gets().Count);
+        }
+
+        [Test]
         public void CompactionRemovesStaleLockAndOlderRevisions()
         {
             JObject posted = JObject.Parse(_storage.Post("{\"Title\":\"A\"}"));

@@ -188,8 +188,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                             DocumentFileNameStatusComleated.ChangeStatus(DocumentFileName.StatusCompleted);
                             File.Move(documentFileName.FileNameWithPath, DocumentFileNameStatusComleated.FileNameWithPath);
                             // The lock file is removed only after the completed file exists; if
-                            // any earlier step throws, the outer catch returns null without
-                            // deleting the lock, and it stays until compaction removes it.
+                            // any earlier step throws, the outer catch deletes it and returns null.
                             File.Delete(documentLockFileName.FileNameWithPath);
 
                             return jsonData;
@@ -212,6 +211,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             catch (System.Exception ex)
             {
                 Logger.Error(this, ex, "Error in PUT:documentID={0}; revisionId={1}; jsonData={2} ", documentID, revision, jsonData);
+                File.Delete(documentLockFileName.FileNameWithPath);
                 return null;
             }
         }
@@ -474,9 +474,9 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
 
         private List<DocumentFileName> GetAllRevisionOfDocument(string documentID)
         {
-            // The pattern has the form "<id>_*_*.json", so an id that contains wildcard characters
-            // or underscores can also match files of other documents.
-            string partOfFileNameWithOutExtensionForGetAllFiles = string.Format("{0}_{1}_{2}.{3}", documentID, "*", "*", "json");
+            // Every store file is listed and only those whose document id equals the given id are
+            // kept, so the id never becomes part of the search pattern.
+            string partOfFileNameWithOutExtensionForGetAllFiles = string.Format("{0}_{1}_{2}.{3}", "*", "*", "*", "json");
 
             string[] allDocumentWriteFileNames = Directory.GetFiles(BasePath, partOfFileNameWithOutExtensionForGetAllFiles, SearchOption.TopDirectoryOnly);
             List<DocumentFileName> allDocumentFileNameInStorage = new List<DocumentFileName>();
@@ -484,7 +484,8 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             foreach (string documentWriteFileNameWithPath in allDocumentWriteFileNames)
             {
                 DocumentFileName tmpDocumentFileNameFromFile = new DocumentFileName(new DocumentFileInfo(documentWriteFileNameWithPath));
-                allDocumentFileNameInStorage.Add(tmpDocumentFileNameFromFile);
+                if (tmpDocumentFileNameFromFile.DocumentID == documentID)
+                    allDocumentFileNameInStorage.Add(tmpDocumentFileNameFromFile);
             }
             return allDocumentFileNameInStorage;
         }
