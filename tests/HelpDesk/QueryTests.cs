@@ -66,6 +66,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             IQueryResult names = Data.Find(new SqlQuery("SELECT name FROM category WHERE name LIKE :prefix", "prefix", _prefix + "%"));
             CollectionAssert.AreEquivalent(new[] { _prefix + "a", _prefix + "b", _prefix + "C" }, names.Cast<string>().ToArray());
             Assert.AreEqual(1, names.GetItems(1, 1).Cast<object>().Count());
+            Assert.AreEqual(3, Data.Find(new SqlQuery("SELECT name FROM category WHERE name LIKE :prefix", "prefix", _prefix + "%")).TotalCount);
             Assert.AreEqual(3, Data.Find(new SqlQuery("FROM category WHERE name LIKE :prefix", "prefix", _prefix + "%")).TotalCount);
         }
 

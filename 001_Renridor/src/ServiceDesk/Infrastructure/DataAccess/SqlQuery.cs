@@ -139,10 +139,11 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
                     {
                         return _wrappedFullResultList.Count;
                     }
-                    // The count is built by prefixing the stored text, so _query must start at its
-                    // FROM clause: "FROM Ticket WHERE x = :x" becomes "SELECT COUNT(*) FROM Ticket
-                    // WHERE x = :x".
-                    string countQuery = "SELECT COUNT(*) " + _query;
+                    // A text that starts at its FROM clause is prefixed: "FROM Ticket WHERE x = :x"
+                    // becomes "SELECT COUNT(*) FROM Ticket WHERE x = :x". A full SELECT query, as
+                    // GetItems needs, is counted as a subquery.
+                    string countQuery = _query.TrimStart().StartsWith("FROM", StringComparison.OrdinalIgnoreCase)
+                        ? "SELECT COUNT(*) " + _query : "SELECT COUNT(*) FROM (" + _query + ") AS counted";
                     var sqlQuery = _owner.ConstructSqlQuery(countQuery, _parameters, _nhibernateSession);
                     object totalCount = sqlQuery.UniqueResult();
                     // The scalar type depends on the database driver; Convert normalises it to
