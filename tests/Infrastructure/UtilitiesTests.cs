@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -76,6 +78,29 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
         }
 
         [Test]
+        public void ConfigSectionReadsItsFile()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "Config-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "app.config"), "<settings file=\"more.config\"><add key=\"plain\" value=\"x\" /></settings>");
+                File.WriteAllText(Path.Combine(folder, "more.config"), "<appSettings><add key=\"server\" value=\"db.local\" /></appSettings>");
+                var document = new ConfigXmlDocument();
+                document.Load(Path.Combine(folder, "app.config"));
+
+                var values = (NameValueCollection) new AppConfigConfigurableNameValueSectionHandler().Create(null, null, document.DocumentElement);
+
+                Assert.AreEqual("x", values["plain"]);
+                Assert.AreEqual("db.local", values["server"]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Test]
         public void StringUtilAndDeletionRenaming()
         {
             Assert.AreEqual("a b  c", StringUtil.NormalizeWhitespace(" a" + System.Environment.NewLine + "b\t c "));
@@ -139,6 +164,31 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
             Assert.AreEqual(typeof (CommonValidationLabels).GetFields().Length, json.Count);
             Assert.AreEqual("{0} must be specified.", (string) json["PropertyMustBeSpecified"]);
             Assert.AreEqual(LanguageLabelsContainer.GetJsonText(typeof (CommonValidationLabels)), LanguageLabelsContainer.GetJsonText(typeof (CommonValidationLabels)));
+        }
+
+        [Test]
+        public void LabelContainerJsonServesConcurrentRequests()
+        {
+            // Types with no public fields give "}"; more than ten of them make the shared list grow
+            // and be trimmed while other threads read it.
+            Type[] types = typeof (object).Assembly.GetExportedTypes().Where(t => t.IsClass && t.GetFields().Length == 0).Take(40).ToArray();
+            var errors = new System.Collections.Concurrent.ConcurrentBag<Exception>();
+            var threads = Enumerable.Range(0, 8).Select(n => new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 20000; i++)
+                        LanguageLabelsContainer.GetJsonText(types[(i * 7 + n) % types.Length]);
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(ex);
+                }
+            })).ToList();
+
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            CollectionAssert.IsEmpty(errors);
         }
     }
 }

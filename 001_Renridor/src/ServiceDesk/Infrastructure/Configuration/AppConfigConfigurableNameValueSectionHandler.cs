@@ -25,6 +25,11 @@ namespace Renridor.ServiceDesk.Infrastructure.Configuration
             // it expects.
             XmlNode newRootNode = configSection.OwnerDocument.CreateNode(XmlNodeType.Element, "appSettings",
                                                                          configSection.NamespaceURI);
+            // The section's file attribute goes with it, so the standard handler reads that file
+            // (whose root element must then be appSettings).
+            XmlAttribute fileAttribute = configSection.Attributes["file"];
+            if (fileAttribute != null)
+                newRootNode.Attributes.Append((XmlAttribute) fileAttribute.Clone());
 
             foreach (XmlNode node in configSection.ChildNodes)
             {

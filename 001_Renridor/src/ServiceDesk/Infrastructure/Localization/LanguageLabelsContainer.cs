@@ -31,6 +31,9 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
         {
             IEntity language = UniqueLabel.CurrentLabelLoader() as IEntity;
             long languageID = language != null ? language.ID : 0;
+            // The shared list is read, trimmed and added to under its own lock, so concurrent
+            // requests never see it change while they scan it.
+            lock (SSLabelsItems)
             foreach (var item in SSLabelsItems)
             {
                 if (item.Type == type && item.LanguageID == languageID)
@@ -65,7 +68,8 @@ namespace Renridor.ServiceDesk.Infrastructure.Localization
             // leaving "}".
             jsonResourceText = jsonResourceText.Remove(jsonResourceText.Length - 1);
             jsonResourceText += "}";
-            SSLabelsItems.Add(new SSLabelsItem(jsonResourceText, type) { LanguageID = languageID });
+            lock (SSLabelsItems)
+                SSLabelsItems.Add(new SSLabelsItem(jsonResourceText, type) { LanguageID = languageID });
             return jsonResourceText;
         }
 
