@@ -97,6 +97,19 @@ namespace Renridor.ServiceDesk.Tests.Infrastructure
         }
 
         [Test]
+        public void ConnectionIsEncryptedWhenTheServerOffersIt()
+        {
+            using (IDbConnection connection = _explorer.GetConnection(_explorer.ConnectionString(_server)))
+            {
+                connection.Open();
+                using (IDbCommand command = _explorer.GetSqlCommand("SELECT ssl = (current_setting('ssl') = 'on') FROM pg_stat_ssl WHERE pid = pg_backend_pid()", connection))
+                {
+                    Assert.IsTrue((bool) command.ExecuteScalar());
+                }
+            }
+        }
+
+        [Test]
         public void ListsOnlyUserDatabasesFromTheDefaultDatabase()
         {
             Assert.AreEqual("postgres", new NpgsqlConnectionStringBuilder(_explorer.ConnectionString(_server)).Database);

@@ -26,7 +26,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
             // connections for each distinct string.
             string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4}; " +
                                         "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Timeout=15;" +
-                                        "SslMode=Disable;";
+                                        "SslMode=Prefer;";
 
             return string.Format(postgressConnectionString, server, _serverinfoProvider.Port, _serverinfoProvider.DefaultDatabase, _serverinfoProvider.User, _serverinfoProvider.Password);
         }
@@ -38,7 +38,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         {
             string postgressConnectionString = "Server={0};Port={1};Database={2};Userid={3};Password={4}; " +
                                         "Pooling=true;MinPoolSize=1;MaxPoolSize=20;Timeout=15;" +
-                                        "SslMode=Disable;";
+                                        "SslMode=Prefer;";
 
             return string.Format(postgressConnectionString, server, _serverinfoProvider.Port, database, _serverinfoProvider.User, _serverinfoProvider.Password);
         }
