@@ -22,8 +22,7 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
 			string idPrefix = "[" + entity.ID + "]";
 			if( text.StartsWith( idPrefix ) )
 			{
-				// Replace removes every occurrence of the prefix, not just the leading one.
-				text = text.Replace(idPrefix, "");
+				text = text.Substring(idPrefix.Length);
 			}
 			return text;
 		}
