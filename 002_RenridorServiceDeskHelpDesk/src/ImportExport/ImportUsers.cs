@@ -178,7 +178,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
 
             try
             {
-                // The entry stays open as the searcher's SearchRoot until Dispose.
+                // The entry stays open as the searcher's SearchRoot for Import.
                 DirectoryEntry entry = new DirectoryEntry(path, username, password);
                 _directorySearcher.SearchRoot = entry;
                 _directorySearcher.Filter = filter;
@@ -275,7 +275,6 @@ namespace Renridor.ServiceDesk.HelpDesk.ImportExport
 
         public void Dispose()
         {
-            _directorySearcher.SearchRoot.Dispose();
             _directorySearcher.Dispose();
         }
     }
