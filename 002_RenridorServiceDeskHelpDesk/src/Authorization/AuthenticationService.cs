@@ -104,7 +104,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
 		}
 		public virtual AuthenticationWithExistingTokenResult Authenticate(string authenticationToken, out AuthenticationEvidence authenticationEvidence)
 		{
-			authenticationEvidence = _authenticationEvidenceRepository.GetByToken(authenticationToken);
+			authenticationEvidence = _authenticationEvidenceRepository.GetByToken(authenticationToken ?? string.Empty);
 
 			if (authenticationEvidence == null || !authenticationEvidence.IsValid)
 			{
