@@ -199,7 +199,7 @@ namespace Renridor.ServiceDesk.HelpDesk {
         public static Language ConvertCsvToLanguage(Stream csvStream) {
             using (
                 CsvReader reader =
-                    new CsvReader(new StreamReader(csvStream, Encoding.Default), true)) {
+                    new CsvReader(new StreamReader(csvStream, Encoding.UTF8), true)) {
                 // Quoted values may span lines, so translated text with line breaks survives the
                 // round trip with the CSV that ExportLanguageToCsv writes.
                 reader.SupportsMultiline = true;
@@ -240,7 +240,7 @@ namespace Renridor.ServiceDesk.HelpDesk {
 
                 // Only this first row's language name is used; differing names on later rows are
                 // ignored.
-                string languageName = reader["language name"];
+                string languageName = read && Array.IndexOf(headers, "language name") >= 0 ? reader["language name"] : null;
 
                 if (String.IsNullOrEmpty(languageName)) //FATAL ERROR - UNNAMED LANGUAGE
                     return null;

@@ -245,6 +245,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             Assert.IsNull(LanguageService.ConvertCsvToLanguage(ToStream("language name,value\nDeutsch," + German + "\n")));
             Assert.IsNull(LanguageService.ConvertCsvToLanguage(ToStream("language name,value,guid\n,x," + IdOf(Required) + "\n")));
+            Assert.IsNull(LanguageService.ConvertCsvToLanguage(ToStream("value,guid\nx," + IdOf(Required) + "\n")));
+            Assert.IsNull(LanguageService.ConvertCsvToLanguage(ToStream("language name,value,guid\n")));
         }
     }
 }
