@@ -51,6 +51,8 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
             Save(level);
 
             Incident incident = NewIncident("Server down");
+            incident.Data.Description = "The disk is full";
+            incident.Data.Resolution = "Old logs removed";
             Service service = Container.CreateEntity<Service>();
             service.Name = Unique("Hosting");
             incident.Data.Service = Save(service);
@@ -79,6 +81,9 @@ namespace Renridor.ServiceDesk.Tests.Scheduling
             Incident due = OpenIncident(60, new short[] { 40 });
             Assert.IsTrue(Escalate(due));
             Assert.AreEqual(Priority.Low, due.Data.Priority);
+            UnitOfWork.Restart();
+            IncidentData stored = Container.Resolve<IncidentRepository>().GetByID(due.ID).Data;
+            Assert.AreEqual(new[] { "The disk is full", "Old logs removed" }, new[] { stored.Description, stored.Resolution });
 
             Incident blocked = OpenIncident(60, new short[] { 40 }, DateTime.UtcNow.Date.AddDays(-1));
             Assert.IsFalse(Escalate(blocked));

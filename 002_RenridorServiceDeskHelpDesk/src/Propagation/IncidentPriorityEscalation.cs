@@ -210,13 +210,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                 var unitOfWork = IoC.Container.Resolve(typeof(IUnitOfWork)) as IUnitOfWork;
                 using (ITransaction transaction = unitOfWork.BeginTransaction())
                 {
-                    // Descriptions & resolutions can be quite long so to save performance, just empty them here.
                     try
                     {
-                        // These fields are cleared on the object that gets saved, so the saved
-                        // incident holds empty description and resolution text.
-                        incident.Data.Description = string.Empty;
-                        incident.Data.Resolution = string.Empty;
                         var dataRepository = IoC.Container.Resolve<IDataRepository>();
                         dataRepository.Add(incident);
                         transaction.Commit();
