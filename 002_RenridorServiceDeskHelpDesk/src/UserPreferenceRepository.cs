@@ -48,14 +48,17 @@ namespace Renridor.ServiceDesk.HelpDesk
         public virtual UserPreference GetByNameAndUser(string name, User user)
         {
             // The first call for a user loads all of that user's preferences, and later lookups do
-            // not touch the database.
-            EnsurePreferencesFetchesd(user);
-
-            UserPreference preference;
-            // Returns null when the user has no preference with that name.
-            if (_cachedPreferences[user].TryGetValue(name, out preference))
+            // not touch the database. Requests share the cache, so they use it one at a time.
+            lock (_cachedPreferences)
             {
-                return preference;
+                EnsurePreferencesFetchesd(user);
+
+                UserPreference preference;
+                // Returns null when the user has no preference with that name.
+                if (_cachedPreferences[user].TryGetValue(name, out preference))
+                {
+                    return preference;
+                }
             }
 
             return null;
@@ -67,8 +70,11 @@ namespace Renridor.ServiceDesk.HelpDesk
             // when a first fetch builds the user's dictionary.
             DataRepository.Add(userPreference);
             //Ensure items are cached
-            EnsurePreferencesFetchesd(userPreference.User);
-            _cachedPreferences[userPreference.User][userPreference.Name] = userPreference;
+            lock (_cachedPreferences)
+            {
+                EnsurePreferencesFetchesd(userPreference.User);
+                _cachedPreferences[userPreference.User][userPreference.Name] = userPreference;
+            }
         }
         #endregion
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using NUnit.Framework;
 using Renridor.ServiceDesk.HelpDesk;
 using Renridor.ServiceDesk.HelpDesk.ActivityTracking;
@@ -115,6 +117,41 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.Greater(added.ID, 0);
             UnitOfWork.Restart();
             Assert.AreEqual("de", ((UserPreference) Data.GetByID(typeof (UserPreference), added.ID)).Value);
+        }
+
+        [Test]
+        public void RequestsAtOnceReadTheSameUsersPreferences()
+        {
+            UserPreferenceRepository preferences = Container.Resolve<UserPreferenceRepository>();
+            List<Exception> errors = new List<Exception>();
+            for (int round = 0; round < 10; round++)
+            {
+                RegularUser user = NewAgent();
+                Barrier start = new Barrier(4);
+                Thread[] requests = Enumerable.Range(0, 4).Select(i => new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    try
+                    {
+                        preferences.GetByNameAndUser("theme", user);
+                    }
+                    catch (Exception e)
+                    {
+                        lock (errors)
+                            errors.Add(e);
+                    }
+                    finally
+                    {
+                        Container.Resolve<IUnitOfWork>().Finish();
+                    }
+                })).ToArray();
+                foreach (Thread request in requests)
+                    request.Start();
+                foreach (Thread request in requests)
+                    request.Join();
+            }
+
+            CollectionAssert.IsEmpty(errors);
         }
 
         [Test]
