@@ -68,7 +68,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
         /// <summary>
         /// Team restrictions are joined with OR, then combined with AND on the incident id. An
-        /// empty teams array leaves teamCriterion null when it reaches Restrictions.And.
+        /// empty teams array matches no team, so nothing is returned.
         /// </summary>
         public virtual IEnumerable GetDeletedByIdByTeam( long id, long[] teams ) 
         {
@@ -86,7 +86,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
             // The alias "ihe" has to exist before the following restriction refers to
             // "ihe.Deleted"; both only become SQL when the query runs.
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ) );
+            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
             query.Criteria.CreateAlias( "Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin );
             query.AddAnd(Restrictions.Eq("ihe.Deleted", true) );
             return ( DataRepository.Find( query ) as IList );
@@ -124,7 +124,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                         teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                     }
                 }
-                query.AddAnd( Restrictions.And( incidentId, teamCriterion ) );
+                query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
                 query.AddAnd( Restrictions.Eq("Deleted", false) );
                 return( DataRepository.Find( query ) );
             }
@@ -156,7 +156,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                 }
             }
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ) );
+            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
             query.AddAnd( Restrictions.Eq("Deleted", false) );
             return( DataRepository.Find( query ) as IList );
         }
@@ -338,7 +338,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
          /// <summary>
          /// Runs the full parameter filter, then adds an OR over the given teams. An empty array
-         /// adds a null criterion.
+         /// matches no team.
          /// </summary>
          private FullTextQuery ConstructFilteredQueryByTeams(long[] teams, NameValueCollection parameters)
          {
@@ -355,7 +355,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Team.ID", team));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion);
+            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 
@@ -377,7 +377,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Account.ID", account));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion);
+            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 

@@ -328,8 +328,8 @@ namespace Renridor.ServiceDesk.HelpDesk
         }
 
         /// <summary>
-        /// Matches the ID and any one of the given teams. With an empty array teamCriteria stays
-        /// null, and the And receives a null criterion.
+        /// Matches the ID and any one of the given teams. An empty array matches no team, so
+        /// nothing is found.
         /// </summary>
         public virtual WorkOrderHistoryEntry GetByIdAndTeam(long id, long[] teams)
         {
@@ -348,7 +348,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 }
             }
             // FindUniqueResult expects at most one row; ID makes the match unique.
-            query.AddAnd(Restrictions.And(idCriteria, teamCriteria));
+            query.AddAnd(Restrictions.And(idCriteria, teamCriteria ?? Restrictions.Disjunction()));
             return (DataRepository.FindUniqueResult(query) as WorkOrderHistoryEntry);
         }
 

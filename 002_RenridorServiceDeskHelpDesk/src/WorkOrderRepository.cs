@@ -392,7 +392,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     }
                 }
 
-                fullTextQuery.Criteria.Add(teamRestriction);
+                fullTextQuery.Criteria.Add(teamRestriction ?? Restrictions.Disjunction());
             }
             long attachedToIncidentId = 0;
             // A parsable value of 0 selects orders with no linked incident. Any other number

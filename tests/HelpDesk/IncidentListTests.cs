@@ -241,6 +241,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedByTeamByFilter(teams, new NameValueCollection())));
             CollectionAssert.AreEqual(goneEntries, SortedIDs(History.GetDeletedByIdByTeam(gone.ID, teams)));
             CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByTeamByFilter(teams, new NameValueCollection())));
+            Assert.IsEmpty(History.GetByTeamByFilter(new long[0], new NameValueCollection()));
             CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByIncidentIdByTeam(live.ID, teams)));
             Assert.IsEmpty(History.GetByIncidentIdByTeam(live.ID, otherTeams));
             CollectionAssert.AreEqual(Sorted(live.HistoryEntries[0]), SortedIDs(History.GetByIdByTeam(live.HistoryEntries[0].ID, teams)));

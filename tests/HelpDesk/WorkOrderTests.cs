@@ -178,6 +178,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             Func<object[], long[]> list = keys => SortedIDs(WorkOrders.FindWorkOrdersByTeams(new[] { team.ID }, Filter(keys)));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[0]));
+            Assert.IsEmpty(WorkOrders.FindWorkOrdersByTeams(new long[0], Filter()));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "status", Statuses.Open.ID }));
             CollectionAssert.AreEqual(Sorted(a, b), list(new object[] { "status", 99 }));
             CollectionAssert.AreEqual(Sorted(a), list(new object[] { "priority", (long) Priority.High }));
@@ -279,6 +280,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
 
             Assert.AreEqual(second.ID, History.GetByIdAndTeam(second.ID, teams).ID);
             Assert.IsNull(History.GetByIdAndTeam(second.ID, new[] { otherTeam }));
+            Assert.IsNull(History.GetByIdAndTeam(second.ID, new long[0]));
             CollectionAssert.AreEqual(Sorted(first, second), SortedIDs(History.GetAllByTeamForNotDeletedWorkOrders(teams)));
             CollectionAssert.AreEqual(Sorted(deleted.HistoryEntries[0]), SortedIDs(History.GetAllByTeamForDeletedWorkOrders(teams)));
             CollectionAssert.Contains(SortedIDs(History.GetAllForNotDeletedWorkOrders()), first.ID);
