@@ -231,6 +231,20 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         [Test]
+        public void QueuedHtmlMailIsSentAsHtml()
+        {
+            string desk = NewMailbox("desk"), reader = NewMailbox("reader");
+            EmailAccount sender = NewSendingAccount(desk, Port("Smtp"));
+            string title = Unique("Html");
+            System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(desk, reader) { Subject = title, Body = "<p>" + title + "</p>", IsBodyHtml = true };
+            SchedulerService scheduler = Container.Resolve<SchedulerService>();
+            scheduler.ScheduleSendEmail(mail, sender, new long[0]);
+            scheduler.Execute(true, false, false, false, false);
+
+            Assert.AreEqual(mail.Body, Receive(reader, title).HtmlBody.Trim());
+        }
+
+        [Test]
         public void UserNotificationsOffOrForUpdatesAreNotSent()
         {
             EmailAccount account = NewSendingAccount(NewMailbox("desk"), ClosedPort());

@@ -43,6 +43,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                 new JProperty("emailAccountID", emailAccount.ID),
                 new JProperty("subject", mail.Subject),
                 new JProperty("body", mail.Body),
+                new JProperty("isBodyHtml", mail.IsBodyHtml),
                 new JProperty("to", mail.To.ToString()),
                 new JProperty("from", mail.From.ToString()),
                 new JProperty("cc", mail.CC.ToString()),
@@ -195,6 +196,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                         mail.Subject = (string) data["subject"];
                         mail.Body = (string) data["body"];
                         mail.BodyEncoding = Encoding.UTF8;
+                        mail.IsBodyHtml = (bool?) data["isBodyHtml"] ?? false;
 
                         string cc = (string) data["cc"];
                         if (cc != null && cc.Trim() != string.Empty)
