@@ -64,7 +64,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
                 smtp.EnableSsl = _useTls;
             }
-            smtp.Send(mail);
+            using (smtp)
+            {
+                smtp.Send(mail);
+            }
             Logger.Info(this,
                         "EmailSender.Send send and finished sending email. Sender:[{0}] , From:[{1}] , To:[{2}] , Subject:[{3}] , CC:[{4}] , BCC:[{5}] ",
                        mail.Sender, mail.From, mail.To, mail.Subject, mail.CC, mail.Bcc);
