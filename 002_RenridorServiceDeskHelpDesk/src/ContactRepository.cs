@@ -313,7 +313,10 @@ namespace Renridor.ServiceDesk.HelpDesk
                 maxResults = parameters.Get("maxresults");
                 if (!String.IsNullOrEmpty(maxResults))
                 {
-                    query.Criteria.SetMaxResults(int.Parse(maxResults));
+                    int max;
+                    if (!int.TryParse(maxResults, out max))
+                        throw new Exception("Invalid value for parameter maxresults");
+                    query.Criteria.SetMaxResults(max);
                 }
             }
 

@@ -86,11 +86,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
          get { return( _subject ); }
          set
          {
-            // A null or empty subject is replaced with the NoSender label, so the getter never
+            // A null or empty subject is replaced with the NoTitle label, so the getter never
             // returns null or empty once the setter has run.
             if ( string.IsNullOrEmpty( value ) )
             {
-               _subject = EmailAutomatizationLabels.NoSender.ToString();
+               _subject = EmailAutomatizationLabels.NoTitle.ToString();
                return;
             }
             _subject = value;

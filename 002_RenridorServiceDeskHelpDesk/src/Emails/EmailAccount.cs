@@ -61,7 +61,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		public EmailAccount(IDateTimeProvider dateTimeProvider)
 		{
 			this._createdOn = dateTimeProvider.CurrentTime;
-			this._modifiedOn = dateTimeProvider.CurrentTime;
+			this._modifiedOn = this._createdOn;
 		}
 
 		/// <summary>

@@ -49,7 +49,16 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
       _imap.Connect(server, port, useSsl);
 
-      _imap.Authenticate(username, password);
+      try
+      {
+        _imap.Authenticate(username, password);
+      }
+      catch
+      {
+        // The refused connection is closed, as the caller gets no reader to dispose.
+        _imap.Dispose();
+        throw;
+      }
 
       Logger.Info(this, "Successfully finished IMAP connect and authenticate");
 

@@ -111,7 +111,17 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
             {
                 // Downloads each whole message just to read its delivery date.
                 MailMessageEx message = _pop.RetrMailMessageEx(id);
-                DateTime itemDate = message.DeliveryDate.Date.AddDays(days);
+                DateTime itemDate;
+                try
+                {
+                    itemDate = message.DeliveryDate.Date.AddDays(days);
+                }
+                catch
+                {
+                    // A message without a readable delivery date is kept, and the rest are still
+                    // checked.
+                    continue;
+                }
                 if (itemDate < _dateTimeProvider.CurrentTime)
                 {
 					Logger.Info(this, "Start executes the POP3 DELE command on Pop3ListItem item:[{0}] in restriction Delete(int days=[{1}])", id.MessageId, days);
