@@ -248,6 +248,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Category category = NewCategory();
             UserTemplate agents = NewUserTemplate<UserTemplate>("Agents", team);
             agents.Data.AddCategory(category);
+            agents.Data.Email = "agents@example.org";
             Save(agents);
             UserTemplate deletedAgents = NewUserTemplate<UserTemplate>("Old agents", team);
             deletedAgents.Deleted = true;
@@ -263,6 +264,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(Sorted(agents), SortedIDs(userTemplates.GetFiltered(Filter("team", team.ID))));
             CollectionAssert.AreEqual(Sorted(agents), SortedIDs(userTemplates.GetFiltered(Filter("team", team.ID, "category", category.ID))));
             Assert.IsEmpty(userTemplates.GetFiltered(Filter("account", team.ID)));
+            CollectionAssert.AreEqual(Sorted(agents), SortedIDs(userTemplates.GetFiltered(Filter("textsearch", agents.UserName))));
             CollectionAssert.AreEqual(Sorted(customers), SortedIDs(contactTemplates.GetFiltered(Filter("account", account.ID))));
             UnitOfWork.Restart();
             CollectionAssert.AreEqual(new[] { team.ID }, SortedIDs(userTemplates.GetByID(agents.ID).Data.BusinessUnits));
