@@ -33,7 +33,16 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         {
             _pop = new Pop3Client(server, port, useSsl, username, password);
 			Logger.Info(this, "Start POP3 authenticate. Server:[{0}] , Port:[{1}] , Use SSL:[{2}] , Username:[{3}]", server, port, useSsl, username);
-            _pop.Authenticate();
+            try
+            {
+                _pop.Authenticate();
+            }
+            catch
+            {
+                // The refused connection is closed, as the caller gets no reader to dispose.
+                _pop.Dispose();
+                throw;
+            }
 			Logger.Info(this, "Successfully finished POP3 authenticate");
 			
 
