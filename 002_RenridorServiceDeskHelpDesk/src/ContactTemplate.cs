@@ -109,10 +109,9 @@ namespace Renridor.ServiceDesk.HelpDesk
             // Resolved from the container at check time because the constructors take no
             // repository.
             ContactTemplateRepository templateRepository = IoC.Container.Resolve<ContactTemplateRepository>();
-            IList<UserTemplateBase> templates = new List<UserTemplateBase>(templateRepository.GetAll());
 
             // Deletion is refused when no other live contact template would remain.
-            if (!templates.Any(t => t.ID != ID && !t.Deleted))
+            if (!templateRepository.GetAll().Any(t => t.ID != ID && !t.Deleted))
             {
                 return new ConstraintViolation(UserTemplateValidationLabels.CannotDeleteLastUserTemplate);
             }
