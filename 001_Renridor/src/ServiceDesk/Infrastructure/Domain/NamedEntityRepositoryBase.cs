@@ -96,7 +96,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
 
             // SingleOrDefault returns null when nothing matches and throws when more than one live
             // record has the name.
-            return ((IList) DataRepository.Find(query)).Cast<TEntityType>().SingleOrDefault();
+            return DataRepository.Find(query).Cast<TEntityType>().SingleOrDefault();
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Renridor.ServiceDesk.Infrastructure.Domain
                 query.AddAnd(Restrictions.Eq("Deleted", true));
             }
 
-            return ((IList)DataRepository.Find(query)).Cast<TEntityType>().SingleOrDefault();
+            return DataRepository.Find(query).Cast<TEntityType>().SingleOrDefault();
         }
 	}
 }
