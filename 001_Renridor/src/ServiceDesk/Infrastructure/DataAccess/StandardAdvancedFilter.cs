@@ -14,8 +14,8 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         private ITypeAttribute typeAtt;
         private ICharTermAttribute termAtt;
 
-        public StandardAdvancedFilter(TokenStream in_Renamed)
-            : base(in_Renamed)
+        public StandardAdvancedFilter(TokenStream input)
+            : base(input)
         {
             termAtt = AddAttribute<ICharTermAttribute>();
             typeAtt = AddAttribute<ITypeAttribute>();
