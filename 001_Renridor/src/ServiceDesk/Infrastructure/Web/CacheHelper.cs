@@ -23,8 +23,8 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 		public static void Add(string key, KeyType keyType, object value)
 		{
 			string keyString = GetFullKey(key, keyType);
-			object obj = HttpRuntime.Cache.Get(keyString);
-			if (obj != null)
+			object existingValue = HttpRuntime.Cache.Get(keyString);
+			if (existingValue != null)
 			{
 				// An existing entry is removed first because Cache.Add does not overwrite an entry
 				// that is already present.
