@@ -99,8 +99,8 @@ namespace Renridor.ServiceDesk.Infrastructure.Web
 		                // removed; other entries in the shared cache stay.
 		                foreach (string cacheTypeName in Enum.GetNames(typeof (KeyType)))
 		                {
-		                    int keyTypeLenth = cacheTypeName.ToString().Length;
-		                    if (key.StartsWith(applicationKey) && String.Compare(cacheTypeName.ToString(), 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
+		                    int keyTypeLenth = cacheTypeName.Length;
+		                    if (key.StartsWith(applicationKey) && String.Compare(cacheTypeName, 0, key, applicationKeyLenth + 1, keyTypeLenth, true) == 0)
 		                    {
 		                        HttpRuntime.Cache.Remove(key);
 		                    }
