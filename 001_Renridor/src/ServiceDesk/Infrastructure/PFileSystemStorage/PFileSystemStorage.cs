@@ -42,19 +42,19 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                 // The "null" literal or an empty input deserializes to null, and Post then returns
                 // null without writing anything; a root that is not an object makes the cast
                 // throw, and the catch returns null.
-                JObject obj = (JObject)JsonConvert.DeserializeObject(jsonData);
-                if (obj != null)
+                JObject document = (JObject)JsonConvert.DeserializeObject(jsonData);
+                if (document != null)
                 {
                     // JObject.Add throws if the input already has _doc, _rev, Created or Modified,
                     // so a client cannot send its own values for these fields.
-                    obj.Add(new JProperty("_doc", documentFileName.DocumentID));
-                    obj.Add(new JProperty("_rev", documentFileName.RevisionIdExt.RevisionID));
+                    document.Add(new JProperty("_doc", documentFileName.DocumentID));
+                    document.Add(new JProperty("_rev", documentFileName.RevisionIdExt.RevisionID));
 
                     DateTime now = DateTime.UtcNow;
-                    obj.Add(new JProperty("Created", now.ToString("o")));
-                    obj.Add(new JProperty("Modified", now.ToString("o")));
+                    document.Add(new JProperty("Created", now.ToString("o")));
+                    document.Add(new JProperty("Modified", now.ToString("o")));
 
-                    jsonData = JsonConvert.SerializeObject(obj);
+                    jsonData = JsonConvert.SerializeObject(document);
                 }
                 else
                 {
@@ -91,17 +91,17 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
             // of Put.
             Compaction();  
 
-            JObject obj;
+            JObject document;
             string revision;
             try
             {
                 // A JSON text whose root is not an object makes the cast throw, and that failure
                 // ends here with null.
-                obj = (JObject)JsonConvert.DeserializeObject(jsonData);
+                document = (JObject)JsonConvert.DeserializeObject(jsonData);
                 // When _rev is absent, Value<string> returns null; null is not equal to
                 // string.Empty, so the check below lets it through, and RevisionIdInfo then
                 // receives null.
-                revision = obj.Value<string>("_rev");
+                revision = document.Value<string>("_rev");
             }
             catch (Exception ex)
             {                
@@ -170,14 +170,14 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
           
                             // Both _rev and Modified are removed before they are added again,
                             // because JObject.Add throws when the property already exists.
-                            obj.Remove("_rev"); 
-                            obj.Add(new JProperty("_rev", documentFileName.RevisionIdExt.RevisionID));
+                            document.Remove("_rev"); 
+                            document.Add(new JProperty("_rev", documentFileName.RevisionIdExt.RevisionID));
 
                             DateTime now = DateTime.UtcNow;
-                            obj.Remove("Modified");
-                            obj.Add(new JProperty("Modified", now.ToString("o")));
+                            document.Remove("Modified");
+                            document.Add(new JProperty("Modified", now.ToString("o")));
 
-                            jsonData = JsonConvert.SerializeObject(obj);
+                            jsonData = JsonConvert.SerializeObject(document);
 
                             // The file is written under the writing status first and then renamed
                             // to completed, so readers that only accept completed files never see
