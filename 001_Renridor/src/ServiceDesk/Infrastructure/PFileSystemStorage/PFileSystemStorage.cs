@@ -247,18 +247,18 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
 
             Dictionary<string, DocumentNode> allDocumentsAndRevisionsDictionary = GetAllDocumentsAndRevisionsDictionary();
 
-            List<string> list = new List<string>(allDocumentsAndRevisionsDictionary.Count);
+            List<string> documents = new List<string>(allDocumentsAndRevisionsDictionary.Count);
             foreach (KeyValuePair<string, DocumentNode> allDocumentsAndRevisionsDictionaryKeyValuePair in allDocumentsAndRevisionsDictionary)
             {
                 if (allDocumentsAndRevisionsDictionaryKeyValuePair.Value.LastDocumentRevision.Status == DocumentFileName.StatusCompleted)
                     if (File.Exists(allDocumentsAndRevisionsDictionaryKeyValuePair.Value.LastDocumentRevision.FileNameWithPath))
                     {
                         string jsonData = File.ReadAllText(allDocumentsAndRevisionsDictionaryKeyValuePair.Value.LastDocumentRevision.FileNameWithPath);
-                        list.Add(jsonData);
+                        documents.Add(jsonData);
                     }
             }
 
-            return list;
+            return documents;
         }
 
         public bool Delete(string documentID)
