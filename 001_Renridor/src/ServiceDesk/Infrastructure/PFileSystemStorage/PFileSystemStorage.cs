@@ -466,8 +466,7 @@ namespace Renridor.ServiceDesk.Infrastructure.PFileSystemStorage
                 // Sorting by sequence number makes the last element the newest revision, so the
                 // order of names from the directory listing does not matter.
                 allCompletedDocumentFileName.Sort(CompareDocumentRevision);
-                DocumentFileName tmpDocumentFileName = allCompletedDocumentFileName[allCompletedDocumentFileName.Count - 1];
-                return tmpDocumentFileName;
+                return allCompletedDocumentFileName[allCompletedDocumentFileName.Count - 1];
             }
             return null;
         }
