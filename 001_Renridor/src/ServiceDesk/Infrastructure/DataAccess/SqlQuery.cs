@@ -66,18 +66,18 @@ namespace Renridor.ServiceDesk.Infrastructure.DataAccess
         private IQuery ConstructSqlQuery(string query, Dictionary<string, object> parameters, ISession nhibernateSession)
         {
             IQuery sqlQuery = CreateQuery(nhibernateSession, query);
-            foreach (string property in parameters.Keys)
+            foreach (string paramName in parameters.Keys)
             {
-                object parameter = parameters[property];
+                object paramValue = parameters[paramName];
                 // DateTime values are bound with SetDateTime to fix the parameter type; other
                 // values leave type inference to SetParameter.
-                if (parameter is DateTime)
+                if (paramValue is DateTime)
                 {
-                    sqlQuery.SetDateTime(property, (DateTime)parameter);
+                    sqlQuery.SetDateTime(paramName, (DateTime)paramValue);
                 }
                 else
                 {
-                    sqlQuery.SetParameter(property, parameter);
+                    sqlQuery.SetParameter(paramName, paramValue);
                 }
             }
             return sqlQuery;
