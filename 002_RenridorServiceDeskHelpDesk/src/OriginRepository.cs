@@ -98,7 +98,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 				// The tag filter is tied to the authenticated user, so this needs an identity
 				// context with a signed-in user.
 				IdentityContext identityContext = IoC.Container.Resolve<IdentityContext>();
-				AddTagToQuery(fullTextQuery, identityContext.AuthenticatedUser.ID, 13, tags);
+				AddTagToQuery(fullTextQuery, identityContext.AuthenticatedUser.ID, (long)EntityType.Origin, tags);
 			}
 
 			string textsearch = parameters.Get("textsearch");
