@@ -410,7 +410,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         {
             var repository = IoC.Container.Resolve<LanguageRepository>();
 
-            if (!((RepositoryBase<Language>)repository).GetAll().Contains(Data.Language))
+            if (!repository.GetAll().Contains(Data.Language))
             {
                 return new ConstraintViolation(CommonValidationLabels.InvalidLanguage);
             }
