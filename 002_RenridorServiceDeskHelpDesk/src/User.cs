@@ -281,11 +281,11 @@ namespace Renridor.ServiceDesk.HelpDesk
 
             // Password errors are merged into the base result so one check-in reports all faults
             // together.
-            var userValidation = _password.ValidateForCheckin();
+            var passwordValidation = _password.ValidateForCheckin();
 
-            if (!userValidation.IsValid)
+            if (!passwordValidation.IsValid)
             {
-                foreach (var error in userValidation.Errors)
+                foreach (var error in passwordValidation.Errors)
                 {
                     validationResult.Errors.Add(error);
                 }
