@@ -416,17 +416,17 @@ namespace Renridor.ServiceDesk.HelpDesk
             // status
             WorkOrderStatusRepository workOrderStatusRepository = IoC.Container.Resolve<WorkOrderStatusRepository>();
 
-            int workOrderID;
+            int statusId;
 
             // A status ID that does not parse, or that has no matching status, is skipped without
             // error rather than returning no rows.
-            if (int.TryParse(parameters.Get(WorkOrdersQueryVariables.Status.ToString()), out workOrderID))
+            if (int.TryParse(parameters.Get(WorkOrdersQueryVariables.Status.ToString()), out statusId))
             {
-                WorkOrderStatus workOrderStastus = workOrderStatusRepository.GetByID(workOrderID);
+                WorkOrderStatus workOrderStatus = workOrderStatusRepository.GetByID(statusId);
 
-                if (workOrderStastus != null)
+                if (workOrderStatus != null)
                 {
-                    fullTextQuery.Criteria.Add(Restrictions.Eq("Data.Status", workOrderStastus));
+                    fullTextQuery.Criteria.Add(Restrictions.Eq("Data.Status", workOrderStatus));
                 }
             }
             int priority;
