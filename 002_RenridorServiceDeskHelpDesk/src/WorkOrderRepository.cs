@@ -742,28 +742,28 @@ namespace Renridor.ServiceDesk.HelpDesk
         /// </summary>
         private DateTime GetTimeOfFirstWorkOrderToView(WorkOrderTemporalFilter temporalFilter)
         {
-            DateTime timeOfFirstIncidentToView;
+            DateTime timeOfFirstWorkOrderToView;
             DateTime curTime = _dateTimeProvider.CurrentTime;
 
             switch (temporalFilter)
             {
                 case WorkOrderTemporalFilter.Today:
-                    timeOfFirstIncidentToView = new DateTime(curTime.Year, curTime.Month, curTime.Day);
+                    timeOfFirstWorkOrderToView = new DateTime(curTime.Year, curTime.Month, curTime.Day);
                     break;
                 case WorkOrderTemporalFilter.Last2Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(2);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(2);
                     break;
                 case WorkOrderTemporalFilter.Last7Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(7);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(7);
                     break;
                 case WorkOrderTemporalFilter.Last30Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(30);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(30);
                     break;
                 default:
                     throw new ArgumentException();
             }
 
-            return timeOfFirstIncidentToView;
+            return timeOfFirstWorkOrderToView;
         }
 
     }
