@@ -362,7 +362,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 return null;
             }
 
-            return ((IList)DataRepository.Find(query))[0] as WorkOrder;
+            return DataRepository.Find(query)[0] as WorkOrder;
         }
 
 
