@@ -377,14 +377,14 @@ namespace Renridor.ServiceDesk.HelpDesk
         /// </summary>
         private IList _GetAllForFilteredWorkOrders(Boolean areWorkOrdersDeleted, long[] teams)
         {
-            IEnumerable<WorkOrderHistoryEntry> helpDesks =
+            IEnumerable<WorkOrderHistoryEntry> historyEntries =
                 GetAll().Cast<WorkOrderHistoryEntry>().Where(historyEntry => historyEntry.WorkOrder.Deleted == areWorkOrdersDeleted);
 
             // Reads WorkOrder.Data.Team for each entry, so every entry must have a work order with
             // a team or this throws.
-            if (teams != null) helpDesks = helpDesks.Where(historyEntry => teams.Contains(historyEntry.WorkOrder.Data.Team.ID));
+            if (teams != null) historyEntries = historyEntries.Where(historyEntry => teams.Contains(historyEntry.WorkOrder.Data.Team.ID));
 
-            return helpDesks.ToList();
+            return historyEntries.ToList();
         }
 
         #endregion
