@@ -378,7 +378,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         private IList _GetAllForFilteredWorkOrders(Boolean areWorkOrdersDeleted, long[] teams)
         {
             IEnumerable<WorkOrderHistoryEntry> historyEntries =
-                GetAll().Cast<WorkOrderHistoryEntry>().Where(historyEntry => historyEntry.WorkOrder.Deleted == areWorkOrdersDeleted);
+                GetAll().Where(historyEntry => historyEntry.WorkOrder.Deleted == areWorkOrdersDeleted);
 
             // Reads WorkOrder.Data.Team for each entry, so every entry must have a work order with
             // a team or this throws.
