@@ -97,8 +97,8 @@ namespace Renridor.ServiceDesk.HelpDesk
 				// to match because AND is the default operator.
 				var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Name", "Description" }, analyzer);
 				parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
-				var xquery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
-				query.Criteria.Add(new LuceneQueryExpression(xquery));
+				var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
+				query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
 			}
 
 			// Results are sorted by name, A to Z.
