@@ -506,8 +506,8 @@ namespace Renridor.ServiceDesk.HelpDesk {
                                                        };
 
             foreach (string assemblyString in assemblies) {
-                Assembly loadedInfraAssembly = Assembly.Load(assemblyString);
-                Type[] types = loadedInfraAssembly.GetTypes();
+                Assembly loadedAssembly = Assembly.Load(assemblyString);
+                Type[] types = loadedAssembly.GetTypes();
 
                 foreach (Type type in types) {
                     if (type.BaseType == typeof (LanguageLabelsContainer))
