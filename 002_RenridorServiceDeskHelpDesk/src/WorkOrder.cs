@@ -132,58 +132,40 @@ namespace Renridor.ServiceDesk.HelpDesk
                 // so this value stays unless a later branch matches.
                 if (span.Days == 0 && span.Hours == 0)
                 {
-                    int minutes; 
-                    minutes = span.Minutes;
-                    age = minutes + " mins";
+                    age = span.Minutes + " mins";
 
                 }
                 if (span.Days == 0 && span.Hours == 1)
                 {
-                    int hours;
-                    hours = span.Hours;
-                    age = hours + " hour";
+                    age = span.Hours + " hour";
                 }
                 else if (span.Days == 0 && span.Hours > 1)
                 { 
-                    int hours;
-                    hours = span.Hours;
-                    age = hours + " hours";
+                    age = span.Hours + " hours";
                 }
                 else if (span.Days == 1 && span.Hours == 0)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " day";
+                    age = span.Days + " day";
                 }
                 else if (span.Days == 1 && span.Hours == 1)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " day, " + span.Hours + " hour";
+                    age = span.Days + " day, " + span.Hours + " hour";
                 }
                 else if (span.Days == 1 && span.Hours >= 1)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " day, " + span.Hours + " hours";
+                    age = span.Days + " day, " + span.Hours + " hours";
                 }
                 else if (span.Days <= 30 && span.Days > 1 && span.Hours == 0)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " days";
+                    age = span.Days + " days";
                 }
                 else if (span.Days <= 30 && span.Days > 1 && span.Hours == 1)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " days, " + span.Hours + " hour";
+                    age = span.Days + " days, " + span.Hours + " hour";
                 }
                 else if (span.Days <= 30 && span.Days > 1 && span.Hours >= 1)
                 {
-                    int days; 
-                    days = span.Days;
-                    age = days + " days, " + span.Hours + " hours";
+                    age = span.Days + " days, " + span.Hours + " hours";
                 }
                 else if (span.Days > 30)
                 {
