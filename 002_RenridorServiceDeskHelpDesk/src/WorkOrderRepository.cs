@@ -362,7 +362,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 return null;
             }
 
-            return ((IList)DataRepository.Find(query))[0] as WorkOrder;
+            return DataRepository.Find(query)[0] as WorkOrder;
         }
 
 
@@ -416,17 +416,17 @@ namespace Renridor.ServiceDesk.HelpDesk
             // status
             WorkOrderStatusRepository workOrderStatusRepository = IoC.Container.Resolve<WorkOrderStatusRepository>();
 
-            int workOrderID;
+            int statusId;
 
             // A status ID that does not parse, or that has no matching status, is skipped without
             // error rather than returning no rows.
-            if (int.TryParse(parameters.Get(WorkOrdersQueryVariables.Status.ToString()), out workOrderID))
+            if (int.TryParse(parameters.Get(WorkOrdersQueryVariables.Status.ToString()), out statusId))
             {
-                WorkOrderStatus workOrderStastus = workOrderStatusRepository.GetByID(workOrderID);
+                WorkOrderStatus workOrderStatus = workOrderStatusRepository.GetByID(statusId);
 
-                if (workOrderStastus != null)
+                if (workOrderStatus != null)
                 {
-                    fullTextQuery.Criteria.Add(Restrictions.Eq("Data.Status", workOrderStastus));
+                    fullTextQuery.Criteria.Add(Restrictions.Eq("Data.Status", workOrderStatus));
                 }
             }
             int priority;
@@ -742,28 +742,28 @@ namespace Renridor.ServiceDesk.HelpDesk
         /// </summary>
         private DateTime GetTimeOfFirstWorkOrderToView(WorkOrderTemporalFilter temporalFilter)
         {
-            DateTime timeOfFirstIncidentToView;
+            DateTime timeOfFirstWorkOrderToView;
             DateTime curTime = _dateTimeProvider.CurrentTime;
 
             switch (temporalFilter)
             {
                 case WorkOrderTemporalFilter.Today:
-                    timeOfFirstIncidentToView = new DateTime(curTime.Year, curTime.Month, curTime.Day);
+                    timeOfFirstWorkOrderToView = new DateTime(curTime.Year, curTime.Month, curTime.Day);
                     break;
                 case WorkOrderTemporalFilter.Last2Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(2);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(2);
                     break;
                 case WorkOrderTemporalFilter.Last7Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(7);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(7);
                     break;
                 case WorkOrderTemporalFilter.Last30Days:
-                    timeOfFirstIncidentToView = curTime - TimeSpan.FromDays(30);
+                    timeOfFirstWorkOrderToView = curTime - TimeSpan.FromDays(30);
                     break;
                 default:
                     throw new ArgumentException();
             }
 
-            return timeOfFirstIncidentToView;
+            return timeOfFirstWorkOrderToView;
         }
 
     }
