@@ -148,9 +148,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
         {
             get
             {
-                // The value comes back from the base class through RetreiveIntOption and is cast
-                // to int here. The default is 10, in whatever unit the upload code uses.
-                return (int)this.RetreiveIntOption(this._optionGuids.MaxUploadAttachmentFileSize, 10);
+                // The value comes back from the base class through RetreiveIntOption. The default
+                // is 10, in whatever unit the upload code uses.
+                return this.RetreiveIntOption(this._optionGuids.MaxUploadAttachmentFileSize, 10);
             }
 
             set
@@ -171,7 +171,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Configuration
         {
             get
             {
-                return (int)this.RetreiveIntOption(this._optionGuids.GmtZoneIndex, 0);
+                return this.RetreiveIntOption(this._optionGuids.GmtZoneIndex, 0);
             }
 
             set
