@@ -25,10 +25,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             // restriction of the query.
             Document document = documentRepository.FindByNamespaceAndDocumentOrReturnDefault(namespaceID, documentID);
 
-            CriteriaQuery csQuery = CriteriaQuery.For<DocumentHistoryEntry>();
-            csQuery.AddAnd(Restrictions.Eq("Document.ID", document.ID));
+            CriteriaQuery query = CriteriaQuery.For<DocumentHistoryEntry>();
+            query.AddAnd(Restrictions.Eq("Document.ID", document.ID));
             
-            return DataRepository.Find(csQuery);
+            return DataRepository.Find(query);
 
         }
 
@@ -37,8 +37,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             DocumentRepository documentRepository = IoC.Container.Resolve<DocumentRepository>();
             Document document = documentRepository.FindByNamespaceAndDocumentOrReturnDefault(namespaceID, documentID);
 
-            CriteriaQuery quer = CriteriaQuery.For<DocumentHistoryEntry>();
-            quer.AddAnd(Restrictions.Eq("Document.ID", document.ID));
+            CriteriaQuery query = CriteriaQuery.For<DocumentHistoryEntry>();
+            query.AddAnd(Restrictions.Eq("Document.ID", document.ID));
 
             // Only the "textsearch" value is read; a missing or empty value leaves the query
             // unfiltered.
@@ -58,12 +58,12 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);
                     orCriteria = 
                     orCriteria=Restrictions.Or(orCriteria, Restrictions.Like("Data.Body", contentPart, MatchMode.Anywhere));
-                    quer.AddAnd(orCriteria);
+                    query.AddAnd(orCriteria);
                 }
 
             }
 
-            return DataRepository.Find(quer);
+            return DataRepository.Find(query);
         }
 
 
