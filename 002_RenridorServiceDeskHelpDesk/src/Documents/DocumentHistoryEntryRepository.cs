@@ -45,10 +45,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             string textConstraint = queryValueVariables.Get("textsearch");
             if (!(String.IsNullOrEmpty(textConstraint)))
             {
-                string searchText = textConstraint;
                 // Splitting on single spaces means double spaces yield empty parts, and an empty
                 // part with Anywhere matching places no limit on the result.
-                var splitContentParts = searchText.Split(' ');
+                var splitContentParts = textConstraint.Split(' ');
                 // Each word adds its own AND term, so an entry must match every word, each in
                 // either the title or the body.
                 foreach (string contentPart in splitContentParts)
@@ -98,8 +97,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             string textConstraint = queryValueVariables.Get("textsearch");
             if (!(String.IsNullOrEmpty(textConstraint)))
             {
-                string searchText = textConstraint;
-                var splitContentParts = searchText.Split(' ');
+                var splitContentParts = textConstraint.Split(' ');
                 foreach (string contentPart in splitContentParts)
                 {
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);
