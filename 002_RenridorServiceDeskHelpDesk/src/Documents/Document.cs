@@ -214,10 +214,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents {
 		/// loops exiting at the first match.
 		/// </summary>
 		private ConstraintViolation RestrictedTitleCharacters() {
-			var invalidUrlChars = System.IO.Path.GetInvalidFileNameChars();
+			var invalidFileNameChars = System.IO.Path.GetInvalidFileNameChars();
 			var restrictedCharactersFound = false;
 			var restrictedChars = string.Empty;
-			foreach (var invalidChar in invalidUrlChars) {
+			foreach (var invalidChar in invalidFileNameChars) {
 				foreach (var titleChar in Data.Title.ToCharArray()) {
 					if (invalidChar == titleChar) {
 						restrictedChars = restrictedChars + invalidChar;
@@ -243,9 +243,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents {
 			if (IsDeleted) {
 				var repository = 
 					IoC.Container.Resolve<DocumentRepository>();
-				var document = repository.FindByParent(ID);
-				if (document != null) {
-					if (document.Count == 0) {
+				var childDocuments = repository.FindByParent(ID);
+				if (childDocuments != null) {
+					if (childDocuments.Count == 0) {
 						return ConstraintViolation.NotViolated;
 					}
 				}
@@ -272,8 +272,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents {
 		/// Any deleted category linked to the document blocks the save.
 		/// </summary>
 		public bool IsAnyChildDeletedOrInacitve() {
-			foreach (var gc in Data.Categories) {
-				if (gc.Deleted) {
+			foreach (var category in Data.Categories) {
+				if (category.Deleted) {
 					return true;
 				}
 			}
