@@ -246,21 +246,21 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             if (!string.IsNullOrEmpty(documentName))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Data.Title" }, analyzer);
-                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "ID", "Data.Title" }, analyzer);
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
                 // ProcessLuceneQuerySyntax rewrites the raw user text before Lucene parses it; a
                 // ParseException from bad syntax is not caught here.
-                Query lquery = QueryParser.Parse(ProcessLuceneQuerySyntax(documentName));
+                Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(documentName));
 
-                query.Criteria.Add(new LuceneQueryExpression(lquery));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             string textsearch = parameters.Get("textsearch");
             if (!string.IsNullOrEmpty(textsearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new string[] { 
                         "ID",
                         "Data.Title", 
@@ -268,11 +268,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                         "Data.Keywords", 
                         "Data.Note"
                     }, analyzer);
-                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
-                Query lquery = QueryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
+                Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
 
-                query.Criteria.Add(new LuceneQueryExpression(lquery));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             if (!advancedSearch)
@@ -458,7 +458,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             if (!string.IsNullOrEmpty(textsearch))
             {
                 Analyzer analyzer = new WhitespaceAndAtSymbolAnalyzer();
-                MultiFieldQueryParser QueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
+                MultiFieldQueryParser queryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, 
                     new string[] { 
                         "ID", 
                         "Data.Title", 
@@ -466,11 +466,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                         "Data.Keywords", 
                         "Data.Note" 
                     }, analyzer);
-                QueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
+                queryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
-                Query lquery = QueryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
+                Query luceneQuery = queryParser.Parse(ProcessLuceneQuerySyntax(textsearch));
 
-                query.Criteria.Add(new LuceneQueryExpression(lquery));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             query.Criteria.AddOrder(Order.Desc("Data.Title"));
