@@ -339,7 +339,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		/// </summary>
 		private ConstraintViolation ValidPopSettingsChecker()
 		{
-			if (UseEmailDownloadProtocol == 2)
+			if (UseEmailDownloadProtocol == (long)EmailDownloadProtocol.POP3)
 			{
 				// A port of 0 counts as unset. The property setter can leave PopServer as null or
 				// as an empty trimmed string, and both fail this check.
@@ -381,7 +381,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		/// </summary>
 		private ConstraintViolation ValidImapSettingsChecker()
 		{
-			if (UseEmailDownloadProtocol == 3)
+			if (UseEmailDownloadProtocol == (long)EmailDownloadProtocol.IMAP)
 			{
 				if (ImapPort == 0 || string.IsNullOrEmpty(ImapServer))
 				{

@@ -43,7 +43,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 					             emailAccount.AutomationMode);
 					// Protocol 3 means IMAP, 2 means POP3. An account with an empty server for its
 					// protocol is skipped without error.
-					if (emailAccount.UseEmailDownloadProtocol == 3 && !string.IsNullOrEmpty(emailAccount.ImapServer))
+					if (emailAccount.UseEmailDownloadProtocol == (long)EmailDownloadProtocol.IMAP && !string.IsNullOrEmpty(emailAccount.ImapServer))
 					{
 						using (ImapEmailReader emailReader = new ImapEmailReader(emailAccount.ImapServer, emailAccount.ImapPort, emailAccount.ImapUseSsl,
 						                                                         emailAccount.ImapUsername, emailAccount.ImapPassword, emailAccount.ImapFolders))
@@ -108,7 +108,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 							}
 						}
 					}
-					if (emailAccount.UseEmailDownloadProtocol == 2 && !string.IsNullOrEmpty(emailAccount.PopServer))
+					if (emailAccount.UseEmailDownloadProtocol == (long)EmailDownloadProtocol.POP3 && !string.IsNullOrEmpty(emailAccount.PopServer))
 					{
                         using (Pop3EmailReader emailReader = new Pop3EmailReader(emailAccount.PopServer, emailAccount.PopPort, emailAccount.PopUseSsl,
 					                                                emailAccount.PopUsername, emailAccount.PopPassword))
