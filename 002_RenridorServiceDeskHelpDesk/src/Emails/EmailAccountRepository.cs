@@ -100,7 +100,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			if (tag != null && tag.Trim() != string.Empty)
 			{
 				var identityContext = IoC.Container.Resolve<IdentityContext>();
-				AddTagToQuery(query, identityContext.AuthenticatedUser.ID, 10, tag);
+				AddTagToQuery(query, identityContext.AuthenticatedUser.ID, (int)EntityType.EmailAccount, tag);
 			}
 
 			AddParameterToQuery(query, parameters, "incidenttemplate", "IncidentTemplate.ID");
