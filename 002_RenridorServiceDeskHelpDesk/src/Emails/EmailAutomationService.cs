@@ -27,15 +27,15 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 		#region CheckMailAndOpenIncidents()
 		public bool CheckMailAndOpenIncidents()
 		{
-			bool emailReaded = false;
+			bool emailConverted = false;
 			// Reading across all accounts shares one minute; after that each reader loop stops,
 			// and later accounts wait for the next run.
 			DateTime readingFinishesAt = DateTime.Now.AddMinutes(1);
 
-			EmailAccountRepository emailRepository = IoC.Container.Resolve<EmailAccountRepository>();
+			EmailAccountRepository emailAccountRepository = IoC.Container.Resolve<EmailAccountRepository>();
 
 			Logger.Info(this, "Started checking for emails on all enabled Email Accounts");
-			foreach (EmailAccount emailAccount in emailRepository.GetEnabledAccounts())
+			foreach (EmailAccount emailAccount in emailAccountRepository.GetEnabledAccounts())
 			{
 				try
 				{
@@ -65,7 +65,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 									{
 										string incidentMatchDebugInfo;
 										EmailConversionHelper.CreateOrUpdateIncidentFromEmail(email, emailAccount, false, 0, out incidentMatchDebugInfo);
-										emailReaded = true;
+										emailConverted = true;
 									}
 									catch (Exception e)
 									{
@@ -127,7 +127,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                                     {
                                         string incidentMatchDebugInfo;
                                         EmailConversionHelper.CreateOrUpdateIncidentFromEmail(email, emailAccount, false, 0, out incidentMatchDebugInfo);
-                                        emailReaded = true;
+                                        emailConverted = true;
                                     }
                                     catch (Exception e)
                                     {
@@ -193,7 +193,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 			// True only if at least one message became or updated a ticket; messages that were
 			// only stored do not count.
-			return emailReaded;
+			return emailConverted;
 		}
 		#endregion
 	}
