@@ -226,7 +226,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
             Email email = _entityFactory.CreateEntity<Email>();
             email.MessageID = _imap.UIDValidity + " " + uid;
 
-            bool moveToErrorDeviceSync = false;
+            bool emailParsingFailed = false;
             try
             {
               string[] lines = rawEmail.Split(new string[] { "\r\n" }, StringSplitOptions.None);
@@ -258,7 +258,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
               email.Subject = "n/a";
               email.SentOn = _dateTimeProvider.CurrentTime;
               email.ReceivedOn = _dateTimeProvider.CurrentTime;
-              moveToErrorDeviceSync = true;
+              emailParsingFailed = true;
               Logger.Info(this, ex, "Failed to parse the email with uid:[{0}]", uid);
 
             }
@@ -271,7 +271,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
             Logger.Info(this, "Successfully finished write in databse email entity. FromName:[{0}] , FromEmail:[{1}] , Subject:[{2}] , MessageID:[{3}] , ReceivedOn:[{4}]",
                         email.FromName, email.FromEmail, email.Subject, email.MessageID, email.ReceivedOn);
-            if (moveToErrorDeviceSync)
+            if (emailParsingFailed)
             {
               return null;
             }
