@@ -73,15 +73,15 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         {
             while (++_messageIndex < _list.Count)
             {
-                Pop3ListItem id = _list[_messageIndex];
-                Pop3UidlItem uid = _uidl.Find(delegate(Pop3UidlItem item) { return item.MessageId == id.MessageId; });
+                Pop3ListItem listItem = _list[_messageIndex];
+                Pop3UidlItem uid = _uidl.Find(delegate(Pop3UidlItem item) { return item.MessageId == listItem.MessageId; });
                 if (uid != null)
                 {
                     //test if email already exists in Database
                     Email email = _emailRepository.GetByMessageID(uid.Value);
                     if (email == null)
                     {
-                        email = CreateEmail(id, uid);
+                        email = CreateEmail(listItem, uid);
                         if (email == null)
                         {
                             // Always true inside the loop, so a message that failed parsing is
@@ -103,9 +103,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         public void Delete()
         {
             //delete email from server
-            Pop3ListItem id = _list[_messageIndex];
-			Logger.Info(this, "Start executes the POP3 DELE command on Pop3ListItem item:[{0}]", id.MessageId);            
-			_pop.Dele(id);
+            Pop3ListItem listItem = _list[_messageIndex];
+			Logger.Info(this, "Start executes the POP3 DELE command on Pop3ListItem item:[{0}]", listItem.MessageId);            
+			_pop.Dele(listItem);
 			Logger.Info(this, "Successfully finished executes the POP3 DELE command ");                        
         }
 
@@ -116,10 +116,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         /// </summary>
         public void Delete(int days)
         {
-            foreach (Pop3ListItem id in _list)
+            foreach (Pop3ListItem listItem in _list)
             {
                 // Downloads each whole message just to read its delivery date.
-                MailMessageEx message = _pop.RetrMailMessageEx(id);
+                MailMessageEx message = _pop.RetrMailMessageEx(listItem);
                 DateTime itemDate;
                 try
                 {
@@ -133,8 +133,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 }
                 if (itemDate < _dateTimeProvider.CurrentTime)
                 {
-					Logger.Info(this, "Start executes the POP3 DELE command on Pop3ListItem item:[{0}] in restriction Delete(int days=[{1}])", id.MessageId, days);
-                	_pop.Dele(id);
+					Logger.Info(this, "Start executes the POP3 DELE command on Pop3ListItem item:[{0}] in restriction Delete(int days=[{1}])", listItem.MessageId, days);
+                	_pop.Dele(listItem);
 					Logger.Info(this, "Successfully finished executes the POP3 DELE command in restriction Delete(int days=[{0}])", days);
                 }
             }
@@ -160,13 +160,13 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
         /// Stores the raw message even when parsing fails, with "n/a" fields, so it is not fetched
         /// again; returns null in that case or on any read or save error.
         /// </summary>
-        private Email CreateEmail(Pop3ListItem id, Pop3UidlItem uid)
+        private Email CreateEmail(Pop3ListItem listItem, Pop3UidlItem uid)
         {
             try
             {
                 bool emailParsingFailed = false;
                 Email email = _entityFactory.CreateEntity<Email>();
-                string[] lines = _pop.RetrLines(id);
+                string[] lines = _pop.RetrLines(listItem);
                 StringBuilder sb = new StringBuilder();
                 foreach (string line in lines)
                 {
@@ -219,7 +219,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
             }
             catch (Exception e)
             {
-				Logger.Error(this, e, "Exception while reading email with subject id:[{0}], uid:[{1}]", id.MessageId.ToString(), uid.MessageId.ToString());                
+				Logger.Error(this, e, "Exception while reading email with subject id:[{0}], uid:[{1}]", listItem.MessageId.ToString(), uid.MessageId.ToString());                
                 return null;
             }
         }
