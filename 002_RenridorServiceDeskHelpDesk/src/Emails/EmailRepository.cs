@@ -96,8 +96,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                 parser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
                 // The search text is passed through ProcessLuceneQuerySyntax before parsing.
                 // Lucene syntax that still cannot be parsed raises a ParseException.
-                var xquery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
-                query.Criteria.Add(new LuceneQueryExpression(xquery));
+                var luceneQuery = parser.Parse(ProcessLuceneQuerySyntax(textsearch));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             // Newest received email first.
