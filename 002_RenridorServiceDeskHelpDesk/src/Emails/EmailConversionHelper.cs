@@ -51,11 +51,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 				IList<IncidentTemplate> incidentTemplates = incidentTemplateRepository.GetAll();
 
-				foreach (IncidentTemplate _incidentTemplate in incidentTemplates)
+				foreach (IncidentTemplate candidateTemplate in incidentTemplates)
 				{
-					if (!_incidentTemplate.Deleted)
+					if (!candidateTemplate.Deleted)
 					{
-						incidentTemplate = _incidentTemplate;
+						incidentTemplate = candidateTemplate;
 						break;
 					}
 				}
