@@ -79,7 +79,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
             RegularUser user = null;
 
-		    bool userIsManager = false;
+		    bool userIsInTemplateTeam = false;
 		    if (contact == null)
 		    { 
                 user = userRepository.GetByEmail(msg.From.Address.ToString(), true);
@@ -90,7 +90,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 					{
 						if (incidentTemplate.Data.Team.ID == businessUnit.ID)
 						{
-							userIsManager = true;
+							userIsInTemplateTeam = true;
 							break;
 						}
 					}
@@ -161,7 +161,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 			    if (user != null)
 			    {
-                    if (userIsManager)
+                    if (userIsInTemplateTeam)
 						incident.Data.User = user;
 			    }
 				if (contact != null)
