@@ -507,18 +507,18 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			nodes = htmlDocument.DocumentNode.SelectNodes("//body");
 			if(nodes != null)
 			{
-				List<HtmlNodeCollection> hncList = new List<HtmlNodeCollection>();
-				List<HtmlAttributeCollection> hacList = new List<HtmlAttributeCollection>();
+				List<HtmlNodeCollection> bodyChildNodes = new List<HtmlNodeCollection>();
+				List<HtmlAttributeCollection> bodyAttributes = new List<HtmlAttributeCollection>();
 				foreach(HtmlNode node in nodes)
 				{
-					hncList.Add(node.ChildNodes);
-					hacList.Add(node.Attributes);
+					bodyChildNodes.Add(node.ChildNodes);
+					bodyAttributes.Add(node.Attributes);
 					node.ParentNode.RemoveChild(node);
 				}
 				htmlDocument.DocumentNode.RemoveAllChildren();
-				for(int i = 0; i < hncList.Count; i++)
+				for(int i = 0; i < bodyChildNodes.Count; i++)
 				{
-					htmlDocument.DocumentNode.AppendChildren(hncList[i]);
+					htmlDocument.DocumentNode.AppendChildren(bodyChildNodes[i]);
 				}
 			}
 			System.IO.StringWriter sw = new System.IO.StringWriter();
