@@ -928,17 +928,17 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // Remove redundant tabs
-                string replaceTab = "\r\r\r";
-                string replacementTab = "\t\t\t\t\t";
+                string extraBreaks = "\r\r\r";
+                string extraTabs = "\t\t\t\t\t";
 
                 int c;
 
                 for (c = 0; c < result.Length; c++)
                 {
-                    result = result.Replace(replaceTab, "\r\r");
-                    result = result.Replace(replacementTab, "\t\t\t\t");
-                    replaceTab += "\r";
-                    replacementTab += "\t";
+                    result = result.Replace(extraBreaks, "\r\r");
+                    result = result.Replace(extraTabs, "\t\t\t\t");
+                    extraBreaks += "\r";
+                    extraTabs += "\t";
                 }
 
                 // that's it.
