@@ -126,41 +126,41 @@ namespace Renridor.ServiceDesk.HelpDesk.Authorization
             if (uri.Contains(";"))
             {
                 var userIndexes = new List<Int64>();
-                int start = 0;
+                int position = 0;
                 int userIndexStart = 0;
                 int restStart = 0;
 
                 char preCharacter = '\0';
                 string wouldbeUserIndex = String.Empty;
 
-                foreach (char i in uri.ToCharArray())
+                foreach (char character in uri.ToCharArray())
                 {
-                    if (Char.IsNumber(i))
+                    if (Char.IsNumber(character))
                     {
                         if (preCharacter == '/')
                         {//找到准备向"3;4;5;6;7;"分离的数字所在位置
                             // Only a number that starts right after '/' marks where the ID list
                             // begins.
-                            userIndexStart = start;
+                            userIndexStart = position;
                         }
-                        wouldbeUserIndex = wouldbeUserIndex + i;
+                        wouldbeUserIndex = wouldbeUserIndex + character;
                     }
                     else
-                        if (wouldbeUserIndex.Length != 0 && !Char.IsNumber(i))
+                        if (wouldbeUserIndex.Length != 0 && !Char.IsNumber(character))
                         {
-                            if (i != ';')
+                            if (character != ';')
                             {
                                 // The first non-';' character after a number ends the list, and
                                 // that character and everything after it is kept as a suffix for
                                 // each expanded uri.
-                                restStart = start;
+                                restStart = position;
                                 break;
                             }
                             userIndexes.Add(Int64.Parse(wouldbeUserIndex));
                             wouldbeUserIndex = String.Empty;
                         }
-                    preCharacter = i;
-                    start = start + 1;
+                    preCharacter = character;
+                    position = position + 1;
                 }//catch the last number into list
                 if(wouldbeUserIndex.Length !=0)
                 {
