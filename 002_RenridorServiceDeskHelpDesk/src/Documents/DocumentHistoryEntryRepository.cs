@@ -25,10 +25,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             // restriction of the query.
             Document document = documentRepository.FindByNamespaceAndDocumentOrReturnDefault(namespaceID, documentID);
 
-            CriteriaQuery csQuery = CriteriaQuery.For<DocumentHistoryEntry>();
-            csQuery.AddAnd(Restrictions.Eq("Document.ID", document.ID));
+            CriteriaQuery query = CriteriaQuery.For<DocumentHistoryEntry>();
+            query.AddAnd(Restrictions.Eq("Document.ID", document.ID));
             
-            return DataRepository.Find(csQuery);
+            return DataRepository.Find(query);
 
         }
 
@@ -37,18 +37,17 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             DocumentRepository documentRepository = IoC.Container.Resolve<DocumentRepository>();
             Document document = documentRepository.FindByNamespaceAndDocumentOrReturnDefault(namespaceID, documentID);
 
-            CriteriaQuery quer = CriteriaQuery.For<DocumentHistoryEntry>();
-            quer.AddAnd(Restrictions.Eq("Document.ID", document.ID));
+            CriteriaQuery query = CriteriaQuery.For<DocumentHistoryEntry>();
+            query.AddAnd(Restrictions.Eq("Document.ID", document.ID));
 
             // Only the "textsearch" value is read; a missing or empty value leaves the query
             // unfiltered.
             string textConstraint = queryValueVariables.Get("textsearch");
             if (!(String.IsNullOrEmpty(textConstraint)))
             {
-                string searchText = textConstraint;
                 // Splitting on single spaces means double spaces yield empty parts, and an empty
                 // part with Anywhere matching places no limit on the result.
-                var splitContentParts = searchText.Split(' ');
+                var splitContentParts = textConstraint.Split(' ');
                 // Each word adds its own AND term, so an entry must match every word, each in
                 // either the title or the body.
                 foreach (string contentPart in splitContentParts)
@@ -58,12 +57,12 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);
                     orCriteria = 
                     orCriteria=Restrictions.Or(orCriteria, Restrictions.Like("Data.Body", contentPart, MatchMode.Anywhere));
-                    quer.AddAnd(orCriteria);
+                    query.AddAnd(orCriteria);
                 }
 
             }
 
-            return DataRepository.Find(quer);
+            return DataRepository.Find(query);
         }
 
 
@@ -98,8 +97,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
             string textConstraint = queryValueVariables.Get("textsearch");
             if (!(String.IsNullOrEmpty(textConstraint)))
             {
-                string searchText = textConstraint;
-                var splitContentParts = searchText.Split(' ');
+                var splitContentParts = textConstraint.Split(' ');
                 foreach (string contentPart in splitContentParts)
                 {
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);

@@ -51,11 +51,11 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 				IList<IncidentTemplate> incidentTemplates = incidentTemplateRepository.GetAll();
 
-				foreach (IncidentTemplate _incidentTemplate in incidentTemplates)
+				foreach (IncidentTemplate candidateTemplate in incidentTemplates)
 				{
-					if (!_incidentTemplate.Deleted)
+					if (!candidateTemplate.Deleted)
 					{
-						incidentTemplate = _incidentTemplate;
+						incidentTemplate = candidateTemplate;
 						break;
 					}
 				}
@@ -79,7 +79,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
             RegularUser user = null;
 
-		    bool userIsManager = false;
+		    bool userIsInTemplateTeam = false;
 		    if (contact == null)
 		    { 
                 user = userRepository.GetByEmail(msg.From.Address.ToString(), true);
@@ -90,7 +90,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 					{
 						if (incidentTemplate.Data.Team.ID == businessUnit.ID)
 						{
-							userIsManager = true;
+							userIsInTemplateTeam = true;
 							break;
 						}
 					}
@@ -161,7 +161,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 
 			    if (user != null)
 			    {
-                    if (userIsManager)
+                    if (userIsInTemplateTeam)
 						incident.Data.User = user;
 			    }
 				if (contact != null)
@@ -507,18 +507,18 @@ namespace Renridor.ServiceDesk.HelpDesk.Emails
 			nodes = htmlDocument.DocumentNode.SelectNodes("//body");
 			if(nodes != null)
 			{
-				List<HtmlNodeCollection> hncList = new List<HtmlNodeCollection>();
-				List<HtmlAttributeCollection> hacList = new List<HtmlAttributeCollection>();
+				List<HtmlNodeCollection> bodyChildNodes = new List<HtmlNodeCollection>();
+				List<HtmlAttributeCollection> bodyAttributes = new List<HtmlAttributeCollection>();
 				foreach(HtmlNode node in nodes)
 				{
-					hncList.Add(node.ChildNodes);
-					hacList.Add(node.Attributes);
+					bodyChildNodes.Add(node.ChildNodes);
+					bodyAttributes.Add(node.Attributes);
 					node.ParentNode.RemoveChild(node);
 				}
 				htmlDocument.DocumentNode.RemoveAllChildren();
-				for(int i = 0; i < hncList.Count; i++)
+				for(int i = 0; i < bodyChildNodes.Count; i++)
 				{
-					htmlDocument.DocumentNode.AppendChildren(hncList[i]);
+					htmlDocument.DocumentNode.AppendChildren(bodyChildNodes[i]);
 				}
 			}
 			System.IO.StringWriter sw = new System.IO.StringWriter();
