@@ -51,8 +51,8 @@ namespace Renridor.ServiceDesk.HelpDesk.ActivityTracking
                     new[] { "ID", "Url", "IP", "ReferrerUrl", "HttpMethod", "RelativeUrl", "HttpStatus" }, analyzer);
                 multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
-                Lucene.Net.Search.Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
-                query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(multiFieldQueryParserLucene));
+                Lucene.Net.Search.Query luceneQuery = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(textSearch));
+                query.Criteria.Add(new NHibernate.Search.LuceneQueryExpression(luceneQuery));
             }
 
             query.Criteria.AddOrder(NHibernate.Criterion.Order.Desc("CreatedOn"));

@@ -131,8 +131,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
                 MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title" }, analyzer);
                 multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
-                Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(reportName));
-                query.Criteria.Add(new LuceneQueryExpression(multiFieldQueryParserLucene));
+                Query luceneQuery = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(reportName));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             string text = parameters.Get("textsearch");
@@ -142,8 +142,8 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
                 MultiFieldQueryParser multiFieldQueryParser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new[] { "ID", "Data.Title", "Data.Data", "Data.Keywords", "Data.Note" }, analyzer);
                 multiFieldQueryParser.DefaultOperator = Lucene.Net.QueryParsers.Classic.Operator.AND;
 
-                Query multiFieldQueryParserLucene = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(text));
-                query.Criteria.Add(new LuceneQueryExpression(multiFieldQueryParserLucene));
+                Query luceneQuery = multiFieldQueryParser.Parse(ProcessLuceneQuerySyntax(text));
+                query.Criteria.Add(new LuceneQueryExpression(luceneQuery));
             }
 
             query.Criteria.AddOrder(Order.Desc("ModifiedOn"));
