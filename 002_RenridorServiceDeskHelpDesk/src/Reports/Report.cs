@@ -220,9 +220,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Reports
         /// </summary>
         private ConstraintViolation ReportURIMustBeUnique()
         {
-            ReportRepository _repository = IoC.Container.Resolve<ReportRepository>();
+            ReportRepository repository = IoC.Container.Resolve<ReportRepository>();
 
-            Report r = _repository.FindByReportName(Data.Title);
+            Report r = repository.FindByReportName(Data.Title);
 
             if (r != null && r.ID != ID)
             {
