@@ -91,11 +91,11 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
             get { return _serviceLevel; }
             set { _serviceLevel = value; }
         }
-        private ISet<BusinessUnit> _businessUnit = new HashSet<BusinessUnit>();
+        private ISet<BusinessUnit> _businessUnits = new HashSet<BusinessUnit>();
         public virtual ISet<BusinessUnit> BusinessUnits
         {
-            get { return _businessUnit; }
-            protected set { _businessUnit = value; }
+            get { return _businessUnits; }
+            protected set { _businessUnits = value; }
         }
 
         public bool Deleted { get; set; }
@@ -106,9 +106,9 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
         /// </summary>
         public void AddBusinessUnit(BusinessUnit businessUnit)
         {
-            if (!(_businessUnit.Contains(businessUnit)))
+            if (!(_businessUnits.Contains(businessUnit)))
             {
-                _businessUnit.Add(businessUnit);
+                _businessUnits.Add(businessUnit);
             }
         }
         /// <summary>
@@ -118,8 +118,8 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
         public void SetBusinessUnits(IEnumerable businessUnit)
         {
             ClearBusinessUnits();
-            foreach (BusinessUnit reaction in businessUnit)
-                AddBusinessUnit(reaction);
+            foreach (BusinessUnit unit in businessUnit)
+                AddBusinessUnit(unit);
         }
         public virtual void Initialize()
         {
@@ -154,7 +154,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
         #region[Private Methods and constrains for entity]
         private void ClearBusinessUnits()
         {
-            _businessUnit.Clear();
+            _businessUnits.Clear();
         }
         /// <summary>
         /// Order of registration is the order the constraints are added to EntityConstraints; the
