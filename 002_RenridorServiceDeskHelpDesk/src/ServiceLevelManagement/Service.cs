@@ -114,9 +114,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 
         public override ValidationResult ValidateForCheckin()
         {
-            var result = base.ValidateForCheckin();
-            
-            return result;
+            return base.ValidateForCheckin();
         }
 
         public void ProcessUniqueElements()

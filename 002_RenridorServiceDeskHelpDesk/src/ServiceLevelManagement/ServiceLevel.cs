@@ -174,8 +174,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement {
 		public override ValidationResult ValidateForCheckin()
 		{
 			Name = Name != null ? Name.Trim() : null;
-			var result = base.ValidateForCheckin();
-			return result;
+			return base.ValidateForCheckin();
 		}
 
 		public void ProcessUniqueElements(){}

@@ -143,8 +143,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
         
         public override ValidationResult ValidateForCheckin()
         {
-            ValidationResult result = base.ValidateForCheckin();
-            return result;
+            return base.ValidateForCheckin();
         }
         
         public void ProcessUniqueElements() { 
