@@ -35,7 +35,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		public NotificationRule IncidentCreated
 		{
 			// Rule used when an incident is created.
-			get { return GetByID(1); }
+			get { return GetByID((long) NotificationRules.IncidentCreated); }
 		}
 
 		/// <summary>
@@ -43,7 +43,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentAsigneeChanged
 		{
-			get { return GetByID(2); }
+			get { return GetByID((long) NotificationRules.IncidentAssigneeChanged); }
 		}
 
 		/// <summary>
@@ -51,7 +51,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentGroupChanged
 		{
-			get { return GetByID(3); }
+			get { return GetByID((long) NotificationRules.IncidentBusinessUnitChanged); }
 		}
 
 		/// <summary>
@@ -59,7 +59,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToNew
 		{
-			get { return GetByID(4); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedNew); }
 		}
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToInProgress
 		{
-			get { return GetByID(5); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedInProgress); }
 		}
 
 		/// <summary>
@@ -75,7 +75,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToWaiting
 		{
-			get { return GetByID(6); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedWaiting); }
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToResolved
 		{
-			get { return GetByID(7); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedResolved); }
 		}
 
 		/// <summary>
@@ -91,7 +91,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToCompleted
 		{
-			get { return GetByID(8); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedCompleted); }
 		}
 
 		/// <summary>
@@ -99,7 +99,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		/// </summary>
 		public NotificationRule IncidentStatusChangedToClosed
 		{
-			get { return GetByID(9); }
+			get { return GetByID((long) NotificationRules.IncidentStatusChangedClosed); }
 		}
 
 		/// <summary>
@@ -109,7 +109,7 @@ namespace Renridor.ServiceDesk.HelpDesk.ServiceLevelManagement
 		{
 			// Rule used when an incident is updated in general, apart from the specific assignee,
 			// group and status changes above.
-			get { return GetByID(10); }
+			get { return GetByID((long) NotificationRules.IncidentUpdated); }
 		}
 		#endregion Properties
 	}
