@@ -167,7 +167,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                     // The total builds up through the list, so each escalation time counts from
                     // the point the one before it was reached. For example, entries of 1 hour and
                     // then 2 hours make the second threshold fall 3 hours in.
-                    totalTime += new TimeSpan((int)pet.Hours, (int)pet.Minutes, 0);
+                    totalTime += new TimeSpan(pet.Hours, pet.Minutes, 0);
 
                     // check if the total time (from pet) is less than time open (plus padding) and greater than escalatePriority is already set to (ie lower priority)
                     if (totalTime <= timeOpen + padding && (long)pet.Priority > escalatePriority && pet.Priority >= incident.Data.Priority)
