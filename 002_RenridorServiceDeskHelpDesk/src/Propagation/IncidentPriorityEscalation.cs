@@ -192,9 +192,9 @@ namespace Renridor.ServiceDesk.HelpDesk.Propagation
                 escalatePriority ++;
             }
 
-            if (escalatePriority > 6)
+            if (escalatePriority > (long)Priority.BrokenSLA)
             {
-                escalatePriority = 6;
+                escalatePriority = (long)Priority.BrokenSLA;
             }
 
             bool priorityChanged = false;
