@@ -27,34 +27,34 @@ namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
             StringBuilder retVal = new StringBuilder();
             retVal.AppendLine(email.Subject);
             retVal.AppendLine("FromName" + email.FromName.Replace(' ', '_'));
-            string[] fromName = email.FromEmail.Split('@');
-            retVal.AppendLine("FromUsername" + fromName[0].Replace('.', '_'));
-            if (fromName.Length == 2)
+            string[] fromEmailParts = email.FromEmail.Split('@');
+            retVal.AppendLine("FromUsername" + fromEmailParts[0].Replace('.', '_'));
+            if (fromEmailParts.Length == 2)
             {
-                string[] digg = fromName[1].Split('.');
-                retVal.AppendLine("FromMachineName" + digg[0]);
-                if (digg.Length > 1)
+                string[] hostParts = fromEmailParts[1].Split('.');
+                retVal.AppendLine("FromMachineName" + hostParts[0]);
+                if (hostParts.Length > 1)
                 {
-                    retVal.Append("FromDomain" + digg[1]);
+                    retVal.Append("FromDomain" + hostParts[1]);
                 }
-                for (int i = 2; i < digg.Length; i++)
+                for (int i = 2; i < hostParts.Length; i++)
                 {
-                    retVal.Append("_" + digg[i]);
+                    retVal.Append("_" + hostParts[i]);
                 }
                 retVal.AppendLine();
             }
 
             foreach (Attachment a in email.Attachments)
             {
-                string[] digg = a.Name.Split('.');
-                retVal.Append("AttachmentName" +digg[0]);
-                for (int i = 1; i < digg.Length - 1; i++)
+                string[] nameParts = a.Name.Split('.');
+                retVal.Append("AttachmentName" +nameParts[0]);
+                for (int i = 1; i < nameParts.Length - 1; i++)
                 {
-                    retVal.Append("_" + digg[i]);
+                    retVal.Append("_" + nameParts[i]);
                 }
                 retVal.AppendLine();
-                if(digg.Length > 1)
-                    retVal.AppendLine("AttachmentExtension" + digg[digg.Length - 1].ToUpper());
+                if(nameParts.Length > 1)
+                    retVal.AppendLine("AttachmentExtension" + nameParts[nameParts.Length - 1].ToUpper());
             }
             retVal.AppendLine(contentText);
 
@@ -139,12 +139,12 @@ namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
             IKnowledge k = IoC.Container.Resolve<SpamFilterKnowledgeRepository>();
             ISpamFilter sf = global::RenridorAntiSpam.SpamFilter.Filter.SpamFilterEnumerator.GetBestSpamFilter();
             sf.Knowledge = k;
-            bool ret = sf.IsTextSpam(emailText);
+            bool isSpam = sf.IsTextSpam(emailText);
             SpamFilterStatisticsRepository sfsr = IoC.Container.Resolve<SpamFilterStatisticsRepository>();
             SpamFilterStatistics sfs = sfsr.GetEntity();
             using (ITransaction transaction = IoC.Container.Resolve<IUnitOfWork>().BeginTransaction())
             {
-                if (ret)
+                if (isSpam)
                 {
                     sfs.TotalSpam++;
                 }
@@ -155,7 +155,7 @@ namespace Renridor.ServiceDesk.HelpDesk.SpamFilter
                 transaction.Commit();
             }
 
-            if (ret)
+            if (isSpam)
             {
                 return 100;
             }
