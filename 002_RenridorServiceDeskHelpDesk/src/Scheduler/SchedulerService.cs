@@ -90,8 +90,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                             {
                                 Logger.Debug(this, "Start scheduler email automatization");
                                 EmailAutomationService emailAutomationService = IoC.Container.Resolve<EmailAutomationService>();
-                                bool checkMailAndOpenIncidents = emailAutomationService.CheckMailAndOpenIncidents();
-                                if (checkMailAndOpenIncidents)
+                                if (emailAutomationService.CheckMailAndOpenIncidents())
                                     anythingChanged = true;
                                 Logger.Debug(this, "Successfully finished scheduler email automatization");
                             }
@@ -109,8 +108,7 @@ namespace Renridor.ServiceDesk.HelpDesk.Scheduler
                             {
                                 Logger.Debug(this, "Start scheduler priority escalation");
                                 PropagationService propagationService = IoC.Container.Resolve<PropagationService>();
-                                bool propagate = propagationService.Propagate();
-                                if (propagate)
+                                if (propagationService.Propagate())
                                     anythingChanged = true;
                                 Logger.Debug(this, "Successfully finished scheduler priority escalation");
                             }
