@@ -448,10 +448,10 @@ namespace Renridor.ServiceDesk.HelpDesk.Search
         {
             // For a data folder of /data and the kind Incident, this gives /data/lucene/Incident, and
             // the file is /data/lucene/Incident/progress.
-            var vdir = Path.Combine(gatherInstanceInfo.DataFolder, "lucene", entityName);
-            var file = Path.Combine(vdir, "progress");
+            var indexFolder = Path.Combine(gatherInstanceInfo.DataFolder, "lucene", entityName);
+            var file = Path.Combine(indexFolder, "progress");
 
-            var directory = new DirectoryInfo(vdir);
+            var directory = new DirectoryInfo(indexFolder);
             if (!directory.Exists)
             {
                 // No File path is set here. Callers only index when RequiresIndexing is true, so
