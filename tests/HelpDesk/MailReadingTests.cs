@@ -82,7 +82,7 @@ Content-Type: text/plain; charset=utf-8
         public void Pop3MailOpensAnIncidentWithAttachmentAndInlineImageAndIsDeleted()
         {
             string mailbox = NewMailbox("pop");
-            EmailAccount account = NewReadingAccount(2, mailbox, EmailAutomationMode.AutomationSmartMode);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.POP3, mailbox, EmailAutomationMode.AutomationSmartMode);
             account.DeleteEmails = true;
             account.DeleteEmailsAfter = 0;
             Save(account);
@@ -110,7 +110,7 @@ Content-Type: text/plain; charset=utf-8
         public void ImapMailInAChosenFolderOpensAnIncident()
         {
             string mailbox = NewMailbox("imap");
-            EmailAccount account = NewReadingAccount(3, mailbox, EmailAutomationMode.AutomationSmartMode);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.IMAP, mailbox, EmailAutomationMode.AutomationSmartMode);
             account.ImapFolders = "Other; support";
             Save(account);
             ContactUser contact = NewContact(account.IncidentTemplate.Data.Account);
@@ -132,7 +132,7 @@ Content-Type: text/plain; charset=utf-8
         public void MailFromAContactWithoutAccountsOpensAnIncidentWhenTheTemplateNamesNoAccount()
         {
             string mailbox = NewMailbox("noaccount");
-            EmailAccount account = NewReadingAccount(2, mailbox, EmailAutomationMode.AutomationSmartMode);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.POP3, mailbox, EmailAutomationMode.AutomationSmartMode);
             account.IncidentTemplate.Data.Account = null;
             Save(account.IncidentTemplate);
             ContactUser contact = Container.CreateEntity<ContactUser>();
@@ -151,7 +151,7 @@ Content-Type: text/plain; charset=utf-8
         public void IdInTheSubjectUpdatesThatIncidentUnlessItIsClosed()
         {
             string mailbox = NewMailbox("pop");
-            EmailAccount account = NewReadingAccount(2, mailbox, EmailAutomationMode.AutomationSmartMode);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.POP3, mailbox, EmailAutomationMode.AutomationSmartMode);
             ContactUser contact = NewContact(account.IncidentTemplate.Data.Account);
             string subject = Unique("Disk full");
             Put(mailbox, "INBOX", Mail(Plain, contact.Data.Email, subject, "First mail."));
@@ -178,8 +178,8 @@ Content-Type: text/plain; charset=utf-8
         public void MailsAlreadyReadAreSkippedOverPop3AndImap()
         {
             string pop = NewMailbox("pop"), imap = NewMailbox("imap");
-            NewReadingAccount(2, pop, EmailAutomationMode.ForwardEmailsToWaitingList);
-            NewReadingAccount(3, imap, EmailAutomationMode.ForwardEmailsToWaitingList);
+            NewReadingAccount(EmailDownloadProtocol.POP3, pop, EmailAutomationMode.ForwardEmailsToWaitingList);
+            NewReadingAccount(EmailDownloadProtocol.IMAP, imap, EmailAutomationMode.ForwardEmailsToWaitingList);
             string subject = Unique("Stored once");
             Put(pop, "INBOX", Mail(Plain, "someone@example.org", subject));
             Put(imap, "INBOX", Mail(Plain, "someone@example.org", subject));
@@ -196,7 +196,7 @@ Content-Type: text/plain; charset=utf-8
         public void Pop3DeletesMailsDeliveredMoreThanTheAccountsDaysAgo()
         {
             string mailbox = NewMailbox("pop");
-            EmailAccount account = NewReadingAccount(2, mailbox, EmailAutomationMode.ForwardEmailsToWaitingList);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.POP3, mailbox, EmailAutomationMode.ForwardEmailsToWaitingList);
             account.DeleteEmails = true;
             account.DeleteEmailsAfter = 3;
             Save(account);
@@ -214,11 +214,11 @@ Content-Type: text/plain; charset=utf-8
         public void ImapDeletesEachMailReadOrThoseReceivedMoreThanTheAccountsDaysAgo()
         {
             string atOnce = NewMailbox("imap"), later = NewMailbox("imap");
-            EmailAccount deleteAtOnce = NewReadingAccount(3, atOnce, EmailAutomationMode.ForwardEmailsToWaitingList);
+            EmailAccount deleteAtOnce = NewReadingAccount(EmailDownloadProtocol.IMAP, atOnce, EmailAutomationMode.ForwardEmailsToWaitingList);
             deleteAtOnce.DeleteEmails = true;
             deleteAtOnce.DeleteEmailsAfter = 0;
             Save(deleteAtOnce);
-            EmailAccount deleteLater = NewReadingAccount(3, later, EmailAutomationMode.ForwardEmailsToWaitingList);
+            EmailAccount deleteLater = NewReadingAccount(EmailDownloadProtocol.IMAP, later, EmailAutomationMode.ForwardEmailsToWaitingList);
             deleteLater.DeleteEmails = true;
             deleteLater.DeleteEmailsAfter = 3;
             Save(deleteLater);
@@ -237,13 +237,13 @@ Content-Type: text/plain; charset=utf-8
         {
             string mailbox = NewMailbox("imap");
             EmailAccount first = NewSendingAccount(mailbox, Port("Smtp"));
-            first.UseEmailDownloadProtocol = 3;
+            first.UseEmailDownloadProtocol = (long) EmailDownloadProtocol.IMAP;
             first.ImapServer = Server;
             first.ImapPort = Port("Imap");
             first.ImapUsername = first.SmtpUsername = mailbox;
             Save(first);
             EmailAccount second = NewSendingAccount(NewMailbox("desk"), Port("Smtp"));
-            second.UseEmailDownloadProtocol = 3;
+            second.UseEmailDownloadProtocol = (long) EmailDownloadProtocol.IMAP;
             second.ImapServer = Server;
             second.ImapPort = Port("Imap");
             second.ImapUsername = second.SmtpUsername = mailbox;
@@ -259,8 +259,8 @@ Content-Type: text/plain; charset=utf-8
         public void UnknownSenderGetsAContactOnlyWhenTheAccountRegistersUsers()
         {
             string smart = NewMailbox("pop"), registering = NewMailbox("pop");
-            NewReadingAccount(2, smart, EmailAutomationMode.AutomationSmartMode);
-            EmailAccount account = NewReadingAccount(2, registering, EmailAutomationMode.AutomationSmartModeWithUserRegistration);
+            NewReadingAccount(EmailDownloadProtocol.POP3, smart, EmailAutomationMode.AutomationSmartMode);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.POP3, registering, EmailAutomationMode.AutomationSmartModeWithUserRegistration);
             string stranger = NewMailbox("stranger"), newcomer = NewMailbox("newcomer");
             string subject = Unique("From a stranger");
             Put(smart, "INBOX", Mail(Plain, stranger, subject));
@@ -281,7 +281,7 @@ Content-Type: text/plain; charset=utf-8
         public void ForwardingModeOnlyStoresTheMail()
         {
             string mailbox = NewMailbox("imap");
-            EmailAccount account = NewReadingAccount(3, mailbox, EmailAutomationMode.ForwardEmailsToWaitingList);
+            EmailAccount account = NewReadingAccount(EmailDownloadProtocol.IMAP, mailbox, EmailAutomationMode.ForwardEmailsToWaitingList);
             ContactUser contact = NewContact(account.IncidentTemplate.Data.Account);
             string subject = Unique("Waiting list");
             Put(mailbox, "INBOX", Mail(Plain, contact.Data.Email, subject));

@@ -63,10 +63,10 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         }
 
         /// <summary>
-        /// A mail-reading account (protocol 2 POP3 or 3 IMAP) on the mailbox, whose incident template
+        /// A mail-reading account (POP3 or IMAP) on the mailbox, whose incident template
         /// gives a new team and a new account.
         /// </summary>
-        protected EmailAccount NewReadingAccount(long protocol, string mailbox, EmailAutomationMode mode)
+        protected EmailAccount NewReadingAccount(EmailDownloadProtocol protocol, string mailbox, EmailAutomationMode mode)
         {
             IncidentTemplate template = Container.CreateEntity<IncidentTemplate>();
             template.Name = Unique("Mail template");
@@ -89,7 +89,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         /// <summary>An account that sends through the SMTP server from the given address.</summary>
         protected EmailAccount NewSendingAccount(string sender, int smtpPort)
         {
-            EmailAccount account = NewAccount(1, sender);
+            EmailAccount account = NewAccount(EmailDownloadProtocol.None, sender);
             account.EnableSMTP = true;
             account.SmtpServer = Server;
             account.SmtpPort = smtpPort;
@@ -97,11 +97,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return Save(account);
         }
 
-        private EmailAccount NewAccount(long protocol, string mailbox)
+        private EmailAccount NewAccount(EmailDownloadProtocol protocol, string mailbox)
         {
             EmailAccount account = Container.CreateEntity<EmailAccount>();
             account.Name = Unique("Mailbox");
-            account.UseEmailDownloadProtocol = protocol;
+            account.UseEmailDownloadProtocol = (long) protocol;
             foreach (ContactTemplate contactTemplate in Container.Resolve<ContactTemplateRepository>().GetAllNotDeletedTemplates())
             {
                 account.ContactTemplate = contactTemplate;

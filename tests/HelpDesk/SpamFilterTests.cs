@@ -139,7 +139,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             EmailAccount account = Container.CreateEntity<EmailAccount>();
             account.Name = Unique("Mailbox");
             account.AutomationMode = EmailAutomationMode.AutomationSmartModeWithUserRegistration;
-            account.UseEmailDownloadProtocol = 2;
+            account.UseEmailDownloadProtocol = (long) EmailDownloadProtocol.POP3;
             account.PopServer = "127.0.0.1";
             account.PopUsername = "desk";
             account.PopPassword = "secret";
