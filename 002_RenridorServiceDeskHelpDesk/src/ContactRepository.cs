@@ -153,14 +153,14 @@ namespace Renridor.ServiceDesk.HelpDesk
 
 
 
-            var maxModificationDate = parameters.Get("modifiedge");
-            if (maxModificationDate != null && String.Empty != maxModificationDate.Trim())
+            var modifiedGe = parameters.Get("modifiedge");
+            if (modifiedGe != null && String.Empty != modifiedGe.Trim())
             {
                 try
                 {
                     query.Criteria.Add(
                         Restrictions.Ge("ModifiedOn",
-                                        DateTime.Parse(maxModificationDate,
+                                        DateTime.Parse(modifiedGe,
                                                        System.Globalization.CultureInfo.InvariantCulture)));
                     isFilterApplied = true;
                 }
@@ -168,19 +168,19 @@ namespace Renridor.ServiceDesk.HelpDesk
                 {
                     Logger.Error(this, e,
                                  "Cannot parse to long for parametar [modifiedge] with value [{0}]",
-                                 maxModificationDate);
+                                 modifiedGe);
                     throw new Exception("Invalid value for parameter startdate.");
                 }
             }
 
-            var minModificationDate = parameters.Get("modifiedle");
-            if (minModificationDate != null && String.Empty != minModificationDate.Trim())
+            var modifiedLe = parameters.Get("modifiedle");
+            if (modifiedLe != null && String.Empty != modifiedLe.Trim())
             {
                 try
                 {
                     query.Criteria.Add(
                         Restrictions.Le("ModifiedOn",
-                                        DateTime.Parse(minModificationDate,
+                                        DateTime.Parse(modifiedLe,
                                                        System.Globalization.CultureInfo.InvariantCulture)));
                     isFilterApplied = true;
                 }
@@ -188,19 +188,19 @@ namespace Renridor.ServiceDesk.HelpDesk
                 {
                     Logger.Error(this, e,
                                  "Cannot parse to long for parametar [modifiedle] with value [{0}]",
-                                 minModificationDate);
+                                 modifiedLe);
                     throw new Exception("Invalid value for parameter enddate.");
                 }
             }
 
-            var maxCreated = parameters.Get("createdge");
-            if (maxCreated != null && String.Empty != maxCreated.Trim())
+            var createdGe = parameters.Get("createdge");
+            if (createdGe != null && String.Empty != createdGe.Trim())
             {
                 try
                 {
                     query.Criteria.Add(
                         Restrictions.Ge("CreatedOn",
-                                        DateTime.Parse(maxCreated,
+                                        DateTime.Parse(createdGe,
                                                        System.Globalization.CultureInfo.InvariantCulture)));
                     isFilterApplied = true;
                 }
@@ -208,19 +208,19 @@ namespace Renridor.ServiceDesk.HelpDesk
                 {
                     Logger.Error(this, e,
                                  "Cannot parse to long for parametar [createdge] with value [{0}]",
-                                 maxCreated);
+                                 createdGe);
                     throw new Exception("Invalid value for parameter startdate.");
                 }
             }
 
-            var minCreated = parameters.Get("createdle");
-            if (minCreated != null && String.Empty != minCreated.Trim())
+            var createdLe = parameters.Get("createdle");
+            if (createdLe != null && String.Empty != createdLe.Trim())
             {
                 try
                 {
                     query.Criteria.Add(
                         Restrictions.Le("CreatedOn",
-                                        DateTime.Parse(minCreated,
+                                        DateTime.Parse(createdLe,
                                                        System.Globalization.CultureInfo.InvariantCulture)));
                     isFilterApplied = true;
                 }
@@ -228,7 +228,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                 {
                     Logger.Error(this, e,
                                  "Cannot parse to long for parametar [createdge] with value [{0}]",
-                                 minCreated);
+                                 createdLe);
                     throw new Exception("Invalid value for parameter enddate.");
                 }
             }
