@@ -51,7 +51,7 @@ namespace Renridor.ServiceDesk.HelpDesk
          filteredQuery.Criteria.
             CreateAlias("Incident", "i", NHibernate.SqlCommand.JoinType.InnerJoin);
          filteredQuery.Criteria.Add(Restrictions.Eq("i.Deleted", false));
-         return ( DataRepository.Find( filteredQuery ) as IList );
+         return DataRepository.Find( filteredQuery );
       }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                CreateAlias( "Incident", "i", NHibernate.SqlCommand.JoinType.InnerJoin );
             filteredQuery.Criteria.Add( Restrictions.Eq("i.Deleted", true) );
-               return ( DataRepository.Find( filteredQuery ) as IList );            
+               return DataRepository.Find( filteredQuery );            
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
             query.Criteria.CreateAlias( "Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin );
             query.AddAnd(Restrictions.Eq("ihe.Deleted", true) );
-            return ( DataRepository.Find( query ) as IList );
+            return DataRepository.Find( query );
          }
 
          /// <summary>
@@ -102,7 +102,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                 CreateAlias("Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin);
             filteredQuery.Criteria.Add(Restrictions.Eq("ihe.Deleted", true));
-            return (DataRepository.Find( filteredQuery ) as IList);
+            return DataRepository.Find( filteredQuery );
          }
 
             /// <summary>
@@ -158,7 +158,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
             query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
             query.AddAnd( Restrictions.Eq("Deleted", false) );
-            return( DataRepository.Find( query ) as IList );
+            return DataRepository.Find( query );
         }
 
          public virtual IList GetByTeamByFilter(long[] teams, NameValueCollection parameters )
@@ -167,7 +167,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                 CreateAlias("Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin);
             filteredQuery.Criteria.Add(Restrictions.Eq("ihe.Deleted", false));
-            return ( DataRepository.Find( filteredQuery ) as IList );
+            return DataRepository.Find( filteredQuery );
          }
 
             /// <summary>
