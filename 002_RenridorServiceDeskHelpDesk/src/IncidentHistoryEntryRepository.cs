@@ -73,7 +73,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public virtual IEnumerable GetDeletedByIdByTeam( long id, long[] teams ) 
         {
             CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry>( );
-            ICriterion incidentId = Restrictions.Eq( "Incident.ID", id );            
+            ICriterion incidentCriterion = Restrictions.Eq( "Incident.ID", id );            
             ICriterion teamCriterion = null;
             foreach ( long team in teams )
             {
@@ -86,7 +86,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
             // The alias "ihe" has to exist before the following restriction refers to
             // "ihe.Deleted"; both only become SQL when the query runs.
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+            query.AddAnd( Restrictions.And( incidentCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
             query.Criteria.CreateAlias( "Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin );
             query.AddAnd(Restrictions.Eq("ihe.Deleted", true) );
             return DataRepository.Find( query );
@@ -112,7 +112,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             public virtual IQueryResult GetByIdByTeam( long id, long[] teams )
             {
                 CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry> ( );
-                ICriterion incidentId = Restrictions.Eq( "ID", id );
+                ICriterion entryCriterion = Restrictions.Eq( "ID", id );
                 ICriterion teamCriterion = null;
                 foreach( long team in teams )
                 {
@@ -124,7 +124,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                         teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                     }
                 }
-                query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+                query.AddAnd( Restrictions.And( entryCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
                 query.AddAnd( Restrictions.Eq("Deleted", false) );
                 return( DataRepository.Find( query ) );
             }
@@ -144,7 +144,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public virtual IList GetByIncidentIdByTeam(long id, long[] teams)
         {
            CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry>( );
-            ICriterion incidentId = Restrictions.Eq( "Incident.ID", id );
+            ICriterion incidentCriterion = Restrictions.Eq( "Incident.ID", id );
             ICriterion teamCriterion = null;
             foreach( long team in teams )
             {
@@ -156,7 +156,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                 }
             }
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+            query.AddAnd( Restrictions.And( incidentCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
             query.AddAnd( Restrictions.Eq("Deleted", false) );
             return DataRepository.Find( query );
         }
@@ -343,19 +343,19 @@ namespace Renridor.ServiceDesk.HelpDesk
          private FullTextQuery ConstructFilteredQueryByTeams(long[] teams, NameValueCollection parameters)
          {
             FullTextQuery filteredQuery = ConstructFilteredQuery(parameters);
-            ICriterion hqlCriterion = null;
+            ICriterion teamCriterion = null;
             foreach (long team in teams)
             {
-                if (hqlCriterion == null)
+                if (teamCriterion == null)
                 {
-                    hqlCriterion = Restrictions.Eq("Data.Team.ID", team);
+                    teamCriterion = Restrictions.Eq("Data.Team.ID", team);
                 }
                 else
                 {
-                    hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Team.ID", team));
+                    teamCriterion = Restrictions.Or(teamCriterion, Restrictions.Eq("Data.Team.ID", team));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
+            filteredQuery.Criteria.Add(teamCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 
@@ -365,19 +365,19 @@ namespace Renridor.ServiceDesk.HelpDesk
          private FullTextQuery ConstructFilteredQueryByAccounts( long[] accounts, NameValueCollection parameters)
          {
             FullTextQuery filteredQuery = ConstructFilteredQuery(parameters);
-            ICriterion hqlCriterion = null;
+            ICriterion accountCriterion = null;
             foreach(long account in accounts)
             {
-                if (hqlCriterion == null)
+                if (accountCriterion == null)
                 {
-                    hqlCriterion = Restrictions.Eq("Data.Account.ID", account);
+                    accountCriterion = Restrictions.Eq("Data.Account.ID", account);
                 }
                 else
                 {
-                    hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Account.ID", account));
+                    accountCriterion = Restrictions.Or(accountCriterion, Restrictions.Eq("Data.Account.ID", account));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
+            filteredQuery.Criteria.Add(accountCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 
