@@ -188,13 +188,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                 AddDateTimeRangeFilterToQuery( filteredQuery, parameters, "EndedOn" , IncidentsQueryVariables.Ended.ToString() );
 
                 int priority;
-                Priority val;
                 // A numeric priority is cast straight to the Priority enum; an integer outside the
                 // enum's defined values is still accepted as is.
                 if ( int.TryParse( parameters.Get( IncidentsQueryVariables.Priority.ToString() ) , out priority  ) )
                 {
-                    val = (Priority)priority;
-                    filteredQuery.Criteria.Add ( Restrictions.Eq( "Data.Priority", val ));
+                    filteredQuery.Criteria.Add ( Restrictions.Eq( "Data.Priority", (Priority)priority ));
                 }
                 // Lowercase keys "created", "modified" and "ended" are read here in addition to
                 // the enum-named keys above.
