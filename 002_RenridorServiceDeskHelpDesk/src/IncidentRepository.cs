@@ -176,8 +176,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             // skip the MaxResults cap so that a narrowed search returns every match.
             var advancedQuery = false;
 
-            var stringValue = parameters.Get("category");
-            if (!string.IsNullOrEmpty(stringValue))
+            var category = parameters.Get("category");
+            if (!string.IsNullOrEmpty(category))
                 advancedQuery = true;
 
             var modifiedGe = parameters.Get(IncidentsQueryVariables.ModifiedGe.ToString());
