@@ -57,9 +57,9 @@ namespace Renridor.ServiceDesk.HelpDesk
             return DataRepository.Find(query);
         }
 
-        public System.Collections.IEnumerable GetDeletedByAccountsByFilter(long[] teams, NameValueCollection parameters)
+        public System.Collections.IEnumerable GetDeletedByAccountsByFilter(long[] accounts, NameValueCollection parameters)
         {
-            var query = ConstructFilteredQueryByAccounts(teams, parameters);
+            var query = ConstructFilteredQueryByAccounts(accounts, parameters);
             query.Criteria.Add(Restrictions.Eq("Deleted", true));
             return DataRepository.Find(query);
         }
