@@ -484,10 +484,10 @@ namespace Renridor.ServiceDesk.HelpDesk
             {
                 bool result = false;
 
-                var accounts = repository.GetByMember(Data.User.ID);
-                foreach (BusinessUnit account in accounts)
+                var businessUnits = repository.GetByMember(Data.User.ID);
+                foreach (BusinessUnit businessUnit in businessUnits)
                 {
-                    if (account.BusinessUnitType == BusinessUnitType.Team && account.ID == Data.Team.ID)
+                    if (businessUnit.BusinessUnitType == BusinessUnitType.Team && businessUnit.ID == Data.Team.ID)
                     {
                         result = true;
                         break;
