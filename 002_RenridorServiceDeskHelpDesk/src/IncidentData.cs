@@ -281,9 +281,9 @@ namespace Renridor.ServiceDesk.HelpDesk
 
         public static IncidentConversationHistory CreateFrom(Incident incident)
         {
-            var sortedIncidentHistoryEntries = new List<IncidentHistoryEntry>(incident.HistoryEntries);
+            var incidentHistoryEntries = new List<IncidentHistoryEntry>(incident.HistoryEntries);
             var incidentConversations = new List<IncidentConversation>();
-            foreach (var incidentHistoryEntry in sortedIncidentHistoryEntries.OrderByDescending(o => o.ModifiedOn))
+            foreach (var incidentHistoryEntry in incidentHistoryEntries.OrderByDescending(o => o.ModifiedOn))
             {
                 var incidentResolution = string.Empty;
                 var incidentDescription = string.Empty;
@@ -300,8 +300,8 @@ namespace Renridor.ServiceDesk.HelpDesk
                     incidentDescription = Emails.EmailConversionHelper.CleanUpHtml(incidentHistoryEntry.Data.Description);
                 }
 
-                var containsAttchaments = 0 != incidentHistoryEntry.Data.Attachments.Count;
-                if (!(noResolution && noDescription && !containsAttchaments))
+                var containsAttachments = 0 != incidentHistoryEntry.Data.Attachments.Count;
+                if (!(noResolution && noDescription && !containsAttachments))
                 {
                     var attachments = new List<IncidentConversationAttachment>();
                     foreach (var attachment in incidentHistoryEntry.Data.Attachments)
