@@ -8,8 +8,7 @@ namespace Renridor.ServiceDesk.HelpDesk{
 		public override IDataQuery SpecificationQuery{
 			get
 			{
-				var query = CriteriaQuery.For<Incident>();
-				return query;
+				return CriteriaQuery.For<Incident>();
 			}
 		}
 

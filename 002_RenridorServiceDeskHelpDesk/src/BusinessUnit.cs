@@ -217,8 +217,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             // A missing name is left for the name constraint to report.
             Name = Name == null ? null : Name.Trim();
 
-            ValidationResult result = base.ValidateForCheckin();
-            return result;
+            return base.ValidateForCheckin();
         }
 
         /// <summary>

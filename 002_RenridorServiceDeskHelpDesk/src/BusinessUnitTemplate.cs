@@ -292,9 +292,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
         public override ValidationResult ValidateForCheckin()
         {
-            ValidationResult result = base.ValidateForCheckin();
-
-            return result;
+            return base.ValidateForCheckin();
         }
 
         /// <summary>

@@ -139,8 +139,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             get
             {
                 var repository = IoC.Container.Resolve<ServiceLevelAgreementRepository>();
-                var serviceLevelAgreement = repository.GetBy(Service, Account);
-                return serviceLevelAgreement;
+                return repository.GetBy(Service, Account);
             }
         }
 
@@ -253,12 +252,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                            };
             }
 
-            var incidentConversationUser = new IncidentConversationUser
-                                               {
-                                                   Name = user.Name,
-                                                   URN = user is RegularUser ? "user/" + user.ID : "contact/" + user.ID
-                                               };
-            return incidentConversationUser;
+            return new IncidentConversationUser
+                       {
+                           Name = user.Name,
+                           URN = user is RegularUser ? "user/" + user.ID : "contact/" + user.ID
+                       };
         }
     }
 
