@@ -356,14 +356,14 @@ namespace Renridor.ServiceDesk.HelpDesk
         {
             // Depth-first search that compares IDs, not references; two unsaved units that share a
             // default ID would match each other.
-            foreach (BusinessUnit BusinessUnit in parent.Data.ChildBusinessUnits)
+            foreach (BusinessUnit child in parent.Data.ChildBusinessUnits)
             {
-                if (BusinessUnit.ID == target.ID)
-                    return BusinessUnit;
+                if (child.ID == target.ID)
+                    return child;
 
                 // Recursion has no visited set, so a cycle that does not pass through the target
                 // would never end.
-                BusinessUnit found = FindBusinessUnitChild(target, BusinessUnit);
+                BusinessUnit found = FindBusinessUnitChild(target, child);
                 if (found != null)
                     return found;
             }
