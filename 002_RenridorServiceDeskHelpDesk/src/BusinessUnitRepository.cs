@@ -178,8 +178,8 @@ namespace Renridor.ServiceDesk.HelpDesk {
 		/// Looks the member up as a ContactUser, the member type account units use.
 		/// </summary>
 		public virtual IList GetAccountByMember(long id) {
-			IDataRepository _dataRepository = IoC.Container.Resolve<IDataRepository>();
-			return DataRepository.Find(new HqlQuery(@"FROM BusinessUnit bu WHERE (:user IN elements(bu.Data.Members)) AND bu.Deleted = false", "user", _dataRepository.GetByID(typeof(ContactUser), id)));
+			IDataRepository dataRepository = IoC.Container.Resolve<IDataRepository>();
+			return DataRepository.Find(new HqlQuery(@"FROM BusinessUnit bu WHERE (:user IN elements(bu.Data.Members)) AND bu.Deleted = false", "user", dataRepository.GetByID(typeof(ContactUser), id)));
 		}
 
 		public virtual BusinessUnit GetByID(long id, BusinessUnitType businessUnitType) {
