@@ -139,8 +139,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             get
             {
                 var repository = IoC.Container.Resolve<ServiceLevelAgreementRepository>();
-                var serviceLevelAgreement = repository.GetBy(Service, Account);
-                return serviceLevelAgreement;
+                return repository.GetBy(Service, Account);
             }
         }
 
@@ -253,12 +252,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                            };
             }
 
-            var incidentConversationUser = new IncidentConversationUser
-                                               {
-                                                   Name = user.Name,
-                                                   URN = user is RegularUser ? "user/" + user.ID : "contact/" + user.ID
-                                               };
-            return incidentConversationUser;
+            return new IncidentConversationUser
+                       {
+                           Name = user.Name,
+                           URN = user is RegularUser ? "user/" + user.ID : "contact/" + user.ID
+                       };
         }
     }
 
@@ -281,9 +279,9 @@ namespace Renridor.ServiceDesk.HelpDesk
 
         public static IncidentConversationHistory CreateFrom(Incident incident)
         {
-            var sortedIncidentHistoryEntries = new List<IncidentHistoryEntry>(incident.HistoryEntries);
+            var incidentHistoryEntries = new List<IncidentHistoryEntry>(incident.HistoryEntries);
             var incidentConversations = new List<IncidentConversation>();
-            foreach (var incidentHistoryEntry in sortedIncidentHistoryEntries.OrderByDescending(o => o.ModifiedOn))
+            foreach (var incidentHistoryEntry in incidentHistoryEntries.OrderByDescending(o => o.ModifiedOn))
             {
                 var incidentResolution = string.Empty;
                 var incidentDescription = string.Empty;
@@ -300,8 +298,8 @@ namespace Renridor.ServiceDesk.HelpDesk
                     incidentDescription = Emails.EmailConversionHelper.CleanUpHtml(incidentHistoryEntry.Data.Description);
                 }
 
-                var containsAttchaments = 0 != incidentHistoryEntry.Data.Attachments.Count;
-                if (!(noResolution && noDescription && !containsAttchaments))
+                var containsAttachments = 0 != incidentHistoryEntry.Data.Attachments.Count;
+                if (!(noResolution && noDescription && !containsAttachments))
                 {
                     var attachments = new List<IncidentConversationAttachment>();
                     foreach (var attachment in incidentHistoryEntry.Data.Attachments)

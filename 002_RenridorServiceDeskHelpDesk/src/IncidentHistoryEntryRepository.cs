@@ -51,7 +51,7 @@ namespace Renridor.ServiceDesk.HelpDesk
          filteredQuery.Criteria.
             CreateAlias("Incident", "i", NHibernate.SqlCommand.JoinType.InnerJoin);
          filteredQuery.Criteria.Add(Restrictions.Eq("i.Deleted", false));
-         return ( DataRepository.Find( filteredQuery ) as IList );
+         return DataRepository.Find( filteredQuery );
       }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                CreateAlias( "Incident", "i", NHibernate.SqlCommand.JoinType.InnerJoin );
             filteredQuery.Criteria.Add( Restrictions.Eq("i.Deleted", true) );
-               return ( DataRepository.Find( filteredQuery ) as IList );            
+               return DataRepository.Find( filteredQuery );            
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public virtual IEnumerable GetDeletedByIdByTeam( long id, long[] teams ) 
         {
             CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry>( );
-            ICriterion incidentId = Restrictions.Eq( "Incident.ID", id );            
+            ICriterion incidentCriterion = Restrictions.Eq( "Incident.ID", id );            
             ICriterion teamCriterion = null;
             foreach ( long team in teams )
             {
@@ -86,10 +86,10 @@ namespace Renridor.ServiceDesk.HelpDesk
             }
             // The alias "ihe" has to exist before the following restriction refers to
             // "ihe.Deleted"; both only become SQL when the query runs.
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+            query.AddAnd( Restrictions.And( incidentCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
             query.Criteria.CreateAlias( "Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin );
             query.AddAnd(Restrictions.Eq("ihe.Deleted", true) );
-            return ( DataRepository.Find( query ) as IList );
+            return DataRepository.Find( query );
          }
 
          /// <summary>
@@ -102,7 +102,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                 CreateAlias("Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin);
             filteredQuery.Criteria.Add(Restrictions.Eq("ihe.Deleted", true));
-            return (DataRepository.Find( filteredQuery ) as IList);
+            return DataRepository.Find( filteredQuery );
          }
 
             /// <summary>
@@ -112,7 +112,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             public virtual IQueryResult GetByIdByTeam( long id, long[] teams )
             {
                 CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry> ( );
-                ICriterion incidentId = Restrictions.Eq( "ID", id );
+                ICriterion entryCriterion = Restrictions.Eq( "ID", id );
                 ICriterion teamCriterion = null;
                 foreach( long team in teams )
                 {
@@ -124,7 +124,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                         teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                     }
                 }
-                query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+                query.AddAnd( Restrictions.And( entryCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
                 query.AddAnd( Restrictions.Eq("Deleted", false) );
                 return( DataRepository.Find( query ) );
             }
@@ -144,7 +144,7 @@ namespace Renridor.ServiceDesk.HelpDesk
         public virtual IList GetByIncidentIdByTeam(long id, long[] teams)
         {
            CriteriaQuery query = CriteriaQuery.For<IncidentHistoryEntry>( );
-            ICriterion incidentId = Restrictions.Eq( "Incident.ID", id );
+            ICriterion incidentCriterion = Restrictions.Eq( "Incident.ID", id );
             ICriterion teamCriterion = null;
             foreach( long team in teams )
             {
@@ -156,9 +156,9 @@ namespace Renridor.ServiceDesk.HelpDesk
                     teamCriterion = Restrictions.Or( teamCriterion , Restrictions.Eq( "Data.Team.ID", team ) );
                 }
             }
-            query.AddAnd( Restrictions.And( incidentId, teamCriterion ?? Restrictions.Disjunction() ) );
+            query.AddAnd( Restrictions.And( incidentCriterion, teamCriterion ?? Restrictions.Disjunction() ) );
             query.AddAnd( Restrictions.Eq("Deleted", false) );
-            return( DataRepository.Find( query ) as IList );
+            return DataRepository.Find( query );
         }
 
          public virtual IList GetByTeamByFilter(long[] teams, NameValueCollection parameters )
@@ -167,7 +167,7 @@ namespace Renridor.ServiceDesk.HelpDesk
             filteredQuery.Criteria.
                 CreateAlias("Incident", "ihe", NHibernate.SqlCommand.JoinType.InnerJoin);
             filteredQuery.Criteria.Add(Restrictions.Eq("ihe.Deleted", false));
-            return ( DataRepository.Find( filteredQuery ) as IList );
+            return DataRepository.Find( filteredQuery );
          }
 
             /// <summary>
@@ -188,13 +188,11 @@ namespace Renridor.ServiceDesk.HelpDesk
                 AddDateTimeRangeFilterToQuery( filteredQuery, parameters, "EndedOn" , IncidentsQueryVariables.Ended.ToString() );
 
                 int priority;
-                Priority val;
                 // A numeric priority is cast straight to the Priority enum; an integer outside the
                 // enum's defined values is still accepted as is.
                 if ( int.TryParse( parameters.Get( IncidentsQueryVariables.Priority.ToString() ) , out priority  ) )
                 {
-                    val = (Priority)priority;
-                    filteredQuery.Criteria.Add ( Restrictions.Eq( "Data.Priority", val ));
+                    filteredQuery.Criteria.Add ( Restrictions.Eq( "Data.Priority", (Priority)priority ));
                 }
                 // Lowercase keys "created", "modified" and "ended" are read here in addition to
                 // the enum-named keys above.
@@ -343,19 +341,19 @@ namespace Renridor.ServiceDesk.HelpDesk
          private FullTextQuery ConstructFilteredQueryByTeams(long[] teams, NameValueCollection parameters)
          {
             FullTextQuery filteredQuery = ConstructFilteredQuery(parameters);
-            ICriterion hqlCriterion = null;
+            ICriterion teamCriterion = null;
             foreach (long team in teams)
             {
-                if (hqlCriterion == null)
+                if (teamCriterion == null)
                 {
-                    hqlCriterion = Restrictions.Eq("Data.Team.ID", team);
+                    teamCriterion = Restrictions.Eq("Data.Team.ID", team);
                 }
                 else
                 {
-                    hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Team.ID", team));
+                    teamCriterion = Restrictions.Or(teamCriterion, Restrictions.Eq("Data.Team.ID", team));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
+            filteredQuery.Criteria.Add(teamCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 
@@ -365,19 +363,19 @@ namespace Renridor.ServiceDesk.HelpDesk
          private FullTextQuery ConstructFilteredQueryByAccounts( long[] accounts, NameValueCollection parameters)
          {
             FullTextQuery filteredQuery = ConstructFilteredQuery(parameters);
-            ICriterion hqlCriterion = null;
+            ICriterion accountCriterion = null;
             foreach(long account in accounts)
             {
-                if (hqlCriterion == null)
+                if (accountCriterion == null)
                 {
-                    hqlCriterion = Restrictions.Eq("Data.Account.ID", account);
+                    accountCriterion = Restrictions.Eq("Data.Account.ID", account);
                 }
                 else
                 {
-                    hqlCriterion = Restrictions.Or(hqlCriterion, Restrictions.Eq("Data.Account.ID", account));
+                    accountCriterion = Restrictions.Or(accountCriterion, Restrictions.Eq("Data.Account.ID", account));
                 }
             }
-            filteredQuery.Criteria.Add(hqlCriterion ?? Restrictions.Disjunction());
+            filteredQuery.Criteria.Add(accountCriterion ?? Restrictions.Disjunction());
             return filteredQuery;
          }
 

@@ -57,9 +57,9 @@ namespace Renridor.ServiceDesk.HelpDesk
             return DataRepository.Find(query);
         }
 
-        public System.Collections.IEnumerable GetDeletedByAccountsByFilter(long[] teams, NameValueCollection parameters)
+        public System.Collections.IEnumerable GetDeletedByAccountsByFilter(long[] accounts, NameValueCollection parameters)
         {
-            var query = ConstructFilteredQueryByAccounts(teams, parameters);
+            var query = ConstructFilteredQueryByAccounts(accounts, parameters);
             query.Criteria.Add(Restrictions.Eq("Deleted", true));
             return DataRepository.Find(query);
         }
@@ -176,8 +176,8 @@ namespace Renridor.ServiceDesk.HelpDesk
             // skip the MaxResults cap so that a narrowed search returns every match.
             var advancedQuery = false;
 
-            var stringValue = parameters.Get("category");
-            if (!string.IsNullOrEmpty(stringValue))
+            var category = parameters.Get("category");
+            if (!string.IsNullOrEmpty(category))
                 advancedQuery = true;
 
             var modifiedGe = parameters.Get(IncidentsQueryVariables.ModifiedGe.ToString());
