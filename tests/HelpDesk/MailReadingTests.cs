@@ -10,7 +10,7 @@ using Renridor.ServiceDesk.Infrastructure.DataAccess;
 namespace Renridor.ServiceDesk.Tests.HelpDesk
 {
     /// <summary>
-    /// The mail job: EmailAutomationService reads the enabled accounts' mailboxes over POP3 and IMAP
+    /// Mail reading: EmailAutomationService reads the enabled accounts' mailboxes over POP3 and IMAP
     /// and opens or updates incidents.
     /// </summary>
     [TestFixture]

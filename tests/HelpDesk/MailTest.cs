@@ -21,7 +21,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
     /// Database tests that use the mail servers of the test configuration's "mailServers" section
     /// (set up by .ci/mail-servers): every address of its domain is a mailbox whose POP3/IMAP login
     /// is the address and the section's password. E-mail accounts made here are deleted after the
-    /// test, so the mail job of a later test does not read their mailboxes again.
+    /// test, so the mail reading of a later test does not read their mailboxes again.
     /// </summary>
     public abstract class MailTest : DatabaseTest
     {
