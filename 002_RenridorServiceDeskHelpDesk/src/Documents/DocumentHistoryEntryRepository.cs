@@ -55,7 +55,6 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                     // Title matching ignores case while body matching uses the plain Like, so body
                     // case sensitivity depends on the database collation.
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);
-                    orCriteria = 
                     orCriteria=Restrictions.Or(orCriteria, Restrictions.Like("Data.Body", contentPart, MatchMode.Anywhere));
                     query.AddAnd(orCriteria);
                 }
@@ -101,7 +100,6 @@ namespace Renridor.ServiceDesk.HelpDesk.Documents
                 foreach (string contentPart in splitContentParts)
                 {
                     ICriterion orCriteria = Restrictions.InsensitiveLike("Data.Title", contentPart, MatchMode.Anywhere);
-                    orCriteria =
                     orCriteria = Restrictions.Or(orCriteria, Restrictions.Like("Data.Body", contentPart, MatchMode.Anywhere));
                     namespaceQuery.AddAnd(orCriteria);
                 }
