@@ -126,11 +126,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.Contains(accounts, account.ID);
             CollectionAssert.DoesNotContain(accounts, team.ID);
 
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(Units.GetByID(child.ID));
-                transaction.Commit();
-            }
+            SoftDelete(Units.GetByID(child.ID));
             CollectionAssert.IsEmpty(IDs(Units.GetByParent(team.ID)));
             Assert.IsNull(Units.GetByID(child.ID, BusinessUnitType.Team));
             Assert.AreEqual(child.ID, Units.GetByIDWithoutDeletedFilter(child.ID, BusinessUnitType.Team).ID);

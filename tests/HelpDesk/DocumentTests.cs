@@ -35,15 +35,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(entity);
         }
 
-        private void SoftDelete(IEntity entity)
-        {
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(entity);
-                transaction.Commit();
-            }
-        }
-
         [Test]
         public void ArticleIsStoredInItsNamespaceAndListed()
         {

@@ -226,11 +226,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Incident gone = Save(NewIncidentOfTeam("Gone", team));
             gone.Data.Status = Status.Closed;
             Save(gone);
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(gone);
-                transaction.Commit();
-            }
+            SoftDelete(gone);
             long[] teams = { team.ID };
             long[] otherTeams = { NewUnit(BusinessUnitType.Team, "Other").ID };
             long[] goneEntries = Sorted(gone.HistoryEntries.ToArray());

@@ -84,11 +84,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Incident incident = NewIncident("Old request");
             incident.Data.Status = Status.Closed;
             Save(incident);
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(incident);
-                transaction.Commit();
-            }
+            SoftDelete(incident);
 
             UnitOfWork.Restart();
             Assert.IsNull(Container.Resolve<IncidentRepository>().GetNotDeletedByID(incident.ID));

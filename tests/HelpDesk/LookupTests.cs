@@ -20,15 +20,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return entity;
         }
 
-        private void SoftDelete(IEntity entity)
-        {
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(entity);
-                transaction.Commit();
-            }
-        }
-
         [Test]
         public void CategoriesListByTheUsersTagWithTheirParent()
         {

@@ -43,11 +43,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
         {
             ContactUser contact = NewContact(NewUnit(BusinessUnitType.Account, "Account"));
             string username = contact.Username;
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(contact);
-                transaction.Commit();
-            }
+            SoftDelete(contact);
 
             UnitOfWork.Restart();
             Assert.IsNull(Data.GetNotDeletedByID(typeof (ContactUser), contact.ID));
@@ -66,11 +62,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             attachment.Data = new byte[] { 1, 2, 3 };
             Save(attachment);
 
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(attachment);
-                transaction.Commit();
-            }
+            SoftDelete(attachment);
 
             UnitOfWork.Restart();
             Assert.IsNull(Data.GetByID(typeof (Attachment), attachment.ID));

@@ -32,15 +32,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Container.Resolve<IdentityContext>().AuthenticatedUser = user;
         }
 
-        private void SoftDelete(IEntity entity)
-        {
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(entity);
-                transaction.Commit();
-            }
-        }
-
         [Test]
         public void ReportIsStoredAndFoundByName()
         {

@@ -32,15 +32,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return (RegularUser) user;
         }
 
-        private void Delete(User user)
-        {
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(user);
-                transaction.Commit();
-            }
-        }
-
         [Test]
         public void CreateValidateSaveAndLookUpAUser()
         {
@@ -125,8 +116,8 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             withoutEmail.Data.Email = " ";
             Save(withoutEmail);
             string username = user.Username;
-            Delete(user);
-            Delete(withoutEmail);
+            SoftDelete(user);
+            SoftDelete(withoutEmail);
 
             UnitOfWork.Restart();
             Assert.IsNull(Users.GetByUsername(username));
@@ -175,7 +166,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Assert.IsTrue(Contacts.GetAnonymousUser().IsAnonymousUser);
 
             ContactUser deleted = Contacts.GetByID(contact.ID);
-            Delete(deleted);
+            SoftDelete(deleted);
             Assert.IsNull(Contacts.GetByGuid(contact.Guid));
             Assert.IsNull(Contacts.GetByEmail(deleted.Data.Email, false));
             Assert.AreEqual(contact.ID, Contacts.GetByEmail(deleted.Data.Email, true).ID);
@@ -235,7 +226,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             Save(incident);
             CollectionAssert.AreEqual(new[] { incident.Data.Contact.ID },
                 IDs(Contacts.GetContactsByFilter(incident.Data.Account.ID, new NameValueCollection())));
-            Delete(incident.Data.Contact);
+            SoftDelete(incident.Data.Contact);
             CollectionAssert.AreEqual(new[] { incident.Data.Contact.ID },
                 IDs(Contacts.GetDeletedContactsByFilter(incident.Data.Account.ID, new NameValueCollection())));
             CollectionAssert.AreEqual(new[] { incident.Data.Contact.ID },

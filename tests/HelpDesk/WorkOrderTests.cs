@@ -40,15 +40,6 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             return workOrder;
         }
 
-        private void Delete(IEntity entity)
-        {
-            using (ITransaction transaction = UnitOfWork.BeginTransaction())
-            {
-                Data.Delete(entity);
-                transaction.Commit();
-            }
-        }
-
         [Test]
         public void CreateSaveEditAndReadBackAWorkOrder()
         {
@@ -128,7 +119,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(new[] { WorkOrderValidationLabels.UserMustBeInTeam.ToString() }, Errors(workOrder));
 
             workOrder.Data.User = null;
-            Delete(workOrder.Data.Team);
+            SoftDelete(workOrder.Data.Team);
             CollectionAssert.AreEqual(new[] { WorkOrderValidationLabels.ChildEntitiesWereDeleted.ToString() }, Errors(workOrder));
         }
 
@@ -222,7 +213,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             critical.Data.Priority = Priority.Critical;
             Save(critical);
             WorkOrder deleted = Save(NewWorkOrder(title + " deleted", team));
-            Delete(deleted);
+            SoftDelete(deleted);
             long otherTeam = NewUnit(BusinessUnitType.Team, "Other").ID;
 
             CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(WorkOrders.FindDeletedWorkOrdersByTeams(new[] { team.ID }, new NameValueCollection())));
@@ -265,7 +256,7 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             live.Data.Priority = Priority.Low;
             Save(live);
             WorkOrder deleted = Save(NewWorkOrder("Deleted", team));
-            Delete(deleted);
+            SoftDelete(deleted);
             WorkOrderHistoryEntry first = live.HistoryEntries[0], second = live.HistoryEntries[1];
             long[] teams = { team.ID };
             long otherTeam = NewUnit(BusinessUnitType.Team, "Other").ID;
