@@ -412,8 +412,7 @@ namespace Renridor.ServiceDesk.HelpDesk
 
         /// <summary>
         /// The team ids are ORed together, so an incident in any listed team matches, e.g. {3, 7}
-        /// gives Team.ID = 3 OR Team.ID = 7. An empty array leaves the criterion null, and that
-        /// null is still added to the query.
+        /// gives Team.ID = 3 OR Team.ID = 7. An empty array matches no team, so nothing is listed.
         /// </summary>
         private FullTextQuery ConstructFilteredQueryByTeams(long[] teams, NameValueCollection parameters)
         {
@@ -430,7 +429,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                     searchCriterion = Restrictions.Or(searchCriterion, Restrictions.Eq("Data.Team.ID", teamId));
                 }
             }
-            query.Criteria.Add(searchCriterion);
+            query.Criteria.Add(searchCriterion ?? Restrictions.Disjunction());
             return query;
         }
 
@@ -454,7 +453,7 @@ namespace Renridor.ServiceDesk.HelpDesk
                         searchCriterion = Restrictions.Or(searchCriterion, Restrictions.Eq("Data.Account.ID", accountId));
                     }
                 }
-                query.Criteria.Add(searchCriterion);
+                query.Criteria.Add(searchCriterion ?? Restrictions.Disjunction());
                 return query;
             }
         }

@@ -174,9 +174,11 @@ namespace Renridor.ServiceDesk.Tests.HelpDesk
             CollectionAssert.AreEqual(Sorted(deleted), SortedIDs(Incidents.GetDeletedVisibleByFilter(ofTeam)));
 
             CollectionAssert.AreEqual(Sorted(shown, hidden, ofOtherTeam), SortedIDs(Incidents.GetByTeamsByFilter(teams, none)));
+            Assert.IsEmpty(Incidents.GetByTeamsByFilter(new long[0], none));
             CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.GetDeletedByTeamsByFilter(teams, none)));
 
             CollectionAssert.AreEqual(Sorted(shown, hidden), SortedIDs(Incidents.GetIncidentsByAccountByFilter(accounts, none)));
+            Assert.IsEmpty(Incidents.GetIncidentsByAccountByFilter(new long[0], none));
             CollectionAssert.AreEqual(Sorted(shown), SortedIDs(Incidents.GetVisibleIncidentsByAccountByFilter(accounts, none)));
             CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.GetDeletedByAccountsByFilter(accounts, none)));
             CollectionAssert.AreEqual(Sorted(deleted, deletedHidden), SortedIDs(Incidents.FindDeletedIncidentsByAccounts(accounts, none)));
